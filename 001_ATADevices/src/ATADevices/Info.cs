@@ -1,0 +1,23 @@
+using OSServices;
+using ATADevices.Ethernet;
+
+namespace ATADevices.Information
+{
+    public sealed class ATADeviceInfo
+    {
+        #region ---- Внутреннее состояние сервиса обнаружения устройств ----
+
+        ATADeviceLocation __Location;
+
+        #endregion
+
+        #region ---- Открытые интерфейсы ----
+
+        public ATADeviceLocation Location
+        {
+            get { return __Location; }
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,9 @@
+namespace ATADevices
+{
+  public class ATAUnknownDevice: ATADevice
+  {
+    public ATAUnknownDevice(ATAChannel AChannel, ATADeviceLocation ALocation):base(AChannel, ALocation)
+    {
+    }
+  }
+}

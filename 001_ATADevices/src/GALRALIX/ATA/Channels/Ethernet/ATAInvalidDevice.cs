@@ -1,0 +1,11 @@
+namespace ATADevices
+{
+    public class ATAInvalidDevice : ATADevice
+    {
+        public ATAInvalidDevice(ATAChannel AChannel, ATADeviceLocation ALocation)
+            : base(AChannel, ALocation)
+        {
+            
+        }
+    }
+}

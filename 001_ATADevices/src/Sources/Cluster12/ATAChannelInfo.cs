@@ -1,0 +1,50 @@
+using OSServices;
+using ATADevices;
+
+namespace ATADevices.Information
+{
+	/// <summary>
+	/// Channel description
+	/// </summary>
+	public sealed class ATAChannelInfo
+	{
+		public ATAChannelInfo()
+		{}
+
+		private ATADeviceInfo[] __Devices;
+		/// <summary>
+		/// Channels devices collection
+		/// </summary>
+		public ATADeviceInfo[] Devices
+		{
+			get 
+			{
+				return __Devices;
+			}
+		}
+
+		private byte __ChannelIndex;
+		/// <summary>
+		/// Channel index
+		/// </summary>
+		public byte ChannelIndex
+		{
+			get 
+			{
+				return __ChannelIndex;
+			}
+		}
+
+		private PortCommutation __Port;
+		/// <summary>
+		/// Channel port
+		/// </summary>
+		public PortCommutation Port
+		{
+			get
+			{
+				return __Port;
+			}
+		}
+	}
+}

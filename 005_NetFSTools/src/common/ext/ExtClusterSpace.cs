@@ -1,0 +1,254 @@
+namespace NetFSTools.Ext
+{
+	using System;
+	using System.Collections.Generic;
+	using Common;
+	using System.Runtime.InteropServices;
+
+	public class ExtClusterSpace : IClusterSpace
+	{
+		private const UInt64          INVALID_LBA = 0xFFFFFFFFFFFFFFFE;
+
+		private ExtInode              __Inode;
+		private MappedClusterSpace    __MappedClusterSpace;
+		private ExtentList            __ExtentList;
+		private ExtFileSystem         __FileSystem;
+
+		public ExtClusterSpace(ExtFileSystem fileSystem, UInt32 startInodeNumber)
+		{
+			if (fileSystem == null)
+			{
+				throw new System.ArgumentNullException("ExtClusterSpace.ExtFileSystem is null.");
+			}
+			if (startInodeNumber < 2)
+			{
+				throw new System.ArgumentException("ExtClusterSpace.uint cannot be less than 2.");
+			}
+
+			__ExtentList = new ExtentList();
+
+			__FileSystem = fileSystem;
+			__Inode = new ExtInode(fileSystem, startInodeNumber);
+
+			if (__Inode.IsLink)
+			{
+				 MapSymbolicLink();
+			}
+			else if (__Inode.IsCharacterDevice || __Inode.IsBlockDevice || __Inode.IsSocket)
+			{
+				 MapNothing();
+			}
+			else if (__Inode.IsUsingExtents)
+			{
+				ReadExtent(__Inode.InodeDataSegment);
+			}
+			else
+			{
+				ReadIndirectBlocks();
+			}
+
+			if (__ExtentList.MappingLength * __FileSystem.Superblock.BlockSize < __Inode.InodeFields.i_size && __Inode.IsRegularFile)
+			{
+				__ExtentList.AddMapping(__ExtentList.HighestVCN + 1, INVALID_LBA, (__Inode.InodeFields.i_size / __FileSystem.Superblock.BlockSize) - __ExtentList.HighestVCN);
+			}
+
+			__MappedClusterSpace = new MappedClusterSpace(__FileSystem.DataSpace, __ExtentList);
+		}
+
+		private void MapNothing()
+		{
+			 __ExtentList.AddMapping(0, INVALID_LBA, 1);
+		}
+
+		private void MapSymbolicLink()
+		{
+			 if (0 == __Inode.InodeFields.i_blocks)
+			 {
+				 MapNothing();
+				 return;
+			 }
+
+			 UInt32 physicalCluster = __Inode.InodeFields.i_block[0];
+   			 __ExtentList.AddMapping(0, physicalCluster, 1);
+		}
+
+		private List<UInt32> GetIndirectBlockValues(UInt32 blockNo)
+		{
+			List<UInt32> list = new List<uint>();
+			
+			Segment segment = new Segment(__FileSystem.Superblock.BlockSize);
+			__FileSystem.DataSpace.ReadClusters(blockNo - __FileSystem.ReadBlockOffset, 1, segment);
+			for(int i = 0; i < __FileSystem.Superblock.BlockSize / 4; i++)
+			{
+				UInt32 blk = (UInt32)Marshal.ReadInt32(segment.Data, i * 4);
+				if (0 == blk)
+				{
+					break;
+				}
+
+				list.Add(blk);
+			}
+			
+			return list;
+		}
+
+		private void ReadIndirectBlocks()
+		{
+			UInt64 vcn = 0;
+
+			for (UInt32 i = 1; i < 13; i++)
+			{
+				if (0 == __Inode.GetInodeDataBlock(i))
+				{
+					return;
+				}
+
+
+				__ExtentList.AddMapping(vcn++, __Inode.GetInodeDataBlock(i) - __FileSystem.ReadBlockOffset, 1);
+			}
+
+
+			if (0 != __Inode.GetInodeDataBlock(13))
+			{
+				List<UInt32> list = GetIndirectBlockValues(__Inode.GetInodeDataBlock(13));
+				foreach(UInt32 x in list)
+				{
+					__ExtentList.AddMapping(vcn++, x - __FileSystem.ReadBlockOffset, 1);
+				}
+			}
+
+			if (0 != __Inode.GetInodeDataBlock(14))
+			{
+				List<UInt32> list = GetIndirectBlockValues(__Inode.GetInodeDataBlock(14));
+				foreach(UInt32 y in list)
+				{
+					List<UInt32> list2 = GetIndirectBlockValues(y);
+					foreach(UInt32 z in list2)
+					{
+						__ExtentList.AddMapping(vcn++, z - __FileSystem.ReadBlockOffset, 1);
+					}
+				}
+			}
+
+			if (0 != __Inode.GetInodeDataBlock(15))
+			{
+				List<UInt32> list = GetIndirectBlockValues(__Inode.GetInodeDataBlock(15));
+				foreach(UInt32 x in list)
+				{
+					List<UInt32> list2 = GetIndirectBlockValues(x);
+					foreach(UInt32 y in list2)
+					{
+						List<UInt32> list3 = GetIndirectBlockValues(y);
+						foreach(UInt32 z in list3)
+						{
+							__ExtentList.AddMapping(vcn++, z - __FileSystem.ReadBlockOffset, 1);
+						}
+					}
+				}
+			}
+		}
+
+		private void ReadExtent(Segment data)
+		{
+			UInt32 seek = 0;
+			Ext4ExtentHeader header = (Ext4ExtentHeader)Marshal.PtrToStructure(data.Data, typeof(Ext4ExtentHeader));
+			if (0 == header.eh_depth)
+			{
+				for(int j = 1; j <= header.eh_entries; j++)
+				{
+					seek += 12;
+
+					Segment extdata = new Segment(data, seek);
+					Ext4Extent extent = (Ext4Extent)Marshal.PtrToStructure(extdata.Data, typeof(Ext4Extent));
+
+					UInt32 phy_cluster = ((UInt32)extent.ee_start_hi << 4) + extent.ee_start_lo;
+					if (0 != phy_cluster)
+					{
+						if (__ExtentList.Count != 0)
+						{
+							Extent previous = __ExtentList[__ExtentList.Count - 1];
+							if (previous.VCN + previous.Length < extent.ee_block)
+							{
+									__ExtentList.AddMapping(previous.VCN + previous.Length, INVALID_LBA, (extent.ee_block - (previous.VCN + previous.Length)));
+							}
+						}
+
+						__ExtentList.AddMapping(extent.ee_block, phy_cluster - __FileSystem.ReadBlockOffset, extent.ee_len);
+					}
+				}
+
+				if (__ExtentList.Count > 0 && __ExtentList[0].VCN > 0)
+				{
+					__ExtentList.AddMapping(0, INVALID_LBA, __ExtentList[0].VCN);
+				}
+			}
+			else
+			{
+				for(int j = 1; j <= header.eh_entries; j++)
+				{
+					seek += 12;
+
+					Segment extdata = new Segment(data, seek);
+					Ext4ExtentIdx extent = (Ext4ExtentIdx)Marshal.PtrToStructure(extdata.Data, typeof(Ext4ExtentIdx));
+
+					UInt32 phy_cluster = ((UInt32)extent.ei_leaf_hi << 4) + extent.ei_leaf_lo;
+					Segment blkdata = new Segment(__FileSystem.Superblock.BlockSize);
+					__FileSystem.DataSpace.ReadClusters(phy_cluster - __FileSystem.ReadBlockOffset, 1, blkdata);
+
+					ReadExtent(blkdata);
+				}
+			}
+		}
+
+		#region IClusterSpace
+
+		public UInt32 ClusterSize
+		{
+			get
+			{	
+				return __MappedClusterSpace.ClusterSize;
+			}
+		}
+
+		public UInt64 ClusterCount
+		{
+			get
+			{
+				return __MappedClusterSpace.ClusterCount;
+			}	
+        }
+
+		public void ReadClusters(UInt64 StartCluster, UInt32 ClusterCount, Common.Segment Destination)
+		{
+			if (__Inode.IsLink)
+			{
+				    if (__Inode.InodeFields.i_blocks == 0)
+				    {
+						for(int i = 0; i < __Inode.InodeFields.i_size; i++)
+						{
+							Marshal.WriteByte(Destination.Data, i, Marshal.ReadByte(__Inode.InodeDataSegment.Data, i));
+						}
+						return;
+				    }
+			}
+
+		    __MappedClusterSpace.ReadClusters(StartCluster, ClusterCount, Destination);
+		}
+
+		public void WriteClusters(UInt64 StartCluster, UInt32 ClusterCount, Common.Segment DataToWrite)
+		{
+			__MappedClusterSpace.WriteClusters(StartCluster, ClusterCount, DataToWrite);
+		}
+
+		public ExtentList ExtentList
+		{
+			get
+			{
+				return __ExtentList;
+			}
+		}
+
+		#endregion
+
+	}
+}

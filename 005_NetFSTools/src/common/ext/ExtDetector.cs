@@ -1,0 +1,40 @@
+namespace NetFSTools.Ext
+{
+	using NetFSTools;
+	using Common;
+
+	public class ExtBootSectorValidator : FSStructureValidator
+	{
+		public override EStructureClass Class
+		{
+			get
+			{
+				return EStructureClass.Ext;
+			}
+		}
+
+		public override EStructureComplexity Complexity
+		{
+			get
+			{
+				return EStructureComplexity.Hard;
+			}
+		}
+
+		public override EStructureValidationStatus Validate(Segment data, FSScannerContext context, ref uint tagValue)
+		{
+			if (null == data)
+			{
+				throw new System.ArgumentNullException("ExtBootSectorValidator.Segment is null");
+			}
+
+			ExtSuperblock extsb = new ExtSuperblock(data);
+			if (ExtBootSector.IsExtBootSector(extsb.CommonFields))
+			{
+				return EStructureValidationStatus.Valid;
+			}
+
+			return EStructureValidationStatus.Invalid;
+		}
+	}
+}

@@ -1,0 +1,11 @@
+namespace NetFSTools.FAT
+{
+	using System;
+
+	public class FATParseDirectoryInfoException : Exception
+	{
+		public FATParseDirectoryInfoException(String message) : base(message)
+		{
+		}
+	}
+}
