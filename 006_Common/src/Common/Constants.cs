@@ -68,9 +68,7 @@ namespace Common
             __WellaLinIp = DEFAULT_SERVER_IP;
             __LastWellaLinChoice = WellaLinChoice.USB;
 
-            string exPath = Assembly.GetExecutingAssembly().CodeBase;
-            exPath = exPath.Replace("file:///", "");
-            __FilePath = Path.GetDirectoryName(exPath) + "\\" + CONFIG_FILE_NAME;
+            __FilePath = Path.Combine(AppContext.BaseDirectory, CONFIG_FILE_NAME);
 
             __ActivationCustomerName = "";
             __ActivationEmail = "";

@@ -1,0 +1,4 @@
+namespace Common.EthernetUnitsDiscovery
+{
+    public delegate void UnitFoundDelegate(FoundEthernetUnit unit);
+}

@@ -1,0 +1,10 @@
+namespace Common
+{
+    public enum ManageableThreadJobState
+    {
+        Unititialized,
+        Working,
+        Paused,
+        Stopped
+    }
+}
