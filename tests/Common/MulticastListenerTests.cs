@@ -8,6 +8,7 @@ using Xunit;
 
 namespace Tests.Common
 {
+    [Collection(FixedPortsCollection.NAME)]
     public class MulticastListenerTests
     {
         const int GROUP_PORT = 18300;

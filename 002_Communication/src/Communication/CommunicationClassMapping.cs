@@ -4,7 +4,6 @@ using System.Linq;
 using System.Diagnostics.Contracts;
 using System.IO;
 using System.Reflection;
-using System.Windows.Forms;
 
 namespace Communication
 {
@@ -70,7 +69,7 @@ namespace Communication
                 throw new ArgumentException();
             }
 
-            __DataAssembly = Assembly.LoadFrom(Application.StartupPath + "\\" + filename);
+            __DataAssembly = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, filename));
         }
 
         /// <summary>
@@ -84,7 +83,7 @@ namespace Communication
                 throw new ArgumentException();
             }
 
-            Assembly assembly = Assembly.LoadFrom(Application.StartupPath + "\\" + filename);
+            Assembly assembly = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, filename));
             if (assembly != null)
             {
                 __OtherAssemblies.Add(assembly);
@@ -157,6 +156,11 @@ namespace Communication
                     serverClassName = item.HostName + ARRAY_BRACKETS;
                     break;
                 }
+            }
+
+            if (serverClassName == null && (HasServerClassName(clientClassName) || IsLoadedType(clientClassName)))
+            {
+                serverClassName = clientClassName; // host names, as Serialize(Enum, Type) writes them
             }
 
             if (serverClassName == null)
@@ -351,6 +355,15 @@ namespace Communication
             }
 
             return type;
+        }
+
+        private static bool IsLoadedType(string typeName)
+        {
+            if (Type.GetType(typeName, false) != null || (__DataAssembly != null && __DataAssembly.GetType(typeName, false) != null))
+            {
+                return true;
+            }
+            return __OtherAssemblies.Any(assembly => assembly.GetType(typeName, false) != null);
         }
 
         #endregion public static methods

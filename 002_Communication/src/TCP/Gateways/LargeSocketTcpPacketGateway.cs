@@ -253,7 +253,7 @@ namespace Communication.Tcp
           int sourceLength = data.Length - sentBytes;
           int targetLength = sourceLength > dataBuffer.Length ? dataBuffer.Length : sourceLength;
 
-          socket.Send(data, sentBytes, targetLength, SocketFlags.Partial);
+          socket.Send(data, sentBytes, targetLength, SocketFlags.None);
 
           sentBytes += targetLength;
           if (sentBytes > data.Length)
@@ -286,7 +286,7 @@ namespace Communication.Tcp
 
       int readBytes = 0;
 
-      var byteData = header.Length > 100000 ? GetDataBuffer(socket, dataBuffer.Length) : new byte[header.Length];
+      var byteData = new byte[header.Length];
 
       do
       {
@@ -295,7 +295,7 @@ namespace Communication.Tcp
         var sourceLength = header.Length - readBytes;
         var targetLength = sourceLength > dataBuffer.Length ? dataBuffer.Length : sourceLength;
 
-        var receivedBytes = socket.Receive(byteData, readBytes, targetLength, SocketFlags.Partial);
+        var receivedBytes = socket.Receive(byteData, readBytes, targetLength, SocketFlags.None);
         readBytes += receivedBytes;
       }
       while (readBytes < header.Length);
@@ -336,8 +336,6 @@ namespace Communication.Tcp
           result = ReceiveData(socket, dataBuffer, header);
           CheckAcceptedData(result, header);
 
-          header = TcpPacketHeader.Empty;
-
           if (!raiseEvent || DataReceived == null)
           {
             break;
@@ -345,6 +343,7 @@ namespace Communication.Tcp
 
           bool isNotify = socket == __NotifySocket;
           DataReceived(result, new DataReceivedEventArgs(result, header.Length, isNotify));
+          header = TcpPacketHeader.Empty;
         }
       }
       catch (SocketException ex)

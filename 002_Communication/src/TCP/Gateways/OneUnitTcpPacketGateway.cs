@@ -70,6 +70,7 @@ namespace Communication.Tcp
                        catch
                        {
                          gw.Stop();
+                         gw.__ConnectionMonitoring = null;
                          return;
                        }
                        gw.DisconnectSocket(socket);
