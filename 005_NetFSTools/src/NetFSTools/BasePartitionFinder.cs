@@ -32,7 +32,7 @@ namespace NetFSTools
 			{
 				LinearSpace.ReadData(AbsolutePosition, 512, __TmpSectorBuffer);
 				uint SectorSize = 0;
-				if (__NTFSBootSectorValidator.Validate(__TmpSectorBuffer, null, ref SectorSize) == EValidatorResult.fsrOk)
+				if (__NTFSBootSectorValidator.Validate(__TmpSectorBuffer, null, ref SectorSize) != EStructureValidationStatus.Invalid)
 				{
 					Result = new NTFSBootSector(__TmpSectorBuffer);
 					return true;
@@ -52,7 +52,7 @@ namespace NetFSTools
 			{
 				LinearSpace.ReadData(AbsolutePosition, 512, __TmpSectorBuffer);
 				uint SectorSize = 0;
-				if (__MBRValidator.Validate(__TmpSectorBuffer, null, ref SectorSize) == EValidatorResult.fsrOk)
+				if (__MBRValidator.Validate(__TmpSectorBuffer, null, ref SectorSize) != EStructureValidationStatus.Invalid)
 				{
 					Result = (MasterBootRecord)Marshal.PtrToStructure(__TmpSectorBuffer.Data, typeof(MasterBootRecord));
 					return true;

@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using System.Runtime.InteropServices;
-using System.OS.FileSystem;
 
 using Common;
 
@@ -138,7 +137,7 @@ namespace NetFSTools.Ext
 
         public bool IsAlias
         {
-            get { return (false); }
+            get { return (__FileName == "." || __FileName == ".."); }
         }
         public bool IsDirectory
         {

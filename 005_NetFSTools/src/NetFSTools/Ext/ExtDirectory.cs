@@ -43,7 +43,8 @@ namespace NetFSTools.Ext
 					}
 					else
 					{
-						yield return file_name_entry;
+						if( file_name_entry.InodeNumber != 0 )
+							yield return file_name_entry;
 						break;
 					}
 				}

@@ -161,7 +161,7 @@ namespace NetFSTools.Ext
 					Segment extdata = new Segment(data, seek);
 					Ext4Extent extent = (Ext4Extent)Marshal.PtrToStructure(extdata.Data, typeof(Ext4Extent));
 
-					UInt32 phy_cluster = ((UInt32)extent.ee_start_hi << 4) + extent.ee_start_lo;
+					UInt64 phy_cluster = ((UInt64)extent.ee_start_hi << 32) + extent.ee_start_lo;
 					if (0 != phy_cluster)
 					{
 						if (__ExtentList.Count != 0)
@@ -191,7 +191,7 @@ namespace NetFSTools.Ext
 					Segment extdata = new Segment(data, seek);
 					Ext4ExtentIdx extent = (Ext4ExtentIdx)Marshal.PtrToStructure(extdata.Data, typeof(Ext4ExtentIdx));
 
-					UInt32 phy_cluster = ((UInt32)extent.ei_leaf_hi << 4) + extent.ei_leaf_lo;
+					UInt64 phy_cluster = ((UInt64)extent.ei_leaf_hi << 32) + extent.ei_leaf_lo;
 					Segment blkdata = new Segment(__FileSystem.Superblock.BlockSize);
 					__FileSystem.DataSpace.ReadClusters(phy_cluster - __FileSystem.ReadBlockOffset, 1, blkdata);
 

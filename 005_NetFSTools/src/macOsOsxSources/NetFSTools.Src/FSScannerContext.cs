@@ -367,7 +367,7 @@ namespace NetFSTools
                     try
                     {
                         __Space.ReadData(Sector * __SectorSize, __SectorSize, v);
-                        if (Validator.Validate(v, this, ref tag) != EStructureValidation.SV_NO_ASSURANCE)
+                        if (Validator.Validate(v, this, ref tag) != EStructureValidationStatus.Invalid)
                         {
                             if (r < 255)
                                 r++;
@@ -396,7 +396,7 @@ namespace NetFSTools
                         {
                             __Space.ReadData(Sector.Sector * __SectorSize, __SectorSize, v);
                             FSStructureValidator Validator = __Validators[Sector.ValidatorIndex];
-                            if (Validator.Validate(v, this, ref tag) != EStructureValidation.SV_NO_ASSURANCE)
+                            if (Validator.Validate(v, this, ref tag) != EStructureValidationStatus.Invalid)
                             {
                                 if (r < 255)
                                     r++;

@@ -16,7 +16,8 @@ namespace NetFSTools.FAT
 
             if (
                 (((FATDescriptor)obj).ClusterNumber == this.ClusterNumber) && 
-                (((FATDescriptor)obj).DirectoryEntryOffset == this.DirectoryEntryOffset)
+                (((FATDescriptor)obj).DirectoryEntryOffset == this.DirectoryEntryOffset) &&
+                (((FATDescriptor)obj).ParentDirectoryClusterNumber == this.ParentDirectoryClusterNumber)
                )
                     return true;
 

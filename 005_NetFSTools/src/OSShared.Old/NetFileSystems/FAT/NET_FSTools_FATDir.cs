@@ -383,7 +383,7 @@ namespace NetFSTools.FAT
 
         public bool IsAlias
         {
-            get { return false; }
+            get { return __LongFileName == "." || __LongFileName == ".."; }
         }
 
         public bool IsDirectory

@@ -36,7 +36,7 @@ namespace NetFSTools.Ext
 				if (blockGroupNumber != (UInt64)__CurrentBlockGroup)
 				{
 					ReadBlockBitmap(blockGroupNumber);
-					index = 0;
+					index = (int)(pos % (__FileSystem.Superblock.CommonFields.s_blocks_per_group / 8));
 				}
 
 				byte b = Marshal.ReadByte(__BlockBitmap.Data, index);

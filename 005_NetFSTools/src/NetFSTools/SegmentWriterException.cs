@@ -1,0 +1,11 @@
+using System;
+
+namespace NetFSTools
+{
+	public class SegmentWriterException : Exception
+	{
+		public SegmentWriterException(string message)
+			: base(message)
+		{ }
+	}
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace NetFSTools
+{
+	public class SegmentWriterOutOfSpaceException : SegmentWriterException
+	{
+		public SegmentWriterOutOfSpaceException(string message)
+			: base(message)
+		{ }
+	}
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace NetFSTools
+{
+	public class SegmentWriterTerminatedException : SegmentWriterException
+	{
+		public SegmentWriterTerminatedException(string message)
+			: base(message)
+		{ }
+	}
+}

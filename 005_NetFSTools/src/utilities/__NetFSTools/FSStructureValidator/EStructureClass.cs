@@ -1,0 +1,11 @@
+namespace NetFSTools
+{
+	public enum EStructureClass
+	{
+		PartitionFS,
+		NTFS,
+		HFS,
+		Ext,
+		FileSignature
+	}
+}

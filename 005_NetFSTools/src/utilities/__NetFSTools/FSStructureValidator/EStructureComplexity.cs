@@ -1,0 +1,12 @@
+namespace NetFSTools
+{
+	/// <summary>
+	/// From the simplest check to the most thorough.
+	/// </summary>
+	public enum EStructureComplexity
+	{
+		Simple,
+		Medium,
+		Hard
+	}
+}

@@ -1,0 +1,9 @@
+namespace NetFSTools
+{
+	public enum EStructureValidationStatus
+	{
+		Invalid,
+		LooksLike,
+		Valid
+	}
+}

@@ -1,0 +1,60 @@
+using System;
+using System.IO;
+using System.Linq;
+using Common;
+using NetFSTools;
+using NetFSTools.Ext;
+using Xunit;
+
+namespace Tests.NetFSTools
+{
+    public class ExtTests : IDisposable
+    {
+        readonly DiskImages __Images = new DiskImages();
+
+        public void Dispose()
+        {
+            __Images.Dispose();
+        }
+
+        [Theory]
+        [InlineData("ext2", "1024", "Ext2Partition")]
+        [InlineData("ext3", "1024", "Ext3Partition")]
+        [InlineData("ext4", "4096", "Ext4Partition")]
+        public void OpensListsAndReads(string type, string blockSize, string typeName)
+        {
+            __Images.HostFile("tree/big.bin", 300000, 11);
+            __Images.HostFile("tree/dir/small.txt", 40, 12);
+            string image = __Images.PathOf(type + ".img");
+            DiskImages.Run("mke2fs", "-q", "-t", type, "-O", "^64bit", "-b", blockSize, "-d", __Images.PathOf("tree"), image, "8M");
+
+            using (var space = new OSFileSpace(image, OSFileOpenMode.ReadOnly, 512))
+            {
+                var fs = new ExtFileSystem(space);
+                Assert.Equal(typeName, fs.FSTypeName);
+                Assert.True(fs.IsRootDirDescriptor(fs.RootDirectory.Descriptor));
+
+                var root = fs.EnumDirContents(fs.RootDirectory).Where(e => !e.IsAlias).Select(e => e.FileName).OrderBy(n => n);
+                Assert.Equal(new[] { "big.bin", "dir", "lost+found" }, root);
+                Assert.Equal(new[] { "small.txt" }, fs.EnumDirContents(FSHelpers.DirectoryForPath("/dir", fs)).Where(e => !e.IsAlias).Select(e => e.FileName));
+                Assert.Null(FSHelpers.FindByName(fs.RootDirectory, fs, "BIG.BIN"));
+
+                IFSFile big = FSHelpers.FileForPath("/big.bin", fs);
+                Assert.Equal(File.ReadAllBytes(__Images.PathOf("tree/big.bin")), DiskImages.ReadAll(big.EnumDataStreams(fs.Space).Single()));
+                Assert.Equal(File.ReadAllBytes(__Images.PathOf("tree/dir/small.txt")), DiskImages.ReadAll(FSHelpers.FileForPath("/dir/small.txt", fs).EnumDataStreams(fs.Space).Single()));
+
+                // The file's first sector holds its first bytes, and its blocks are marked in use.
+                ExtentList sectors = big.GetUsedSectors(FSFileAbortHelper.Infinite);
+                Assert.True(sectors.MappingLength * 512 >= 300000);
+                var sector = new Segment(512);
+                space.ReadClusters(sectors[0].Tag, 1, sector);
+                Assert.Equal(File.ReadAllBytes(__Images.PathOf("tree/big.bin")).Take(512), Helper.CopyBytesFromSegment(sector));
+
+                ulong block = (sectors[0].Tag - fs.FirstClusterSector) / fs.SectorsPerCluster + fs.ReadBlockOffset - fs.Superblock.CommonFields.s_first_data_block;
+                var bits = new Segment(1);
+                fs.Bitmap.ReadData(block / 8, 1, bits);
+                Assert.NotEqual(0, Helper.CopyBytesFromSegment(bits)[0] & (1 << (int)(block % 8)));
+            }
+        }
+    }
+}
