@@ -3,6 +3,7 @@ using Common;
 using NetFSTools;
 using NetFSTools.Ext;
 using NetFSTools.FAT;
+using NetFSTools.exFAT;
 
 namespace NetFSToolsExample
 {
@@ -60,6 +61,8 @@ namespace NetFSToolsExample
             FATType fatType = FATType.FAT12;
             if (FATStruc.DetermineFatType(boot, ref fatType))
                 return new FATFileSystem(image);
+            if (System.Text.Encoding.ASCII.GetString(Helper.CopyBytesFromSegment(boot), 3, 8) == "EXFAT   ")
+                return new exFATFileSystem(image);
 
             var superblock = new Segment(2 * SECTOR_SIZE);
             image.ReadClusters(2, 2, superblock);

@@ -5,6 +5,7 @@ using Common;
 using NetFSTools;
 using NetFSTools.Ext;
 using Xunit;
+using FileAttributes = NetFSTools.FileAttributes;
 
 namespace Tests.NetFSTools
 {
@@ -25,6 +26,12 @@ namespace Tests.NetFSTools
         {
             __Images.HostFile("tree/big.bin", 300000, 11);
             __Images.HostFile("tree/dir/small.txt", 40, 12);
+            File.CreateSymbolicLink(__Images.PathOf("tree/link"), "dir/small.txt");
+            using (var sparse = new FileStream(__Images.PathOf("tree/sparse.bin"), FileMode.Create))
+            {
+                sparse.Position = 200000;
+                sparse.Write(new byte[] { 1, 2, 3 });
+            }
             string image = __Images.PathOf(type + ".img");
             DiskImages.Run("mke2fs", "-q", "-t", type, "-O", "^64bit", "-b", blockSize, "-d", __Images.PathOf("tree"), image, "8M");
 
@@ -35,7 +42,13 @@ namespace Tests.NetFSTools
                 Assert.True(fs.IsRootDirDescriptor(fs.RootDirectory.Descriptor));
 
                 var root = fs.EnumDirContents(fs.RootDirectory).Where(e => !e.IsAlias).Select(e => e.FileName).OrderBy(n => n);
-                Assert.Equal(new[] { "big.bin", "dir", "lost+found" }, root);
+                Assert.Equal(new[] { "big.bin", "dir", "link", "lost+found", "sparse.bin" }, root);
+                var link = (ExtFileNameInfo)FSHelpers.FindByName(fs.RootDirectory, fs, "link");
+                Assert.Equal(FileAttributes.SymbolicLink, link.Attributes & FileAttributes.SymbolicLink);
+                byte[] sparseData = DiskImages.ReadAll(FSHelpers.FileForPath("/sparse.bin", fs).EnumDataStreams(fs.Space).Single());
+                Assert.Equal(200003, sparseData.Length);
+                Assert.True(sparseData.Take(200000).All(b => b == 0));
+                Assert.Equal(new byte[] { 1, 2, 3 }, sparseData.Skip(200000));
                 Assert.Equal(new[] { "small.txt" }, fs.EnumDirContents(FSHelpers.DirectoryForPath("/dir", fs)).Where(e => !e.IsAlias).Select(e => e.FileName));
                 Assert.Null(FSHelpers.FindByName(fs.RootDirectory, fs, "BIG.BIN"));
 

@@ -22,6 +22,10 @@ namespace NetFSTools.exFAT
 
 	    public const byte FLAG_ALLOCATION_POSSIBLE    = 0x01;
 		public const byte FLAG_FAT_CHAIN_INVALID      = 0x02;
+
+		public const byte Standard_Record  = ENTRY_FILE;
+		public const byte EOD_Record       = ENTRY_EOD;
+		public const uint Record_Size      = 32;
 		
 	}
 }

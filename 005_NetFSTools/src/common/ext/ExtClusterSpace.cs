@@ -81,69 +81,67 @@ namespace NetFSTools.Ext
 			for(int i = 0; i < __FileSystem.Superblock.BlockSize / 4; i++)
 			{
 				UInt32 blk = (UInt32)Marshal.ReadInt32(segment.Data, i * 4);
-				if (0 == blk)
-				{
-					break;
-				}
-
 				list.Add(blk);
 			}
 			
 			return list;
 		}
 
+		/// <summary>
+		/// Maps the blocks that the file's size covers through the 12 direct and the single, double and triple
+		/// indirect pointers; a zero pointer is a hole (sparse blocks).
+		/// </summary>
 		private void ReadIndirectBlocks()
 		{
 			UInt64 vcn = 0;
+			UInt64 size = __Inode.InodeFields.i_size + (__Inode.IsRegularFile ? (UInt64)__Inode.InodeFields.i_dir_acl << 32 : 0);
+			UInt64 blockCount = (size + __FileSystem.Superblock.BlockSize - 1) / __FileSystem.Superblock.BlockSize;
 
-			for (UInt32 i = 1; i < 13; i++)
+			for (UInt32 i = 1; i < 13 && vcn < blockCount; i++)
 			{
-				if (0 == __Inode.GetInodeDataBlock(i))
+				MapBlock(ref vcn, __Inode.GetInodeDataBlock(i));
+			}
+
+			for (int depth = 1; depth <= 3; depth++)
+			{
+				MapIndirectBlock(ref vcn, blockCount, __Inode.GetInodeDataBlock((uint)(12 + depth)), depth);
+			}
+		}
+
+		private void MapBlock(ref UInt64 vcn, UInt32 block)
+		{
+			__ExtentList.AddMapping(vcn++, 0 == block ? INVALID_LBA : block - __FileSystem.ReadBlockOffset, 1);
+		}
+
+		private void MapIndirectBlock(ref UInt64 vcn, UInt64 blockCount, UInt32 block, int depth)
+		{
+			if (vcn >= blockCount)
+			{
+				return;
+			}
+
+			if (0 == block)
+			{
+				UInt64 covered = Math.Min((UInt64)Math.Pow(__FileSystem.Superblock.BlockSize / 4, depth), blockCount - vcn);
+				__ExtentList.AddMapping(vcn, INVALID_LBA, covered);
+				vcn += covered;
+				return;
+			}
+
+			foreach (UInt32 x in GetIndirectBlockValues(block))
+			{
+				if (vcn >= blockCount)
 				{
 					return;
 				}
 
-
-				__ExtentList.AddMapping(vcn++, __Inode.GetInodeDataBlock(i) - __FileSystem.ReadBlockOffset, 1);
-			}
-
-
-			if (0 != __Inode.GetInodeDataBlock(13))
-			{
-				List<UInt32> list = GetIndirectBlockValues(__Inode.GetInodeDataBlock(13));
-				foreach(UInt32 x in list)
+				if (1 == depth)
 				{
-					__ExtentList.AddMapping(vcn++, x - __FileSystem.ReadBlockOffset, 1);
+					MapBlock(ref vcn, x);
 				}
-			}
-
-			if (0 != __Inode.GetInodeDataBlock(14))
-			{
-				List<UInt32> list = GetIndirectBlockValues(__Inode.GetInodeDataBlock(14));
-				foreach(UInt32 y in list)
+				else
 				{
-					List<UInt32> list2 = GetIndirectBlockValues(y);
-					foreach(UInt32 z in list2)
-					{
-						__ExtentList.AddMapping(vcn++, z - __FileSystem.ReadBlockOffset, 1);
-					}
-				}
-			}
-
-			if (0 != __Inode.GetInodeDataBlock(15))
-			{
-				List<UInt32> list = GetIndirectBlockValues(__Inode.GetInodeDataBlock(15));
-				foreach(UInt32 x in list)
-				{
-					List<UInt32> list2 = GetIndirectBlockValues(x);
-					foreach(UInt32 y in list2)
-					{
-						List<UInt32> list3 = GetIndirectBlockValues(y);
-						foreach(UInt32 z in list3)
-						{
-							__ExtentList.AddMapping(vcn++, z - __FileSystem.ReadBlockOffset, 1);
-						}
-					}
+					MapIndirectBlock(ref vcn, blockCount, x, depth - 1);
 				}
 			}
 		}

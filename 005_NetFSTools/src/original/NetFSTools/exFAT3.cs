@@ -61,6 +61,7 @@ namespace NetFSTools.exFAT
 
     public IClusterSpace Space { get { return __Space; } }
     public string FSTypeName { get { return "exFAT"; } }
+    public bool IsFSCaseSensitive { get { return false; } }
     public string FSVersion { get { return __BootSector.versionMajor.ToString() + "." + __BootSector.versionMinor.ToString(); } }
     public IFileSystemBitmap Bitmap
     {
