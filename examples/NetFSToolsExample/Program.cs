@@ -61,8 +61,11 @@ namespace NetFSToolsExample
             FATType fatType = FATType.FAT12;
             if (FATStruc.DetermineFatType(boot, ref fatType))
                 return new FATFileSystem(image);
-            if (System.Text.Encoding.ASCII.GetString(Helper.CopyBytesFromSegment(boot), 3, 8) == "EXFAT   ")
+            string oem = System.Text.Encoding.ASCII.GetString(Helper.CopyBytesFromSegment(boot), 3, 8);
+            if (oem == "EXFAT   ")
                 return new exFATFileSystem(image);
+            if (oem == "NTFS    ")
+                return new NTFS_FS(image);
 
             var superblock = new Segment(2 * SECTOR_SIZE);
             image.ReadClusters(2, 2, superblock);

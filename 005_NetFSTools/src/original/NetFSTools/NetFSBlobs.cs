@@ -69,9 +69,7 @@ namespace NetFSTools
     {
       get
       {
-        uint d = (uint)(int)__Segment.Data;
-
-        return Marshal.PtrToStringUni((IntPtr)(d + __Offset + this.NameOffset), this.NameLength);
+        return Marshal.PtrToStringUni(IntPtr.Add(__Segment.Data, (int)(__Offset + this.NameOffset)), this.NameLength);
       }
     }
 
@@ -169,7 +167,7 @@ namespace NetFSTools
         uint len = this.ValueLength;
         byte[] result = new byte[len];
         
-        Marshal.Copy(Segment.Data, result, 0, (int)len);
+        Marshal.Copy(IntPtr.Add(Segment.Data, (int)(Offset + this.ValueOffset)), result, 0, (int)len);
 
         return result;
       }
@@ -344,7 +342,7 @@ namespace NetFSTools
     {
       get 
       { 
-        return Marshal.PtrToStringUni((IntPtr)((uint)__Segment.Data + __Offset + 66), this.FileNameLength); 
+        return Marshal.PtrToStringUni(IntPtr.Add(__Segment.Data, (int)(__Offset + 66)), this.FileNameLength); 
       }
     }
 
@@ -456,7 +454,7 @@ namespace NetFSTools
     {
       get
       {
-        return Marshal.PtrToStringUni((IntPtr)((uint)(__Segment.Data) + __Offset + 26), this.NameLength);
+        return Marshal.PtrToStringUni(IntPtr.Add(__Segment.Data, (int)(__Offset + 26)), this.NameLength);
       }
     }
 
@@ -814,7 +812,7 @@ namespace NetFSTools
         }
 
         __CachedExtents = __DecodeExtents(
-          (IntPtr)((uint)Segment.Data + Offset + MappingPairsOffset),
+          IntPtr.Add(Segment.Data, (int)(Offset + MappingPairsOffset)),
           this.Length - MappingPairsOffset,
           LowestVCN);
         return __CachedExtents;
