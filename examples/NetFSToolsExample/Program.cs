@@ -4,6 +4,7 @@ using NetFSTools;
 using NetFSTools.Ext;
 using NetFSTools.FAT;
 using NetFSTools.exFAT;
+using NetFSTools.HFS;
 
 namespace NetFSToolsExample
 {
@@ -69,6 +70,8 @@ namespace NetFSToolsExample
 
             var superblock = new Segment(2 * SECTOR_SIZE);
             image.ReadClusters(2, 2, superblock);
+            if (HFSVolumeHeader.IsHFSVolumeHeader(superblock))
+                return new HFSFileSystem(image);
             if (ExtBootSector.IsExtBootSector(superblock))
                 return new ExtFileSystem(image);
             return null;

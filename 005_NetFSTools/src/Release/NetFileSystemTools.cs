@@ -190,9 +190,11 @@ namespace NetFSTools
             HFSX = 2
         }
     }
+    // The HFS structures keep natural alignment: CustomMarshaler reads their big-endian on-disk layout field by field,
+    // and reflection, which HFSCatalogRecord reads them with, faults on unaligned fields on some processors.
     namespace HFS.DataStructures.Native
     {
-        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        [StructLayout(LayoutKind.Sequential)]
         public struct BTNodeDescriptor
         {
             public uint fLink;
@@ -202,7 +204,7 @@ namespace NetFSTools
             public ushort numRecords;
             public ushort reserved;
         }
-        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        [StructLayout(LayoutKind.Sequential)]
         public struct ExtendedFileInfo
         {
             [MarshalAs(UnmanagedType.ByValArray, SizeConst = 4)]
@@ -211,7 +213,7 @@ namespace NetFSTools
             public short reserved2;
             public int putAwayFolderID;
         }
-        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        [StructLayout(LayoutKind.Sequential)]
         public struct ExtendedFolderInfo
         {
             public Point scrollPosition;
@@ -220,7 +222,7 @@ namespace NetFSTools
             public short reserved2;
             public int putAwayFolderID;
         }
-        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        [StructLayout(LayoutKind.Sequential)]
         public struct FileInfo
         {
             public uint fileType;
@@ -229,7 +231,7 @@ namespace NetFSTools
             public Point location;
             public ushort reservedField;
         }
-        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        [StructLayout(LayoutKind.Sequential)]
         public struct FolderInfo
         {
             public Rect windowBounds;
@@ -237,7 +239,7 @@ namespace NetFSTools
             public Point location;
             public ushort reservedField;
         }
-        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        [StructLayout(LayoutKind.Sequential)]
         public struct HFSCatalogFile
         {
             public byte recordType;
@@ -260,7 +262,7 @@ namespace NetFSTools
             public HFSExtentRecord dataFork;
             public HFSExtentDescriptor firstResourceFork;
         }
-        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        [StructLayout(LayoutKind.Sequential)]
         public struct HFSCatalogFolder
         {
             public byte recordType;
@@ -274,7 +276,7 @@ namespace NetFSTools
             public FolderInfo userInfo;
             public ExtendedFolderInfo finderInfo;
         }
-        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        [StructLayout(LayoutKind.Sequential)]
         public struct HFSCatalogKey
         {
             public byte keyLength;
@@ -282,13 +284,13 @@ namespace NetFSTools
             public uint parentID;
             public string nodeName;
         }
-        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        [StructLayout(LayoutKind.Sequential)]
         public struct HFSExtentDescriptor
         {
             public ushort startBlock;
             public ushort blockCount;
         }
-        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        [StructLayout(LayoutKind.Sequential)]
         public struct HFSExtentKey
         {
             public byte keyLength;
@@ -296,13 +298,13 @@ namespace NetFSTools
             public uint fileID;
             public ushort startBlock;
         }
-        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        [StructLayout(LayoutKind.Sequential)]
         public struct HFSExtentRecord
         {
             [MarshalAs(UnmanagedType.ByValArray, SizeConst = 3)]
             public HFSExtentDescriptor[] extents;
         }
-        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        [StructLayout(LayoutKind.Sequential)]
         public struct HFSPlusBSDInfo
         {
             public uint ownerID;
@@ -312,7 +314,7 @@ namespace NetFSTools
             public ushort fileMode;
             public uint iNodeNum;
         }
-        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        [StructLayout(LayoutKind.Sequential)]
         public struct HFSPlusCatalogFile
         {
             public short recordType;
@@ -332,7 +334,7 @@ namespace NetFSTools
             public HFSPlusForkData dataFork;
             public HFSPlusForkData resourceFork;
         }
-        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        [StructLayout(LayoutKind.Sequential)]
         public struct HFSPlusCatalogFolder
         {
             public short recordType;
@@ -350,13 +352,13 @@ namespace NetFSTools
             public uint textEncoding;
             public uint reserved;
         }
-        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        [StructLayout(LayoutKind.Sequential)]
         public struct HFSPlusExtentDescriptor
         {
             public uint startBlock;
             public uint blockCount;
         }
-        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        [StructLayout(LayoutKind.Sequential)]
         public struct HFSPlusExtentKey
         {
             public ushort keyLength;
@@ -365,13 +367,13 @@ namespace NetFSTools
             public uint fileID;
             public uint startBlock;
         }
-        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        [StructLayout(LayoutKind.Sequential)]
         public struct HFSPlusExtentRecord
         {
             [MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)]
             public HFSPlusExtentDescriptor[] extents;
         }
-        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        [StructLayout(LayoutKind.Sequential)]
         public struct HFSPlusForkData
         {
             public ulong logicalSize;
@@ -380,7 +382,7 @@ namespace NetFSTools
             [MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)]
             public HFSPlusExtentDescriptor[] extents;
         }
-        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        [StructLayout(LayoutKind.Sequential)]
         public struct HFSVolumeHeaderFields
         {
             public short signature;
@@ -416,13 +418,13 @@ namespace NetFSTools
             public int catalogFileSize;
             public HFSExtentRecord catalogFile;
         }
-        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        [StructLayout(LayoutKind.Sequential)]
         public struct Point
         {
             public short v;
             public short h;
         }
-        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        [StructLayout(LayoutKind.Sequential)]
         public struct Rect
         {
             public short top;

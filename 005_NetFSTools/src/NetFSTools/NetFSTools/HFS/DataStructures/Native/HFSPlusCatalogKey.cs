@@ -1,0 +1,12 @@
+using System.Runtime.InteropServices;
+
+namespace NetFSTools.HFS.DataStructures.Native
+{
+    [StructLayout(LayoutKind.Sequential)]
+    public struct HFSPlusCatalogKey
+    {
+        public ushort keyLength;
+        public uint parentID;
+        public string nodeName;
+    }
+}
