@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Common;
 using NetFSTools;
 using NetFSTools.Ext;
@@ -9,8 +10,8 @@ using NetFSTools.HFS;
 namespace NetFSToolsExample
 {
     /// <summary>
-    /// Opens the file system of a disk image and lists a directory.
-    /// Usage: NetFSToolsExample IMAGE [DIRECTORY]
+    /// Opens the file system of a disk image and lists a directory, or scans a disk image for its partitions.
+    /// Usage: NetFSToolsExample IMAGE [DIRECTORY] | NetFSToolsExample --partitions DISK-IMAGE
     /// </summary>
     public static class Program
     {
@@ -20,24 +21,20 @@ namespace NetFSToolsExample
         {
             if (args.Length < 1 || args.Length > 2)
             {
-                Console.Error.WriteLine("Usage: NetFSToolsExample IMAGE [DIRECTORY]");
+                Console.Error.WriteLine("Usage: NetFSToolsExample IMAGE [DIRECTORY] | NetFSToolsExample --partitions DISK-IMAGE");
                 return 2;
             }
+            if (args[0] == "--partitions")
+                return PrintPartitions(args[1]);
 
             using (var image = new OSFileSpace(args[0], OSFileOpenMode.ReadOnly, SECTOR_SIZE))
             {
                 IFileSystem fs = Open(image);
-                if (fs == null)
-                {
-                    Console.Error.WriteLine("No supported file system in " + args[0]);
-                    return 1;
-                }
-
                 string path = args.Length == 2 ? args[1] : "/";
-                IFSDirectory directory = path.Trim('/') == "" ? fs.RootDirectory : FSHelpers.DirectoryForPath(path, fs);
+                IFSDirectory directory = fs == null ? null : path.Trim('/') == "" ? fs.RootDirectory : FSHelpers.DirectoryForPath(path, fs);
                 if (directory == null)
                 {
-                    Console.Error.WriteLine("No directory " + path);
+                    Console.Error.WriteLine(fs == null ? "No supported file system in " + args[0] : "No directory " + path);
                     return 1;
                 }
 
@@ -45,16 +42,14 @@ namespace NetFSToolsExample
                 foreach (IFileNameInfo entry in fs.EnumDirContents(directory))
                 {
                     var attributes = entry as IFileAttributes;
-                    string size = entry.IsDirectory ? "<DIR>" : FSHelpers.FriendlySizeStr(LengthOf(fs, entry));
+                    string size = entry.IsDirectory ? "<DIR>" : FSHelpers.FriendlySizeStr(fs.FileForDescriptor(entry.Descriptor).EnumDataStreams(fs.Space).First().Size);
                     Console.WriteLine("{0,-12} {1:yyyy-MM-dd HH:mm}  {2}", size, attributes == null ? DateTime.MinValue : attributes.ModifyTime, entry.FileName);
                 }
             }
             return 0;
         }
 
-        /// <summary>
-        /// The file system that the image's boot sector or superblock names.
-        /// </summary>
+        // The file system that the image's boot sector or superblock names.
         static IFileSystem Open(OSFileSpace image)
         {
             var boot = new Segment(SECTOR_SIZE);
@@ -77,10 +72,22 @@ namespace NetFSToolsExample
             return null;
         }
 
-        static ulong LengthOf(IFileSystem fs, IFileNameInfo entry)
+        static int PrintPartitions(string image)
         {
-            foreach (ILinearSpace stream in fs.FileForDescriptor(entry.Descriptor).EnumDataStreams(fs.Space))
-                return stream.Size;
+            using (var disk = new OSFileSpace(image, OSFileOpenMode.ReadOnly, SECTOR_SIZE))
+            {
+                var context = new FSScannerContext(disk, SECTOR_SIZE);
+                var scanner = new FSScanner(context, 0);
+                scanner.RegisterStructureValidator(new MBRValidator());
+                scanner.RegisterStructureValidator(new NTFSBootSectorValidator());
+                scanner.Start();
+                scanner.WaitCompletion();
+                var finder = new BasePartitionFinder(context, 0);
+                finder.Start(null);
+                finder.WaitCompletion();
+                foreach (PartitionInfo partition in context.Partitions.EnumItems())
+                    Console.WriteLine(partition);
+            }
             return 0;
         }
     }

@@ -137,15 +137,15 @@ namespace NetFSTools
 								ulong StartSector = mbr.entries[PartIndex].starting_sector, nSectors = mbr.entries[PartIndex].sectors_count;
 								//the partition has to be at least 8K large and lie inside the space
 								if (nSectors < 16 || StartSector + nSectors > SectorsPresent)
-									break;
+									continue;
 								//do not process extended and unknown partition types
 								if (pT == 0x0F || pT == 0x05 || pT == 0x00)
 									continue;
 								//skip partition if the boot state is not acceptable
-								if (mbr.entries[0].boot_state != 0x00 && mbr.entries[0].boot_state != 0x80)
+								if (mbr.entries[PartIndex].boot_state != 0x00 && mbr.entries[PartIndex].boot_state != 0x80)
 									continue;
 								//test if the partition exists already by scanning
-								if (PartStructures.ContainsKey(S.Sector + mbr.entries[PartIndex].starting_sector))
+								if (PartStructures.ContainsKey(S.Sector + mbr.entries[PartIndex].starting_sector) && PartStructures[S.Sector + mbr.entries[PartIndex].starting_sector].GetValidator(Context) is NTFSBootSectorValidator)
 									continue;
 								PartitionInfo pI = new PartitionInfo();
 								pI.Status = EPartitionStatus.Poor;

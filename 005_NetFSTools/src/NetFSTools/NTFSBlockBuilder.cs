@@ -31,7 +31,7 @@ namespace NetFSTools
 
             public override int GetHashCode()
             {
-                return __Item.GetHashCode();
+                return HashHelper.GetHashCode((ulong)__Item.FSDependedParentTag, __Item.Name);
             }
             #endregion
 

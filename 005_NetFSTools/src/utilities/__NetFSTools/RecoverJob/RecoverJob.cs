@@ -144,12 +144,12 @@ namespace NetFSTools
 		private void MakePath(String FileName)
 		{
 			String[] Folders = FileName.Split(new char[] { '/', '\\' });
-			String current = Folders[0];
+			String current = Folders[0] == "" ? System.IO.Path.DirectorySeparatorChar.ToString() : Folders[0];
 			if (!System.IO.Directory.Exists(current)) System.IO.Directory.CreateDirectory(current);
 			for (int i = 1; i < Folders.Length; i++)
 			{
 				if (!System.IO.Directory.Exists(current)) System.IO.Directory.CreateDirectory(current);
-				current = current + "\\" + Folders[i];
+				current = System.IO.Path.Combine(current, Folders[i]);
 			}
 		}
 
