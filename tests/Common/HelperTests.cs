@@ -12,6 +12,7 @@ using Xunit;
 
 namespace Tests.Common
 {
+    [Collection(FixedPortsCollection.NAME)]
     public class HelperTests
     {
         [StructLayout(LayoutKind.Sequential, Pack = 1)]
