@@ -68,9 +68,16 @@ LLH_EXPORT void *OpenDeviceWRW(const char16_t *name)
     return open_utf16(name, O_RDWR, 0);
 }
 
+/* Handle 0 is what an unopened device object holds: it is refused, never closed as a descriptor. */
 LLH_EXPORT int CloseDevice(void *handle)
 {
-    return close((int)(intptr_t)handle) == 0;
+    int fd = (int)(intptr_t)handle;
+    if (fd <= 0)
+    {
+        errno = EBADF;
+        return 0;
+    }
+    return close(fd) == 0;
 }
 
 /* Reads sector_count sectors of sector_size bytes from start_sector; fails (EIO) past the end. */

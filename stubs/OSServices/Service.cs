@@ -1,12 +1,87 @@
-// Stand-in for the Windows service control layer: the state of a kernel-driver service, and the thread's last error code.
+// Stand-in for the Windows service control layer: the state of a kernel-driver service (installed, running), kept
+// for the process, and the thread's last error code.
 using System;
+using System.Collections.Generic;
 
 namespace OSServices
 {
     public class Service
     {
+        public enum ServiceState
+        {
+            NotInstalled,
+            Stopped,
+            Running
+        }
+
         [ThreadStatic]
         static int __LastError;
+
+        static readonly Dictionary<string, ServiceState> __States = new Dictionary<string, ServiceState>();
+
+        readonly string __DriverFile;
+        readonly string __Name;
+
+        public Service(string DriverFile, string Name)
+        {
+            if (String.IsNullOrEmpty(Name))
+                throw new ArgumentException(null, "Name");
+            __DriverFile = DriverFile;
+            __Name = Name;
+        }
+
+        public string DriverFile
+        {
+            get { return __DriverFile; }
+        }
+
+        public ServiceState State
+        {
+            get
+            {
+                lock (__States)
+                {
+                    ServiceState state;
+                    return __States.TryGetValue(__Name, out state) ? state : ServiceState.NotInstalled;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Registers the driver service (an installed service stays as it is).
+        /// </summary>
+        public void Install()
+        {
+            lock (__States)
+                if (!__States.ContainsKey(__Name))
+                    __States[__Name] = ServiceState.Stopped;
+        }
+
+        public void Start()
+        {
+            Move(ServiceState.Running);
+        }
+
+        public void Stop()
+        {
+            Move(ServiceState.Stopped);
+        }
+
+        public void Uninstall()
+        {
+            lock (__States)
+                __States.Remove(__Name);
+        }
+
+        void Move(ServiceState To)
+        {
+            lock (__States)
+            {
+                if (!__States.ContainsKey(__Name))
+                    throw new InvalidOperationException("Service " + __Name + " is not installed");
+                __States[__Name] = To;
+            }
+        }
 
         /// <summary>
         /// The last error code set by a call of this layer on this thread.

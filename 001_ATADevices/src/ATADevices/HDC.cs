@@ -157,7 +157,7 @@ namespace ATADevices
                 DevInterfaceInfo target = atadev;
                 if (target.DevInfo.VendorId != "A71A" ||
                     target.DevInfo.ProductId != "6830")
-                    break;
+                    continue;
 
                 DriveMate Driv;
                 try

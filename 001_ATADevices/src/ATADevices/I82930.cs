@@ -3,12 +3,9 @@ using System.Threading;
 using Common;
 using OSServices;
 using ATADevices;
-using ATADevices.Information;
 using ATADevices.Ethernet;
 using NetFSTools;
 using Communication;
-using Communication.NullDevice;
-using Logger.Events;
 
 namespace ATADevices
 {

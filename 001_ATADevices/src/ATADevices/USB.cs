@@ -4,7 +4,6 @@ using Common;
 using NetFSTools;
 using OSServices.SetupAPI;
 using Communication;
-using Communication.NullDevice;
 
 namespace ATADevices
 {

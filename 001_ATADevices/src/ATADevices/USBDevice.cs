@@ -94,7 +94,7 @@ namespace ATADevices
       int offset = cd.bLength;
       while (offset < total && offset + iface_size <= buf_size)
       {
-        IntPtr p = new IntPtr(buf.Data.ToInt32() + offset);
+        IntPtr p = IntPtr.Add(buf.Data, offset);
         USB_INTERFACE_DESCRIPTOR id = (USB_INTERFACE_DESCRIPTOR)Marshal.PtrToStructure(p, typeof(USB_INTERFACE_DESCRIPTOR));
         if (id.bLength == 0)
           break;
@@ -105,7 +105,7 @@ namespace ATADevices
         {
           if (offset >= total || offset + ep_size > buf_size)
             break;
-          p = new IntPtr(buf.Data.ToInt32() + offset);
+          p = IntPtr.Add(buf.Data, offset);
           USB_ENDPOINT_DESCRIPTOR ed = (USB_ENDPOINT_DESCRIPTOR)Marshal.PtrToStructure(p, typeof(USB_ENDPOINT_DESCRIPTOR));
           if (ed.bLength == 0)
             break;

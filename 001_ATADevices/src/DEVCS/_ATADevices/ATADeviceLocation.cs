@@ -84,6 +84,10 @@ namespace ATADevices {
         gcFlashWr = 7,
         gcFlashRd = 8,
         gcReadMeasureBuffer = 9,
+        gcMeasureStart = 10,
+        gcInitialize = gcReset,
+        gcUploadFirmware = gcFlashWr,
+        gcReadFirmware = gcFlashRd,
     }
 
     public enum DriveMateGPIOFeatures : int {
@@ -185,6 +189,9 @@ namespace ATADevices {
     public enum IOMode : int {
         DMA = 0,
         PIO = 1,
+        BUFFER_MODE = 2,
+        IORead = 3,
+        IOWrite = 4,
     }
 
     internal interface ISCSI {
@@ -307,7 +314,6 @@ namespace ATADevices {
         public byte[] VendorSpecific_480;
     }
 
-    public delegate void ShortCircuitStatusNotificationDelegate(bool ShortCircuit);
 
     [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Pack = 1)]
     public struct USB_CONFIGURATION_DESCRIPTOR {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using OSServices;
+using OSServices.SetupAPI;
 using System.Runtime.InteropServices;
 using NetFSTools;
 using Logger;
@@ -13,7 +14,7 @@ namespace ATADevices
 	/// </summary>
 	public class GPIOBulkDriver : GPIOBulkDriverBase
 	{
-		public GPIOBulkDriver(SetupAPI.DevInterfaceInfo DI)
+		public GPIOBulkDriver(DevInterfaceInfo DI)
 			:base(DI)
 		{
 			__TagCounter = 1;
@@ -43,9 +44,9 @@ namespace ATADevices
 				int count = 0;
 
 				//get - device interface
-				foreach (SetupAPI.DevInterfaceInfo di in SetupAPI.EnumInterfaces(SetupAPI.GUID_DEVINTERFACE_I82930_BULK, 2))
+				foreach (DevInterfaceInfo di in SetupAPI.EnumInterfaces(SetupAPI.GUID_DEVINTERFACE_I82930_BULK, 2))
 				{
-					SetupAPI.DevInterfaceInfo InterfaceInfo = di;
+					DevInterfaceInfo InterfaceInfo = di;
 					
 					if( InterfaceInfo.DevInfo.ProductId == WellaLinBulkGPIO_PID &&
 						InterfaceInfo.DevInfo.VendorId == WellaLinBulkGPIO_VID)
@@ -120,9 +121,9 @@ namespace ATADevices
 
 		public static IEnumerable<IGPIODriver> EnumDrivers()
 		{
-			foreach (SetupAPI.DevInterfaceInfo di in SetupAPI.EnumInterfaces(SetupAPI.GUID_DEVINTERFACE_I82930_BULK, 2))
+			foreach (DevInterfaceInfo di in SetupAPI.EnumInterfaces(SetupAPI.GUID_DEVINTERFACE_I82930_BULK, 2))
 			{
-				SetupAPI.DevInterfaceInfo InterfaceInfo = di;
+				DevInterfaceInfo InterfaceInfo = di;
 				
 				if( InterfaceInfo.DevInfo.ProductId == WellaLinBulkGPIO_PID &&
 					InterfaceInfo.DevInfo.VendorId == WellaLinBulkGPIO_VID)

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using Communication;
 using Common;
 using NetFSTools;
-using GlobalLogger;
 using ATADevices.GPIO;
 
 namespace ATADevices.Ethernet
@@ -647,7 +646,7 @@ namespace ATADevices.Ethernet
 
         public bool IsTarget
         {
-            get { return __Port == PortCommutation.pcSata && __ChannelIndex == 1; }
+            get { return __Port == PortCommutation.SATA && __ChannelIndex == 1; }
         }
 
         public override DriveMateGPIO DeviceGPIO
@@ -852,9 +851,9 @@ namespace ATADevices.Ethernet
 
         public override void Rescan()
         {
-            if (this.Port == PortCommutation.pcSata)
+            if (this.Port == PortCommutation.SATA)
             {
-                RescanLocation(ATADeviceLocation.dlMaster, this.DEFAULT_IDENTIFY_TIMEOUT);
+                RescanLocation(ATADeviceLocation.dlMaster, DEFAULT_IDENTIFY_TIMEOUT);
             }
             else
             {

@@ -478,7 +478,7 @@ namespace ATADevices
 					if (TransferIn && TransferredBytes >= 13 && TransferredBytes != TransferSize)
 					{
 						BOT_RESPONSE Rsp;
-						Rsp = (BOT_RESPONSE)Marshal.PtrToStructure(new IntPtr(pData.ToInt32() + TransferredBytes - 13),typeof(BOT_RESPONSE));
+						Rsp = (BOT_RESPONSE)Marshal.PtrToStructure(IntPtr.Add(pData, (int)TransferredBytes - 13),typeof(BOT_RESPONSE));
 						
 						if (Rsp.Signature == 0x53425355 && Rsp.Tag==Ptk.Tag)
 						{

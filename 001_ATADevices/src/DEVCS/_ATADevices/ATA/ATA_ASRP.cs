@@ -3,7 +3,6 @@ using System.Diagnostics.Contracts;
 
 namespace ATADevices
 {
-    public delegate void CancelPressNotification();
 
     public enum ATAResult
     {

@@ -39,7 +39,7 @@ namespace ATADevices.Ethernet
             byte TrgPowerStatus = (byte)command.Parameters[5];
             byte[] Buffer = (byte[])command.Parameters[6];
 
-            SCSIResultWithData value = new SCSIResultWithData(res, LBA, Time, UID, SrcPowerStatus, TrgPowerStatus, Buffer);
+            SCSIResultWithData value = new SCSIResultWithData(res, LBA, Buffer.Length / (int)ATADisk.DefaultSectorSize, Time, SrcPowerStatus, TrgPowerStatus, Buffer);
             lock (__ResultsLock)
             {
                 if (value.Result != SCSIResult.Postponed)

@@ -110,7 +110,7 @@ namespace ATADevices
 		#endregion
 		#region Public Methods
 
-		protected GPIOBulkDriverBase(SetupAPI.DevInterfaceInfo DI)
+		protected GPIOBulkDriverBase(DevInterfaceInfo DI)
 			: base(DI.DevicePath)
 		{
 		}
@@ -490,7 +490,7 @@ namespace ATADevices
 
 			OnEventsUpdated(me);
 
-			return (DriveMateGPIOStatus)reply.Status;
+			return (DriveMateGPIOStatus)(reply.Status & 0x0F);
 		}
 
 		public DriveMateGPIOStatus ReadFirmware(Segment firmware, int offset, int bytesCount)
@@ -593,7 +593,7 @@ namespace ATADevices
 
 			OnEventsUpdated(me);
 
-			return (DriveMateGPIOStatus)reply.Status;
+			return (DriveMateGPIOStatus)(reply.Status & 0x0F);
 		}
 	}
 }

@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using Common;
 using NetFSTools;
 using Logger;
-using ThirdPartyDevices;
 
 namespace ATADevices
 {
@@ -861,7 +860,7 @@ namespace ATADevices
             Timers.QueryPerformanceCounter(out __LastATAStatusRetrieved);
             Segment Tmp = new Segment(512);  
             var botResult = MSCBOTDevice.BotCommand(this, CMD, 128, 0, 8, WriteCommandTimeout, Timeout, Tmp, ref TB, location); 
-            if (botResult == BotCommandResult.bcSucceeded)
+            if (botResult == BotCommandResult.bcOk)
             {
                 __RegRealStatus = Marshal.ReadByte(Tmp.Data, 0);
                 __RegRealError = Marshal.ReadByte(Tmp.Data, 1);
@@ -919,7 +918,7 @@ namespace ATADevices
                                                                ref TB,
                                                                location);
 
-                if (botCommandResult == BotCommandResult.bcSucceeded)
+                if (botCommandResult == BotCommandResult.bcOk)
                 {
                     __RegRealStatus = Marshal.ReadByte(Tmp.Data, 0);
                     __RegRealError = Marshal.ReadByte(Tmp.Data, 1);

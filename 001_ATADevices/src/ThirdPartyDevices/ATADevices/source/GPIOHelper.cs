@@ -1,5 +1,4 @@
 using System.Linq;
-using ThirdPartyDevices;
 
 namespace ATADevices
 {

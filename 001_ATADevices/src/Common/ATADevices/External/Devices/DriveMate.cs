@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using OSServices;
 using OSServices.SetupAPI;
 using System.Threading;
-using System.Management;
 using ATADevices.GPIO;
 using Logger;
 
@@ -68,7 +67,7 @@ namespace ATADevices
 
             if (DefaultGPIO != null)
             {
-                if (DefaultGPIO.Ping() != DriveMateGPIOError.gpiOK)
+                if (DefaultGPIO.Ping() != DriveMateGPIOStatus.gsOK)
                     throw new DriveMateGPIOException("GPIO is not responding...");
 
                 checkCancelTimer.Elapsed += new System.Timers.ElapsedEventHandler(checkCancelTimer_Elapsed);
@@ -118,7 +117,7 @@ namespace ATADevices
 
             base.Dispose();
 
-            for (int i = __GPIOs.Count - 1; i >= 0; i--)
+            for (int i = (__GPIOs == null ? 0 : __GPIOs.Count) - 1; i >= 0; i--)
             {
                 __GPIOs[i].Dispose();
                 __GPIOs.Remove(__GPIOs[i]);

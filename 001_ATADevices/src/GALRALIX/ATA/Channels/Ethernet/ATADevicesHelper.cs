@@ -1,5 +1,4 @@
 using System;
-using ATADevices.SCSI;
 
 namespace ATADevices
 {

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using ATADevices.FreezeDetection;
-using ATADevices.SCSI;
 using Common;
 using Communication;
 using Logger;
@@ -37,7 +35,7 @@ namespace ATADevices.Ethernet
             {
                 throw new ArgumentNullException("deviceInfo");
             }
-            __DeviceIndex = location == ATADeviceLocation.dltMaster ? (byte)0 : (byte)1;
+            __DeviceIndex = location == ATADeviceLocation.dlMaster ? (byte)0 : (byte)1;
             __FlushDiskToDiskCopyStateSerializer = new QuickCommandSerializer();
             __PlanReadInCacheSerializer = new QuickCommandSerializer();
         }
@@ -196,7 +194,7 @@ namespace ATADevices.Ethernet
                 ? new byte[0]
                 : Helper.CopyBytesFromSegment(buffer);
             // записываем в дату индекс диска.
-            var device = location == ATADeviceLocation.dltMaster ? (byte)0 : (byte)1;
+            var device = location == ATADeviceLocation.dlMaster ? (byte)0 : (byte)1;
             var commandPacket = CreateCommandPacket("9", false, rawData, device, (long)LBA, (int)LBCount, bytesPerLB);
             __LastWrittingCommand = commandPacket;
             var serializer = new QuickCommandSerializer();
@@ -262,7 +260,7 @@ namespace ATADevices.Ethernet
             {
                 throw new ArgumentNullException("buffer");
             }
-            var deviceIndex = (byte) (location == ATADeviceLocation.dltMaster ? 0 : 1);
+            var deviceIndex = (byte) (location == ATADeviceLocation.dlMaster ? 0 : 1);
             var runRecoveryByte = (byte) (runRecoveryIfTimeout ? 1 : 0);
             var readMode = (byte) (Mode == IOMode.BUFFER_MODE ? 0 : 1);
             var commandPacket = CreateCommandPacket(
@@ -347,7 +345,7 @@ namespace ATADevices.Ethernet
 
             var runNowByte = (byte) (runImmediately ? 1 : 0);
             var runRecoveryByte = (byte)(runRecoveryIfTimeout ? 1 : 0);
-            var deviceIndex = (byte)(Location == ATADeviceLocation.dltMaster ? 0 : 1);
+            var deviceIndex = (byte)(Location == ATADeviceLocation.dlMaster ? 0 : 1);
             var readMode = (byte)(mode == IOMode.BUFFER_MODE ? 0 : 1);
             var commandPacket = CreateCommandPacket("SPRIC", false
                 , runNowByte, deviceIndex, (long)LBA, (int)LBCount, bytesPerLB, readMode, timeout, runRecoveryByte);
@@ -488,7 +486,7 @@ namespace ATADevices.Ethernet
             {
                 pattern = "";
             }
-            var deviceIndex    = (byte)(Location == ATADeviceLocation.dltMaster ? 0 : 1);
+            var deviceIndex    = (byte)(Location == ATADeviceLocation.dlMaster ? 0 : 1);
 
             var commandPacket  = CreateCommandPacket("SEWP", false, deviceIndex, sector, count, base.SectorSize, (byte)type, pattern);
             var serializer     = new QuickCommandSerializer();

@@ -34,7 +34,7 @@ namespace ATADevices
         public ReadWriteResult ReadSectors(long startSector, int sectorsCount, Segment buffer, int timeout, IOMode ioMode = IOMode.DMA, bool runRecoveryIfTimeout = true)
         {
             uint num;
-            if (sectorsCount > buffer.Size)
+            if ((ulong)sectorsCount * this.SectorSize > buffer.Size)
             {
                 throw new Exception("Buffer too small to receive requested sectors");
             }
@@ -99,7 +99,7 @@ namespace ATADevices
         private ReadWriteResult WriteSectorsInternal(ISCSI scsiInterface, ulong start_sector, uint sectors_count, Segment buffer, IOMode mode)
         {
             uint num;
-            if (scsiInterface.WriteSectors(this, (byte) this.Location, this.Location, start_sector, (ushort) sectors_count, 0, buffer, this.SectorSize, mode, out num) != SCSIResult.OK)
+            if (scsiInterface.WriteSectors(this, (byte) this.Location, this.Location, start_sector, (ushort) sectors_count, 0, buffer, this.SectorSize, mode, out num) != SCSIResult.scsiOk)
             {
                 return ReadWriteResult.Error;
             }
