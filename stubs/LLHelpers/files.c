@@ -71,6 +71,9 @@ LLH_EXPORT void *OpenDeviceWRW(const char16_t *name)
 /* Handle 0 is what an unopened device object holds: it is refused, never closed as a descriptor. */
 LLH_EXPORT int CloseDevice(void *handle)
 {
+    int usb = llh_usb_close((intptr_t)handle);
+    if (usb >= 0)
+        return usb;
     int fd = (int)(intptr_t)handle;
     if (fd <= 0)
     {

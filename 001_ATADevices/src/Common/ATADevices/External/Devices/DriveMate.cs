@@ -122,6 +122,7 @@ namespace ATADevices
                 __GPIOs[i].Dispose();
                 __GPIOs.Remove(__GPIOs[i]);
             }
+            if (__Briges != null) __Briges.ForEach(b => b.Dispose());
 
             GC.SuppressFinalize(this);
 
