@@ -7,7 +7,8 @@ namespace ATADevicesExample
 {
     /// <summary>
     /// Finds the DriveMate units on USB, prints each unit's firmware version (the stamp FwUpdate reads) and the
-    /// model, serial and capacity of the disks on its channels.
+    /// model, serial and capacity of the disks on its channels; then opens the affhdd driver and lists the IDE/SATA
+    /// controllers and their disks the same way.
     /// </summary>
     public static class Program
     {
@@ -31,19 +32,42 @@ namespace ATADevicesExample
                 else
                     Console.WriteLine("Firmware stamp not readable");
 
-                controller.RescanDevices();
-                foreach (ATAChannel ch in controller.Channels)
-                    foreach (ATADevice device in ch.Devices)
-                    {
-                        var disk = device as ATADisk;
-                        if (disk == null)
-                            continue;
-                        Console.WriteLine("{0} {1}: {2}, serial {3}, {4} sectors of {5} bytes ({6:N0} bytes)", ch.Port, disk.Location,
-                            disk.Model, disk.Serial, disk.SectorCount, disk.SectorSize, disk.Capacity);
-                    }
+                PrintDisks(controller);
                 controller.DriveMate.Dispose();
             }
-            return controllers.Count > 0 ? 0 : 1;
+
+            IDEDriver.InitDriver();
+            try
+            {
+                IDEDriver.Driver.Open();
+            }
+            catch (IDEDriverException e)
+            {
+                Console.WriteLine("IDE driver: " + e.Message);
+                return controllers.Count > 0 ? 0 : 1;
+            }
+            var ideControllers = HDCRecognizer.DetectIDEControllers();
+            Console.WriteLine("IDE/SATA controllers found: " + ideControllers.Count);
+            foreach (ATAController controller in ideControllers)
+            {
+                Console.WriteLine(controller.FriendlyName);
+                PrintDisks(controller);
+            }
+            return controllers.Count + ideControllers.Count > 0 ? 0 : 1;
+        }
+
+        static void PrintDisks(ATAController controller)
+        {
+            controller.RescanDevices();
+            foreach (ATAChannel ch in controller.Channels)
+                foreach (ATADevice device in ch.Devices)
+                {
+                    var disk = device as ATADisk;
+                    if (disk == null)
+                        continue;
+                    Console.WriteLine("{0} {1}: {2}, serial {3}, {4} sectors of {5} bytes ({6:N0} bytes)", ch.Port, disk.Location,
+                        disk.Model, disk.Serial, disk.SectorCount, disk.SectorSize, disk.Capacity);
+                }
         }
     }
 }

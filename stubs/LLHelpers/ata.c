@@ -1,7 +1,12 @@
-/* Stand-in for LLHelpers.dll: the simulated ATA disk of the simulated machine, behind the DriveMate bridge's ATA
-   pass-through (and the affhdd port I/O). Task-file registers, IDENTIFY, READ/WRITE SECTORS (PIO, DMA, 48-bit),
-   READ VERIFY, READ NATIVE MAX / SET MAX ADDRESS, SET FEATURES, SMART RETURN STATUS, FLUSH; other commands abort.
-   The disk is zero-filled memory, or the image file named by LLHELPERS_DISK_IMAGE. */
+/* Stand-in for LLHelpers.dll: the simulated ATA disks of the simulated machine, one behind the DriveMate bridge's
+   ATA pass-through and one on the SATA controller's legacy channel reached through the affhdd port I/O. Each has
+   task-file registers and answers IDENTIFY, READ/WRITE SECTORS (PIO, DMA, 48-bit), READ VERIFY, READ/WRITE LONG,
+   READ NATIVE MAX / SET MAX ADDRESS, DEVICE CONFIGURATION (identify, set, restore), the security commands (set
+   password, unlock, erase prepare/unit, freeze lock, disable password), SMART (return status, SCT through the read
+   and write log commands: status, long sector read and write), READ/WRITE LOG EXT for the same SCT logs, SET
+   FEATURES, FLUSH and the power commands; other commands abort. A disk is zero-filled memory, or the image file named
+   by LLHELPERS_DISK_IMAGE (the DriveMate's disk) or LLHELPERS_IDE_DISK_IMAGE (the controller's). A sector written
+   with WRITE LONG or an SCT long write reads back as uncorrectable. */
 #define _GNU_SOURCE
 #include <fcntl.h>
 #include <stdlib.h>
@@ -12,70 +17,92 @@
 #include "llhelpers.h"
 
 #define SECTOR 512
+#define ECC_BYTES 4
 #define MEMORY_DISK_SECTORS 262144 /* 128 MiB */
+#define ATA_UNC 0x40
 
-struct ata_device llh_ata = { .regs = { 0, 0, 1, 1, 0, 0, 0xA0, ATA_DRDY | ATA_DSC } };
+#define DEVICE_INIT(on_bridge) { .bridged = on_bridge, .regs = { 0, 0, 1, 1, 0, 0, 0xA0, ATA_DRDY | ATA_DSC }, .fd = -1 }
+struct ata_device llh_bridge_disk = DEVICE_INIT(1), llh_ide_disk = DEVICE_INIT(0);
 int llh_selected_port = PORT_SATA, llh_target_power = 1;
 
-static int disk_fd = -1;
-static uint8_t *disk_memory;
-static uint64_t disk_sectors;
-
-static void disk_open(void)
+static void disk_open(struct ata_device *d)
 {
-    if (disk_sectors)
+    if (d->sectors)
         return;
-    const char *image = getenv("LLHELPERS_DISK_IMAGE");
+    const char *image = getenv(d->bridged ? "LLHELPERS_DISK_IMAGE" : "LLHELPERS_IDE_DISK_IMAGE");
     struct stat st;
-    if (image && *image && (disk_fd = open(image, O_RDWR | O_CLOEXEC)) >= 0 && fstat(disk_fd, &st) == 0)
-        disk_sectors = (uint64_t)st.st_size / SECTOR;
+    if (image && *image && (d->fd = open(image, O_RDWR | O_CLOEXEC)) >= 0 && fstat(d->fd, &st) == 0)
+        d->sectors = (uint64_t)st.st_size / SECTOR;
     else
     {
-        disk_memory = mmap(NULL, (size_t)MEMORY_DISK_SECTORS * SECTOR, PROT_READ | PROT_WRITE, MAP_PRIVATE | MAP_ANONYMOUS, -1, 0);
-        disk_sectors = MEMORY_DISK_SECTORS;
+        d->memory = mmap(NULL, (size_t)MEMORY_DISK_SECTORS * SECTOR, PROT_READ | PROT_WRITE, MAP_PRIVATE | MAP_ANONYMOUS, -1, 0);
+        d->sectors = MEMORY_DISK_SECTORS;
     }
-    llh_ata.max_lba = disk_sectors - 1;
+    d->native_max = d->max_lba = d->sectors - 1;
 }
 
-uint64_t llh_disk_sectors(void)
+uint64_t llh_disk_sectors(struct ata_device *d)
 {
-    disk_open();
-    return disk_sectors;
+    disk_open(d);
+    return d->sectors;
 }
 
-int llh_disk_read(uint64_t lba, uint64_t count, void *buffer)
+int llh_disk_read(struct ata_device *d, uint64_t lba, uint64_t count, void *buffer)
 {
-    if (lba + count > llh_disk_sectors())
+    if (lba + count > llh_disk_sectors(d))
         return 0;
-    if (disk_memory)
+    if (d->memory)
     {
-        memcpy(buffer, disk_memory + lba * SECTOR, count * SECTOR);
+        memcpy(buffer, d->memory + lba * SECTOR, count * SECTOR);
         return 1;
     }
-    return pread(disk_fd, buffer, count * SECTOR, (off_t)(lba * SECTOR)) == (ssize_t)(count * SECTOR);
+    return pread(d->fd, buffer, count * SECTOR, (off_t)(lba * SECTOR)) == (ssize_t)(count * SECTOR);
 }
 
-int llh_disk_write(uint64_t lba, uint64_t count, const void *buffer)
+static int bad_index(struct ata_device *d, uint64_t lba)
 {
-    if (lba + count > llh_disk_sectors())
+    for (int i = 0; i < d->bad_count; i++)
+        if (d->bad[i] == lba)
+            return i;
+    return -1;
+}
+
+/* Writing a sector the normal way makes it readable again. */
+int llh_disk_write(struct ata_device *d, uint64_t lba, uint64_t count, const void *buffer)
+{
+    if (lba + count > llh_disk_sectors(d))
         return 0;
-    if (disk_memory)
+    for (int i = d->bad_count - 1; i >= 0; i--)
+        if (d->bad[i] >= lba && d->bad[i] < lba + count)
+            d->bad[i] = d->bad[--d->bad_count];
+    if (d->memory)
     {
-        memcpy(disk_memory + lba * SECTOR, buffer, count * SECTOR);
+        memcpy(d->memory + lba * SECTOR, buffer, count * SECTOR);
         return 1;
     }
-    return pwrite(disk_fd, buffer, count * SECTOR, (off_t)(lba * SECTOR)) == (ssize_t)(count * SECTOR);
+    return pwrite(d->fd, buffer, count * SECTOR, (off_t)(lba * SECTOR)) == (ssize_t)(count * SECTOR);
 }
 
-int llh_ata_present(void)
+static void mark_bad(struct ata_device *d, uint64_t lba)
 {
-    return llh_target_power && llh_selected_port == PORT_SATA && !(llh_ata.regs[6] & 0x10);
+    if (bad_index(d, lba) < 0 && d->bad_count < 64)
+        d->bad[d->bad_count++] = lba;
+}
+
+int llh_ata_present(struct ata_device *d)
+{
+    return (!d->bridged || (llh_target_power && llh_selected_port == PORT_SATA)) && !(d->regs[6] & 0x10);
 }
 
 static void put_word(uint8_t *sector, int word, uint16_t value)
 {
     sector[word * 2] = (uint8_t)value;
     sector[word * 2 + 1] = (uint8_t)(value >> 8);
+}
+
+static uint16_t get_word(const uint8_t *sector, int word)
+{
+    return (uint16_t)(sector[word * 2] | sector[word * 2 + 1] << 8);
 }
 
 /* ATA strings: two characters a word, the first in the high byte, padded with spaces. */
@@ -86,14 +113,14 @@ static void put_string(uint8_t *sector, int word, int words, const char *text)
         sector[word * 2 + (i ^ 1)] = (uint8_t)(i < (int)length ? text[i] : ' ');
 }
 
-static void identify(uint8_t *sector)
+static void identify(struct ata_device *d, uint8_t *sector)
 {
-    uint64_t sectors = llh_ata.max_lba + 1;
+    uint64_t sectors = d->max_lba + 1;
     memset(sector, 0, SECTOR);
     put_word(sector, 0, 0x0040);
-    put_string(sector, 10, 10, "DMSIM0001");
+    put_string(sector, 10, 10, d->bridged ? "DMSIM0001" : "IDESIM0001");
     put_string(sector, 23, 4, "1.0");
-    put_string(sector, 27, 20, "DriveMate Simulated Disk");
+    put_string(sector, 27, 20, d->bridged ? "DriveMate Simulated Disk" : "Simulated SATA Disk");
     put_word(sector, 47, 0x8010);
     put_word(sector, 49, 0x0300);          /* LBA and DMA */
     put_word(sector, 53, 0x0006);
@@ -102,248 +129,512 @@ static void identify(uint8_t *sector)
     put_word(sector, 63, 0x0007);
     put_word(sector, 64, 0x0003);          /* PIO 3 and 4 */
     put_word(sector, 80, 0x00F0);
-    put_word(sector, 82, 0x0401);          /* SMART, HPA */
-    put_word(sector, 83, 0x4400);          /* 48-bit addressing */
+    put_word(sector, 82, 0x0403);          /* SMART, security, HPA */
+    put_word(sector, 83, 0x4C00);          /* 48-bit addressing, DCO */
     put_word(sector, 84, 0x4000);
-    put_word(sector, 85, 0x0401);
-    put_word(sector, 86, 0x0400);
+    put_word(sector, 85, (uint16_t)(0x0401 | (d->security_enabled ? 0x0002 : 0)));
+    put_word(sector, 86, 0x0C00);
     put_word(sector, 87, 0x4000);
     put_word(sector, 88, 0x043F);          /* UDMA 0-5 supported, UDMA 2 selected */
+    put_word(sector, 89, 1);               /* security erase: 2 minutes */
     for (int i = 0; i < 4; i++)
         put_word(sector, 100 + i, (uint16_t)(sectors >> (16 * i)));
+    put_word(sector, 128, (uint16_t)(0x0001 | (d->security_enabled ? 0x0002 : 0) | (d->locked ? 0x0004 : 0) |
+                                     (d->frozen ? 0x0008 : 0) | (d->security_maximum ? 0x0100 : 0)));
+    put_word(sector, 206, 0x0003);         /* SCT, long sector access */
 }
 
-static void finish(uint8_t status, uint8_t error)
+/* The device configuration overlay: the modes, features and size the device may show. */
+static void dco_identify(struct ata_device *d, uint8_t *sector)
 {
-    llh_ata.regs[7] = status;
-    llh_ata.error = error;
+    memset(sector, 0, SECTOR);
+    put_word(sector, 0, 0x0002);
+    put_word(sector, 1, 0x0007);
+    put_word(sector, 2, 0x003F);
+    for (int i = 0; i < 4; i++)
+        put_word(sector, 3 + i, (uint16_t)(d->native_max >> (16 * i)));
+    put_word(sector, 7, 0x01FF);
+    sector[510] = 0xA5;
+    uint8_t sum = 0;
+    for (int i = 0; i < 511; i++)
+        sum += sector[i];
+    sector[511] = (uint8_t)-sum;
 }
 
-static void abort_command(void)
+static void finish(struct ata_device *d, uint8_t status, uint8_t error)
 {
-    finish(ATA_DRDY | ATA_DSC | ATA_ERR, ATA_ABRT);
+    d->regs[7] = status;
+    d->error = error;
 }
 
-static uint64_t lba28(void)
+static void abort_command(struct ata_device *d)
 {
-    return ((uint64_t)(llh_ata.regs[6] & 0x0F) << 24) | ((uint64_t)llh_ata.regs[5] << 16) | ((uint64_t)llh_ata.regs[4] << 8) | llh_ata.regs[3];
+    finish(d, ATA_DRDY | ATA_DSC | ATA_ERR, ATA_ABRT);
 }
 
-static uint64_t lba48(void)
+static uint64_t lba28(struct ata_device *d)
 {
-    return ((uint64_t)llh_ata.previous[5] << 40) | ((uint64_t)llh_ata.previous[4] << 32) | ((uint64_t)llh_ata.previous[3] << 24) |
-           ((uint64_t)llh_ata.regs[5] << 16) | ((uint64_t)llh_ata.regs[4] << 8) | llh_ata.regs[3];
+    return ((uint64_t)(d->regs[6] & 0x0F) << 24) | ((uint64_t)d->regs[5] << 16) | ((uint64_t)d->regs[4] << 8) | d->regs[3];
 }
 
-static void put_lba(uint64_t lba, int ext)
+static uint64_t lba48(struct ata_device *d)
 {
-    llh_ata.regs[3] = (uint8_t)lba;
-    llh_ata.regs[4] = (uint8_t)(lba >> 8);
-    llh_ata.regs[5] = (uint8_t)(lba >> 16);
+    return ((uint64_t)d->previous[5] << 40) | ((uint64_t)d->previous[4] << 32) | ((uint64_t)d->previous[3] << 24) |
+           ((uint64_t)d->regs[5] << 16) | ((uint64_t)d->regs[4] << 8) | d->regs[3];
+}
+
+static void put_lba(struct ata_device *d, uint64_t lba, int ext)
+{
+    d->regs[3] = (uint8_t)lba;
+    d->regs[4] = (uint8_t)(lba >> 8);
+    d->regs[5] = (uint8_t)(lba >> 16);
     if (ext)
     {
-        llh_ata.previous[3] = (uint8_t)(lba >> 24);
-        llh_ata.previous[4] = (uint8_t)(lba >> 32);
-        llh_ata.previous[5] = (uint8_t)(lba >> 40);
+        d->previous[3] = (uint8_t)(lba >> 24);
+        d->previous[4] = (uint8_t)(lba >> 32);
+        d->previous[5] = (uint8_t)(lba >> 40);
     }
     else
-        llh_ata.regs[6] = (uint8_t)((llh_ata.regs[6] & 0xF0) | ((lba >> 24) & 0x0F));
+        d->regs[6] = (uint8_t)((d->regs[6] & 0xF0) | ((lba >> 24) & 0x0F));
 }
 
-static void start_data(size_t length)
+/* Starts a data phase of length bytes: data in (the buffer is to be filled by the caller) or data out. */
+static void start_data(struct ata_device *d, size_t length, int out)
 {
-    free(llh_ata.data);
-    llh_ata.data = calloc(1, length);
-    llh_ata.data_length = length;
-    llh_ata.data_position = 0;
-    finish(ATA_DRDY | ATA_DSC | ATA_DRQ, 0);
+    free(d->data);
+    d->data = calloc(1, length);
+    d->data_length = length;
+    d->data_position = 0;
+    d->writing = out;
+    finish(d, ATA_DRDY | ATA_DSC | ATA_DRQ, 0);
 }
 
 /* The range a read, write or verify command addresses; aborts with IDNF when it passes the last addressable sector. */
-static int range(int ext, uint64_t *lba, uint64_t *count)
+static int range(struct ata_device *d, int ext, uint64_t *lba, uint64_t *count)
 {
-    *lba = ext ? lba48() : lba28();
-    *count = ext ? ((uint64_t)llh_ata.previous[2] << 8 | llh_ata.regs[2]) : llh_ata.regs[2];
+    *lba = ext ? lba48(d) : lba28(d);
+    *count = ext ? ((uint64_t)d->previous[2] << 8 | d->regs[2]) : d->regs[2];
     if (*count == 0)
         *count = ext ? 65536 : 256;
-    if (*lba + *count > llh_ata.max_lba + 1)
+    if (d->locked)
     {
-        finish(ATA_DRDY | ATA_DSC | ATA_ERR, ATA_IDNF);
+        abort_command(d);
+        return 0;
+    }
+    if (*lba + *count > d->max_lba + 1)
+    {
+        finish(d, ATA_DRDY | ATA_DSC | ATA_ERR, ATA_IDNF);
         return 0;
     }
     return 1;
 }
 
-static void execute(uint8_t command)
+static int readable(struct ata_device *d, uint64_t lba, uint64_t count)
+{
+    for (uint64_t i = 0; i < count; i++)
+        if (bad_index(d, lba + i) >= 0)
+        {
+            put_lba(d, lba + i, 1);
+            finish(d, ATA_DRDY | ATA_DSC | ATA_ERR, ATA_UNC);
+            return 0;
+        }
+    return 1;
+}
+
+static uint32_t ecc(const uint8_t *sector)
+{
+    uint32_t sum = 0;
+    for (int i = 0; i < SECTOR; i += 4)
+        sum ^= (uint32_t)sector[i] | (uint32_t)sector[i + 1] << 8 | (uint32_t)sector[i + 2] << 16 | (uint32_t)sector[i + 3] << 24;
+    return sum;
+}
+
+/* The SCT logs: E0h is the status (read) and the command key (written), E1h the data of a long sector access. */
+static void sct_status(struct ata_device *d, uint8_t *sector)
+{
+    memset(sector, 0, SECTOR);
+    put_word(sector, 0, 2);          /* format version */
+    put_word(sector, 1, 1);          /* SCT version */
+    put_word(sector, 2, 1);          /* SCT spec */
+    put_word(sector, 7, d->sct_status);
+    put_word(sector, 8, d->sct_action);
+    put_word(sector, 9, d->sct_function);
+    for (int i = 0; i < 8; i++)
+        sector[40 + i] = (uint8_t)(d->sct_lba >> (8 * i));
+    sector[200] = 35;                /* temperature */
+}
+
+static void read_log(struct ata_device *d, uint8_t address, uint64_t count)
+{
+    if (address == 0xE0 && count == 1)
+    {
+        start_data(d, SECTOR, 0);
+        sct_status(d, d->data);
+    }
+    else if (address == 0xE1 && d->sct_action == 1 && d->sct_function == 1 && count * SECTOR >= SECTOR + ECC_BYTES &&
+             d->sct_lba <= d->native_max)
+    {
+        start_data(d, count * SECTOR, 0);
+        llh_disk_read(d, d->sct_lba, 1, d->data);
+        uint32_t code = ecc(d->data);
+        memcpy(d->data + SECTOR, &code, ECC_BYTES);
+    }
+    else
+        abort_command(d);
+}
+
+static void write_log(struct ata_device *d, uint8_t address, uint64_t count)
+{
+    if ((address == 0xE0 && count == 1) || (address == 0xE1 && d->sct_action == 1 && d->sct_function == 2))
+    {
+        start_data(d, count * SECTOR, 1);
+        d->write_lba = address;
+    }
+    else
+        abort_command(d);
+}
+
+static int password_matches(struct ata_device *d, const uint8_t *block)
+{
+    return memcmp(block + 2, (get_word(block, 0) & 1) ? d->master_password : d->user_password, 32) == 0;
+}
+
+static void zero_disk(struct ata_device *d)
+{
+    uint8_t *zeros = calloc(256, SECTOR);
+    for (uint64_t lba = 0; lba < d->sectors; lba += 256)
+        llh_disk_write(d, lba, d->sectors - lba < 256 ? d->sectors - lba : 256, zeros);
+    free(zeros);
+}
+
+/* The data of a data-out command has all arrived: the command does its work. */
+static void complete_out(struct ata_device *d)
+{
+    uint8_t *block = d->data;
+    uint8_t status = ATA_DRDY | ATA_DSC;
+    switch (d->command)
+    {
+    case 0x30: case 0x31: case 0xCA: case 0xC5: case 0x34: case 0x35: case 0x39:
+        if (!llh_disk_write(d, d->write_lba, d->data_length / SECTOR, block))
+        {
+            finish(d, status | ATA_ERR, ATA_UNC);
+            return;
+        }
+        break;
+    case 0x32: case 0x33: /* WRITE LONG: data and ECC as given; the ECC no longer fits, so the sector is bad */
+        llh_disk_write(d, d->write_lba, 1, block);
+        if (memcmp(block + SECTOR, (uint32_t[]){ ecc(block) }, ECC_BYTES) != 0)
+            mark_bad(d, d->write_lba);
+        break;
+    case 0xB1: /* DCO SET: a checked overlay limits the native size */
+    {
+        uint8_t sum = 0;
+        for (int i = 0; i < SECTOR; i++)
+            sum += block[i];
+        uint64_t max = 0;
+        for (int i = 3; i >= 0; i--)
+            max = max << 16 | get_word(block, 3 + i);
+        if (block[510] != 0xA5 || sum != 0 || max == 0 || max >= d->sectors)
+        {
+            put_lba(d, 0x000003, 0); /* the reason: word 3, the maximum LBA */
+            abort_command(d);
+            return;
+        }
+        d->native_max = d->max_lba = max;
+        break;
+    }
+    case 0xF1: /* SECURITY SET PASSWORD */
+        if (get_word(block, 0) & 1)
+            memcpy(d->master_password, block + 2, 32);
+        else
+        {
+            memcpy(d->user_password, block + 2, 32);
+            d->security_enabled = 1;
+            d->security_maximum = (get_word(block, 0) & 0x0100) != 0;
+        }
+        break;
+    case 0xF2: /* SECURITY UNLOCK */
+        if (!password_matches(d, block))
+        {
+            abort_command(d);
+            return;
+        }
+        d->locked = 0;
+        break;
+    case 0xF4: /* SECURITY ERASE UNIT */
+        if (!password_matches(d, block))
+        {
+            abort_command(d);
+            return;
+        }
+        zero_disk(d);
+        d->security_enabled = d->locked = 0;
+        memset(d->user_password, 0, 32);
+        break;
+    case 0xF6: /* SECURITY DISABLE PASSWORD */
+        if (!password_matches(d, block))
+        {
+            abort_command(d);
+            return;
+        }
+        d->security_enabled = 0;
+        break;
+    case 0xB0: case 0x3F: /* SMART WRITE LOG, WRITE LOG EXT: the SCT command key, or the data of a long write */
+        if (d->write_lba == 0xE0)
+        {
+            d->sct_action = get_word(block, 0);
+            d->sct_function = get_word(block, 1);
+            d->sct_lba = 0;
+            for (int i = 7; i >= 0; i--)
+                d->sct_lba = d->sct_lba << 8 | block[4 + i];
+            int supported = d->sct_action == 1 && (d->sct_function == 1 || d->sct_function == 2) && d->sct_lba <= d->native_max;
+            d->sct_status = supported ? 0 : 1;
+            if (!supported)
+            {
+                abort_command(d);
+                return;
+            }
+            d->regs[2] = 2; /* sectors of the data transfer that follows */
+        }
+        else
+        {
+            llh_disk_write(d, d->sct_lba, 1, block);
+            if (memcmp(block + SECTOR, (uint32_t[]){ ecc(block) }, ECC_BYTES) != 0)
+                mark_bad(d, d->sct_lba);
+        }
+        break;
+    }
+    finish(d, status, 0);
+}
+
+static int security_command(uint8_t command)
+{
+    return command == 0xF1 || command == 0xF2 || command == 0xF4 || command == 0xF6;
+}
+
+static void execute(struct ata_device *d, uint8_t command)
 {
     uint64_t lba, count;
-    int ext = 0;
-    llh_disk_sectors();
-    llh_ata.writing = 0;
-    llh_ata.data_length = llh_ata.data_position = 0;
+    int ext = 0, prepared = d->erase_prepared;
+    llh_disk_sectors(d);
+    d->command = command;
+    d->writing = 0;
+    d->data_length = d->data_position = 0;
+    d->erase_prepared = 0;
     switch (command)
     {
     case 0xEC: /* IDENTIFY DEVICE */
-        start_data(SECTOR);
-        identify(llh_ata.data);
+        start_data(d, SECTOR, 0);
+        identify(d, d->data);
         break;
     case 0x24: case 0x25: case 0x29: /* READ SECTORS / DMA / MULTIPLE EXT */
         ext = 1;
         /* fall through */
     case 0x20: case 0x21: case 0xC8: case 0xC4:
-        if (!range(ext, &lba, &count))
+        if (!range(d, ext, &lba, &count) || !readable(d, lba, count))
             break;
-        start_data(count * SECTOR);
-        if (!llh_disk_read(lba, count, llh_ata.data))
-            finish(ATA_DRDY | ATA_DSC | ATA_ERR, 0x40);
+        start_data(d, count * SECTOR, 0);
+        llh_disk_read(d, lba, count, d->data);
         break;
     case 0x34: case 0x35: case 0x39: /* WRITE SECTORS / DMA / MULTIPLE EXT */
         ext = 1;
         /* fall through */
     case 0x30: case 0x31: case 0xCA: case 0xC5:
-        if (!range(ext, &lba, &count))
+        if (!range(d, ext, &lba, &count))
             break;
-        start_data(count * SECTOR);
-        llh_ata.writing = 1;
-        llh_ata.write_lba = lba;
+        start_data(d, count * SECTOR, 1);
+        d->write_lba = lba;
+        break;
+    case 0x22: case 0x23: /* READ LONG: the sector and its ECC */
+    case 0x32: case 0x33: /* WRITE LONG */
+        d->regs[2] = 1;
+        if (!range(d, 0, &lba, &count))
+            break;
+        start_data(d, SECTOR + ECC_BYTES, command >= 0x32);
+        d->write_lba = lba;
+        if (command < 0x32)
+        {
+            llh_disk_read(d, lba, 1, d->data);
+            uint32_t code = ecc(d->data);
+            memcpy(d->data + SECTOR, &code, ECC_BYTES);
+        }
         break;
     case 0x42: /* READ VERIFY EXT */
         ext = 1;
         /* fall through */
     case 0x40: case 0x41:
-        if (range(ext, &lba, &count))
-            finish(ATA_DRDY | ATA_DSC, 0);
+        if (range(d, ext, &lba, &count) && readable(d, lba, count))
+            finish(d, ATA_DRDY | ATA_DSC, 0);
         break;
     case 0xF8: /* READ NATIVE MAX ADDRESS */
-        put_lba(llh_disk_sectors() - 1 > 0x0FFFFFFF ? 0x0FFFFFFF : llh_disk_sectors() - 1, 0);
-        finish(ATA_DRDY | ATA_DSC, 0);
+        put_lba(d, d->native_max > 0x0FFFFFFF ? 0x0FFFFFFF : d->native_max, 0);
+        finish(d, ATA_DRDY | ATA_DSC, 0);
         break;
     case 0x27: /* READ NATIVE MAX ADDRESS EXT */
-        put_lba(llh_disk_sectors() - 1, 1);
-        finish(ATA_DRDY | ATA_DSC, 0);
+        put_lba(d, d->native_max, 1);
+        finish(d, ATA_DRDY | ATA_DSC, 0);
         break;
     case 0x37: /* SET MAX ADDRESS EXT */
         ext = 1;
         /* fall through */
     case 0xF9:
-        lba = ext ? lba48() : lba28();
-        if (lba >= llh_disk_sectors())
-            finish(ATA_DRDY | ATA_DSC | ATA_ERR, ATA_IDNF);
+        lba = ext ? lba48(d) : lba28(d);
+        if (lba > d->native_max)
+            finish(d, ATA_DRDY | ATA_DSC | ATA_ERR, ATA_IDNF);
         else
         {
-            llh_ata.max_lba = lba;
-            finish(ATA_DRDY | ATA_DSC, 0);
+            d->max_lba = lba;
+            finish(d, ATA_DRDY | ATA_DSC, 0);
         }
         break;
-    case 0xEF: /* SET FEATURES: transfer mode, caches, look-ahead */
-        if (llh_ata.features == 0x03 || llh_ata.features == 0x02 || llh_ata.features == 0x82 ||
-            llh_ata.features == 0xAA || llh_ata.features == 0x55)
-            finish(ATA_DRDY | ATA_DSC, 0);
+    case 0xB1: /* DEVICE CONFIGURATION: identify, set, restore (not while a host protected area is set) */
+        if (d->features == 0xC2)
+        {
+            start_data(d, SECTOR, 0);
+            dco_identify(d, d->data);
+        }
+        else if (d->max_lba != d->native_max || d->frozen)
+            abort_command(d);
+        else if (d->features == 0xC3)
+            start_data(d, SECTOR, 1);
+        else if (d->features == 0xC0)
+        {
+            d->native_max = d->max_lba = d->sectors - 1;
+            finish(d, ATA_DRDY | ATA_DSC, 0);
+        }
         else
-            abort_command();
+            abort_command(d);
+        break;
+    case 0xF3: /* SECURITY ERASE PREPARE */
+        if (d->frozen)
+            abort_command(d);
+        else
+        {
+            d->erase_prepared = 1;
+            finish(d, ATA_DRDY | ATA_DSC, 0);
+        }
+        break;
+    case 0xF5: /* SECURITY FREEZE LOCK */
+        d->frozen = 1;
+        finish(d, ATA_DRDY | ATA_DSC, 0);
+        break;
+    case 0xEF: /* SET FEATURES: transfer mode, caches, look-ahead */
+        if (d->features == 0x03 || d->features == 0x02 || d->features == 0x82 || d->features == 0xAA || d->features == 0x55)
+            finish(d, ATA_DRDY | ATA_DSC, 0);
+        else
+            abort_command(d);
         break;
     case 0xB0: /* SMART */
-        if (llh_ata.regs[4] != 0x4F || llh_ata.regs[5] != 0xC2)
-            abort_command();
-        else if (llh_ata.features == 0xDA || llh_ata.features == 0xD8 || llh_ata.features == 0xD9)
-            finish(ATA_DRDY | ATA_DSC, 0); /* the LBA registers keep 4Fh/C2h: the threshold is not exceeded */
+        if (d->regs[4] != 0x4F || d->regs[5] != 0xC2)
+            abort_command(d);
+        else if (d->features == 0xDA || d->features == 0xD8 || d->features == 0xD9)
+            finish(d, ATA_DRDY | ATA_DSC, 0); /* the LBA registers keep 4Fh/C2h: the threshold is not exceeded */
+        else if (d->features == 0xD5)
+            read_log(d, d->regs[3], d->regs[2]);
+        else if (d->features == 0xD6)
+            write_log(d, d->regs[3], d->regs[2]);
         else
-            abort_command();
+            abort_command(d);
+        break;
+    case 0x2F: /* READ LOG EXT */
+        read_log(d, d->regs[3], (uint64_t)d->previous[2] << 8 | d->regs[2]);
+        break;
+    case 0x3F: /* WRITE LOG EXT */
+        write_log(d, d->regs[3], (uint64_t)d->previous[2] << 8 | d->regs[2]);
         break;
     case 0xE7: case 0xEA: case 0xE0: case 0xE1: case 0xE5:
-        llh_ata.regs[2] = 0xFF; /* CHECK POWER MODE: active */
-        finish(ATA_DRDY | ATA_DSC, 0);
+        d->regs[2] = 0xFF; /* CHECK POWER MODE: active */
+        finish(d, ATA_DRDY | ATA_DSC, 0);
         break;
     default:
-        abort_command();
+        if (security_command(command) && !d->frozen && (command != 0xF4 || prepared) && (command != 0xF1 || !d->locked))
+            start_data(d, SECTOR, 1);
+        else
+            abort_command(d);
         break;
     }
 }
 
 /* A write to any command block register clears HOB. */
-void llh_ata_write_register(int reg, uint8_t value)
+void llh_ata_write_register(struct ata_device *d, int reg, uint8_t value)
 {
-    llh_ata.control &= 0x7F;
+    d->control &= 0x7F;
     if (reg >= 1 && reg <= 5)
     {
-        llh_ata.previous[reg] = reg == 1 ? llh_ata.features : llh_ata.regs[reg];
+        d->previous[reg] = reg == 1 ? d->features : d->regs[reg];
         if (reg == 1)
-            llh_ata.features = value;
+            d->features = value;
         else
-            llh_ata.regs[reg] = value;
+            d->regs[reg] = value;
     }
     else if (reg == 6)
-        llh_ata.regs[6] = value;
+        d->regs[6] = value;
     else if (reg == 7)
     {
-        if (llh_ata_present())
-            execute(value);
+        if (llh_ata_present(d))
+            execute(d, value);
     }
 }
 
-uint8_t llh_ata_read_register(int reg)
+uint8_t llh_ata_read_register(struct ata_device *d, int reg)
 {
-    if (!llh_ata_present())
+    if (!llh_ata_present(d))
         return 0;
     if (reg == 1)
-        return llh_ata.error;
-    if (reg >= 2 && reg <= 5 && (llh_ata.control & 0x80))
-        return llh_ata.previous[reg];
-    return llh_ata.regs[reg];
+        return d->error;
+    if (reg >= 2 && reg <= 5 && (d->control & 0x80))
+        return d->previous[reg];
+    return d->regs[reg];
 }
 
-void llh_ata_reset(void)
+void llh_ata_reset(struct ata_device *d)
 {
-    free(llh_ata.data);
-    llh_ata.data = NULL;
-    llh_ata.data_length = llh_ata.data_position = 0;
-    llh_ata.writing = 0;
-    memset(llh_ata.previous, 0, sizeof llh_ata.previous);
-    llh_ata.regs[2] = llh_ata.regs[3] = 1; /* the ATA device signature */
-    llh_ata.regs[4] = llh_ata.regs[5] = 0;
-    llh_ata.regs[6] = 0xA0;
-    llh_ata.error = 0x01;
-    finish(ATA_DRDY | ATA_DSC, 0x01);
+    free(d->data);
+    d->data = NULL;
+    d->data_length = d->data_position = 0;
+    d->writing = 0;
+    memset(d->previous, 0, sizeof d->previous);
+    d->regs[2] = d->regs[3] = 1; /* the ATA device signature */
+    d->regs[4] = d->regs[5] = 0;
+    d->regs[6] = 0xA0;
+    finish(d, ATA_DRDY | ATA_DSC, 0x01);
 }
 
 /* Device control: SRST resets the device; HOB selects the previous values of the 48-bit registers for reading. */
-void llh_ata_write_control(uint8_t value)
+void llh_ata_write_control(struct ata_device *d, uint8_t value)
 {
-    if ((llh_ata.control & 0x04) && !(value & 0x04))
-        llh_ata_reset();
-    llh_ata.control = value;
+    if ((d->control & 0x04) && !(value & 0x04))
+        llh_ata_reset(d);
+    d->control = value;
 }
 
-size_t llh_ata_data_in(void *buffer, size_t size)
+size_t llh_ata_data_in(struct ata_device *d, void *buffer, size_t size)
 {
-    if (!llh_ata_present() || llh_ata.writing)
+    if (!llh_ata_present(d) || d->writing)
         return 0;
-    size_t left = llh_ata.data_length - llh_ata.data_position;
+    size_t left = d->data_length - d->data_position;
     if (size > left)
         size = left;
-    memcpy(buffer, llh_ata.data + llh_ata.data_position, size);
-    llh_ata.data_position += size;
-    if (llh_ata.data_length && llh_ata.data_position == llh_ata.data_length)
-        llh_ata.regs[7] &= (uint8_t)~ATA_DRQ;
+    memcpy(buffer, d->data + d->data_position, size);
+    d->data_position += size;
+    if (d->data_length && d->data_position == d->data_length)
+        d->regs[7] &= (uint8_t)~ATA_DRQ;
     return size;
 }
 
-size_t llh_ata_data_out(const void *buffer, size_t size)
+size_t llh_ata_data_out(struct ata_device *d, const void *buffer, size_t size)
 {
-    if (!llh_ata_present() || !llh_ata.writing)
+    if (!llh_ata_present(d) || !d->writing)
         return 0;
-    size_t left = llh_ata.data_length - llh_ata.data_position;
+    size_t left = d->data_length - d->data_position;
     if (size > left)
         size = left;
-    memcpy(llh_ata.data + llh_ata.data_position, buffer, size);
-    llh_ata.data_position += size;
-    if (llh_ata.data_position == llh_ata.data_length)
+    memcpy(d->data + d->data_position, buffer, size);
+    d->data_position += size;
+    if (d->data_position == d->data_length)
     {
-        llh_ata.writing = 0;
-        if (llh_disk_write(llh_ata.write_lba, llh_ata.data_length / SECTOR, llh_ata.data))
-            finish(ATA_DRDY | ATA_DSC, 0);
-        else
-            finish(ATA_DRDY | ATA_DSC | ATA_ERR, 0x40);
+        d->writing = 0;
+        complete_out(d);
     }
     return size;
 }

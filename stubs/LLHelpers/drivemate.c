@@ -57,7 +57,7 @@ void llh_bridge_reset(void)
 {
     free(bot.data);
     memset(&bot, 0, sizeof bot);
-    llh_ata_reset();
+    llh_ata_reset(&llh_bridge_disk);
 }
 
 static int disk_on_lun(void)
@@ -74,22 +74,22 @@ static int atacb(uint8_t *data, uint32_t length, int in, uint32_t *done)
     {
         if (length < 8)
             return 0;
-        data[0] = llh_ata_read_register(7);
+        data[0] = llh_ata_read_register(&llh_bridge_disk, 7);
         for (int reg = 1; reg < 8; reg++)
-            data[reg] = llh_ata_read_register(reg);
+            data[reg] = llh_ata_read_register(&llh_bridge_disk, reg);
         *done = 8;
         return 1;
     }
     if (select & 0x01)
-        llh_ata_write_control(bot.cb[5]);
+        llh_ata_write_control(&llh_bridge_disk, bot.cb[5]);
     for (int reg = 1; reg < 7; reg++)
         if (select & (1 << reg))
-            llh_ata_write_register(reg, bot.cb[5 + reg]);
+            llh_ata_write_register(&llh_bridge_disk, reg, bot.cb[5 + reg]);
     if (select & 0x80)
-        llh_ata_write_register(7, bot.cb[12]);
+        llh_ata_write_register(&llh_bridge_disk, 7, bot.cb[12]);
     if (length)
-        *done = (uint32_t)(in ? llh_ata_data_in(data, length) : llh_ata_data_out(data, length));
-    return !(llh_ata_read_register(7) & ATA_ERR) && *done == length;
+        *done = (uint32_t)(in ? llh_ata_data_in(&llh_bridge_disk, data, length) : llh_ata_data_out(&llh_bridge_disk, data, length));
+    return !(llh_ata_read_register(&llh_bridge_disk, 7) & ATA_ERR) && *done == length;
 }
 
 static int scsi(uint8_t *data, uint32_t length, uint32_t *done)
@@ -112,17 +112,17 @@ static int scsi(uint8_t *data, uint32_t length, uint32_t *done)
     case 0x25: /* READ CAPACITY(10): last LBA and block size */
         if (!disk_on_lun() || length < 8)
             return 0;
-        llh_disk_sectors();
-        put_be32(data, llh_ata.max_lba > 0xFFFFFFFF ? 0xFFFFFFFF : (uint32_t)llh_ata.max_lba);
+        llh_disk_sectors(&llh_bridge_disk);
+        put_be32(data, llh_bridge_disk.max_lba > 0xFFFFFFFF ? 0xFFFFFFFF : (uint32_t)llh_bridge_disk.max_lba);
         put_be32(data + 4, 512);
         *done = 8;
         return 1;
     case 0x28: /* READ(10) */
     case 0x2A: /* WRITE(10) */
-        llh_disk_sectors();
-        if (!disk_on_lun() || lba + count > llh_ata.max_lba + 1 || length < count * 512)
+        llh_disk_sectors(&llh_bridge_disk);
+        if (!disk_on_lun() || lba + count > llh_bridge_disk.max_lba + 1 || length < count * 512)
             return 0;
-        if (!(cb[0] == 0x28 ? llh_disk_read(lba, count, data) : llh_disk_write(lba, count, data)))
+        if (!(cb[0] == 0x28 ? llh_disk_read(&llh_bridge_disk, lba, count, data) : llh_disk_write(&llh_bridge_disk, lba, count, data)))
             return 0;
         *done = count * 512;
         return 1;
@@ -263,7 +263,7 @@ static void set_feature(int feature, uint32_t value)
     {
         llh_target_power = value & 1;
         events |= EVT_IDECON;
-        llh_ata_reset();
+        llh_ata_reset(&llh_bridge_disk);
     }
     else if (feature == fBrst && features[fBrst] && !value)
     {

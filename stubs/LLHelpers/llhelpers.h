@@ -15,8 +15,11 @@ char *llh_utf16_to_utf8(const char16_t *text);
 /* The simulated machine's devices are unplugged (OSSERVICES_NO_DEVICES=1, as the SetupAPI stand-in reads it). */
 int llh_unplugged(void);
 
-/* Closes a simulated USB handle; -1 when the handle is not one. */
+/* Handles of the simulated devices (USB_BRIDGE, USB_GPIO, AFFHDD); closing one that is not gives -1. */
+void *llh_handle_open(int device, int pipe);
+int llh_handle_device(void *handle);
 int llh_usb_close(intptr_t handle);
+#define AFFHDD 2
 
 /* ATA status and error bits. */
 #define ATA_BSY 0x80
@@ -28,32 +31,41 @@ int llh_usb_close(intptr_t handle);
 #define ATA_IDNF 0x10
 
 /* A simulated ATA device: task-file registers (with the previous value of the 48-bit registers), the data phase
-   of the current command, and the disk it works on. */
+   of the current command, its disk, and the state of its feature sets (HPA/DCO limits, security, SCT, bad sectors). */
 struct ata_device
 {
+    int bridged;         /* behind the DriveMate bridge: present only on its SATA port of a powered target */
     uint8_t regs[8];     /* 1 error/features, 2 count, 3-5 LBA, 6 device, 7 status/command */
     uint8_t previous[6]; /* 1-5: the value written before the current one (read with HOB) */
-    uint8_t features, error, control;
+    uint8_t features, error, control, command;
     uint8_t *data;
     size_t data_length, data_position;
     int writing;
     uint64_t write_lba;
-    uint64_t max_lba; /* SET MAX ADDRESS limit */
+    int fd;
+    uint8_t *memory;
+    uint64_t sectors, native_max, max_lba;
+    int security_enabled, locked, frozen, erase_prepared, security_maximum;
+    uint8_t user_password[32], master_password[32];
+    uint16_t sct_action, sct_function, sct_status;
+    uint64_t sct_lba;
+    uint64_t bad[64];
+    int bad_count;
 };
 
-extern struct ata_device llh_ata;
-int llh_ata_present(void); /* the disk sits on the selected port of a powered target */
-void llh_ata_write_register(int reg, uint8_t value);
-uint8_t llh_ata_read_register(int reg);
-void llh_ata_write_control(uint8_t value);
-size_t llh_ata_data_in(void *buffer, size_t size);
-size_t llh_ata_data_out(const void *buffer, size_t size);
-void llh_ata_reset(void);
+extern struct ata_device llh_bridge_disk, llh_ide_disk;
+int llh_ata_present(struct ata_device *d);
+void llh_ata_write_register(struct ata_device *d, int reg, uint8_t value);
+uint8_t llh_ata_read_register(struct ata_device *d, int reg);
+void llh_ata_write_control(struct ata_device *d, uint8_t value);
+size_t llh_ata_data_in(struct ata_device *d, void *buffer, size_t size);
+size_t llh_ata_data_out(struct ata_device *d, const void *buffer, size_t size);
+void llh_ata_reset(struct ata_device *d);
 
-/* The simulated disk: zero-filled memory, or the image file LLHELPERS_DISK_IMAGE. */
-uint64_t llh_disk_sectors(void);
-int llh_disk_read(uint64_t lba, uint64_t count, void *buffer);
-int llh_disk_write(uint64_t lba, uint64_t count, const void *buffer);
+/* The device's disk: zero-filled memory, or an image file (LLHELPERS_DISK_IMAGE, LLHELPERS_IDE_DISK_IMAGE). */
+uint64_t llh_disk_sectors(struct ata_device *d);
+int llh_disk_read(struct ata_device *d, uint64_t lba, uint64_t count, void *buffer);
+int llh_disk_write(struct ata_device *d, uint64_t lba, uint64_t count, const void *buffer);
 
 /* The DriveMate unit: its GPIO selects the bridge's port and powers the target. */
 extern int llh_selected_port, llh_target_power;

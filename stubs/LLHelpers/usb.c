@@ -68,7 +68,7 @@ void llh_usb_flush(int device)
 static int lookup(void *handle, int *device, int *pipe)
 {
     intptr_t index = (intptr_t)handle - HANDLE_BASE;
-    if (index < 0 || index >= MAX_HANDLES || !handles[index].used)
+    if (index < 0 || index >= MAX_HANDLES || !handles[index].used || handles[index].device > USB_GPIO)
     {
         errno = EBADF;
         return 0;
@@ -92,6 +92,29 @@ int llh_usb_close(intptr_t handle)
     return was_open;
 }
 
+int llh_handle_device(void *handle)
+{
+    intptr_t index = (intptr_t)handle - HANDLE_BASE;
+    return index < 0 || index >= MAX_HANDLES || !handles[index].used ? -1 : handles[index].device;
+}
+
+void *llh_handle_open(int device, int pipe)
+{
+    pthread_mutex_lock(&usb_lock);
+    for (int i = 0; i < MAX_HANDLES; i++)
+        if (!handles[i].used)
+        {
+            handles[i].used = 1;
+            handles[i].device = device;
+            handles[i].pipe = pipe;
+            pthread_mutex_unlock(&usb_lock);
+            return (void *)(intptr_t)(HANDLE_BASE + i);
+        }
+    pthread_mutex_unlock(&usb_lock);
+    errno = EMFILE;
+    return INVALID_HANDLE;
+}
+
 /* "\\?\usb#vid_a71a&pid_6830#drivemate0#{guid}" opens the bridge; a "\PIPEn" suffix opens one of its pipes. */
 LLH_EXPORT void *OpenUSBDeviceA(const char *name, uint32_t access)
 {
@@ -108,19 +131,7 @@ LLH_EXPORT void *OpenUSBDeviceA(const char *name, uint32_t access)
         errno = ENODEV;
         return INVALID_HANDLE;
     }
-    pthread_mutex_lock(&usb_lock);
-    for (int i = 0; i < MAX_HANDLES; i++)
-        if (!handles[i].used)
-        {
-            handles[i].used = 1;
-            handles[i].device = device;
-            handles[i].pipe = pipe;
-            pthread_mutex_unlock(&usb_lock);
-            return (void *)(intptr_t)(HANDLE_BASE + i);
-        }
-    pthread_mutex_unlock(&usb_lock);
-    errno = EMFILE;
-    return INVALID_HANDLE;
+    return llh_handle_open(device, pipe);
 }
 
 static size_t device_descriptor(int device, uint8_t *d)

@@ -1,7 +1,10 @@
 // Stand-in for the Windows service control layer: the state of a kernel-driver service (installed, running), kept
-// for the process, and the thread's last error code.
+// for the process, and the thread's last error code. Starting a driver's service loads the driver into the simulated
+// machine (the LLHelpers stand-in), which knows only its own drivers; a failing call sets the last error, as the
+// service control manager's calls do, instead of throwing.
 using System;
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
 
 namespace OSServices
 {
@@ -57,14 +60,34 @@ namespace OSServices
                     __States[__Name] = ServiceState.Stopped;
         }
 
+        const int ERROR_FILE_NOT_FOUND = 2;
+        const int ERROR_SERVICE_DOES_NOT_EXIST = 1060;
+
+        [DllImport("LLHelpers.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
+        static extern bool LoadKernelDriver(string DriverFile);
+
+        [DllImport("LLHelpers.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
+        static extern bool UnloadKernelDriver(string DriverFile);
+
         public void Start()
         {
-            Move(ServiceState.Running);
+            if (State == ServiceState.NotInstalled)
+                SetLastError(ERROR_SERVICE_DOES_NOT_EXIST);
+            else if (!LoadKernelDriver(__DriverFile ?? ""))
+                SetLastError(ERROR_FILE_NOT_FOUND);
+            else
+                Move(ServiceState.Running);
         }
 
         public void Stop()
         {
-            Move(ServiceState.Stopped);
+            if (State == ServiceState.NotInstalled)
+                SetLastError(ERROR_SERVICE_DOES_NOT_EXIST);
+            else
+            {
+                UnloadKernelDriver(__DriverFile ?? "");
+                Move(ServiceState.Stopped);
+            }
         }
 
         public void Uninstall()
@@ -77,9 +100,8 @@ namespace OSServices
         {
             lock (__States)
             {
-                if (!__States.ContainsKey(__Name))
-                    throw new InvalidOperationException("Service " + __Name + " is not installed");
-                __States[__Name] = To;
+                if (__States.ContainsKey(__Name))
+                    __States[__Name] = To;
             }
         }
 

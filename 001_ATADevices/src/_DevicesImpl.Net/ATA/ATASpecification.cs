@@ -64,6 +64,7 @@ namespace ATADevices
 			uint Tmp = 0;
 			Segment sSeg = new Segment((int)ATAConvertation.sATADataSectorSize);
 			System.Runtime.InteropServices.Marshal.StructureToPtr(config, sSeg.Data, false);
+			DeviceConfigurationIdentifySector.CalculateChecksum(sSeg);
 			ATARegisters Regs = new ATARegisters();
 			Regs[IDERegister.ir1] = (byte)ATAFeatures.atafDeviceConfigurationSet;
 
