@@ -165,6 +165,8 @@ static void finish(struct ata_device *d, uint8_t status, uint8_t error)
 {
     d->regs[7] = status;
     d->error = error;
+    if (!(status & (ATA_BSY | ATA_DRQ)))
+        llh_device_ready();
 }
 
 static void abort_command(struct ata_device *d)

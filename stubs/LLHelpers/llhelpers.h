@@ -84,4 +84,7 @@ void llh_gpio_out(const uint8_t *data, size_t size);
 
 extern int llh_aborted;
 
+/* A simulated disk became ready (the scan graph's wait-ready timing). */
+void llh_device_ready(void);
+
 #endif

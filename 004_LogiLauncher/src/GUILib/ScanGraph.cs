@@ -223,6 +223,7 @@ namespace GUILib
             return new ScanGraphInterface(this);
         }
 
+        [DefaultValue(false)]
         public bool ShowMousePointer { get; set; }
 
         #endregion

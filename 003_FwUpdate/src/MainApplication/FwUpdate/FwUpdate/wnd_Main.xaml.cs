@@ -166,7 +166,7 @@ namespace FwUpdate
 
             Segment sts = new Segment(16);
             uint bytesReturned = 0;
-            (__DSController.Channels[0] as DRMateChannel).ReadFirmware(sts, 0x3EF0, 16, ref bytesReturned);
+            (__DSController.Channels[0] as DRMateChannel).ReadFirmware(sts, 0x3EF0, 16, out bytesReturned);
             Logger.Log.WriteLine("GPIO", LogSeverity.Verbose, String.Format("{0} bytes returned from rom", bytesReturned), new Object[0]);
 
             if (bytesReturned == 16)
