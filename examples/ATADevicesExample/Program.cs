@@ -1,21 +1,29 @@
 using System;
 using System.Runtime.InteropServices;
 using ATADevices;
+using ATADevices.Ethernet;
+using ATADevices.Information;
 using Common;
+using Communication;
 
 namespace ATADevicesExample
 {
     /// <summary>
     /// Finds the DriveMate units on USB, prints each unit's firmware version (the stamp FwUpdate reads) and the
     /// model, serial and capacity of the disks on its channels; then opens the affhdd driver and lists the IDE/SATA
-    /// controllers and their disks the same way.
+    /// controllers and their disks the same way. Given a unit's IP, it also opens that DriveMate unit over Ethernet
+    /// (source and target SATA ports, IDE bridge) and lists its version and disks.
+    /// Usage: ATADevicesExample [UNIT-IP]
     /// </summary>
     public static class Program
     {
         const uint FIRMWARE_STAMP_OFFSET = 0x3EF0;
 
-        public static int Main()
+        public static int Main(string[] args)
         {
+            if (args.Length > 0)
+                PrintEthernetUnit(args[0]);
+
             var controllers = HDCRecognizer.DetectDRMateControllers();
             Console.WriteLine("DriveMate units found: " + controllers.Count);
             foreach (DRMateController controller in controllers)
@@ -54,6 +62,37 @@ namespace ATADevicesExample
                 PrintDisks(controller);
             }
             return controllers.Count + ideControllers.Count > 0 ? 0 : 1;
+        }
+
+        static void PrintEthernetUnit(string ip)
+        {
+            var router = new CommandPacketRouter(ip);
+            try
+            {
+                router.ConnectToServer();
+                DSEthernetModule module = DSEthernetModule.Instance;
+                module.Initialize(router);
+                string version = module.GetServerVersion();
+                Console.WriteLine("Ethernet unit {0}: server {1}{2}", ip, version, DSEthernetModule.IsCompatible(version) ? "" : " (not compatible)");
+                var master = new[] { new ATADeviceInfo(ATADeviceLocation.dlMaster) };
+                module.SetupDeviceConfiguration(new[]
+                {
+                    new ATAControllerInfo("SATA", "SATA Controller", new[] { new ATAChannelInfo(0, PortCommutation.SATA, master), new ATAChannelInfo(1, PortCommutation.SATA, master) }),
+                    new ATAControllerInfo("IDE", "IDE Bridge Controller", new[] { new ATAChannelInfo(0, PortCommutation.IDE,
+                        new[] { new ATADeviceInfo(ATADeviceLocation.dlMaster), new ATADeviceInfo(ATADeviceLocation.dlSlave) }) })
+                });
+                foreach (ATAController controller in module.Controllers)
+                    PrintDisks(controller);
+            }
+            catch (CommunicationException e)
+            {
+                Console.WriteLine("Ethernet unit {0}: {1}", ip, e.Message);
+            }
+            finally
+            {
+                if (router.IsConnected)
+                    router.Stop();
+            }
         }
 
         static void PrintDisks(ATAController controller)

@@ -57,7 +57,12 @@ namespace DSEthernetUnit
         public EthernetUnit(IPAddress address)
         {
             __Address = address;
+            // The unit and its clients share the class mapping of the atadevices.* data classes and enums.
+            ATADevices.Ethernet.DSEthernetModule.Instance.ToString();
             RegisterUnitCommands();
+            RegisterDiskCommands();
+            RegisterGpioCommands();
+            RegisterSerialCommands();
         }
 
         public void RegisterStandard(string name, StandardHandler handler)
@@ -130,19 +135,20 @@ namespace DSEthernetUnit
         }
 
         /// <summary>
-        /// Pushes a SendLargeData frame to every client connected to the large-data port.
+        /// Pushes a SendLargeData frame to every client connected to the large-data port: a read's result (index into
+        /// SCSIResult), LBA, time, read id, source and target power, and the data.
         /// </summary>
-        public void PushLargeData(byte resultIndex, long lba, int count, long uid, byte status, byte error, byte[] data)
+        public void PushLargeData(byte resultIndex, long lba, int time, long uid, byte sourcePower, byte targetPower, byte[] data)
         {
             var formatter = new BinaryDataFormatter();
             var frame = new List<byte>();
             formatter.SerializeBaseData(Commands.SEND_LARGE_DATA, 0, 0, 0, false, frame);
             frame.Add(resultIndex);
             frame.AddRange(formatter.Serialize(lba));
-            frame.AddRange(formatter.Serialize(count));
+            frame.AddRange(formatter.Serialize(time));
             frame.AddRange(formatter.Serialize(uid));
-            frame.Add(status);
-            frame.Add(error);
+            frame.Add(sourcePower);
+            frame.Add(targetPower);
             frame.AddRange(formatter.SerializeByteArray(data));
             foreach (Connection connection in ConnectionsOn(LARGE_PORT))
                 connection.SendFrame(frame.ToArray());
@@ -288,7 +294,7 @@ namespace DSEthernetUnit
             {
                 try
                 {
-                    quick(new QuickRequest(formatter, payload, connection), new List<byte>());
+                    quick(new QuickRequest(formatter, payload, connection, controller, channel, device), new List<byte>());
                 }
                 catch (Exception e)
                 {
@@ -303,7 +309,7 @@ namespace DSEthernetUnit
                 try
                 {
                     var fields = new List<byte>();
-                    quick(new QuickRequest(formatter, payload, connection), fields);
+                    quick(new QuickRequest(formatter, payload, connection, controller, channel, device), fields);
                     formatter.SerializeBaseData(name, controller, channel, device, false, answer);
                     answer.AddRange(fields);
                 }
@@ -340,12 +346,19 @@ namespace DSEthernetUnit
         /// </summary>
         public class QuickRequest
         {
-            public QuickRequest(BinaryDataFormatter formatter, byte[] payload, Connection client)
+            public QuickRequest(BinaryDataFormatter formatter, byte[] payload, Connection client, byte controller, byte channel, byte device)
             {
                 Formatter = formatter;
                 Payload = payload;
                 Client = client;
+                Controller = controller;
+                Channel = channel;
+                Device = device;
             }
+
+            public byte Controller { get; }
+            public byte Channel { get; }
+            public byte Device { get; }
 
             public BinaryDataFormatter Formatter { get; }
             public byte[] Payload { get; }

@@ -170,6 +170,7 @@ namespace Tests.ATADevices
         {
             Assert.True(DSEthernetModule.IsCompatible("2.6.9"));
             Assert.False(DSEthernetModule.IsCompatible("2.6.8"));
+            Assert.True(DSEthernetModule.IsCompatible("2.7.0"));
             Assert.False(DSEthernetModule.IsCompatible("2.6"));
             Assert.Throws<ArgumentException>(() => DSEthernetModule.IsCompatible(""));
 

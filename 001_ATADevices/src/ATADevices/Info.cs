@@ -11,6 +11,14 @@ namespace ATADevices.Information
 
         #endregion
 
+        public ATADeviceInfo()
+        {}
+
+        public ATADeviceInfo(ATADeviceLocation Location)
+        {
+            __Location = Location;
+        }
+
         #region ---- Открытые интерфейсы ----
 
         public ATADeviceLocation Location

@@ -10,6 +10,16 @@ namespace ATADevices.Information
 
 		#endregion
 
+		public ATAControllerInfo()
+		{}
+
+		public ATAControllerInfo(string Description, string FriendlyName, ATAChannelInfo[] Channels)
+		{
+			__Description = Description;
+			__FriendlyName = FriendlyName;
+			__Channels = Channels;
+		}
+
 		#region ---- Открытые интерфейсы ----
 
 		public ATAChannelInfo[] Channels

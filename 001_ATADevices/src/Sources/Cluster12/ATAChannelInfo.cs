@@ -11,6 +11,13 @@ namespace ATADevices.Information
 		public ATAChannelInfo()
 		{}
 
+		public ATAChannelInfo(byte ChannelIndex, PortCommutation Port, ATADeviceInfo[] Devices)
+		{
+			__ChannelIndex = ChannelIndex;
+			__Port = Port;
+			__Devices = Devices;
+		}
+
 		private ATADeviceInfo[] __Devices;
 		/// <summary>
 		/// Channels devices collection

@@ -468,7 +468,7 @@ namespace ATADevices.Ethernet
         {
             CommandPacket request = new CommandPacket("GSP");
             CommandPacket response = __Router.Send(request);
-            if (response.Parameters.Length < 0)
+            if (response.Parameters.Length < 1)
             {
                 throw new ArgumentException("Wrong response on GET_SERVER_IPS");
             }
@@ -494,7 +494,7 @@ namespace ATADevices.Ethernet
                 int b = int.Parse(split2[i]);
                 if (a != b)
                 {
-                    result = (b == a);
+                    result = (a > b);
                     break;
                 }
             }
