@@ -83,6 +83,17 @@ int llh_disk_write(struct ata_device *d, uint64_t lba, uint64_t count, const voi
     return pwrite(d->fd, buffer, count * SECTOR, (off_t)(lba * SECTOR)) == (ssize_t)(count * SECTOR);
 }
 
+/* The media can be read: not locked by security, no bad sector in the range. */
+int llh_ata_media_readable(struct ata_device *d, uint64_t lba, uint64_t count)
+{
+    if (d->locked)
+        return 0;
+    for (uint64_t i = 0; i < count; i++)
+        if (bad_index(d, lba + i) >= 0)
+            return 0;
+    return 1;
+}
+
 static void mark_bad(struct ata_device *d, uint64_t lba)
 {
     if (bad_index(d, lba) < 0 && d->bad_count < 64)

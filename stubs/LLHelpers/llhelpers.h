@@ -61,6 +61,7 @@ void llh_ata_write_control(struct ata_device *d, uint8_t value);
 size_t llh_ata_data_in(struct ata_device *d, void *buffer, size_t size);
 size_t llh_ata_data_out(struct ata_device *d, const void *buffer, size_t size);
 void llh_ata_reset(struct ata_device *d);
+int llh_ata_media_readable(struct ata_device *d, uint64_t lba, uint64_t count);
 
 /* The device's disk: zero-filled memory, or an image file (LLHELPERS_DISK_IMAGE, LLHELPERS_IDE_DISK_IMAGE). */
 uint64_t llh_disk_sectors(struct ata_device *d);
