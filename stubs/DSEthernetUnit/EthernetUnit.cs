@@ -58,7 +58,7 @@ namespace DSEthernetUnit
         {
             __Address = address;
             // The unit and its clients share the class mapping of the atadevices.* data classes and enums.
-            ATADevices.Ethernet.DSEthernetModule.Instance.ToString();
+            _ = ATADevices.Ethernet.DSEthernetModule.Instance;
             RegisterUnitCommands();
             RegisterDiskCommands();
             RegisterGpioCommands();

@@ -83,15 +83,19 @@ int llh_disk_write(struct ata_device *d, uint64_t lba, uint64_t count, const voi
     return pwrite(d->fd, buffer, count * SECTOR, (off_t)(lba * SECTOR)) == (ssize_t)(count * SECTOR);
 }
 
+/* The first bad sector of a range, or -1. */
+static int64_t first_bad(struct ata_device *d, uint64_t lba, uint64_t count)
+{
+    for (uint64_t i = 0; i < count; i++)
+        if (bad_index(d, lba + i) >= 0)
+            return (int64_t)(lba + i);
+    return -1;
+}
+
 /* The media can be read: not locked by security, no bad sector in the range. */
 int llh_ata_media_readable(struct ata_device *d, uint64_t lba, uint64_t count)
 {
-    if (d->locked)
-        return 0;
-    for (uint64_t i = 0; i < count; i++)
-        if (bad_index(d, lba + i) >= 0)
-            return 0;
-    return 1;
+    return !d->locked && first_bad(d, lba, count) < 0;
 }
 
 static void mark_bad(struct ata_device *d, uint64_t lba)
@@ -244,14 +248,12 @@ static int range(struct ata_device *d, int ext, uint64_t *lba, uint64_t *count)
 
 static int readable(struct ata_device *d, uint64_t lba, uint64_t count)
 {
-    for (uint64_t i = 0; i < count; i++)
-        if (bad_index(d, lba + i) >= 0)
-        {
-            put_lba(d, lba + i, 1);
-            finish(d, ATA_DRDY | ATA_DSC | ATA_ERR, ATA_UNC);
-            return 0;
-        }
-    return 1;
+    int64_t bad = first_bad(d, lba, count);
+    if (bad < 0)
+        return 1;
+    put_lba(d, (uint64_t)bad, 1);
+    finish(d, ATA_DRDY | ATA_DSC | ATA_ERR, ATA_UNC);
+    return 0;
 }
 
 static uint32_t ecc(const uint8_t *sector)

@@ -121,7 +121,7 @@ static int scsi(uint8_t *data, uint32_t length, uint32_t *done)
     case 0x2A: /* WRITE(10) */
         llh_disk_sectors(&llh_bridge_disk);
         if (!disk_on_lun() || lba + count > llh_bridge_disk.max_lba + 1 || length < count * 512 ||
-            !llh_ata_media_readable(&llh_bridge_disk, lba, cb[0] == 0x28 ? count : 0) || llh_bridge_disk.locked)
+            !llh_ata_media_readable(&llh_bridge_disk, lba, cb[0] == 0x28 ? count : 0))
             return 0;
         if (!(cb[0] == 0x28 ? llh_disk_read(&llh_bridge_disk, lba, count, data) : llh_disk_write(&llh_bridge_disk, lba, count, data)))
             return 0;
