@@ -55,6 +55,8 @@ namespace Common
         public ManagableThreadJob()
         {
             Priority = ThreadPriority.Normal;
+            // Until Start, the holder's thread is never started: aborting it does nothing.
+            __TargetThread = new JobThread(delegate { });
         }
 
         public ThreadPriority Priority { get; set; }

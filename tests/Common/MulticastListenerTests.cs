@@ -15,7 +15,7 @@ namespace Tests.Common
         const int RESPONSE_PORT = 18301;
 
         [Fact]
-        public void AnnouncementRaisesUnitFoundOncePerAcceptedUnit()
+        public void EveryAcceptedAnnouncementRaisesUnitFound()
         {
             var listener = new MulticastListener("224.2.0.5", GROUP_PORT, RESPONSE_PORT);
             var found = new List<string>();
@@ -46,7 +46,7 @@ namespace Tests.Common
                     listener.Stop();
                 }
             }
-            Assert.Equal(new[] { "127.0.0.1" }, found);
+            Assert.Equal(new[] { "127.0.0.1", "127.0.0.1" }, found);
         }
 
         [Fact]

@@ -163,11 +163,30 @@ namespace Tests.Communication
                 Assert.Equal("2.6.9", router.Send(unit, new CommandPacket(Commands.GET_SERVER_VERSION)).Parameters[0]);
                 Assert.Throws<ErrorOnUnitException>(() => router.Send(unit, new CommandPacket("NO_SUCH_COMMAND")));
                 Assert.Throws<CommunicationException>(() => router.Send(unit, new CommandPacket("SCRIPT_UPDATE_FIRMWARE_START", new byte[] { 1 })));
+
+                found.Reset();
+                router.Reconnect();
+                Assert.Empty(router.AvailableUnits);
+                __Unit.Announce(IPAddress.Loopback);
+                Assert.True(found.Wait(10000));
+                WaitFor(() => router.IsConnected(router.AvailableUnits.Single()));
             }
             finally
             {
                 router.Stop();
             }
+        }
+
+        [Fact]
+        public void MultipleRouterStopsBeforeItStarts()
+        {
+            new MultipleCommandPacketRouter(new string[0]).Stop();
+        }
+
+        [Fact]
+        public void BadAddressRaisesCommunicationException()
+        {
+            Assert.ThrowsAny<CommunicationException>(() => new CommandPacketRouter("300.1.2.3").ConnectToServer());
         }
     }
 }

@@ -5,14 +5,14 @@ using Logger;
 namespace MainApplication
 {
     /// <summary>
-    /// The program's WPF application. It opens the affhdd IDE driver at start, so that the main window can detect the
-    /// IDE/SATA controllers, and lets the driver go at exit (its finalizer closes the device and removes the service).
+    /// The program's WPF application. It opens the affhdd IDE driver when it is created, before the main window, so that
+    /// the window can detect the IDE/SATA controllers, and lets the driver go at exit (its finalizer closes the device
+    /// and removes the service).
     /// </summary>
     public class SuiteApplication : Application
     {
-        protected override void OnStartup(StartupEventArgs e)
+        public SuiteApplication()
         {
-            base.OnStartup(e);
             IDEDriver.InitDriver();
             try
             {

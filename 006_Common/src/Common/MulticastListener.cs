@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -8,8 +7,8 @@ using System.Threading;
 namespace Common.EthernetUnitsDiscovery
 {
     /// <summary>
-    /// Listens on the units' multicast group port for announcements. A unit whose address passes IPFilter
-    /// is reported once by UnitFound and is answered at its own address on the response port.
+    /// Listens on the units' multicast group port for announcements. Every announcement from an address that passes
+    /// IPFilter is reported by UnitFound and is answered at the unit's own address on the response port.
     /// </summary>
     public class MulticastListener
     {
@@ -18,8 +17,6 @@ namespace Common.EthernetUnitsDiscovery
         readonly IPAddress __GroupAddress;
         readonly int __GroupPort;
         readonly int __ResponsePort;
-        readonly HashSet<string> __FoundUnits = new HashSet<string>();
-        readonly object __Lock = new object();
 
         UdpClient __Client;
         Thread __Thread;
@@ -42,12 +39,7 @@ namespace Common.EthernetUnitsDiscovery
         public string IPFilter
         {
             get { return __IPFilter; }
-            set
-            {
-                __IPFilter = value ?? "";
-                lock (__Lock)
-                    __FoundUnits.Clear();
-            }
+            set { __IPFilter = value ?? ""; }
         }
 
         /// <summary>
@@ -139,14 +131,10 @@ namespace Common.EthernetUnitsDiscovery
                 if (!PassesFilter(ip))
                     continue;
 
-                bool isNew;
-                lock (__Lock)
-                    isNew = __FoundUnits.Add(ip);
-
                 Acknowledge(client, sender.Address);
 
                 UnitFoundDelegate unitFound = UnitFound;
-                if (isNew && unitFound != null)
+                if (unitFound != null)
                     unitFound(new FoundEthernetUnit(ip));
             }
         }

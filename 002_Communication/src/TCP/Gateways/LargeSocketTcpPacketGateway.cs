@@ -398,7 +398,8 @@ namespace Communication.Tcp
                      SendTimeout = SEND_TIMEOUT
                    };
 
-        System.Net.IPAddress ipAddress = System.Net.IPAddress.Parse(__ServerHost);
+        System.Net.IPAddress ipAddress;
+        System.Net.IPAddress.TryParse(__ServerHost, out ipAddress);
         if (ipAddress == null)
         {
           throw new TcpCommunicationException("Unable to parse host IP");
