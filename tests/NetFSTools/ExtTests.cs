@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Common;
@@ -51,6 +52,11 @@ namespace Tests.NetFSTools
                 Assert.Equal(new byte[] { 1, 2, 3 }, sparseData.Skip(200000));
                 Assert.Equal(new[] { "small.txt" }, fs.EnumDirContents(FSHelpers.DirectoryForPath("/dir", fs)).Where(e => !e.IsAlias).Select(e => e.FileName));
                 Assert.Null(FSHelpers.FindByName(fs.RootDirectory, fs, "BIG.BIN"));
+                // lost+found spans several blocks, all empty but the first.
+                Assert.DoesNotContain(fs.EnumDirContents(FSHelpers.DirectoryForPath("/lost+found", fs)), e => !e.IsAlias);
+                var walked = new List<string>();
+                FSHelpers.Walk(fs, fs.RootDirectory, (f, d, info, extra) => { walked.Add(info.FileName); return true; }, false);
+                Assert.Equal(new[] { "big.bin", "dir", "link", "lost+found", "small.txt", "sparse.bin" }, walked.OrderBy(n => n));
 
                 IFSFile big = FSHelpers.FileForPath("/big.bin", fs);
                 Assert.Equal(File.ReadAllBytes(__Images.PathOf("tree/big.bin")), DiskImages.ReadAll(big.EnumDataStreams(fs.Space).Single()));

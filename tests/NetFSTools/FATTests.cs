@@ -130,7 +130,7 @@ namespace Tests.NetFSTools
         }
 
         [Fact]
-        public void CheckerRejectsDifferentFatCopies()
+        public void CheckerComparesFatCopies()
         {
             string image = MakeImage(16, 8192);
             using (var space = new OSFileSpace(image, OSFileOpenMode.ReadOnly, 512))
@@ -154,6 +154,13 @@ namespace Tests.NetFSTools
             }
             using (var space = new OSFileSpace(image, OSFileOpenMode.ReadOnly, 512))
                 Assert.Throws<FATTablesDifferentException>(() => new FATFileSystem(space));
+
+            // With one FAT there is no copy to disagree with.
+            string oneFat = __Images.PathOf("onefat.img");
+            DiskImages.Run("mkfs.vfat", "-C", "-F", "16", "-s", "1", "-f", "1", oneFat, "8192");
+            DiskImages.Run("mcopy", "-i", oneFat, __Images.PathOf("src/keep.bin"), "::/keep.bin");
+            using (var space = new OSFileSpace(oneFat, OSFileOpenMode.ReadOnly, 512))
+                Assert.NotNull(FSHelpers.FileForPath("/keep.bin", new FATFileSystem(space)));
         }
     }
 }

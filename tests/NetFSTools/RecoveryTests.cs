@@ -73,7 +73,7 @@ namespace Tests.NetFSTools
         {
             using (var disk = new OSFileSpace(MakeDisk(), OSFileOpenMode.ReadOnly, 512))
             {
-                FSScannerContext context = Scan(disk, new MBRValidator(), new NTFSBootSectorValidator(), new MFTRecordValidator());
+                FSScannerContext context = Scan(disk, new MBRValidator(), new FAT32BootSectorValidator(), new NTFSBootSectorValidator(), new MFTRecordValidator());
                 var partitionSectors = context.EnumStructures(EStructureClass.PartitionFS).Select(s => s.Sector).ToList();
                 Assert.Contains(0u, partitionSectors);
                 Assert.Contains(NTFS_START, partitionSectors);
@@ -94,6 +94,23 @@ namespace Tests.NetFSTools
                 var loaded = new FSScannerContext(saved, disk);
                 Assert.Equal(2, loaded.Partitions.EnumItems().Count());
                 Assert.Equal(255, loaded.Validate());
+            }
+        }
+
+        [Fact]
+        public void ExtScanFindsTheSuperblockAmongOtherData()
+        {
+            string ext = __Images.PathOf("ext.img"), disk = __Images.PathOf("disk.img");
+            DiskImages.Run("mke2fs", "-q", "-t", "ext2", "-b", "1024", ext, "2M");
+            var data = new byte[FAT_START * 512];
+            new Random(5).NextBytes(data);
+            File.WriteAllBytes(disk, data.Concat(File.ReadAllBytes(ext)).ToArray());
+
+            using (var space = new OSFileSpace(disk, OSFileOpenMode.ReadOnly, 512))
+            {
+                FSScannerContext context = Scan(space, new global::NetFSTools.Ext.ExtBootSectorValidator());
+                Assert.Contains(FAT_START + 2, context.EnumStructures(EStructureClass.Ext).Select(s => s.Sector));
+                context.Save(new MemoryStream());
             }
         }
 

@@ -5,6 +5,7 @@ using Common;
 
 namespace NetFSTools
 {
+    [Serializable]
     public abstract class FATBootSectorValidator : FSStructureValidator
     {
         protected UInt32 FATClusters;

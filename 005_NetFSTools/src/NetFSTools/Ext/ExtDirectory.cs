@@ -56,7 +56,8 @@ namespace NetFSTools.Ext
 				else
 					old_offset += file_name_entry.UsedOffset;
 
-				yield return file_name_entry;
+				if( file_name_entry.InodeNumber != 0 )
+					yield return file_name_entry;
 			}
 		}
 	}

@@ -114,7 +114,7 @@ namespace NetFSTools
                     __PartitionOK = false;
                     if (!readError)
                     {
-                        if (fatSectorsCorrect*1.0/fatSectorsCheckedTotal < MIN_FAT_EQUAL)
+                        if (bootSector16.bpb.fats > 1 && fatSectorsCorrect*1.0/fatSectorsCheckedTotal < MIN_FAT_EQUAL)
                         {
                             Emit(ESpaceCheckerMessageType.fscmtError, "Fat copies are different");
                         }

@@ -3,6 +3,7 @@ namespace NetFSTools.Ext
 	using NetFSTools;
 	using Common;
 
+	[System.Serializable]
 	public class ExtBootSectorValidator : FSStructureValidator
 	{
 		public override EStructureClass Class
@@ -28,7 +29,16 @@ namespace NetFSTools.Ext
 				throw new System.ArgumentNullException("ExtBootSectorValidator.Segment is null");
 			}
 
-			ExtSuperblock extsb = new ExtSuperblock(data);
+			ExtSuperblock extsb;
+			try
+			{
+				extsb = new ExtSuperblock(data);
+			}
+			catch (System.Exception)
+			{
+				// Not a superblock: its block size is out of range.
+				return EStructureValidationStatus.Invalid;
+			}
 			if (ExtBootSector.IsExtBootSector(extsb.CommonFields))
 			{
 				return EStructureValidationStatus.Valid;

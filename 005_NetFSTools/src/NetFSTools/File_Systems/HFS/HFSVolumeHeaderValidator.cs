@@ -3,6 +3,7 @@ using NetFSTools.HFS.Utils;
 
 namespace NetFSTools.HFS {
 
+	[System.Serializable]
 	public class HFSVolumeHeaderValidator : FSStructureValidator {
 		
 		#region FSStructureValidator Members

@@ -3,6 +3,7 @@ using System.Runtime.Serialization;
 
 namespace NetFSTools
 {
+	[Serializable]
 	public abstract class DirectoryValidator : FSStructureValidator
 	{
 		protected DirectoryValidator() { }
