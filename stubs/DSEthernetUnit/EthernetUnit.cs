@@ -100,7 +100,7 @@ namespace DSEthernetUnit
         }
 
         /// <summary>
-        /// Closes every port and connection (as the unit does when it restarts).
+        /// Closes every port and connection (as the unit does when it restarts) and its disks' image files.
         /// </summary>
         public void Stop()
         {
@@ -109,6 +109,10 @@ namespace DSEthernetUnit
                 listener.Stop();
             __Listeners.Clear();
             DropConnections();
+            lock (__Channels)
+                foreach (UnitChannel unitChannel in __Channels.Values)
+                    foreach (UnitDisk disk in unitChannel.Disks)
+                        disk?.Close();
         }
 
         /// <summary>

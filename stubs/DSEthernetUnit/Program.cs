@@ -1,4 +1,4 @@
-// Stand-in for the DriveMate Ethernet unit, run as a program: serves 127.0.0.1 until Ctrl+C or end of input,
+// Stand-in for the DriveMate Ethernet unit, run as a program: serves 127.0.0.1 until Ctrl+C,
 // announcing itself every second to the discovery listener on this machine.
 using System;
 using System.Net;

@@ -25,7 +25,8 @@ namespace DSEthernetUnit
         public UnitDisk(string imagePath, string model, string serial)
             : this(new FileInfo(imagePath).Length / SECTOR_SIZE, model, serial)
         {
-            __Image = new FileStream(imagePath, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
+            // No buffer: each write is in the file when Write returns.
+            __Image = new FileStream(imagePath, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
         }
 
         public long SectorCount { get; }
@@ -54,6 +55,15 @@ namespace DSEthernetUnit
                             Buffer.BlockCopy(sector, 0, data, i * SECTOR_SIZE, SECTOR_SIZE);
             }
             return data;
+        }
+
+        /// <summary>
+        /// Closes the image file, if any.
+        /// </summary>
+        public void Close()
+        {
+            lock (this)
+                __Image?.Dispose();
         }
 
         public bool Write(long lba, byte[] data, int count)

@@ -2,7 +2,8 @@
 // command frames as the USB GPIO (written with GW, endpoint 1) and queues "GR" reply frames, and the data of
 // measurements and flash reads, for GR (endpoint 129): features (target power and short circuit, bridge reset, LEDs,
 // buzzer, button, ADC, port selection), beeps, current samples, its flash. The events since the last reply ride in
-// the reply's status (0x20: the target's power changed). GBO/GEO bracket the client's GPIO operations. The serial
+// the reply's status (0x20: the target's power changed, 0x40: the target is shorted, 0x80: the button went down or
+// up); a caller presses the button and shorts the target with ButtonDown and ShortCircuit. GBO/GEO bracket the client's GPIO operations. The serial
 // port has a loopback plug: what the client writes comes back to be read, announced by a CDR notification once at
 // least ReceivedBytesThreshold characters wait.
 using System;
@@ -19,14 +20,14 @@ namespace DSEthernetUnit
         const ushort GC_SIGNATURE = 0x4347, GR_SIGNATURE = 0x5247;
         const int GPIO_FLASH_SIZE = 0x10000;
         const uint ERROR_TIMEOUT = 1460;
-        const byte EVT_IDECON = 0x20;
+        const byte EVT_IDECON = 0x20, EVT_SC = 0x40, EVT_BTN = 0x80;
 
         readonly Queue<byte[]> __GpioReplies = new Queue<byte[]>();
         readonly uint[] __Features = new uint[15];
         readonly byte[] __GpioFlash = new byte[GPIO_FLASH_SIZE];
         readonly Stopwatch __MeasureClock = new Stopwatch();
         byte __Events;
-        bool __TargetPower = true;
+        bool __TargetPower = true, __ButtonDown, __ButtonWentDown;
         int __SampleCounter;
         (bool Expecting, ushort Tag, int Offset, int Count, bool Restart) __Upload;
 
@@ -50,12 +51,35 @@ namespace DSEthernetUnit
             }
         }
 
+        /// <summary>
+        /// The button is held down: each change is reported in the next reply, and a press is remembered until the
+        /// button feature is read.
+        /// </summary>
+        public bool ButtonDown
+        {
+            get { return __ButtonDown; }
+            set
+            {
+                lock (__GpioReplies)
+                {
+                    __ButtonDown = value;
+                    __ButtonWentDown |= value;
+                    __Events |= EVT_BTN;
+                }
+            }
+        }
+
+        /// <summary>
+        /// A short circuit on the target's power (its status, 0: none): every reply reports it while it lasts.
+        /// </summary>
+        public byte ShortCircuit { get; set; }
+
         void GpioReply(ushort tag, byte status, byte[] vardata = null)
         {
             var frame = new byte[16];
             BitConverter.GetBytes(GR_SIGNATURE).CopyTo(frame, 0);
             BitConverter.GetBytes(tag).CopyTo(frame, 2);
-            frame[4] = (byte)(status | __Events);
+            frame[4] = (byte)(status | __Events | (ShortCircuit != 0 ? EVT_SC : 0));
             __Events = 0;
             if (vardata != null)
                 Array.Copy(vardata, 0, frame, 5, Math.Min(11, vardata.Length));
@@ -106,9 +130,17 @@ namespace DSEthernetUnit
                         __Features[v[0]] = value;
                     }
                     else if (feature == DriveMateGPIOFeatures.fPwr)
+                    {
                         vardata[0] = __TargetPower ? (byte)1 : (byte)0;
+                        vardata[1] = ShortCircuit;
+                    }
                     else if (feature == DriveMateGPIOFeatures.fBtn)
-                        vardata[0] = vardata[1] = 1; // released, not pressed since the last read
+                    {
+                        // 0: pressed now / pressed since the last read
+                        vardata[0] = __ButtonDown ? (byte)0 : (byte)1;
+                        vardata[1] = __ButtonWentDown ? (byte)0 : (byte)1;
+                        __ButtonWentDown = false;
+                    }
                     else if (feature == DriveMateGPIOFeatures.fADC)
                         CurrentSample(vardata, 0);
                     else if (feature == DriveMateGPIOFeatures.fUnitRdy)

@@ -4,7 +4,8 @@
    0x24 0x27 reads and writes the bridge pins, and INQUIRY, TEST UNIT READY, READ CAPACITY(10), READ(10), WRITE(10)
    work on the same disk. The GPIO answers each 16-byte "GC" command frame with a 16-byte "GR" reply frame (the events
    since the last reply in its status): features (target power and short circuit, bridge reset, LEDs, buzzer, button,
-   ADC, port selection), beeps, current measurement samples and its own flash (firmware upload and read). */
+   ADC, port selection), beeps, current measurement samples and its own flash (firmware upload and read). A caller
+   presses the board's button and shorts the target with PressDriveMateButton and SetDriveMateShortCircuit. */
 #include <stdlib.h>
 #include <string.h>
 #include <time.h>
@@ -209,9 +210,11 @@ void llh_bridge_out(const uint8_t *data, size_t size)
 enum { gsOK = 0, gsBadParam = 3, gsBadCmd = 4 };
 enum { fPwr = 0, fBrst = 1, fLED = 2, fBtn = 4, fADC = 5, fSATA = 8, fUnitRdy = 14, FEATURES = 15 };
 #define EVT_IDECON 0x20
+#define EVT_SC 0x40
+#define EVT_BTN 0x80
 
 static uint32_t features[FEATURES];
-static uint8_t button_accumulated = 1, events, measuring, last_sound[5];
+static uint8_t button_down, button_accumulated = 1, short_circuit, events, measuring, last_sound[5];
 static uint8_t gpio_flash[GPIO_FLASH_SIZE];
 static struct timespec measured_until;
 static uint32_t sample_counter;
@@ -225,7 +228,9 @@ static struct
 
 static void gpio_reply(uint16_t tag, uint8_t status, const uint8_t *vardata)
 {
-    uint8_t frame[16] = { (uint8_t)GR_SIGNATURE, GR_SIGNATURE >> 8, (uint8_t)tag, (uint8_t)(tag >> 8), (uint8_t)(status | events) };
+    /* While the target is shorted, every reply reports it. */
+    uint8_t frame[16] = { (uint8_t)GR_SIGNATURE, GR_SIGNATURE >> 8, (uint8_t)tag, (uint8_t)(tag >> 8),
+                          (uint8_t)(status | events | (short_circuit ? EVT_SC : 0)) };
     if (vardata)
         memcpy(frame + 5, vardata, 11);
     events = 0;
@@ -265,6 +270,8 @@ static void set_feature(int feature, uint32_t value)
         llh_target_power = value & 1;
         events |= EVT_IDECON;
         llh_ata_reset(&llh_bridge_disk);
+        if (llh_target_power) /* powered up, a disk with a password is locked */
+            llh_bridge_disk.locked = llh_bridge_disk.security_enabled;
     }
     else if (feature == fBrst && features[fBrst] && !value)
     {
@@ -283,10 +290,10 @@ static void get_feature(int feature, uint8_t *vardata)
     switch (feature)
     {
     case fPwr: /* power, short circuit status */
-        vardata[0] = (uint8_t)llh_target_power, vardata[1] = 0;
+        vardata[0] = (uint8_t)llh_target_power, vardata[1] = short_circuit;
         return;
     case fBtn: /* the button (0: pressed) and whether it went down since the last read */
-        vardata[0] = 1, vardata[1] = button_accumulated;
+        vardata[0] = !button_down, vardata[1] = button_accumulated;
         button_accumulated = 1;
         return;
     case fADC:
@@ -302,6 +309,21 @@ static void get_feature(int feature, uint8_t *vardata)
     }
     for (int i = 0; i < 4; i++)
         vardata[i] = (uint8_t)(value >> (8 * i));
+}
+
+/* The button goes down (down != 0) or up; each change is an event. */
+LLH_EXPORT void PressDriveMateButton(int down)
+{
+    button_down = down != 0;
+    if (button_down)
+        button_accumulated = 0;
+    events |= EVT_BTN;
+}
+
+/* A short circuit on the target's power: its status byte (0: none). */
+LLH_EXPORT void SetDriveMateShortCircuit(uint8_t status)
+{
+    short_circuit = status;
 }
 
 static void gpio_command(uint16_t tag, uint8_t command, const uint8_t *v)

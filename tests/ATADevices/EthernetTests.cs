@@ -175,6 +175,26 @@ namespace Tests.ATADevices
         }
 
         [Fact]
+        public void ShortCircuitIsRaisedWhenASecondReportConfirmsIt()
+        {
+            byte reported = 0;
+            ShortCircuitStatusNotificationDelegate handler = status => reported = status;
+            __Module.ShortCircuit += handler;
+            try
+            {
+                __Unit.ShortCircuit = 3;
+                Assert.Equal(3, __Module.GPIO.ShortCircuit);
+                Assert.Equal(0, reported);
+                Assert.Equal(3, __Module.GPIO.ShortCircuit);
+                Assert.Equal(3, reported);
+            }
+            finally
+            {
+                __Module.ShortCircuit -= handler;
+            }
+        }
+
+        [Fact]
         public void SerialPortRoundTrip()
         {
             var port = new DSEthernetSerialPort();

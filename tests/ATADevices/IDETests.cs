@@ -162,10 +162,11 @@ namespace Tests.ATADevices
             Assert.Equal(ATAResult.ataOk, ATASpecification.ReadLongSCT(__Disk, 50, sector, TIMEOUT));
             Assert.Equal(Helper.CopyBytesFromSegment(data), Helper.CopyBytesFromSegment(sector));
 
-            // A sector made bad (WRITE LONG) cannot be read until it is written again.
+            // A sector made bad (WRITE LONG) cannot be read nor verified until it is written again.
+            Assert.Equal(ReadWriteResult.OK, __Disk.VerifySectors(55, 10));
             Assert.Equal(ATAResult.ataOk, ATASpecification.MakeBad(__Disk, 60, TIMEOUT));
             Assert.Equal(ReadWriteResult.Error, __Disk.ReadSectors(60, 1, sector, 5000));
-            Assert.Equal(ATAResult.ataERR, ATASpecification.ReadVerify(__Disk, 55, 10, TIMEOUT));
+            Assert.Equal(ReadWriteResult.Error, __Disk.VerifySectors(55, 10));
             Assert.Equal(ReadWriteResult.OK, __Disk.WriteSectors(60, 1, data, 5000, IOMode.PIO));
             Assert.Equal(ReadWriteResult.OK, __Disk.ReadSectors(60, 1, sector, 5000));
 

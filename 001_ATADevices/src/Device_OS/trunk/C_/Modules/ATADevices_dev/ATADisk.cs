@@ -78,6 +78,10 @@ namespace ATADevices
         public ReadWriteResult VerifySectors(long startSectors, int sectorsCount)
         {
             ISCSI scsiInterface = this.GetSCSIInterface();
+            if (scsiInterface == null)
+            {
+                return this.ATAResultToReadWriteResult(ATASpecification.ReadVerify(this, (ulong)startSectors, (ushort)sectorsCount, 10000));
+            }
             SCSIResult result = scsiInterface.VerifySectors(this, 0, this.Location, (ulong)startSectors, (ushort)sectorsCount, 0);
 
             return ATADevicesHelper.ConvertToReadWriteResult(result);
