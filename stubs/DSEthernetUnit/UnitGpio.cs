@@ -3,9 +3,9 @@
 // measurements and flash reads, for GR (endpoint 129): features (target power and short circuit, bridge reset, LEDs,
 // buzzer, button, ADC, port selection), beeps, current samples, its flash. The events since the last reply ride in
 // the reply's status (0x20: the target's power changed, 0x40: the target is shorted, 0x80: the button went down or
-// up); a caller presses the button and shorts the target with ButtonDown and ShortCircuit. GBO/GEO bracket the client's GPIO operations. The serial
-// port has a loopback plug: what the client writes comes back to be read, announced by a CDR notification once at
-// least ReceivedBytesThreshold characters wait.
+// up); a caller presses the button and shorts the target with ButtonDown and ShortCircuit. GBO/GEO bracket the
+// client's GPIO operations. The serial port has a loopback plug: what the client writes comes back to be read,
+// announced by a CDR notification once at least ReceivedBytesThreshold characters wait.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
