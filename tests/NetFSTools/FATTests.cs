@@ -130,6 +130,32 @@ namespace Tests.NetFSTools
         }
 
         [Fact]
+        public void ListsAnEmptyRootAndARootStartingWithADeletedFile()
+        {
+            string empty = __Images.PathOf("empty.img");
+            DiskImages.Run("mkfs.vfat", "-C", "-F", "16", empty, "16384");
+            using (var space = new OSFileSpace(empty, OSFileOpenMode.ReadOnly, 512))
+            {
+                var fs = new FATFileSystem(space);
+                Assert.Empty(fs.EnumDirContents(fs.RootDirectory));
+            }
+
+            string image = __Images.PathOf("firstdeleted.img");
+            DiskImages.Run("mkfs.vfat", "-C", "-F", "32", image, "65536");
+            DiskImages.Run("mcopy", "-i", image, __Images.HostFile("src/first.txt", 300, 6), __Images.HostFile("src/second.txt", 400, 7), "::");
+            DiskImages.Run("mdel", "-i", image, "::/first.txt");
+            using (var space = new OSFileSpace(image, OSFileOpenMode.ReadOnly, 512))
+            {
+                var fs = new FATFileSystem(space);
+                var root = fs.EnumDirContents(fs.RootDirectory).ToList();
+                Assert.Equal(2, root.Count);
+                Assert.True(((FATFileNameInfo)root[0]).IsDeleted);
+                Assert.Equal("SECOND.TXT", root[1].FileName);
+                Assert.Equal(File.ReadAllBytes(__Images.PathOf("src/second.txt")), DiskImages.ReadAll(fs.FileForDescriptor(root[1].Descriptor).EnumDataStreams(fs.Space).Single()));
+            }
+        }
+
+        [Fact]
         public void CheckerComparesFatCopies()
         {
             string image = MakeImage(16, 8192);

@@ -63,13 +63,14 @@ namespace NetFSTools.FAT
             __FileName = new string(__DirectoryEntry.DIR_Name);
             __FATAttributes = (FATFileAttibutes) __DirectoryEntry.DIR_Attr;
 
-            if (Marshal.ReadByte(segment.Data, (int) segmentOffset - 32) == 0)
+            // The root directory's own entry is never the end of a directory, nor deleted.
+            if (Marshal.ReadByte(segment.Data, (int) segmentOffset - 32) == 0 && dirInfoClusterNumber != UInt32.MaxValue)
             {
                 return;
             }
 
-            if (Marshal.ReadByte(segment.Data, (int) segmentOffset - 32) == 0xE5
-                || Marshal.ReadByte(segment.Data, (int) segmentOffset - 32) == 0x05)
+            if ((Marshal.ReadByte(segment.Data, (int) segmentOffset - 32) == 0xE5
+                || Marshal.ReadByte(segment.Data, (int) segmentOffset - 32) == 0x05) && dirInfoClusterNumber != UInt32.MaxValue)
             {
                 __IsDeleted = true;
             }

@@ -56,7 +56,16 @@ namespace NetFSTools.Ext
 				throw new System.ArgumentNullException("IsExtBootSector() method. Segment is null");				
 			}
 
-			var extSB = new ExtSuperblock(seg);
+			ExtSuperblock extSB;
+			try
+			{
+				extSB = new ExtSuperblock(seg);
+			}
+			catch (Exception)
+			{
+				// Not a superblock: its block size is out of range.
+				return false;
+			}
 			return IsExtBootSector(extSB.CommonFields);
 		}
 
