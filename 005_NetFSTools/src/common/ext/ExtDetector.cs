@@ -29,17 +29,7 @@ namespace NetFSTools.Ext
 				throw new System.ArgumentNullException("ExtBootSectorValidator.Segment is null");
 			}
 
-			ExtSuperblock extsb;
-			try
-			{
-				extsb = new ExtSuperblock(data);
-			}
-			catch (System.Exception)
-			{
-				// Not a superblock: its block size is out of range.
-				return EStructureValidationStatus.Invalid;
-			}
-			if (ExtBootSector.IsExtBootSector(extsb.CommonFields))
+			if (ExtBootSector.IsExtBootSector(data))
 			{
 				return EStructureValidationStatus.Valid;
 			}
