@@ -59,6 +59,11 @@ namespace DSEthernetUnit
             __Address = address;
             // The unit and its clients share the class mapping of the atadevices.* data classes and enums.
             _ = ATADevices.Ethernet.DSEthernetModule.Instance;
+            // The clients also send these enums under their host names: the unit knows them as mapped classes too.
+            foreach (Type type in new[] { typeof(ATADevices.IDERegister), typeof(ATADevices.DataDirection), typeof(ATADevices.HashType),
+                typeof(ATADevices.MediaScanType), typeof(ATADevices.FillType) })
+                if (!CommunicationClassMapping.HasServerClassName(type.FullName))
+                    CommunicationClassMapping.AddClassMapping(type.FullName, "atadevices.Enums." + type.Name);
             RegisterUnitCommands();
             RegisterDiskCommands();
             RegisterGpioCommands();

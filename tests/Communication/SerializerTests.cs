@@ -19,8 +19,10 @@ namespace Tests.Communication
     {
         static SerializerTests()
         {
-            // The receiving side resolves host class names through the assemblies it was given.
+            // The receiving side resolves mapped host class names through the assemblies it was given.
             CommunicationClassMapping.AddAssembly("Tests.dll");
+            CommunicationClassMapping.AddClassMapping(typeof(Mode).FullName, "atadevices.enums.Mode");
+            CommunicationClassMapping.AddClassMapping(typeof(Geometry).FullName, "atadevices.Geometry");
         }
 
         static CommandPacket RoundTrip(CommandPacket command)
@@ -36,7 +38,7 @@ namespace Tests.Communication
             var when = new DateTime(2026, 12, 10, 14, 0, 0);
             var id = Guid.NewGuid();
             var geometry = new Geometry { Cylinders = 1024, Model = "WD", Serial = new byte[] { 1, 2 } };
-            object[] sent = { "text", 'x', -5, (byte)200, (sbyte)-3, (short)-300, (ushort)60000, 4000000000u, -1L << 40,
+            object[] sent = { "text", "Grüße €", 'x', -5, (byte)200, (sbyte)-3, (short)-300, (ushort)60000, 4000000000u, -1L << 40,
                 ulong.MaxValue, true, when, 12.5m, 3.25, id, 1.5f, TimeSpan.FromSeconds(90), Mode.Busy,
                 new byte[] { 0, 255, 7 }, new[] { "a", "b" }, geometry, null };
 
@@ -56,13 +58,25 @@ namespace Tests.Communication
         [Fact]
         public void MappedEnumIsReadBackUnderItsHostName()
         {
-            CommunicationClassMapping.AddClassMapping(typeof(Mode).FullName, "atadevices.enums.Mode");
             Assert.Equal("atadevices.enums.Mode", CommunicationClassMapping.GetRemoteClassName(typeof(Mode).FullName));
             Assert.Equal(typeof(Mode), CommunicationClassMapping.GetServerClass("atadevices.enums.Mode"));
 
             CommandPacket back = RoundTrip(new CommandPacket("E", Mode.Idle));
             Assert.Equal(Mode.Idle, back.Parameters[0]);
             Assert.Throws<CommunicationException>(() => CommunicationClassMapping.GetServerClass("atadevices.Unknown"));
+            // A loaded type that is not mapped is refused too.
+            Assert.Throws<CommunicationException>(() => CommunicationClassMapping.GetServerClass(typeof(SerializerTests).FullName));
+            Assert.Throws<CommunicationException>(() => RoundTrip(new CommandPacket("U", new SerializerTests())));
+        }
+
+        [Fact]
+        public void NullArrayKeepsTheNextValueInPlace()
+        {
+            var packet = new DataPacket("N", 0, 0, 0, false,
+                new[] { new DataValue(typeof(byte[]), "a", null), new DataValue(typeof(int), "b", 5) });
+            DataPacket back = new BinaryDataFormatter().Deserialize(new BinaryDataFormatter().Serialize(packet));
+            Assert.Null(back.DataValues[0].Value);
+            Assert.Equal(5, back.DataValues[1].Value);
         }
 
         [Fact]

@@ -5,6 +5,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Threading;
+using System.Threading.Tasks;
 using Common.EthernetUnitsDiscovery;
 using Communication;
 using Communication.Services;
@@ -66,6 +67,34 @@ namespace Tests.Communication
             __Router.Stop();
             Assert.False(__Router.IsConnected);
             Assert.ThrowsAny<Exception>(() => __Router.Send(new CommandPacket(Commands.GET_SERVER_VERSION)));
+        }
+
+        [Fact]
+        public void PingsAndSendsFromSeveralThreadsGetTheirOwnAnswers()
+        {
+            Task sends = Task.Run(() =>
+            {
+                for (int i = 0; i < 100; i++)
+                    Assert.Equal("2.6.9", __Router.Send(new CommandPacket(Commands.GET_SERVER_VERSION)).Parameters[0]);
+            });
+            Parallel.For(0, 4, thread =>
+            {
+                for (int i = 0; i < 100; i++)
+                    Assert.Equal((byte)(thread * 50 + i % 50), __Router.Ping((byte)(thread * 50 + i % 50)));
+            });
+            sends.Wait();
+        }
+
+        [Fact]
+        public void AnswerCutShortRaisesInsteadOfWaitingForever()
+        {
+            __Unit.RegisterQuickWithoutAnswer("CUT", (request, answer) =>
+            {
+                request.Client.Socket.Send(new byte[] { 100, 0, 0, 0, 1 }.Concat(new byte[10]).ToArray());
+                request.Client.Close();
+            });
+            Task send = Task.Run(() => __Router.Send(new CommandPacket("CUT")));
+            Assert.ThrowsAny<Exception>(() => send.Wait(10000));
         }
 
         [Fact]

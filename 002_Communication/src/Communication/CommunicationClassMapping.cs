@@ -158,7 +158,7 @@ namespace Communication
                 }
             }
 
-            if (serverClassName == null && (HasServerClassName(clientClassName) || IsLoadedType(clientClassName)))
+            if (serverClassName == null && HasServerClassName(clientClassName))
             {
                 serverClassName = clientClassName; // host names, as Serialize(Enum, Type) writes them
             }
@@ -355,15 +355,6 @@ namespace Communication
             }
 
             return type;
-        }
-
-        private static bool IsLoadedType(string typeName)
-        {
-            if (Type.GetType(typeName, false) != null || (__DataAssembly != null && __DataAssembly.GetType(typeName, false) != null))
-            {
-                return true;
-            }
-            return __OtherAssemblies.Any(assembly => assembly.GetType(typeName, false) != null);
         }
 
         #endregion public static methods

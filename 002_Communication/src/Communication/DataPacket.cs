@@ -123,6 +123,12 @@ namespace Communication
                 return false;
             }
 
+            if (__ControllerIndex != dataPacket.__ControllerIndex || __ChannelIndex != dataPacket.__ChannelIndex ||
+                __DeviceIndex != dataPacket.__DeviceIndex)
+            {
+                return false;
+            }
+
             if (__DataValues.Length != dataPacket.__DataValues.Length)
             {
                 return false;

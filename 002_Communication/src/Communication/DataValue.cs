@@ -34,7 +34,7 @@ namespace Communication
     public DataValue(Type type, String name, Object value, UInt32 referenceId)
       : this(type, name, value)
     {
-      if (type == typeof(ValueType) && referenceId > 0)
+      if (type.IsValueType && referenceId > 0)
       {
         throw new ArgumentException(null, "type/referenceId");
       }

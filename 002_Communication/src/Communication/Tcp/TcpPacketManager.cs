@@ -265,7 +265,12 @@ namespace Communication.Tcp
         /// <returns>answer from server</returns>
         public static byte Ping(byte b)
         {
-            byte[] replyMassage = __TcpPacketGateway.Send(new byte[] { b });
+            byte[] replyMassage;
+
+            lock (__Instance.__SendReceiveLockObject)
+            {
+                replyMassage = __TcpPacketGateway.Send(new byte[] { b });
+            }
 
             return replyMassage[0];
         }

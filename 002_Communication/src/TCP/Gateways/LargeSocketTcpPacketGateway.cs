@@ -296,6 +296,8 @@ namespace Communication.Tcp
         var targetLength = sourceLength > dataBuffer.Length ? dataBuffer.Length : sourceLength;
 
         var receivedBytes = socket.Receive(byteData, readBytes, targetLength, SocketFlags.None);
+        if (receivedBytes == 0)
+          throw new Common.ServerConnectionLostException("Socket with port " + ((System.Net.IPEndPoint)socket.RemoteEndPoint).Port + " lost connection");
         readBytes += receivedBytes;
       }
       while (readBytes < header.Length);

@@ -69,6 +69,7 @@ namespace Communication.Tcp
                        }
                        catch
                        {
+                         socket.Close();
                          gw.Stop();
                          gw.__ConnectionMonitoring = null;
                          return;

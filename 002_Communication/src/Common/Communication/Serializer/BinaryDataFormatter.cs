@@ -241,13 +241,13 @@ namespace Communication
 		}
 
 		/// <summary>
-		/// Convert a string to a binary representation using ASCII encoding.
+		/// Convert a string to a binary representation using UTF-8 encoding.
 		/// </summary>
 		/// <param name="value">String to serialize</param>
 		/// <returns>Byte representation</returns>
 		public byte[] Serialize(string value)
 		{
-			return Serialize(value, Encoding.ASCII);
+			return Serialize(value, Encoding.UTF8);
 		}
 
 		/// <summary>
@@ -717,7 +717,7 @@ namespace Communication
 			var valueBytes = new Byte[valueLength];
 			Array.Copy(byteData, __DeserializationCursor, valueBytes, 0, valueBytes.Length);
 
-			if (typeof (Array).IsAssignableFrom(valueType))
+			if (valueLength > 0 && typeof (Array).IsAssignableFrom(valueType))
 			{
 				type = byteData[__DeserializationCursor];
 				__DeserializationCursor++;

@@ -99,17 +99,17 @@ namespace Communication.Tcp
         /// </summary>
         internal void Reconnect()
         {
-            foreach (OneUnitTcpPacketGateway gateway in __UnitToGatewayMap.Values)
-            {
-                // Terminate sessions
-                if (gateway.IsConnected)
-                {
-                   gateway.Disconnect();
-                }
-            }
-
             lock (__UnitToGatewayMapLock)
             {
+                foreach (OneUnitTcpPacketGateway gateway in __UnitToGatewayMap.Values)
+                {
+                    // Terminate sessions
+                    if (gateway.IsConnected)
+                    {
+                       gateway.Disconnect();
+                    }
+                }
+
                 // Clear the list in order to receive again new unit notifications from TCP connection thread
                 __UnitToGatewayMap.Clear();
             }

@@ -46,7 +46,11 @@ namespace Communication.Tcp
           {
             try
             {
-              OneUnitTcpPacketGateway gateway = __UnitToGatewayMap[unit];
+              OneUnitTcpPacketGateway gateway;
+              lock (__UnitToGatewayMapLock)
+              {
+                gateway = __UnitToGatewayMap[unit];
+              }
 
               if (gateway != null && gateway.IsConnected == false)
               {
