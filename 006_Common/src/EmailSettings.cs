@@ -34,7 +34,7 @@ namespace Common
 
             currentPos = nextPos + 1;
             nextPos = settingsString.IndexOf(';', currentPos);
-            EmailRecipientName = settingsString.Substring(currentPos, nextPos - currentPos);
+            EmailRecipientName = Unescape(settingsString.Substring(currentPos, nextPos - currentPos));
 
             currentPos = nextPos + 1;
             nextPos = settingsString.IndexOf(';', currentPos);
@@ -58,11 +58,11 @@ namespace Common
 
             currentPos = nextPos + 1;
             nextPos = settingsString.IndexOf(';', currentPos);
-            EmailSMTPServer = settingsString.Substring(currentPos, nextPos - currentPos);
+            EmailSMTPServer = Unescape(settingsString.Substring(currentPos, nextPos - currentPos));
 
             currentPos = nextPos + 1;
             nextPos = settingsString.IndexOf(';', currentPos);
-            EmailSender = settingsString.Substring(currentPos, nextPos - currentPos);
+            EmailSender = Unescape(settingsString.Substring(currentPos, nextPos - currentPos));
 
             currentPos = nextPos + 1;
             nextPos = settingsString.IndexOf(';', currentPos);
@@ -70,7 +70,7 @@ namespace Common
 
             currentPos = nextPos + 1;
             nextPos = settingsString.IndexOf(';', currentPos);
-            EmailAuthLogin = settingsString.Substring(currentPos, nextPos - currentPos);
+            EmailAuthLogin = Unescape(settingsString.Substring(currentPos, nextPos - currentPos));
 
             currentPos = nextPos + 1;
             EmailAuthPassword = settingsString.Substring(currentPos);
@@ -112,8 +112,19 @@ namespace Common
                 password = Convert.ToBase64String(byteCryptedData);
             }
 
-            string ret = String.Format("{0};{1};{2};{3};{4};{5};{6};{7};{8};{9};{10};{11}", SettingsId, EmailRecipientName, EmailSendOnStart, EmailSendEveryNMinutes, EmailNMinutesIntervalId, EmailSendOnFinish, EmailUseSMTP, EmailSMTPServer, EmailSender, EmailAuthRequired, EmailAuthLogin, password);
+            string ret = String.Format("{0};{1};{2};{3};{4};{5};{6};{7};{8};{9};{10};{11}", SettingsId, Escape(EmailRecipientName), EmailSendOnStart, EmailSendEveryNMinutes, EmailNMinutesIntervalId, EmailSendOnFinish, EmailUseSMTP, Escape(EmailSMTPServer), Escape(EmailSender), EmailAuthRequired, Escape(EmailAuthLogin), password);
             return ret;
+        }
+
+        // The text fields may hold ';' (several recipients): it is written as %3B, and '%' as %25.
+        private static string Escape(string value)
+        {
+            return value?.Replace("%", "%25").Replace(";", "%3B");
+        }
+
+        private static string Unescape(string value)
+        {
+            return value.Replace("%3B", ";").Replace("%25", "%");
         }
     }
 }

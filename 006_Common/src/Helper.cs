@@ -150,6 +150,7 @@ namespace Common
                     {
                         success = false;
                     }
+                    tc.Close();
                 }
                 else
                 {
@@ -354,7 +355,7 @@ namespace Common
                         using (var csr = entry.OpenReader())
                         {
                             var bs = new byte[csr.Length];
-                            csr.Read(bs, 0, bs.Length);
+                            csr.ReadExactly(bs, 0, bs.Length);
                             sContents = Encoding.ASCII.GetString(bs);
 
                             break;

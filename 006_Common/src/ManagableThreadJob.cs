@@ -136,7 +136,14 @@ namespace Common
             }
             finally
             {
-                __State = ManageableThreadJobState.Stopped;
+                // A finished job holds no pausable section and no pause: a waiting Pause returns, a restart runs.
+                lock (__PauseLock)
+                {
+                    __Paused = false;
+                    __PausableSections = 0;
+                    __State = ManageableThreadJobState.Stopped;
+                    Monitor.PulseAll(__PauseLock);
+                }
                 DoOnFinish();
                 __Completed.Set();
             }

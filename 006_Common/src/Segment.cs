@@ -46,7 +46,7 @@ namespace Common
                 throw new ArgumentOutOfRangeException("Offset", "The view [" + Offset + "; " + Size + "] is outside the parent segment of " + Parent.Size + " bytes");
 
             __Parent = Parent;
-            __Data = IntPtr.Add(Parent.Data, (int)Offset);
+            __Data = Parent.Data + (nint)Offset;
             __Size = (uint)Size;
             __OwnsMemory = false;
         }
@@ -98,12 +98,13 @@ namespace Common
         public unsafe void FillZero(uint Offset, uint Count)
         {
             CheckRange(Offset, Count);
-            new Span<byte>((byte*)__Data + Offset, (int)Count).Clear();
+            NativeMemory.Clear((byte*)__Data + Offset, Count);
         }
 
         public unsafe void FillRandomly()
         {
-            Helper.GetRandom().NextBytes(new Span<byte>((void*)__Data, (int)__Size));
+            for (long offset = 0; offset < __Size; offset += int.MaxValue)
+                Helper.GetRandom().NextBytes(new Span<byte>((byte*)__Data + offset, (int)Math.Min(__Size - offset, int.MaxValue)));
         }
 
         /// <summary>
@@ -115,7 +116,7 @@ namespace Common
                 throw new ArgumentNullException("Source");
             Source.CheckRange(SourceOffset, Count);
             CheckRange(DestinationOffset, Count);
-            HLCopyMemory(IntPtr.Add(__Data, (int)DestinationOffset), IntPtr.Add(Source.Data, (int)SourceOffset), Count);
+            HLCopyMemory(__Data + (nint)DestinationOffset, Source.Data + (nint)SourceOffset, Count);
         }
 
         public void ReadData(ulong StartPos, uint Size, Segment Destination)
@@ -134,7 +135,7 @@ namespace Common
             if (StartPos > __Size)
                 throw new ArgumentOutOfRangeException("StartPos");
             CheckRange((uint)StartPos, Size);
-            Marshal.Copy(IntPtr.Add(__Data, (int)StartPos), Destination, 0, (int)Size);
+            Marshal.Copy(__Data + (nint)StartPos, Destination, 0, (int)Size);
         }
 
         /// <summary>
@@ -148,8 +149,14 @@ namespace Common
             if (CheckSize && Other.Size != __Size)
                 return false;
 
-            int length = (int)Math.Min(__Size, Other.Size);
-            return new ReadOnlySpan<byte>((void*)__Data, length).SequenceEqual(new ReadOnlySpan<byte>((void*)Other.Data, length));
+            long length = Math.Min(__Size, Other.Size);
+            for (long offset = 0; offset < length; offset += int.MaxValue)
+            {
+                int chunk = (int)Math.Min(length - offset, int.MaxValue);
+                if (!new ReadOnlySpan<byte>((byte*)__Data + offset, chunk).SequenceEqual(new ReadOnlySpan<byte>((byte*)Other.Data + offset, chunk)))
+                    return false;
+            }
+            return true;
         }
 
         /// <summary>

@@ -78,6 +78,11 @@ namespace Tests.Common
             try
             {
                 Assert.True(Helper.CheckTCPPortAvaliable(new IPEndPoint(IPAddress.Loopback, port), 2000));
+                using (Socket checker = listener.AcceptSocket())
+                {
+                    checker.ReceiveTimeout = 5000;
+                    Assert.Equal(0, checker.Receive(new byte[1])); // the check closed its connection
+                }
             }
             finally
             {

@@ -25,6 +25,17 @@ namespace Tests.Common
         }
 
         [Fact]
+        public void SegmentOver2GiBIsZeroedAndAddressedPastIt()
+        {
+            var big = new Segment(0x80000000L + 4096);
+            var tail = new Segment(big, 0x80000000L, 16);
+            Marshal.WriteByte(tail.Data, 0, 7);
+            var back = new byte[2];
+            big.ReadData(0x80000000L, 2, back);
+            Assert.Equal(new byte[] { 7, 0 }, back);
+        }
+
+        [Fact]
         public void FillsCopiesComparesAndClonesRanges()
         {
             var source = new Segment(8);

@@ -21,6 +21,10 @@ namespace Tests.Common
             string plain = Sample().GetStringSettings(false);
             Assert.Equal("3;Operator;1;0;2;1;1;smtp.local;unit@local;1;login;p;ss word", plain);
             Assert.Equal("p;ss word", new EmailSettings(plain, false).EmailAuthPassword);
+            var several = new EmailSettings(3, "a@local;b@local", 1, 0, 2, 1, 1, "smtp.local", "unit@local", 1, "lo;gin%3B", "pw");
+            var read = new EmailSettings(several.GetStringSettings(false), false);
+            Assert.Equal(("a@local;b@local", "lo;gin%3B", (short)1, "pw"),
+                (read.EmailRecipientName, read.EmailAuthLogin, read.EmailAuthRequired, read.EmailAuthPassword));
 
             string crypted = Sample().GetStringSettings(true);
             Assert.DoesNotContain("ss word", crypted);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using System.Threading.Tasks;
 using Common;
 using Xunit;
 
@@ -44,6 +45,42 @@ namespace Tests.Common
             {
                 throw new InvalidOperationException("bad context");
             }
+        }
+
+        [ManageableJobPausable]
+        class GatedJob : ManagableThreadJob
+        {
+            public readonly ManualResetEventSlim Entered = new ManualResetEventSlim(false);
+            public readonly ManualResetEventSlim Gate = new ManualResetEventSlim(false);
+
+            protected override void JobProc(object Context)
+            {
+                EnterPausableSection();
+                Entered.Set();
+                Gate.Wait();
+                if ((bool)Context)
+                    throw new InvalidOperationException("failed in its section");
+                LeavePausableSection();
+            }
+        }
+
+        [Fact]
+        public void PauseEndsWithTheJobAndARestartedJobRuns()
+        {
+            var job = new GatedJob { SuppressJobException = true };
+            job.Start(true);
+            Assert.True(job.Entered.Wait(5000));
+            Task pause = Task.Run(() => job.Pause());
+            Assert.True(SpinWait.SpinUntil(() => job.State == ManageableThreadJobState.Paused, 5000));
+            job.Gate.Set();
+            Assert.True(pause.Wait(5000)); // the job failed inside its section
+            job.WaitCompletion();
+
+            job.Entered.Reset();
+            job.Start(false);
+            Assert.True(job.Entered.Wait(5000));
+            job.WaitCompletion();
+            Assert.Equal(JobCompleteonStatus.Complete, job.CompleteonStatus);
         }
 
         [Fact]

@@ -325,7 +325,7 @@ namespace Common
                     }
                     }
                 }
-            }catch(Exception){}
+            }catch(Exception e){ Logger.Log.WriteLine(ROOT_NODE_NAME, Logger.LogSeverity.Error, e.Message + Environment.NewLine + e.StackTrace); }
         } //ReadXml()
     }
 }
