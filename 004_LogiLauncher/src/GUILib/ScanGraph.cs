@@ -71,7 +71,7 @@ namespace GUILib
         {
             if (!__Initialized) {
                 this.__QuickGraphHandle = CreateQuickGraph(this.Width, this.Height, blocksAtOnce);
-                SetNumberGroupSeparator(this.__QuickGraphHandle, System.Threading.Thread.CurrentThread.CurrentCulture.NumberFormat.CurrencyGroupSeparator);
+                SetNumberGroupSeparator(this.__QuickGraphHandle, System.Threading.Thread.CurrentThread.CurrentCulture.NumberFormat.NumberGroupSeparator);
                 this.UpdateDrawingRegion();
                 this.ReinitBitmap();
                 __Initialized = true;

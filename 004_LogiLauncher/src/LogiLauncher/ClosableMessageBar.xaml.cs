@@ -24,7 +24,7 @@ namespace GUILib.Controls
 			{
 				if (this.LinkUrl.Inlines.FirstInline != null)
 				{
-					return this.LinkUrl.Inlines.FirstInline.ToString();
+					return new System.Windows.Documents.TextRange(this.LinkUrl.Inlines.FirstInline.ContentStart, this.LinkUrl.Inlines.FirstInline.ContentEnd).Text;
 				}
 				else
 				{

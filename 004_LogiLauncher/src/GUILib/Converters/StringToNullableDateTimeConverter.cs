@@ -38,7 +38,7 @@ namespace GUILib.Converters
             {
                 return null;
             }
-            return viewDate.Value.ToString("yyyy-MM-dd");
+            return viewDate.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         }
     }
 }
