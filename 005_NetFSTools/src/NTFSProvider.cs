@@ -251,7 +251,10 @@ namespace NetFSTools
                 }
                 catch
                 {
+                    BootSec = new Segment(FSBlk.DiskSpace.ClusterSize);
                     FSBlk.DiskSpace.ReadClusters(FSBlk.PartitionInfo.StartingSector + FSBlk.PartitionInfo.SectorCount, 1, BootSec);
+                    if (BootSec.Size > 512)
+                        BootSec = new Segment(BootSec, 0, 512);
                     BS = new NTFSBootSector(BootSec);
                 }
 

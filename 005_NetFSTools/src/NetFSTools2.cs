@@ -68,7 +68,7 @@ namespace NetFSTools.HFS
         }
         private Segment ReadNode(UInt32 nodeNumber)
         {
-            UInt32 startCluster = nodeNumber * __HeaderRecord.nodeSize / 512;
+            UInt32 startCluster = nodeNumber * __HeaderRecord.nodeSize / __Space.ClusterSize;
             Segment nodeData = new Segment(__HeaderRecord.nodeSize);
             __Space.ReadClusters(startCluster, __HeaderRecord.nodeSize / __Space.ClusterSize, nodeData);
             return nodeData;
@@ -123,14 +123,8 @@ namespace NetFSTools.HFS
 
                 if (isFileIDFound) yield break;
 
-                if (nodeDesc.fLink != 0) //we have to look in next index node
-                {
-                    foreach (KeyValuePair<UInt32, ExtentObject> pair in GetAdditionalDataStream<ExtentKey, ExtentObject>(nodeDesc.fLink, fileID)) yield return pair;
-                } //if
-                else
-                {
-                    foreach (KeyValuePair<UInt32, ExtentObject> pair in GetAdditionalDataStream<ExtentKey, ExtentObject>(currentNode, fileID)) yield return pair;
-                } //else
+                //every key of this node goes before fileID: the stream starts in its last child (the leaves link on)
+                foreach (KeyValuePair<UInt32, ExtentObject> pair in GetAdditionalDataStream<ExtentKey, ExtentObject>(currentNode, fileID)) yield return pair;
             } //if
             #endregion
             #region LeafNode
@@ -162,10 +156,10 @@ namespace NetFSTools.HFS
         {
             UInt32 originalFileID = Convert.ToUInt32(originalKey.GetType().GetField("fileID").GetValue(originalKey));
             byte forkType = Convert.ToByte(originalKey.GetType().GetField("forkType").GetValue(originalKey));
-            if (forkType != 0) return -1; //not a data fork
-            else if (originalFileID < fileID) return -1;
-            else if (originalFileID == fileID) return 0;
-            else return 1;
+            if (originalFileID < fileID) return -1;
+            else if (originalFileID > fileID) return 1;
+            else if (forkType != 0) return 1; //the resource fork follows the data fork of the same file
+            else return 0;
         }
     } //class
 }

@@ -43,7 +43,7 @@ namespace NetFSTools.FAT
             UInt32 currentCluster = __StartCluster;
             UInt32 lastAccessedCluster = UInt32.MaxValue;
 
-            Segment clusterData = new Segment(512);
+            Segment clusterData = new Segment(2 * __FS.SystemData.BytesPerSector); // a FAT12 entry may end in the next sector
             while (!IsLastCluster(currentCluster) && !__Chain.Contains(currentCluster))
             {
                 if (abortHelper.IsAborted)
@@ -69,7 +69,7 @@ namespace NetFSTools.FAT
 
                 if (lastAccessedCluster != sectorIndex) 
                 {
-                    devSpace.ReadClusters(FATStartCluster + sectorIndex, 1, clusterData);
+                    devSpace.ReadClusters(FATStartCluster + sectorIndex, 2, clusterData);
                     lastAccessedCluster = sectorIndex;
                 } //if
                 
@@ -80,6 +80,11 @@ namespace NetFSTools.FAT
                 else if (__FS.SystemData.FATEntrySize == 16)
                 {
                     currentCluster = (UInt16)Marshal.ReadInt16(clusterData.Data, (Int32)byteIndex);
+                } //if
+                else if (__FS.SystemData.FATEntrySize == 12) //odd clusters take the high 12 bits of their two bytes
+                {
+                    currentCluster = (UInt16)Marshal.ReadInt16(clusterData.Data, (Int32)byteIndex);
+                    currentCluster = (bitIndex % 8 == 0) ? currentCluster & 0xFFF : currentCluster >> 4;
                 } //if
 
             } //while

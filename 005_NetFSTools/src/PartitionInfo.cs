@@ -144,7 +144,7 @@ namespace NetFSTools
         {
             get
             {
-                return Math.Max(0u, this.__StartingSector + this.__SectorCount - 1);
+                return (uint)Math.Max(0L, (long)this.__StartingSector + this.__SectorCount - 1);
             }
 
         }

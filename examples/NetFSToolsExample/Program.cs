@@ -19,7 +19,7 @@ namespace NetFSToolsExample
 
         public static int Main(string[] args)
         {
-            if (args.Length < 1 || args.Length > 2)
+            if (args.Length < 1 || args.Length > 2 || (args[0] == "--partitions" && args.Length != 2))
             {
                 Console.Error.WriteLine("Usage: NetFSToolsExample IMAGE [DIRECTORY] | NetFSToolsExample --partitions DISK-IMAGE");
                 return 2;

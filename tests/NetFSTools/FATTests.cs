@@ -153,6 +153,19 @@ namespace Tests.NetFSTools
                 Assert.Equal("SECOND.TXT", root[1].FileName);
                 Assert.Equal(File.ReadAllBytes(__Images.PathOf("src/second.txt")), DiskImages.ReadAll(fs.FileForDescriptor(root[1].Descriptor).EnumDataStreams(fs.Space).Single()));
             }
+
+            // A live short name whose first byte is 0xE5 is stored with 0x05.
+            byte[] bytes = File.ReadAllBytes(image);
+            bytes[bytes.AsSpan().IndexOf("SECOND  TXT"u8)] = 0x05;
+            File.WriteAllBytes(image, bytes);
+            using (var space = new OSFileSpace(image, OSFileOpenMode.ReadOnly, 512))
+            {
+                var fs = new FATFileSystem(space);
+                var second = (FATFileNameInfo)fs.EnumDirContents(fs.RootDirectory).ToList()[1];
+                Assert.False(second.IsDeleted);
+                Assert.EndsWith("ECOND.TXT", second.FileName);
+                Assert.DoesNotContain("?", second.FileName);
+            }
         }
 
         [Fact]

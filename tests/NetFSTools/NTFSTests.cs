@@ -56,10 +56,13 @@ namespace Tests.NetFSTools
                 NTFSFileNameAttr small = root.Single(e => e.FileName == "small.txt");
                 Assert.InRange(small.ModifyTime, DateTime.Now.AddDays(-1), DateTime.Now.AddDays(1));
                 Assert.False(small.IsDirectory);
+                Assert.Equal(0x20u, (uint)small.FileAttrFlags & 0x20u); // archive, as stored on disk
 
+                fs.Cached = true;
                 var streams = FSHelpers.FileForPath("/SMALL.TXT", fs).EnumDataStreams(fs.Space).ToList();
                 Assert.Equal(File.ReadAllBytes(__Images.PathOf("src/small")), DiskImages.ReadAll(streams[0]));
                 Assert.Equal(File.ReadAllBytes(__Images.PathOf("src/extra")), DiskImages.ReadAll(streams[1]));
+                Assert.NotEqual(0UL, fs.CacheHits + fs.CacheMiss);
 
                 IFSFile frag = FSHelpers.FileForPath("/frag.bin", fs);
                 Assert.Equal(File.ReadAllBytes(__Images.PathOf("src/frag")), DiskImages.ReadAll(frag.EnumDataStreams(fs.Space).Single()));
@@ -100,6 +103,24 @@ namespace Tests.NetFSTools
                 System.Runtime.InteropServices.Marshal.WriteInt16(raw.Data, 510, 0x1234);
                 Assert.Throws<NTFSException>(() => new NTFSFileEntry(raw, 512, true, 5));
             }
+        }
+
+        [Fact]
+        public void RunListWithALongSparseRunIsDecoded()
+        {
+            // $DATA, non-resident: 16 clusters at 0x20, 128 sparse clusters, 4 clusters 16 further on.
+            var bytes = new byte[0x50];
+            BitConverter.GetBytes(0x80u).CopyTo(bytes, 0);
+            BitConverter.GetBytes(0x50u).CopyTo(bytes, 4);
+            bytes[8] = 1;
+            BitConverter.GetBytes((ushort)0x40).CopyTo(bytes, 10);
+            BitConverter.GetBytes((ushort)0x40).CopyTo(bytes, 32);
+            new byte[] { 0x11, 0x10, 0x20, 0x01, 0x80, 0x11, 0x04, 0x10, 0x00 }.CopyTo(bytes, 0x40);
+            var attribute = new Segment(bytes.Length);
+            Helper.CopyBytesToSegment(bytes, attribute);
+
+            ExtentList runs = new NTFSNonResidentTransport(attribute, 0).Extents;
+            Assert.Equal(new[] { 0x20UL, ulong.MaxValue - 1, 0x30UL }, Enumerable.Range(0, runs.Count).Select(i => runs[i].Tag));
         }
 
         [Fact]

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
 using Common;
 using NetFSTools;
 using Xunit;
@@ -94,6 +96,31 @@ namespace Tests.NetFSTools
                 var loaded = new FSScannerContext(saved, disk);
                 Assert.Equal(2, loaded.Partitions.EnumItems().Count());
                 Assert.Equal(255, loaded.Validate());
+
+                var notAScan = new MemoryStream();
+                new BinaryFormatter().Serialize(notAScan, new System.Collections.ArrayList { "x" });
+                notAScan.Position = 0;
+                Assert.Throws<SerializationException>(() => new FSScannerContext(notAScan, disk));
+            }
+        }
+
+        [Fact]
+        public void ValidationReadsSignaturesPast4GiB()
+        {
+            const uint SECTOR = (1u << 23) + 16; // 8 KiB past 4 GiB
+            string disk = __Images.PathOf("big.img");
+            using (var file = new FileStream(disk, FileMode.Create))
+            {
+                file.SetLength((SECTOR + 2048) * 512L);
+                file.Position = SECTOR * 512L;
+                file.Write(new byte[] { (byte)'M', (byte)'Z' });
+            }
+            using (var space = new OSFileSpace(disk, OSFileOpenMode.ReadOnly, 512))
+            {
+                var context = new FSScannerContext(space, 512);
+                context.AddStructureValidator(new EXEValidator());
+                context.AddFileSignatureSector(0, SECTOR);
+                Assert.Equal(255, context.Validate());
             }
         }
 
@@ -110,7 +137,10 @@ namespace Tests.NetFSTools
             {
                 FSScannerContext context = Scan(space, new global::NetFSTools.Ext.ExtBootSectorValidator());
                 Assert.Contains(FAT_START + 2, context.EnumStructures(EStructureClass.Ext).Select(s => s.Sector));
-                context.Save(new MemoryStream());
+                var saved = new MemoryStream();
+                context.Save(saved);
+                saved.Position = 0;
+                Assert.Contains(FAT_START + 2, new FSScannerContext(saved, space).EnumStructures(EStructureClass.Ext).Select(s => s.Sector));
             }
         }
 

@@ -30,6 +30,12 @@ namespace Tests.NetFSTools
                     sliced.ReadClusters(7, 3, clusters);
                     Assert.Equal(whole.Skip(7 * 512).Take(3 * 512), Helper.CopyBytesFromSegment(clusters));
                 }
+                using (var sliced = new OSSlicedFileSpace(name, 4096, whole.Length, 2048))
+                {
+                    var clusters = new Segment(2 * 2048);
+                    sliced.ReadClusters(1, 2, clusters);
+                    Assert.Equal(whole.Skip(2048).Take(2 * 2048), Helper.CopyBytesFromSegment(clusters));
+                }
             }
         }
 

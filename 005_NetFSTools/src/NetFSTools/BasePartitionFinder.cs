@@ -136,7 +136,7 @@ namespace NetFSTools
 								byte pT = mbr.entries[PartIndex].partition_type;
 								ulong StartSector = mbr.entries[PartIndex].starting_sector, nSectors = mbr.entries[PartIndex].sectors_count;
 								//the partition has to be at least 8K large and lie inside the space
-								if (nSectors < 16 || StartSector + nSectors > SectorsPresent)
+								if (nSectors < 16 || S.Sector + StartSector + nSectors > SectorsPresent)
 									continue;
 								//do not process extended and unknown partition types
 								if (pT == 0x0F || pT == 0x05 || pT == 0x00)

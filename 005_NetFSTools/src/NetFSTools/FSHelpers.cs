@@ -71,13 +71,13 @@ namespace NetFSTools
 				}
 			}
 
-			return null;
+			return RootDir; // the root, or the directory that a path ending with a separator names
 		}
 
 		public static bool IsFile(string Path, IFileSystem FileSystem)
 		{
 			IFSFile FileObject = FSObjectForPath(Path, FileSystem);
-			return !(FileObject as IFSDirectory is IFSDirectory);
+			return FileObject != null && !(FileObject as IFSDirectory is IFSDirectory);
 		}
 
 		public static bool IsDirectory(string Path, IFileSystem FileSystem)

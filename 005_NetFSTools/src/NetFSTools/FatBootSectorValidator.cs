@@ -77,6 +77,11 @@ namespace NetFSTools
 
 
 
+            if (sectors < reservedSectors + (numberOfFats * fatSize) + rootDirSectors)
+            {
+                return EStructureValidationStatus.Invalid;
+            }
+
             UInt32 dataSectors = sectors - (reservedSectors + (numberOfFats * fatSize) + rootDirSectors);
 
             FATClusters = dataSectors / cluster;

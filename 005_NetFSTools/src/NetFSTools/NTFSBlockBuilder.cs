@@ -59,6 +59,8 @@ namespace NetFSTools
         #region private fields
         private Dictionary<FSDirectoryItem, UInt64> __MFTRefsByDirItem = new Dictionary<FSDirectoryItem, UInt64>();
         private Dictionary<UInt64, FSDirectoryItem> __DirItemsByMFTRefs = new Dictionary<UInt64, FSDirectoryItem>();
+        // Directories whose parents are being added: a parent among them closes a cycle of damaged references.
+        private HashSet<FSDirectoryItem> __ItemsBeingAdded = new HashSet<FSDirectoryItem>();
         private Dictionary<FSFileItem, UInt32> __FileItems = new Dictionary<FSFileItem, UInt32>();
         private Dictionary<UniqueFileItem, FSFileItem> __UnknownSizedFiles = new Dictionary<UniqueFileItem, FSFileItem>();
         private UniqueFileItem __TmpUniqueFileItem = new UniqueFileItem(null);
@@ -318,6 +320,7 @@ namespace NetFSTools
             }
 
 
+            __ItemsBeingAdded.Add(Item);
             FSDirectoryItem parent = FSBlock.DirectoryItemByFSDependedTag(Item.FSDependedParentTag);
 
             if (parent != null)
@@ -336,7 +339,7 @@ namespace NetFSTools
                 {
                     FSDirectoryItem newOne;
 
-                    if (__DirItemsByMFTRefs.TryGetValue(tag, out newOne))
+                    if (__DirItemsByMFTRefs.TryGetValue(tag, out newOne) && !__ItemsBeingAdded.Contains(newOne))
                     {
                         __RecursiveAddWithParents(FSBlock, newOne);
                         FSBlock.AddItem(Item, newOne);
@@ -347,6 +350,7 @@ namespace NetFSTools
                     }
                 }
             }
+            __ItemsBeingAdded.Remove(Item);
         }
 
         private void __ProcessIndexEntries(IEnumerable<NTFSIndexEntry> Entries)

@@ -260,7 +260,7 @@ namespace NetFSTools
             public ExtendedFileInfo finderInfo;
             public ushort clumpSize;
             public HFSExtentRecord dataFork;
-            public HFSExtentDescriptor firstResourceFork;
+            public HFSExtentRecord resourceFork;
         }
         [StructLayout(LayoutKind.Sequential)]
         public struct HFSCatalogFolder
@@ -282,6 +282,7 @@ namespace NetFSTools
             public byte keyLength;
             public byte reserved;
             public uint parentID;
+            [MarshalAs(UnmanagedType.LPUTF8Str)]
             public string nodeName;
         }
         [StructLayout(LayoutKind.Sequential)]

@@ -34,7 +34,7 @@ namespace NetFSTools.FAT
 
 			FATSystemData data = __FS.SystemData;
 			uint bytesPerSector = data.BytesPerSector;
-			Segment fatSector = new Segment(bytesPerSector);
+			Segment fatSector = new Segment(2 * bytesPerSector); // a FAT12 entry may end in the next sector
 			ulong loadedSector = ulong.MaxValue;
 
 			Destination.FillZero(0, Size);
@@ -44,13 +44,15 @@ namespace NetFSTools.FAT
 				ulong sector = entryOffset / bytesPerSector;
 				if (sector != loadedSector)
 				{
-					__FS.Space.ReadClusters(data.ReservedSectorsCount + sector, 1, fatSector);
+					__FS.Space.ReadClusters(data.ReservedSectorsCount + sector, 2, fatSector);
 					loadedSector = sector;
 				}
 				int inSector = (int)(entryOffset % bytesPerSector);
 				uint entry = data.FATEntrySize == 32
 					? (uint)Marshal.ReadInt32(fatSector.Data, inSector) & 0x0FFFFFFF
 					: (ushort)Marshal.ReadInt16(fatSector.Data, inSector);
+				if (data.FATEntrySize == 12)
+					entry = (bit % 2 == 0) ? entry & 0xFFF : entry >> 4; // odd clusters take the high 12 bits
 				if (entry != 0)
 				{
 					int index = (int)(bit / 8 - StartPos);

@@ -61,6 +61,12 @@ namespace NetFSTools
                 if (value && !(__CachedSpace is CachedSpace))
                 {
                     __CachedSpace = new CachedSpace(__DiskSpace, 7, 128);
+                    // The volume's spaces, MFT, directories and bitmap read through the cache from now on.
+                    __Space = new ClusterMultiplier(__CachedSpace, __BootSector.SectorsPerCluster);
+                    __MFT = new NTFSMFT(__Space, __BootSector.MFTRecordSize, __BootSector.MFTlcn, __BootSector.MFTMirrLcn, __DiskSpace.ClusterSize, false);
+                    __Root.Initialize(__MFT.ReadMFTEntry(5), __Space, __MFT);
+                    __SystemDirectory.Initialize(__MFT.ReadMFTEntry(5), __Space, __MFT);
+                    this.__Bitmap = new NTFSBitmap(this);
                 }
             }
         }

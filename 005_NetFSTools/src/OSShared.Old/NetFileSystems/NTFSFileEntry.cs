@@ -42,7 +42,7 @@ namespace NetFSTools
                 if (type == ATTR_TYPES.AT_END)
                     break;
                 uint length = (uint)Marshal.ReadInt32(__Segment.Data, (int)offset + 4);
-                if (length == 0 || offset + length > used)
+                if (length == 0 || length > used - offset)
                     throw new NTFSException("Invalid attribute length in MFT record " + __MFTRef);
                 bool resident = Marshal.ReadByte(__Segment.Data, (int)offset + 8) == 0;
                 __Attributes.Add(resident ? (NTFSTransport)new NTFSResidentTransport(__Segment, offset) : new NTFSNonResidentTransport(__Segment, offset));

@@ -53,7 +53,7 @@ namespace NetFSTools.exFAT
 		{
 			get
 			{
-				return __TotalClusters / 8;
+				return (__TotalClusters + 7) / 8;
 			}
 		}
 	}

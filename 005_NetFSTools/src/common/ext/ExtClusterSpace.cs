@@ -67,9 +67,14 @@ namespace NetFSTools.Ext
 				 MapNothing();
 				 return;
 			 }
+			 if (__Inode.IsUsingExtents)
+			 {
+				 ReadExtent(__Inode.InodeDataSegment); // ext4 keeps a long target's block in an extent
+				 return;
+			 }
 
 			 UInt32 physicalCluster = __Inode.InodeFields.i_block[0];
-   			 __ExtentList.AddMapping(0, physicalCluster, 1);
+   			 __ExtentList.AddMapping(0, physicalCluster - __FileSystem.ReadBlockOffset, 1);
 		}
 
 		private List<UInt32> GetIndirectBlockValues(UInt32 blockNo)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 
 using System.IO;
@@ -90,7 +91,7 @@ namespace NetFSTools
         {
             __Space = Space;
 
-            var formatter = new BinaryFormatter();
+            var formatter = new BinaryFormatter { Binder = new ScanStateBinder() };
             var deserialized = (ScannerContextData)formatter.Deserialize(LoadFrom);
 
             __SectorSize = deserialized.SectorSize;
@@ -366,7 +367,7 @@ namespace NetFSTools
                 {
                     try
                     {
-                        __Space.ReadData(Sector * __SectorSize, __SectorSize, v);
+                        __Space.ReadData((ulong)Sector * __SectorSize, __SectorSize, v);
                         if (Validator.Validate(v, this, ref tag) != EStructureValidationStatus.Invalid)
                         {
                             if (r < 255)
@@ -417,6 +418,51 @@ namespace NetFSTools
                 return (0);
 
             return ((byte)((((int)r * 0xFF) / ScannedCount)));
+        }
+
+        /// <summary>
+        /// Lets a saved scan state build only its own types: those of this library, the primitives and strings,
+        /// arrays of them, and the generic collections (with their comparers) over them.
+        /// </summary>
+        private sealed class ScanStateBinder : SerializationBinder
+        {
+            private static readonly HashSet<string> __Collections = new HashSet<string>
+            {
+                "System.Collections.Generic.Dictionary`2", "System.Collections.Generic.List`1",
+                "System.Collections.Generic.KeyValuePair`2", "System.Collections.Generic.GenericEqualityComparer`1",
+                "System.Collections.Generic.EnumEqualityComparer`1", "System.Collections.Generic.ObjectEqualityComparer`1"
+            };
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(typeName + ", " + assemblyName, false);
+                if (type == null || !IsScanStateType(type))
+                {
+                    throw new SerializationException("A scan state does not hold " + typeName);
+                }
+                return type;
+            }
+
+            private static bool IsScanStateType(Type type)
+            {
+                if (type.IsArray)
+                {
+                    return IsScanStateType(type.GetElementType());
+                }
+                if (type.IsGenericType)
+                {
+                    foreach (Type argument in type.GetGenericArguments())
+                    {
+                        if (!IsScanStateType(argument))
+                        {
+                            return false;
+                        }
+                    }
+                    type = type.GetGenericTypeDefinition();
+                }
+                return type.IsPrimitive || type == typeof(string) || type.Assembly == typeof(FSScannerContext).Assembly ||
+                       __Collections.Contains(type.FullName);
+            }
         }
     }
 }

@@ -198,7 +198,7 @@ namespace NetFSTools
         throw new Exception("FILE_NAME_ATTR invalid file name type");
       }
 
-      if (__Offset + 66 + this.FileNameLength > ASegment.Size)
+      if (__Offset + 66 + 2 * this.FileNameLength > ASegment.Size)
       {
         throw new Exception("FILE_NAME_ATTR invalid file name length");
       }
@@ -284,7 +284,7 @@ namespace NetFSTools
         uint b2 = (v >> 16) & 0xFF;
         uint b3 = (v >> 24) & 0xFF;
 
-        v = (b0 << 24) | (b1 << 16) | (b2 << 8) | (b3 << 0);
+        v = (b3 << 24) | (b2 << 16) | (b1 << 8) | (b0 << 0); // little-endian on disk
         return (FILE_ATTR_FLAGS)v;
       }
     }
@@ -903,7 +903,7 @@ namespace NetFSTools
         start += (int)LenCount;
 
         LLen = 0;
-        if (Marshal.ReadByte(DataPtr, start + (int)OffsetCount - 1) >= 128)
+        if (OffsetCount > 0 && Marshal.ReadByte(DataPtr, start + (int)OffsetCount - 1) >= 128)
         {
           LLen = -1;
         }

@@ -145,6 +145,10 @@ namespace NetFSTools.exFAT
         if (value && !(__Space is CachedSpace))
         {
           __Space = new CachedSpace(__Space, 7, 128);
+          // Data, directories and the bitmap read through the cache from now on.
+          __DataSpace = new ClusterMultiplier(new BoundedClusterSpace(__Space, __BootSector.firstClusterSector, __Space.ClusterCount - __BootSector.firstClusterSector), (uint)(1 << __BootSector.sectorsPerCluster));
+          __RootDirectory = new exFATRootDirectory(__DataSpace, __FATTable, __BootSector.rootDirectoryCluster);
+          __Bitmap = new exFATBitmap(__RootDirectory.BitmapSpace, __BootSector.clusterCount);
         }
       }
     }

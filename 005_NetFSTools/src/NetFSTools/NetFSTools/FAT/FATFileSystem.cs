@@ -78,6 +78,7 @@ namespace NetFSTools.FAT
                 if (value && !(__Space is CachedSpace))
                 {
                     __Space = new CachedSpace(__Space, 7, 128);
+                    __DataSpace = new ClusterMultiplier(new BoundedClusterSpace(__Space, __SystemData.StartDataSector, __Space.ClusterCount - __SystemData.StartDataSector), __SystemData.SectorsPerCluster);
                 }
             }
         }

@@ -69,8 +69,8 @@ namespace NetFSTools.FAT
                 return;
             }
 
-            if ((Marshal.ReadByte(segment.Data, (int) segmentOffset - 32) == 0xE5
-                || Marshal.ReadByte(segment.Data, (int) segmentOffset - 32) == 0x05) && dirInfoClusterNumber != UInt32.MaxValue)
+            // A live name starting with 0xE5 is stored with 0x05.
+            if (Marshal.ReadByte(segment.Data, (int) segmentOffset - 32) == 0xE5 && dirInfoClusterNumber != UInt32.MaxValue)
             {
                 __IsDeleted = true;
             }
@@ -187,8 +187,8 @@ namespace NetFSTools.FAT
                     day,
                     GetDataFromBits(__DirectoryEntry.DIR_CrtTime, 11, 5),
                     GetDataFromBits(__DirectoryEntry.DIR_CrtTime, 5, 6),
-                    GetDataFromBits(__DirectoryEntry.DIR_CrtTime, 0, 5)*2,
-                    __DirectoryEntry.DIR_CrtTimeTenth);
+                    GetDataFromBits(__DirectoryEntry.DIR_CrtTime, 0, 5)*2 + __DirectoryEntry.DIR_CrtTimeTenth / 100,
+                    __DirectoryEntry.DIR_CrtTimeTenth % 100 * 10); // the tenths field counts 10 ms units
             }
             catch
             {
@@ -213,8 +213,7 @@ namespace NetFSTools.FAT
                     day,
                     GetDataFromBits(__DirectoryEntry.DIR_WrtTime, 11, 5),
                     GetDataFromBits(__DirectoryEntry.DIR_WrtTime, 5, 6),
-                    GetDataFromBits(__DirectoryEntry.DIR_WrtTime, 0, 5)*2,
-                    __DirectoryEntry.DIR_CrtTimeTenth);
+                    GetDataFromBits(__DirectoryEntry.DIR_WrtTime, 0, 5)*2); // write times have no tenths
             }
             catch
             {

@@ -144,7 +144,7 @@ namespace NetFSTools
 		private void MakePath(String FileName)
 		{
 			String[] Folders = FileName.Split(new char[] { '/', '\\' });
-			String current = Folders[0] == "" ? System.IO.Path.DirectorySeparatorChar.ToString() : Folders[0];
+			String current = Folders[0] == "" ? System.IO.Path.DirectorySeparatorChar.ToString() : Folders[0] + System.IO.Path.DirectorySeparatorChar;
 			if (!System.IO.Directory.Exists(current)) System.IO.Directory.CreateDirectory(current);
 			for (int i = 1; i < Folders.Length; i++)
 			{
@@ -209,7 +209,8 @@ namespace NetFSTools
 							}
 						}
 					}
-					Config.ActionOnRecoverySuccess(Item, RecoverTargetName);
+					if (RestCount == 0) // not when the job was stopped during the copy
+						Config.ActionOnRecoverySuccess(Item, RecoverTargetName);
 				}
 				catch (Exception E)
 				{

@@ -99,7 +99,7 @@ namespace NetFSTools.Ext
         {
             get
             {
-                return (__InodeFields.i_mode & ExtDefines.EXT2_S_IFCHR) == ExtDefines.EXT2_S_IFCHR;
+                return (__InodeFields.i_mode & 0xF000) == ExtDefines.EXT2_S_IFCHR; // the whole type field
             }
         }
 
@@ -110,7 +110,7 @@ namespace NetFSTools.Ext
         {
             get
             {
-                return (__InodeFields.i_mode & ExtDefines.EXT2_S_IFREG) == ExtDefines.EXT2_S_IFREG;
+                return (__InodeFields.i_mode & 0xF000) == ExtDefines.EXT2_S_IFREG; // the whole type field
             }
         }
 

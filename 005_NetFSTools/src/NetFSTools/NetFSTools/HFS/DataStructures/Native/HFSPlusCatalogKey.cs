@@ -7,6 +7,7 @@ namespace NetFSTools.HFS.DataStructures.Native
     {
         public ushort keyLength;
         public uint parentID;
+        [MarshalAs(UnmanagedType.LPUTF8Str)]
         public string nodeName;
     }
 }

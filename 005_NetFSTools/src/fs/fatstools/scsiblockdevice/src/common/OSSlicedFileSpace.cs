@@ -131,8 +131,8 @@ namespace NetFSTools
             long currentSliceMaxSector = (currentSliceId * __FileSliceSize) + __FileSliceSize - 1;
 
             int sliceId = currentSliceId;
-            long sectorNo = ((long)StartCluster * 512);
-            long sectorCount = ClusterCount * 512;
+            long sectorNo = ((long)StartCluster * __DefaultClusterSize);
+            long sectorCount = ClusterCount * __DefaultClusterSize;
 
             bool isend = false;
             while ((isend == false) || (sectorCount > 0))

@@ -179,6 +179,7 @@ namespace NetFSTools.HFS
 				{
 					var cachedSpace = new CachedSpace(__Space, 7, 128);
 					__Space = cachedSpace;
+					__DataSpace = new ClusterMultiplier(new BoundedClusterSpace(__Space, __VolumeHeader.FirstAllocationBlock, __Space.ClusterCount - __VolumeHeader.FirstAllocationBlock), __VolumeHeader.BlockSize / 512);
 				}
 			}
 		}
