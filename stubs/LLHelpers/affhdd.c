@@ -193,7 +193,7 @@ LLH_EXPORT int AffDetectDevice(void *handle, uint16_t base, uint16_t alt, uint8_
 
 /* Writes the registers the mask names (device control first, the command last), moves the data and reports the
    command's result as an ATAResult. */
-LLH_EXPORT int AffProcessATACommand(void *handle, uint16_t base, uint16_t alt, const uint8_t *registers, uint16_t mask,
+LLH_EXPORT int AffProcessATACommand(void *handle, uint16_t base, uint16_t alt, uint8_t *registers, uint16_t mask,
                                     uint32_t direction, uint32_t timeout, uint32_t flags, uint32_t size, uint8_t *data,
                                     uint32_t *transferred)
 {
@@ -221,7 +221,10 @@ LLH_EXPORT int AffProcessATACommand(void *handle, uint16_t base, uint16_t alt, c
         *transferred = (uint32_t)llh_ata_data_in(d, data, size);
     else if (direction == 1)
         *transferred = (uint32_t)llh_ata_data_out(d, data, size);
-    if (llh_ata_read_register(d, 7) & ATA_ERR)
+    for (int reg = 1; reg < 8; reg++) /* the driver hands back the registers as the device left them */
+        registers[reg] = llh_ata_read_register(d, reg);
+    registers[8] = registers[7];
+    if (registers[7] & ATA_ERR)
         return ataERR;
     return direction < 2 && *transferred != size ? ataDRQTimeout : ataOk;
 }

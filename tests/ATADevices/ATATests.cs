@@ -163,6 +163,7 @@ namespace Tests.ATADevices
             Assert.Equal(new List<double> { 1, 2, 5 }, MeasureSamples.DownSampleMin(curve, 3));
             Assert.Equal(new List<double> { 2, 5, 6 }, MeasureSamples.DownSampleMidl(curve, 3));
             Assert.Null(MeasureSamples.DownSample(curve, 0));
+            Assert.Equal(new List<double> { 1, 2 }, MeasureSamples.DownSample(new List<double> { 1, 2 }, 3)); // fewer samples than points
         }
 
         [Fact]
@@ -178,6 +179,16 @@ namespace Tests.ATADevices
             Assert.False(DSEthernetModule.ServerHasOlderVersion("2.7.0"));
             Assert.True(DSEthernetModule.ServerHasOlderVersion("2.6", "2.6.1"));
             Assert.False(DSEthernetModule.ServerHasOlderVersion("2.6.9", "2.6.9"));
+            Assert.True(DSEthernetModule.ServerHasOlderVersion("2.6.10", "2.7.0"));
+            Assert.False(DSEthernetModule.ServerHasOlderVersion("2.6.10", "2.6.9"));
+        }
+
+        [Fact]
+        public void BlocksOfSectorsAreEqualOnlyForTheSameRange()
+        {
+            Assert.Equal(new BlockOfSectors(1, 0).GetHashCode(), new BlockOfSectors(0, 31).GetHashCode());
+            Assert.NotEqual(new BlockOfSectors(1, 0), new BlockOfSectors(0, 31));
+            Assert.Equal(new BlockOfSectors(1, 0), new BlockOfSectors(1, 0));
         }
     }
 }

@@ -87,6 +87,13 @@ namespace Tests.ATADevices
             ulong native;
             Assert.Equal(ATAResult.ataOk, ATASpecification.ReadNativeMaxAddressExt(__Disk, out native));
             Assert.Equal(262143UL, native);
+            // The driver hands back the registers as the device left them.
+            var regs = new ATARegisters();
+            regs[IDERegister.ir6] = 0xE0;
+            regs[IDERegister.ir7] = 0xF8; // READ NATIVE MAX ADDRESS
+            uint transferred = 0;
+            Assert.Equal(ATAResult.ataOk, __Channel.ProcessATACommand(regs, null, DataDirection.ddNone, TIMEOUT, 0, ref transferred));
+            Assert.Equal(new byte[] { 0xFF, 0xFF, 0x03 }, new[] { regs[IDERegister.ir3], regs[IDERegister.ir4], regs[IDERegister.ir5] });
             Assert.Equal(ATAResult.ataOk, ATASpecification.SetMaxAddress(__Disk, 200000, true));
             __Disk.ReIdentify();
             Assert.Equal(200001UL, __Disk.SectorCount);

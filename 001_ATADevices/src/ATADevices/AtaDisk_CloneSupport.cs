@@ -28,7 +28,7 @@ namespace ATADevices
 			if (!(obj is BlockOfSectors))
 				return false;
 
-            return ((int)GetHashCode()) == obj.GetHashCode();
+            return LBA == ((BlockOfSectors)obj).LBA && LBCount == ((BlockOfSectors)obj).LBCount;
         }
     }
 

@@ -140,7 +140,10 @@ namespace ATADevices
                 }
 
                 if (Driv.Briges.Count != 1)
+                {
+                    Driv.Dispose();
                     continue;
+                }
                 DRMateController DRMC = new DRMateController(Driv);
                 DRMC.Channels.Add(new DRMateChannel(DRMC, 0, PortCommutation.SATA));
                 DRMC.Channels.Add(new DRMateChannel(DRMC, 0, PortCommutation.IDE));
@@ -170,7 +173,10 @@ namespace ATADevices
                 }
 
                 if (Driv.Briges.Count != 1)
+                {
+                    Driv.Dispose();
                     continue;
+                }
                 DRMateController DRMC = new DRMateController(Driv);
                 DRMC.Channels.Add(new DRMateChannel(DRMC, 0, PortCommutation.SATA));
                 DRMC.Channels.Add(new DRMateChannel(DRMC, 0, PortCommutation.IDE));

@@ -98,8 +98,10 @@ namespace ATADevices
         USB_INTERFACE_DESCRIPTOR id = (USB_INTERFACE_DESCRIPTOR)Marshal.PtrToStructure(p, typeof(USB_INTERFACE_DESCRIPTOR));
         if (id.bLength == 0)
           break;
-        __DeviceInformation.AddInterfaceInformation(id);
         offset += id.bLength;
+        if (id.bDescriptorType != 4) // an association or class-specific descriptor, not an interface
+          continue;
+        __DeviceInformation.AddInterfaceInformation(id);
 
         for (int j = 0; j < id.bNumEndpoints; j++)
         {
@@ -110,6 +112,11 @@ namespace ATADevices
           if (ed.bLength == 0)
             break;
           offset += ed.bLength;
+          if (ed.bDescriptorType != 5) // a class-specific descriptor between the interface and its endpoints
+          {
+            j--;
+            continue;
+          }
           __DeviceInformation.AddEndpointInformation(id.bInterfaceNumber, ed);
         }
       }
@@ -132,7 +139,8 @@ namespace ATADevices
 
     public void ResetPort()
     {
-      USBResetPort(__HDevice);
+      if (!USBResetPort(__HDevice))
+        throw new USBDeviceException("ResetPort failed", Marshal.GetLastWin32Error());
     }
 
     public UInt16 GetInterfaceStatus(byte InterfaceNumber)

@@ -101,6 +101,7 @@ namespace ATADevices
         public static List<double> DownSample(List<double> curr, int rate)
         {
             if (rate < 1) return null;
+            if (rate > curr.Count) rate = curr.Count; // fewer samples than points: each sample is a block of its own
             List<double> result = new List<double>();
             int blocksize = curr.Count / rate;
             for (int line = 0; line < rate; ++line)
@@ -119,6 +120,7 @@ namespace ATADevices
         public static List<float> DownSample(List<float> curr, int rate)
         {
             if (rate < 1) return null;
+            if (rate > curr.Count) rate = curr.Count; // fewer samples than points: each sample is a block of its own
             List<float> result = new List<float>();
             int blocksize = curr.Count / rate;
             for (int line = 0; line < rate; ++line)
@@ -137,6 +139,7 @@ namespace ATADevices
         public static List<double> DownSampleMax(List<double> curr, int rate)
         {
             if (rate < 1) return null;
+            if (rate > curr.Count) rate = curr.Count; // fewer samples than points: each sample is a block of its own
             List<double> result = new List<double>();
             int blocksize = curr.Count / rate;
             for (int line = 0; line < rate; ++line)
@@ -154,6 +157,7 @@ namespace ATADevices
         public static List<float> DownSampleMax(List<float> curr, int rate)
         {
             if (rate < 1) return null;
+            if (rate > curr.Count) rate = curr.Count; // fewer samples than points: each sample is a block of its own
             List<float> result = new List<float>();
             int blocksize = curr.Count / rate;
             for (int line = 0; line < rate; ++line)
@@ -171,6 +175,7 @@ namespace ATADevices
         public static List<double> DownSampleMin(List<double> curr, int rate)
         {
             if (rate < 1) return null;
+            if (rate > curr.Count) rate = curr.Count; // fewer samples than points: each sample is a block of its own
             List<double> result = new List<double>();
             int blocksize = curr.Count / rate;
             for (int line = 0; line < rate; ++line)
@@ -188,6 +193,7 @@ namespace ATADevices
         public static List<float> DownSampleMin(List<float> curr, int rate)
         {
             if (rate < 1) return null;
+            if (rate > curr.Count) rate = curr.Count; // fewer samples than points: each sample is a block of its own
             List<float> result = new List<float>();
             int blocksize = curr.Count / rate;
             for (int line = 0; line < rate; ++line)
@@ -205,6 +211,7 @@ namespace ATADevices
         public static List<double> DownSampleMidl(List<double> curr, int rate)
         {
             if (rate < 1) return null;
+            if (rate > curr.Count) rate = curr.Count; // fewer samples than points: each sample is a block of its own
             List<double> result = new List<double>();
             int blocksize = curr.Count / rate;
             for (int line = 0; line < rate; ++line)
@@ -224,6 +231,7 @@ namespace ATADevices
         public static List<float> DownSampleMidl(List<float> curr, int rate)
         {
             if (rate < 1) return null;
+            if (rate > curr.Count) rate = curr.Count; // fewer samples than points: each sample is a block of its own
             List<float> result = new List<float>();
             int blocksize = curr.Count / rate;
             for (int line = 0; line < rate; ++line)

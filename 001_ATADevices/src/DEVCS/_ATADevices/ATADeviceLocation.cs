@@ -308,7 +308,7 @@ namespace ATADevices {
         public byte Reserved_201;
         public byte LifeMaxTemp;
         public byte Reserved_203;
-        [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.ByValArray, SizeConst = 275)]
+        [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.ByValArray, SizeConst = 276)]
         public byte[] Reserved_205_479;
         [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.ByValArray, SizeConst = 32)]
         public byte[] VendorSpecific_480;

@@ -265,15 +265,15 @@ namespace ATADevices
 		{
 			int r;
 			uint tb=0, data_size;
-			// Copy registers structure
-			IntPtr regs = Marshal.AllocHGlobal(9);
-
 			if (Data == null)
 				Data = new Common.Segment(0);
 
 			if (Data.Size < TransferSize)
 				return ATAResult.ataERR;
 			data_size=TransferSize;
+
+			// Copy registers structure
+			IntPtr regs = Marshal.AllocHGlobal(9);
 			
 			try
 			{
@@ -283,6 +283,7 @@ namespace ATADevices
 						data_size, Data.Data, out tb);
 
 				TransferredBytes = tb;
+				Marshal.Copy(regs, Regs.Regs, 0, 9); // the registers as the device left them
 				return (ATAResult)r;
 			}
 			finally

@@ -114,8 +114,9 @@ namespace ATADevices
 					
 
 				}
-				catch(USBExpressException)
+				catch(USBExpressException e)
 				{
+					Log.WriteLine("MeasureJob", LogSeverity.Error, "Measuring stopped: " + e.Message);
 					break;
 				}
 			}

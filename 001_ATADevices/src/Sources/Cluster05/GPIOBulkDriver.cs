@@ -31,7 +31,10 @@ namespace ATADevices
 					__HIn = OpenPipe(pipe_file, USBDevice.GENERIC_READ);
 			}
 			if (__HIn == IntPtr.Zero || __HOut == IntPtr.Zero)
+			{
+				Dispose(); // the handles opened so far
 				throw new DriveMateGPIOException("Not all endpoints were found for GPIO device");
+			}
 
 			FlushBuffers(true,true);	//flush both input and output endpoints
 			GetDeviceRevision();
@@ -62,7 +65,10 @@ namespace ATADevices
 			IntPtr result;
 			result = USB.OpenUSBDeviceA(pipeFile, mode);
 			if (result.ToInt32() == -1)
+			{
+				Dispose(); // the handles opened so far
 				throw new DriveMateGPIOException("Cannot open endpoint pipe");
+			}
 			return result;
 		}
 		

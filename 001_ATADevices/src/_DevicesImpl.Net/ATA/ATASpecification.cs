@@ -79,7 +79,7 @@ namespace ATADevices
 				(uint)ATAConvertation.sATADataSectorSize, ref Tmp);
 			if (Result != ATAResult.ataOk)
 			{
-				int v = (Channel.ReadB(IDERegister.ir3) << 8) +
+				int v = (Channel.ReadB(IDERegister.ir3) << 16) +
 				(Channel.ReadB(IDERegister.ir4) << 8) + Channel.ReadB(IDERegister.ir5);
 				return v;
 			}
@@ -100,6 +100,10 @@ namespace ATADevices
 			R[IDERegister.ir3] = 0;
 			R[IDERegister.ir4] = 0;
 			R[IDERegister.ir5] = 0;
+			if (Location == ATADeviceLocation.dlMaster)
+				R[IDERegister.ir6] = (byte)(0xa0);
+			else
+				R[IDERegister.ir6] = (byte)(0xb0);
 			R[IDERegister.ir7] = (byte)ATACommands.atacDeviceConfigurationOverlay;
 			return Channel.ProcessATACommand(R, sSeg, DataDirection.ddNone, DEFAULT_TIMEOUT, 0, ref Tmp);
 		}
@@ -750,7 +754,7 @@ namespace ATADevices
 				return ATAResult.ataERR;
 
 			if (sectors_count * disk.SectorSize > buffer.Size)
-				sectors_count = (uint)(buffer.Size / 512);
+				sectors_count = (uint)(buffer.Size / disk.SectorSize);
 			PutLBA28TORegs((uint)start_sector, (byte)disk.Location, ref Regs);
 			if (sectors_count < 256)
 				Regs[IDERegister.ir2] = (byte)sectors_count;
@@ -904,6 +908,7 @@ namespace ATADevices
 			regs[IDERegister.ir2] = 1; //page number 1
 			regs[IDERegister.ir3] = 0xe0; //log address 0xe0
 			regs[IDERegister.ir4] = 0;
+			regs[IDERegister.ir6] = (byte)((byte)(disk.Location) << 4);
 			regs[IDERegister.ir7] = (byte)ATACommands.atacReadLogGPL;
 
 			ATAResult result = disk.Channel.ProcessATACommand(regs, sector, DataDirection.ddIn, timeout,
@@ -954,6 +959,7 @@ namespace ATADevices
 			regs[IDERegister.ir3] = 0xe1; //log address 0xe1
 			regs[IDERegister.ir4] = 0x4f;
 			regs[IDERegister.ir5] = 0xc2;
+			regs[IDERegister.ir6] = (byte)((byte)(disk.Location) << 4);
 			regs[IDERegister.ir7] = (byte)ATACommands.atacSmart;
 
 			uint tmp = 0;
@@ -982,6 +988,7 @@ namespace ATADevices
 			regs[IDERegister.ir3] = 0xe1; //log address 0xe1
 			regs[IDERegister.ir4] = 0x4f;
 			regs[IDERegister.ir5] = 0xc2;
+			regs[IDERegister.ir6] = (byte)((byte)(disk.Location) << 4);
 			regs[IDERegister.ir7] = (byte)ATACommands.atacSmart;
 
 			uint tmp = 0;
@@ -1011,6 +1018,7 @@ namespace ATADevices
 			regs[IDERegister.ir3] = 0xe0; //log address 0xe0
 			regs[IDERegister.ir4] = 0x4f;
 			regs[IDERegister.ir5] = 0xc2;
+			regs[IDERegister.ir6] = (byte)((byte)(disk.Location) << 4);
 			regs[IDERegister.ir7] = (byte)ATACommands.atacSmart;
 
 			Segment sector = new Segment(ATAConvertation.sATADataSectorSize);
@@ -1077,7 +1085,7 @@ namespace ATADevices
 			if (SectorCount > 65536)
 				return ATAResult.ataERR;
 			if (SectorCount * disk.SectorSize > Buffer.Size)
-				SectorCount = (uint)(Buffer.Size / 512);
+				SectorCount = (uint)(Buffer.Size / disk.SectorSize);
 			lock (lockObject)
 			{
 				Regs[IDERegister.ir2] = (byte)(SectorCount >> 8);
@@ -1122,7 +1130,24 @@ namespace ATADevices
 		{
 			if (disk.IsLBA48Supported == true)
 				return WriteSectorsLBA48(disk, start_sector, buffer, sectorCount, timeout);
-			return WriteSectorsLBA28(disk, start_sector, buffer, sectorCount, timeout);
+			if (sectorCount <= 256)
+				return WriteSectorsLBA28(disk, start_sector, buffer, sectorCount, timeout);
+
+			// split as the read path does: LBA28 commands write at most 256 sectors
+			ATAResult result = ATAResult.ataERR;
+			for (uint loopCounter = 0; loopCounter < sectorCount / 256; loopCounter++)
+			{
+				result = WriteSectorsLBA28(disk, start_sector + loopCounter * 256,
+									new Segment(buffer, (uint)(loopCounter * 256 * disk.SectorSize)), 256, timeout);
+				if (result != ATAResult.ataOk)
+					break;
+			}
+			if (result == ATAResult.ataOk && sectorCount % 256 != 0)
+			{
+				result = WriteSectorsLBA28(disk, start_sector + (sectorCount / 256) * 256,
+				  new Segment(buffer, ((sectorCount / 256) * 256) * disk.SectorSize), sectorCount % 256, timeout);
+			}
+			return result;
 		}
 		
 		/// <summary>Make write sector(s)</summary>

@@ -514,15 +514,10 @@ namespace ATADevices.Ethernet
             String[] clientSplit = clientVersion.Split('.');
             int suma = 0;
             int sumb = 0;
-            for (int i=0; i<serverSplit.Length; i++)
+            for (int i=0; i<serverSplit.Length && clientSplit.Length > i && suma == sumb; i++)
             {
-                int a = int.Parse(serverSplit[i]);
-                suma = suma * 10 + a;
-                if (clientSplit.Length > i)
-                {
-                    int b = int.Parse(clientSplit[i]);
-                    sumb = sumb * 10 + b;
-                }
+                suma = int.Parse(serverSplit[i]); // the first part that differs decides
+                sumb = int.Parse(clientSplit[i]);
             }
             if (suma == sumb)
             {

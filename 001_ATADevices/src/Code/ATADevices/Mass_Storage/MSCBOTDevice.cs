@@ -402,7 +402,8 @@ namespace ATADevices
 			Ptk.Lun = lun;
 			Ptk.Flags = Flags;
 			bool TransferIn = ((Flags & (byte)CBWFLAGS.IN) == (byte)CBWFLAGS.IN);
-			Ptk.CBW = CBW;
+			Ptk.CBW = new byte[16]; // the wrapper always holds 16 command block bytes
+			Array.Copy(CBW, Ptk.CBW, CBW.Length);
 
 			Segment IOSeg;
 
@@ -421,7 +422,7 @@ namespace ATADevices
 					// perform the IO
 					__WriteEvent.Reset();
 
-					DWORD Ris = USB.USBWrite(this.__HOut, __WriteEvent.SafeWaitHandle, commandTimeout, __PktBuffer.Data,(uint)(15+CBW.Length),ref AuxDWord);
+					DWORD Ris = USB.USBWrite(this.__HOut, __WriteEvent.SafeWaitHandle, commandTimeout, __PktBuffer.Data,(uint)(15+Ptk.CBW.Length),ref AuxDWord);
 
 					if (Ris != 0)
 					{

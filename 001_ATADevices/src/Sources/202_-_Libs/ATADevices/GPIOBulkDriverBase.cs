@@ -61,6 +61,8 @@ namespace ATADevices
 		protected EventWaitHandle __WriteEvent = new EventWaitHandle(false, EventResetMode.ManualReset);
 
 		protected int __MissedMeasureSamples = 0;
+		// Set while FlushBuffers runs its initialize command: a bad reply to it is not flushed again.
+		protected bool __Flushing = false;
 
 		protected DriveMateGPIO __WellaLinGPIO;
 
@@ -159,7 +161,15 @@ namespace ATADevices
 
 			DriveMateGPIOCommand cmd = new DriveMateGPIOCommand();
 			cmd.Command = (byte)DriveMateGPIOCommands.gcInitialize;
-			ExecuteCommand(ref cmd, ref __TmpMeasureReply);
+			__Flushing = true;
+			try
+			{
+				ExecuteCommand(ref cmd, ref __TmpMeasureReply);
+			}
+			finally
+			{
+				__Flushing = false;
+			}
 		}
 
 		/// <summary>
@@ -168,6 +178,7 @@ namespace ATADevices
 		public uint ReadMeasure(uint ByteCount, Segment Destination, uint Timeout, ref uint BytesReturned)
 		{
 			DriveMateGPIOReply reply;
+			lock (__MeasureLock) // taken before the command lock, as ExecuteCommand (and the flush below) takes them
 			lock (__ExecuteCommandLock)
 			{
 				try
@@ -226,9 +237,12 @@ namespace ATADevices
 				}
 			}
 
-			__SavedEvents.evt_btn |= ((GPIOEvents.EVT)(reply.Status & 0x80) == GPIOEvents.EVT.evt_btn);
-			__SavedEvents.evt_sc |= ((GPIOEvents.EVT)(reply.Status & 0x40) == GPIOEvents.EVT.evt_sc);
-			__SavedEvents.evt_idecon |= ((GPIOEvents.EVT)(reply.Status & 0x20) == GPIOEvents.EVT.evt_idecon);
+			lock (__ExecuteCommandLock)
+			{
+				__SavedEvents.evt_btn |= ((GPIOEvents.EVT)(reply.Status & 0x80) == GPIOEvents.EVT.evt_btn);
+				__SavedEvents.evt_sc |= ((GPIOEvents.EVT)(reply.Status & 0x40) == GPIOEvents.EVT.evt_sc);
+				__SavedEvents.evt_idecon |= ((GPIOEvents.EVT)(reply.Status & 0x20) == GPIOEvents.EVT.evt_idecon);
+			}
 
 			return 0;
 		}
@@ -315,7 +329,8 @@ namespace ATADevices
 							Log.WriteLine("GPIO", LogSeverity.Error, "rpl.Tag: {0}", reply.Tag);
 							Log.WriteLine("GPIO", LogSeverity.Error, "cmd.Tag: {0}", cmd.Tag);
 
-							FlushBuffers(true, true);
+							if (!__Flushing)
+								FlushBuffers(true, true);
 							return DriveMateGPIOStatus.gsFail;
 						}
 						else
@@ -341,13 +356,16 @@ namespace ATADevices
 			me.evt_sc = ((GPIOEvents.EVT)(reply.Status & 0x40) == GPIOEvents.EVT.evt_sc);
 			me.evt_idecon = ((GPIOEvents.EVT)(reply.Status & 0x20) == GPIOEvents.EVT.evt_idecon);
 
-			me.evt_btn |= __SavedEvents.evt_btn;
-			me.evt_sc |= __SavedEvents.evt_sc;
-			me.evt_idecon |= __SavedEvents.evt_idecon;
+			lock (__ExecuteCommandLock)
+			{
+				me.evt_btn |= __SavedEvents.evt_btn;
+				me.evt_sc |= __SavedEvents.evt_sc;
+				me.evt_idecon |= __SavedEvents.evt_idecon;
 
-			__SavedEvents.evt_btn = false;
-			__SavedEvents.evt_idecon = false;
-			__SavedEvents.evt_sc = false;
+				__SavedEvents.evt_btn = false;
+				__SavedEvents.evt_idecon = false;
+				__SavedEvents.evt_sc = false;
+			}
 
 			OnEventsUpdated(me);
 
@@ -480,13 +498,16 @@ namespace ATADevices
 			me.evt_sc = ((GPIOEvents.EVT)(reply.Status & 0x40) == GPIOEvents.EVT.evt_sc);
 			me.evt_idecon = ((GPIOEvents.EVT)(reply.Status & 0x20) == GPIOEvents.EVT.evt_idecon);
 
-			me.evt_btn |= __SavedEvents.evt_btn;
-			me.evt_sc |= __SavedEvents.evt_sc;
-			me.evt_idecon |= __SavedEvents.evt_idecon;
+			lock (__ExecuteCommandLock)
+			{
+				me.evt_btn |= __SavedEvents.evt_btn;
+				me.evt_sc |= __SavedEvents.evt_sc;
+				me.evt_idecon |= __SavedEvents.evt_idecon;
 
-			__SavedEvents.evt_btn = false;
-			__SavedEvents.evt_idecon = false;
-			__SavedEvents.evt_sc = false;
+				__SavedEvents.evt_btn = false;
+				__SavedEvents.evt_idecon = false;
+				__SavedEvents.evt_sc = false;
+			}
 
 			OnEventsUpdated(me);
 
@@ -583,13 +604,16 @@ namespace ATADevices
 			me.evt_sc = ((GPIOEvents.EVT)(reply.Status & 0x40) == GPIOEvents.EVT.evt_sc);
 			me.evt_idecon = ((GPIOEvents.EVT)(reply.Status & 0x20) == GPIOEvents.EVT.evt_idecon);
 
-			me.evt_btn |= __SavedEvents.evt_btn;
-			me.evt_sc |= __SavedEvents.evt_sc;
-			me.evt_idecon |= __SavedEvents.evt_idecon;
+			lock (__ExecuteCommandLock)
+			{
+				me.evt_btn |= __SavedEvents.evt_btn;
+				me.evt_sc |= __SavedEvents.evt_sc;
+				me.evt_idecon |= __SavedEvents.evt_idecon;
 
-			__SavedEvents.evt_btn = false;
-			__SavedEvents.evt_idecon = false;
-			__SavedEvents.evt_sc = false;
+				__SavedEvents.evt_btn = false;
+				__SavedEvents.evt_idecon = false;
+				__SavedEvents.evt_sc = false;
+			}
 
 			OnEventsUpdated(me);
 

@@ -535,7 +535,7 @@ namespace ATADevices
                                                             int timeout,
                                                             ref ATADeviceInfo DeviceInfo)
         {
-            return IdentifyDevice(Location, ref DeviceInfo, false);
+            return IdentifyDevice(Location, ref DeviceInfo, false, timeout);
         }
 
         public override ATAIdentifyStatus IdentifyDevice(ATADeviceLocation   Location, 
@@ -546,7 +546,8 @@ namespace ATADevices
 
         public ATAIdentifyStatus IdentifyDevice(ATADeviceLocation   location,
                                                 ref ATADeviceInfo   deviceInfo,
-                                                bool configureBridge)
+                                                bool configureBridge,
+                                                int timeout = 20000)
         {
             Segment IdSec = new Segment(512);
 
@@ -586,7 +587,7 @@ namespace ATADevices
                                                               (byte)location,
                                                               (uint) 512, 
                                                               WriteCommandTimeout,
-                                                              20000,
+                                                              (uint)timeout,
                                                               IdSec,
                                                               ref TB,
                                                               location);
@@ -924,10 +925,10 @@ namespace ATADevices
                     __RegRealError = Marshal.ReadByte(Tmp.Data, 1);
 
                     __RegMonitorError |= __RegRealError;
-                    UInt32 PrevBusy = (UInt32)(__RegMonitorStatus & 0x01);
+                    UInt32 PrevBusy = (UInt32)(__RegMonitorStatus & 0x80);
                     __RegMonitorStatus = __RegRealStatus;
                     if (PrevBusy != 0)
-                        __RegMonitorStatus |= 0x01;
+                        __RegMonitorStatus |= 0x80;
                     Timers.QueryPerformanceCounter(out __LastATAStatusRetrieved);
                     if(requestOK)
                         Console.WriteLine();

@@ -113,7 +113,11 @@ namespace ATADevices
 
         public override void Dispose()
         {
-            checkCancelTimer.Stop();
+            lock (checkCancelTimer)
+            {
+                __Disposed = true;
+                checkCancelTimer.Stop();
+            }
 
             base.Dispose();
 
@@ -134,6 +138,8 @@ namespace ATADevices
 
 
         System.Timers.Timer checkCancelTimer = new System.Timers.Timer(250);
+        // Set by Dispose (under the timer's lock): the timer neither reads the GPIOs nor starts again.
+        volatile bool __Disposed;
 
         // If user removed device latest time while we enumerate resources - exception will rised while
         // trying to ping GPIO (driver will return error)
@@ -142,14 +148,21 @@ namespace ATADevices
             checkCancelTimer.Stop();
             try
             {
-                var shortCircuit = DefaultGPIO.ShortCircuit;
+                lock (checkCancelTimer)
+                {
+                    if (__Disposed)
+                        return;
+                    var shortCircuit = DefaultGPIO.ShortCircuit;
+                }
             }
             catch (USBExpressException)
             {
-                checkCancelTimer.Start();
+                if (!__Disposed)
+                    checkCancelTimer.Start();
                 return;
             }
-            checkCancelTimer.Start();
+            if (!__Disposed)
+                checkCancelTimer.Start();
         }
 
         ~DriveMate()

@@ -602,7 +602,7 @@ namespace ATADevices.Ethernet
             if (!result)
             {
                 RegisterInOS();
-                WaitForScsiRegistration();
+                result = WaitForScsiRegistration();
             }
             return result;
         }

@@ -83,7 +83,9 @@ namespace ATADevices
             cbdb[3] = (byte)(allocationLength >> 8);
             cbdb[4] = (byte)(allocationLength & 0xff);
             cbdb[5] = control;
-            __MSCBOTDevice.BotCommand(channel, cbdb, 0x80, LUN, 36, 1000, 2000, seg, ref bytesCount, location);
+            BotCommandResult result = __MSCBOTDevice.BotCommand(channel, cbdb, 0x80, LUN, 36, 1000, 2000, seg, ref bytesCount, location);
+            if (result != BotCommandResult.bcOk)
+                throw new MSCBOTDevice.MSCBOTDeviceException("INQUIRY failed: " + result);
             return (SCSI_BaseInquiryResult)Marshal.PtrToStructure(seg.Data, typeof(SCSI_BaseInquiryResult));
         }
 
@@ -104,9 +106,11 @@ namespace ATADevices
             cbdb[8] = 0;
             cbdb[9] = Control;
 
-            __MSCBOTDevice.BotCommand(channel, cbdb, 0x80, LUN, 8, 1000, 2000, capacitySeg, ref bytesCount, location);
+            BotCommandResult result = __MSCBOTDevice.BotCommand(channel, cbdb, 0x80, LUN, 8, 1000, 2000, capacitySeg, ref bytesCount, location);
+            if (result != BotCommandResult.bcOk)
+                throw new MSCBOTDevice.MSCBOTDeviceException("READ CAPACITY failed: " + result);
             SCSI_ReadCapacityResult res = (SCSI_ReadCapacityResult)Marshal.PtrToStructure(capacitySeg.Data, typeof(SCSI_ReadCapacityResult));
-            BlockCount = bswap(res.beLBA);
+            BlockCount = bswap(res.beLBA) + 1; // the device answers the last block's address
             BlockSize = bswap(res.beBlockSizeInBytes);
         }
 

@@ -31,6 +31,11 @@ namespace ATADevices
             return true;
         }
 
+        public override int GetHashCode()
+        {
+            return this.__DeviceInfo == null ? 0 : HashHelper.GetHashCode(this.__DeviceInfo.Model, this.__DeviceInfo.Serial);
+        }
+
         public ReadWriteResult ReadSectors(long startSector, int sectorsCount, Segment buffer, int timeout, IOMode ioMode = IOMode.DMA, bool runRecoveryIfTimeout = true)
         {
             uint num;
@@ -71,7 +76,7 @@ namespace ATADevices
                 scsiInterface = (ISCSI) this;
                 return this.WriteSectorsInternal(scsiInterface, (ulong)start_sector, (uint)sectors_count, buffer, iomode);
             }
-            ATAResult ataResult = ATASpecification.WriteSectors(this, (ulong)start_sector, buffer, (uint)sectors_count, 10000, iomode);
+            ATAResult ataResult = ATASpecification.WriteSectors(this, (ulong)start_sector, buffer, (uint)sectors_count, (uint)timeoutMs, iomode);
             return this.ATAResultToReadWriteResult(ataResult);
         }
 
