@@ -65,15 +65,15 @@ namespace Tests.NetFSTools
         /// A small HFS+ volume (4 KiB blocks): header, bitmap, an empty extents tree, a catalog of one leaf with the
         /// root folder, its thread and one file, and the file's data.
         /// </summary>
-        static byte[] HFSPlusVolume(byte[] content)
+        static byte[] HFSPlusVolume(byte[] content, int blocks = 16)
         {
-            const int block = 4096, blocks = 16, fileBlock = 6;
+            const int block = 4096, fileBlock = 6;
             var volume = new byte[block * blocks];
             const int header = 1024, leaf = 4 * block;
             BinaryPrimitives.WriteUInt16BigEndian(volume.AsSpan(header), 0x482B);
             BinaryPrimitives.WriteUInt16BigEndian(volume.AsSpan(header + 2), 4);
             BinaryPrimitives.WriteUInt32BigEndian(volume.AsSpan(header + 40), block);
-            BinaryPrimitives.WriteUInt32BigEndian(volume.AsSpan(header + 44), blocks);
+            BinaryPrimitives.WriteUInt32BigEndian(volume.AsSpan(header + 44), (uint)blocks);
             void Fork(int at, uint start, uint count, ulong size)
             {
                 BinaryPrimitives.WriteUInt64BigEndian(volume.AsSpan(header + at), size);
@@ -154,6 +154,94 @@ namespace Tests.NetFSTools
                 Assert.Equal(content, DiskImages.ReadAll(FSHelpers.FileForPath("/hello.txt", fs).EnumDataStreams(fs.Space).Single()));
                 Assert.True(BlockInUse(fs, 6));
                 Assert.False(BlockInUse(fs, 7));
+            }
+        }
+
+        /// <summary>
+        /// The file of the volume above made of nine one-block extents: eight in its catalog record, the ninth in an
+        /// extents overflow tree of three levels whose root also holds a resource-fork key of a later file.
+        /// </summary>
+        [Fact]
+        public void HFSPlusFindsOverflowExtentsThroughIndexNodes()
+        {
+            const int block = 4096, tree = 16, data = 25;
+            var content = new byte[9 * block];
+            new Random(8).NextBytes(content);
+            byte[] volume = HFSPlusVolume(new byte[1], 34);
+            content.CopyTo(volume, data * block);
+            BinaryPrimitives.WriteUInt64BigEndian(volume.AsSpan(1024 + 192), 9 * block); // the extents file: blocks 16-24
+            BinaryPrimitives.WriteUInt32BigEndian(volume.AsSpan(1024 + 192 + 12), 9);
+            BinaryPrimitives.WriteUInt32BigEndian(volume.AsSpan(1024 + 192 + 16), tree);
+            BinaryPrimitives.WriteUInt32BigEndian(volume.AsSpan(1024 + 192 + 20), 9);
+
+            int file = 4 * block + BinaryPrimitives.ReadUInt16BigEndian(volume.AsSpan(5 * block - 6)) + 8 + 18;
+            BinaryPrimitives.WriteUInt64BigEndian(volume.AsSpan(file + 88), (ulong)content.Length);
+            BinaryPrimitives.WriteUInt32BigEndian(volume.AsSpan(file + 100), 9);
+            for (int i = 0; i < 8; i++)
+            {
+                BinaryPrimitives.WriteUInt32BigEndian(volume.AsSpan(file + 104 + 8 * i), (uint)(data + i));
+                BinaryPrimitives.WriteUInt32BigEndian(volume.AsSpan(file + 108 + 8 * i), 1);
+            }
+
+            byte[] Key(uint id, byte fork, uint start)
+            {
+                var key = new byte[12];
+                BinaryPrimitives.WriteUInt16BigEndian(key, 10);
+                key[2] = fork;
+                BinaryPrimitives.WriteUInt32BigEndian(key.AsSpan(4), id);
+                BinaryPrimitives.WriteUInt32BigEndian(key.AsSpan(8), start);
+                return key;
+            }
+            byte[] Index(byte[] key, uint child)
+            {
+                var record = new byte[16];
+                key.CopyTo(record, 0);
+                BinaryPrimitives.WriteUInt32BigEndian(record.AsSpan(12), child);
+                return record;
+            }
+            byte[] Leaf(byte[] key, uint start)
+            {
+                var record = new byte[12 + 64];
+                key.CopyTo(record, 0);
+                BinaryPrimitives.WriteUInt32BigEndian(record.AsSpan(12), start);
+                BinaryPrimitives.WriteUInt32BigEndian(record.AsSpan(16), 1);
+                return record;
+            }
+            void Node(int node, uint next, byte kind, byte height, params byte[][] records)
+            {
+                int at = (tree + node) * block, offset = 14;
+                BinaryPrimitives.WriteUInt32BigEndian(volume.AsSpan(at), next);
+                volume[at + 8] = kind;
+                volume[at + 9] = height;
+                BinaryPrimitives.WriteUInt16BigEndian(volume.AsSpan(at + 10), (ushort)records.Length);
+                for (int i = 0; i < records.Length; i++)
+                {
+                    BinaryPrimitives.WriteUInt16BigEndian(volume.AsSpan(at + block - 2 * (i + 1)), (ushort)offset);
+                    records[i].CopyTo(volume, at + offset);
+                    offset += records[i].Length;
+                }
+            }
+            volume[tree * block + 8] = 1; // header node: depth 3, root 1, first leaf 5, 4 KiB nodes
+            BinaryPrimitives.WriteUInt16BigEndian(volume.AsSpan(tree * block + 10), 3);
+            BinaryPrimitives.WriteUInt16BigEndian(volume.AsSpan(tree * block + 14), 3);
+            BinaryPrimitives.WriteUInt32BigEndian(volume.AsSpan(tree * block + 16), 1);
+            BinaryPrimitives.WriteUInt32BigEndian(volume.AsSpan(tree * block + 24), 5);
+            BinaryPrimitives.WriteUInt16BigEndian(volume.AsSpan(tree * block + 32), block);
+            Node(1, 0, 0, 3, Index(Key(10, 0, 0), 2), Index(Key(17, 0xFF, 0), 3), Index(Key(20, 0, 0), 4));
+            Node(2, 3, 0, 2, Index(Key(10, 0, 0), 5), Index(Key(12, 0, 0), 6));
+            Node(3, 4, 0, 2, Index(Key(17, 0xFF, 0), 7));
+            Node(4, 0, 0, 2, Index(Key(20, 0, 0), 8));
+            Node(5, 6, 0xFF, 1, Leaf(Key(10, 0, 0), 30));
+            Node(6, 7, 0xFF, 1, Leaf(Key(12, 0, 0), 31), Leaf(Key(16, 0, 8), data + 8));
+            Node(7, 8, 0xFF, 1, Leaf(Key(17, 0xFF, 0), 32));
+            Node(8, 0, 0xFF, 1, Leaf(Key(20, 0, 0), 33));
+
+            string image = __Images.PathOf("fragmented.img");
+            File.WriteAllBytes(image, volume);
+            using (var space = new OSFileSpace(image, OSFileOpenMode.ReadOnly, 512))
+            {
+                var fs = new HFSFileSystem(space);
+                Assert.Equal(content, DiskImages.ReadAll(FSHelpers.FileForPath("/hello.txt", fs).EnumDataStreams(fs.Space).Single()));
             }
         }
     }
