@@ -395,7 +395,7 @@ namespace NetFSTools
                     {
                         try
                         {
-                            __Space.ReadData(Sector.Sector * __SectorSize, __SectorSize, v);
+                            __Space.ReadData((ulong)Sector.Sector * __SectorSize, __SectorSize, v);
                             FSStructureValidator Validator = __Validators[Sector.ValidatorIndex];
                             if (Validator.Validate(v, this, ref tag) != EStructureValidationStatus.Invalid)
                             {
