@@ -191,8 +191,8 @@ LLH_EXPORT int AffDetectDevice(void *handle, uint16_t base, uint16_t alt, uint8_
     return 1;
 }
 
-/* Writes the registers the mask names (device control first, the command last), moves the data and reports the
-   command's result as an ATAResult. */
+/* Writes the registers the mask names (device control first, the command last), moves the data, hands back the
+   registers as the device left them and reports the command's result as an ATAResult. */
 LLH_EXPORT int AffProcessATACommand(void *handle, uint16_t base, uint16_t alt, uint8_t *registers, uint16_t mask,
                                     uint32_t direction, uint32_t timeout, uint32_t flags, uint32_t size, uint8_t *data,
                                     uint32_t *transferred)
