@@ -39,18 +39,26 @@ namespace NetFSTools
             __BootSector = bootSector;
 
             __CachedSpace = __DiskSpace;
-            __Space = new ClusterMultiplier(__CachedSpace, bootSector.SectorsPerCluster);
-            __MFT = new NTFSMFT(__Space, bootSector.MFTRecordSize, bootSector.MFTlcn, bootSector.MFTMirrLcn, DiskSpace.ClusterSize, false);
+            OpenVolume();
 
-            __Root = new NTFSDirectory(bootSector.IndexRecordSize, SectorSize);
+            __Encoding = Encoding.Unicode;
+        }
+
+        /// <summary>
+        /// Builds the volume's cluster space, MFT, directories and bitmap over __CachedSpace.
+        /// </summary>
+        private void OpenVolume()
+        {
+            __Space = new ClusterMultiplier(__CachedSpace, __BootSector.SectorsPerCluster);
+            __MFT = new NTFSMFT(__Space, __BootSector.MFTRecordSize, __BootSector.MFTlcn, __BootSector.MFTMirrLcn, __DiskSpace.ClusterSize, false);
+
+            __Root = new NTFSDirectory(__BootSector.IndexRecordSize, SectorSize);
             __Root.Initialize(__MFT.ReadMFTEntry(5), __Space, __MFT);
 
-            __SystemDirectory = new NTFSSystemDirectory(bootSector.IndexRecordSize, SectorSize);
+            __SystemDirectory = new NTFSSystemDirectory(__BootSector.IndexRecordSize, SectorSize);
             __SystemDirectory.Initialize(__MFT.ReadMFTEntry(5), __Space, __MFT);
 
             this.__Bitmap = new NTFSBitmap(this);
-
-            __Encoding = Encoding.Unicode;
         }
 
         public bool Cached
@@ -61,12 +69,7 @@ namespace NetFSTools
                 if (value && !(__CachedSpace is CachedSpace))
                 {
                     __CachedSpace = new CachedSpace(__DiskSpace, 7, 128);
-                    // The volume's spaces, MFT, directories and bitmap read through the cache from now on.
-                    __Space = new ClusterMultiplier(__CachedSpace, __BootSector.SectorsPerCluster);
-                    __MFT = new NTFSMFT(__Space, __BootSector.MFTRecordSize, __BootSector.MFTlcn, __BootSector.MFTMirrLcn, __DiskSpace.ClusterSize, false);
-                    __Root.Initialize(__MFT.ReadMFTEntry(5), __Space, __MFT);
-                    __SystemDirectory.Initialize(__MFT.ReadMFTEntry(5), __Space, __MFT);
-                    this.__Bitmap = new NTFSBitmap(this);
+                    OpenVolume(); // everything reads through the cache from now on
                 }
             }
         }

@@ -35,13 +35,21 @@ namespace NetFSTools.exFAT
       IClusterSpace fat_space = new BoundedClusterSpace(__Space, __BootSector.FATSectorStart, __BootSector.FATSectorCount);
       __FATTable = new exFATAllocationTable(new CachedSpace(fat_space, 7, 128));
 
+      OpenData();
+
+      __Encoding = Encoding.Unicode;
+    }
+
+    /// <summary>
+    /// Builds the data space, the root directory and the bitmap over __Space.
+    /// </summary>
+    private void OpenData()
+    {
       uint mult = (uint)(1 << __BootSector.sectorsPerCluster);
       __DataSpace = new ClusterMultiplier(new BoundedClusterSpace(__Space, __BootSector.firstClusterSector, __Space.ClusterCount - __BootSector.firstClusterSector), mult);
 
       __RootDirectory = new exFATRootDirectory(__DataSpace, __FATTable, __BootSector.rootDirectoryCluster);
       __Bitmap = new exFATBitmap(__RootDirectory.BitmapSpace, __BootSector.clusterCount);
-
-      __Encoding = Encoding.Unicode;
     }
 
     public ulong FirstClusterSector
@@ -145,10 +153,7 @@ namespace NetFSTools.exFAT
         if (value && !(__Space is CachedSpace))
         {
           __Space = new CachedSpace(__Space, 7, 128);
-          // Data, directories and the bitmap read through the cache from now on.
-          __DataSpace = new ClusterMultiplier(new BoundedClusterSpace(__Space, __BootSector.firstClusterSector, __Space.ClusterCount - __BootSector.firstClusterSector), (uint)(1 << __BootSector.sectorsPerCluster));
-          __RootDirectory = new exFATRootDirectory(__DataSpace, __FATTable, __BootSector.rootDirectoryCluster);
-          __Bitmap = new exFATBitmap(__RootDirectory.BitmapSpace, __BootSector.clusterCount);
+          OpenData(); // data, directories and the bitmap read through the cache from now on
         }
       }
     }

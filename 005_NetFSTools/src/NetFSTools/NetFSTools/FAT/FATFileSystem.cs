@@ -32,7 +32,7 @@ namespace NetFSTools.FAT
 
             __SystemData = new FATSystemData(space, 0);
 
-            __DataSpace = new ClusterMultiplier(new BoundedClusterSpace(__Space, __SystemData.StartDataSector, __Space.ClusterCount - __SystemData.StartDataSector), __SystemData.SectorsPerCluster);
+            __DataSpace = MakeDataSpace(__Space);
 
             switch (__SystemData.FATEntrySize)
             {
@@ -58,6 +58,11 @@ namespace NetFSTools.FAT
             __Encoding = System.Text.Encoding.Unicode;
         }
 
+        private IClusterSpace MakeDataSpace(IClusterSpace space)
+        {
+            return new ClusterMultiplier(new BoundedClusterSpace(space, __SystemData.StartDataSector, space.ClusterCount - __SystemData.StartDataSector), __SystemData.SectorsPerCluster);
+        }
+
         public ulong FirstClusterSector
         {
             get { return __SystemData.StartDataSector;  }
@@ -78,7 +83,7 @@ namespace NetFSTools.FAT
                 if (value && !(__Space is CachedSpace))
                 {
                     __Space = new CachedSpace(__Space, 7, 128);
-                    __DataSpace = new ClusterMultiplier(new BoundedClusterSpace(__Space, __SystemData.StartDataSector, __Space.ClusterCount - __SystemData.StartDataSector), __SystemData.SectorsPerCluster);
+                    __DataSpace = MakeDataSpace(__Space);
                 }
             }
         }

@@ -89,12 +89,7 @@ namespace NetFSTools.HFS
 			__VolumeHeader = new HFSVolumeHeader(headerBuffer);
 
 			// Prepare region for data under FS control
-			__DataSpace = new ClusterMultiplier(
-				new BoundedClusterSpace(
-					__Space, 
-					__VolumeHeader.FirstAllocationBlock, 
-					__Space.ClusterCount-__VolumeHeader.FirstAllocationBlock), 
-				__VolumeHeader.BlockSize/512);
+			__DataSpace = MakeDataSpace(__Space);
 
 			// Open extents overflow file
 			__OverflowFile = new HFSExtentOverflowBTree(
@@ -114,6 +109,16 @@ namespace NetFSTools.HFS
 			__Encoding = Encoding.UTF8;
 			// Open root directory
 			__RootDirectory = new HFSDirectory(this, __CatalogFile, __CatalogFile.GetRootDirectory());
+		}
+
+		private IClusterSpace MakeDataSpace(IClusterSpace space)
+		{
+			return new ClusterMultiplier(
+				new BoundedClusterSpace(
+					space, 
+					__VolumeHeader.FirstAllocationBlock, 
+					space.ClusterCount-__VolumeHeader.FirstAllocationBlock), 
+				__VolumeHeader.BlockSize/512);
 		}
 
 		public void Verify(VerifyLevel Level)
@@ -179,7 +184,7 @@ namespace NetFSTools.HFS
 				{
 					var cachedSpace = new CachedSpace(__Space, 7, 128);
 					__Space = cachedSpace;
-					__DataSpace = new ClusterMultiplier(new BoundedClusterSpace(__Space, __VolumeHeader.FirstAllocationBlock, __Space.ClusterCount - __VolumeHeader.FirstAllocationBlock), __VolumeHeader.BlockSize / 512);
+					__DataSpace = MakeDataSpace(__Space);
 				}
 			}
 		}
