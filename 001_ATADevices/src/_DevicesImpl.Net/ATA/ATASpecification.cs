@@ -724,22 +724,29 @@ namespace ATADevices
 			if (disk.IsLBA48Supported == true)
 				return ReadSectorsLBA48(disk, start_sector, sectors_count, buffer, timeout);
 
+			return InLBA28Parts(disk, start_sector, sectors_count, buffer,
+				(lba, count, part) => ReadSectorsLBA28(disk, lba, count, part, timeout));
+		}
+
+		/// <summary>Runs an LBA28 transfer as commands of at most 256 sectors, each on its part of the buffer</summary>
+		private static ATAResult InLBA28Parts(ATADisk disk, ulong start_sector, uint sectors_count, Segment buffer,
+		  Func<ulong, uint, Segment, ATAResult> transfer)
+		{
 			if (sectors_count <= 256)
-				return ReadSectorsLBA28(disk, start_sector, sectors_count, buffer, timeout);
+				return transfer(start_sector, sectors_count, buffer);
 
 			ATAResult result = ATAResult.ataERR;
 			for (uint loopCounter = 0; loopCounter < sectors_count / 256; loopCounter++)
 			{
-				result = ATASpecification.ReadSectorsLBA28(
-									disk, start_sector + loopCounter * 256, 256,
-									new Segment(buffer, (uint)(loopCounter * 256 * disk.SectorSize)), timeout);
+				result = transfer(start_sector + loopCounter * 256, 256,
+									new Segment(buffer, (uint)(loopCounter * 256 * disk.SectorSize)));
 				if (result != ATAResult.ataOk)
 					break;
 			}
 			if (result == ATAResult.ataOk && sectors_count % 256 != 0)
 			{
-				result = ATASpecification.ReadSectorsLBA28(disk, start_sector + (sectors_count / 256) * 256,
-				  sectors_count % 256, new Segment(buffer, ((sectors_count / 256) * 256) * disk.SectorSize), timeout);
+				result = transfer(start_sector + (sectors_count / 256) * 256,
+				  sectors_count % 256, new Segment(buffer, ((sectors_count / 256) * 256) * disk.SectorSize));
 			}
 			return result;
 		}
@@ -1130,24 +1137,8 @@ namespace ATADevices
 		{
 			if (disk.IsLBA48Supported == true)
 				return WriteSectorsLBA48(disk, start_sector, buffer, sectorCount, timeout);
-			if (sectorCount <= 256)
-				return WriteSectorsLBA28(disk, start_sector, buffer, sectorCount, timeout);
-
-			// split as the read path does: LBA28 commands write at most 256 sectors
-			ATAResult result = ATAResult.ataERR;
-			for (uint loopCounter = 0; loopCounter < sectorCount / 256; loopCounter++)
-			{
-				result = WriteSectorsLBA28(disk, start_sector + loopCounter * 256,
-									new Segment(buffer, (uint)(loopCounter * 256 * disk.SectorSize)), 256, timeout);
-				if (result != ATAResult.ataOk)
-					break;
-			}
-			if (result == ATAResult.ataOk && sectorCount % 256 != 0)
-			{
-				result = WriteSectorsLBA28(disk, start_sector + (sectorCount / 256) * 256,
-				  new Segment(buffer, ((sectorCount / 256) * 256) * disk.SectorSize), sectorCount % 256, timeout);
-			}
-			return result;
+			return InLBA28Parts(disk, start_sector, sectorCount, buffer,
+				(lba, count, part) => WriteSectorsLBA28(disk, lba, part, count, timeout));
 		}
 		
 		/// <summary>Make write sector(s)</summary>

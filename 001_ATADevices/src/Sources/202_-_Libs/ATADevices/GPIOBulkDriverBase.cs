@@ -356,6 +356,18 @@ namespace ATADevices
 			me.evt_sc = ((GPIOEvents.EVT)(reply.Status & 0x40) == GPIOEvents.EVT.evt_sc);
 			me.evt_idecon = ((GPIOEvents.EVT)(reply.Status & 0x20) == GPIOEvents.EVT.evt_idecon);
 
+			TakeSavedEvents(me);
+
+			OnEventsUpdated(me);
+
+			return (DriveMateGPIOStatus)(reply.Status & 0x0F);
+		}
+
+		/// <summary>
+		/// Adds the events saved by ReadMeasure to the reply's events and clears them, under the command lock.
+		/// </summary>
+		private void TakeSavedEvents(GPIOEvents me)
+		{
 			lock (__ExecuteCommandLock)
 			{
 				me.evt_btn |= __SavedEvents.evt_btn;
@@ -366,10 +378,6 @@ namespace ATADevices
 				__SavedEvents.evt_idecon = false;
 				__SavedEvents.evt_sc = false;
 			}
-
-			OnEventsUpdated(me);
-
-			return (DriveMateGPIOStatus)(reply.Status & 0x0F);
 		}
 
 		public DriveMateGPIOStatus ExecuteCommand4(DriveMateGPIOCommands Command, byte VarData0, byte VarData1, byte VarData2, byte VarData3, byte VarData4, ref byte[] Reply)
@@ -498,16 +506,7 @@ namespace ATADevices
 			me.evt_sc = ((GPIOEvents.EVT)(reply.Status & 0x40) == GPIOEvents.EVT.evt_sc);
 			me.evt_idecon = ((GPIOEvents.EVT)(reply.Status & 0x20) == GPIOEvents.EVT.evt_idecon);
 
-			lock (__ExecuteCommandLock)
-			{
-				me.evt_btn |= __SavedEvents.evt_btn;
-				me.evt_sc |= __SavedEvents.evt_sc;
-				me.evt_idecon |= __SavedEvents.evt_idecon;
-
-				__SavedEvents.evt_btn = false;
-				__SavedEvents.evt_idecon = false;
-				__SavedEvents.evt_sc = false;
-			}
+			TakeSavedEvents(me);
 
 			OnEventsUpdated(me);
 
@@ -604,16 +603,7 @@ namespace ATADevices
 			me.evt_sc = ((GPIOEvents.EVT)(reply.Status & 0x40) == GPIOEvents.EVT.evt_sc);
 			me.evt_idecon = ((GPIOEvents.EVT)(reply.Status & 0x20) == GPIOEvents.EVT.evt_idecon);
 
-			lock (__ExecuteCommandLock)
-			{
-				me.evt_btn |= __SavedEvents.evt_btn;
-				me.evt_sc |= __SavedEvents.evt_sc;
-				me.evt_idecon |= __SavedEvents.evt_idecon;
-
-				__SavedEvents.evt_btn = false;
-				__SavedEvents.evt_idecon = false;
-				__SavedEvents.evt_sc = false;
-			}
+			TakeSavedEvents(me);
 
 			OnEventsUpdated(me);
 
