@@ -188,7 +188,7 @@ namespace NetFSTools
 					UInt64 Offset = 0;
 					while (RestCount > 0)
 					{
-						if (IsStopping) break;
+						if (IsStopping) throw new OperationCanceledException("Recovery stopped before the whole file was copied");
 						lock (RecoverBuffer)
 						{
 							EnterPausableSection();
@@ -209,8 +209,7 @@ namespace NetFSTools
 							}
 						}
 					}
-					if (RestCount == 0) // not when the job was stopped during the copy
-						Config.ActionOnRecoverySuccess(Item, RecoverTargetName);
+					Config.ActionOnRecoverySuccess(Item, RecoverTargetName);
 				}
 				catch (Exception E)
 				{
