@@ -1,79 +1,40 @@
-using System.Collections.Generic;
-using OSServices;
-using Common;
-using NetFSTools;
-using OSServices.SetupAPI;
-using Communication;
+using System;
+using System.Runtime.InteropServices;
+using Microsoft.Win32.SafeHandles;
 
 namespace ATADevices
 {
     /// <summary>
-    /// информация о вендоре, продукте, серийный номер и т.д.
+    /// The USB calls of the native helper library: device and pipe handles, control requests and bulk transfers.
+    /// Bulk transfers return a Win32 error code (0: done, 995: aborted, 1460: timed out).
     /// </summary>
-    public class USBDeviceInformation
+    public static class USB
     {
-        /// <summary>
-        /// Карта интерфейсов конфигурации девайса
-        /// </summary>
-        private Dictionary<byte, USB_INTERFACE_DESCRIPTOR> __InterfaceInfos = new Dictionary<byte, USB_INTERFACE_DESCRIPTOR>();
-        /// <summary>
-        /// Карта эндпойнтов интерфейсов девайса
-        /// </summary>
-        private Dictionary<uint, List<USB_ENDPOINT_DESCRIPTOR>> __EndpointInfos = new Dictionary<uint, List<USB_ENDPOINT_DESCRIPTOR>>();
-        /// <summary>
-        /// Описание конфигурации
-        /// </summary>
-        private USB_CONFIGURATION_DESCRIPTOR __Configuration;
-        /// <summary>
-        /// Internal secial constructor (use factory methods in USBDevice class for device information reading)
-        /// </summary>
-        /// <param name="Config">конфигурация девайса</param>
-        internal USBDeviceInformation(USB_CONFIGURATION_DESCRIPTOR Config)
-        {
-            __Configuration = Config;
-        }
-        internal void AddInterfaceInformation(USB_INTERFACE_DESCRIPTOR id)
-        {
-            __InterfaceInfos[id.bInterfaceNumber] = id;
-        }
+        [DllImport("LLHelpers.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
+        public static extern IntPtr OpenUSBDeviceA(string Name, uint Access);
 
-        /// <summary>
-        /// Карта интерфейсов конфигурации девайса
-        /// </summary>
-        public Dictionary<byte, USB_INTERFACE_DESCRIPTOR> InterfaceInfos
-        {
-            get { return __InterfaceInfos; }
-        }
+        [DllImport("LLHelpers.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+        public static extern bool CloseDevice(IntPtr Handle);
 
-        /// <summary>
-        /// Карта эндпойнтов интерфейсов девайса
-        /// </summary>
-        public Dictionary<uint, List<USB_ENDPOINT_DESCRIPTOR>> EndpointInfos
-        {
-            get { return __EndpointInfos; }
-        }
+        [DllImport("LLHelpers.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+        public static extern bool USBControlRead(IntPtr Handle, byte RequestType, byte Request, ushort Value, ushort Index, ushort Length, IntPtr Buffer, out uint Transferred);
 
-        internal void AddEndpointInformation(uint ifaceindex, USB_ENDPOINT_DESCRIPTOR ei)
-        {
-            List<USB_ENDPOINT_DESCRIPTOR> Endpoints;
-            if (__EndpointInfos.TryGetValue(ifaceindex, out Endpoints))
-            {
-                Endpoints.Add(ei);
-                return;
-            }
+        [DllImport("LLHelpers.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+        public static extern bool USBControlWrite(IntPtr Handle, byte RequestType, byte Request, ushort Value, ushort Index, ushort Length, IntPtr Buffer, out uint Transferred);
 
-            __EndpointInfos[ifaceindex] = Endpoints = new List<USB_ENDPOINT_DESCRIPTOR>();
-            Endpoints.Add(ei);
-            return;
-        }
+        [DllImport("LLHelpers.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+        public static extern uint USBRead(IntPtr Handle, SafeWaitHandle Event, uint Timeout, IntPtr Buffer, uint Size, ref uint Transferred);
 
-        /// <summary>
-        /// Описание конфигурации
-        /// </summary>
-        public USB_CONFIGURATION_DESCRIPTOR Configuration
-        {
-            get { return __Configuration; }
-        }
+        [DllImport("LLHelpers.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+        public static extern uint USBWrite(IntPtr Handle, SafeWaitHandle Event, uint Timeout, IntPtr Buffer, uint Size, ref uint Transferred);
 
+        [DllImport("LLHelpers.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+        public static extern uint USBReadDirect(IntPtr Handle, SafeWaitHandle Event, uint Timeout, IntPtr Buffer, uint Size, ref uint Transferred);
+
+        [DllImport("LLHelpers.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+        public static extern bool USBResetPipe(IntPtr Handle);
+
+        [DllImport("LLHelpers.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+        public static extern bool USBGetEndpointStatus(IntPtr Handle, byte Endpoint, ref ushort Status);
     }
 }

@@ -231,13 +231,13 @@ namespace ATADevices
 		//---------------------------------------------------------------------- 
 		const int MAX_READRAM_BLOCK = 2048;
 
-		public void ReadRAM(Segment Firmare, int Addr, int Size, out uint TransferredBytes)
+		public void ReadRAM(Segment Firmware, int Addr, int Size, out uint TransferredBytes)
 		{
 			int BlockNr=0;
 			int BytesToRW=MAX_READRAM_BLOCK;
 			DWORD BytesTransferred = 0;
 
-			Firmare.FillZero();
+			Firmware.FillZero();
 			TransferredBytes=0;
 			
 			while (BlockNr*MAX_READRAM_BLOCK < Size)
@@ -247,7 +247,7 @@ namespace ATADevices
 				if (Offset+MAX_READRAM_BLOCK > Size)
 					BytesToRW=(int)(Size-Offset);
 				
-				Segment tmpBuff=new Segment(Firmare,(uint)(BlockNr*MAX_READRAM_BLOCK));
+				Segment tmpBuff=new Segment(Firmware,(uint)(BlockNr*MAX_READRAM_BLOCK));
 				
 				if ( !USB.USBControlRead(__HIn,(byte)(USBCONTROL_RECIPIENT.DEVICE|USBCONTROL_TYPE.VENDOR|USBCONTROL_DIRECTION.IN),VRQ_XMEM,(ushort)(Offset+Addr),0,(ushort)BytesToRW,tmpBuff.Data,out BytesTransferred) )
 					throw new MSCBOTDeviceException("MassStorageReset error: " + Marshal.GetLastWin32Error());
@@ -259,7 +259,7 @@ namespace ATADevices
 		}//MSCBOTDevice::ReadRAM
 
 		//---------------------------------------------------------------------- 
-		public void WriteRAM(Segment Firmare, int Addr, int Size, out uint TransferredBytes)
+		public void WriteRAM(Segment Firmware, int Addr, int Size, out uint TransferredBytes)
 		{
 			int BlockNr=0;
 			int BytesToRW=MAX_READRAM_BLOCK;
@@ -274,7 +274,7 @@ namespace ATADevices
 				if (Offset+MAX_READRAM_BLOCK > Size)
 					BytesToRW=(int)(Size-Offset);
 				
-				Segment tmpBuff=new Segment(Firmare,(uint)(BlockNr*MAX_READRAM_BLOCK));
+				Segment tmpBuff=new Segment(Firmware,(uint)(BlockNr*MAX_READRAM_BLOCK));
 				
 				if ( !USB.USBControlWrite(__HIn,(byte)(USBCONTROL_RECIPIENT.DEVICE|USBCONTROL_TYPE.VENDOR|USBCONTROL_DIRECTION.OUT),VRQ_XMEM,(ushort)(Offset+Addr),0,(ushort)BytesToRW,tmpBuff.Data, out BytesTransferred) )
 					throw new MSCBOTDeviceException("MassStorageReset error: " + Marshal.GetLastWin32Error());
@@ -394,16 +394,16 @@ namespace ATADevices
 				pData = Seg.Data;
 
 			// prepare processing
-			BOT_PACKET Ptk;
+			BOT_PACKET Packet;
 			DWORD AuxDWord = 0;
-			Ptk.CBWLen = (byte)CBW.Length;
-			Ptk.DataLen = (uint)TransferSize;
-			Ptk.Signature = BOT_Signature;
-			Ptk.Lun = lun;
-			Ptk.Flags = Flags;
+			Packet.CBWLen = (byte)CBW.Length;
+			Packet.DataLen = (uint)TransferSize;
+			Packet.Signature = BOT_Signature;
+			Packet.Lun = lun;
+			Packet.Flags = Flags;
 			bool TransferIn = ((Flags & (byte)CBWFLAGS.IN) == (byte)CBWFLAGS.IN);
-			Ptk.CBW = new byte[16]; // the wrapper always holds 16 command block bytes
-			Array.Copy(CBW, Ptk.CBW, CBW.Length);
+			Packet.CBW = new byte[16]; // the wrapper always holds 16 command block bytes
+			Array.Copy(CBW, Packet.CBW, CBW.Length);
 
 			Segment IOSeg;
 
@@ -413,41 +413,41 @@ namespace ATADevices
 				try
 				{
 					// send BOTCommand
-					Ptk.Tag = (uint)__PacketCounter;
+					Packet.Tag = (uint)__PacketCounter;
 					__PacketCounter ++;
 					
 					// marshal data onto pktBuffer
-					Marshal.StructureToPtr(Ptk,__PktBuffer.Data,false);
+					Marshal.StructureToPtr(Packet,__PktBuffer.Data,false);
 
 					// perform the IO
 					__WriteEvent.Reset();
 
-					DWORD Ris = USB.USBWrite(this.__HOut, __WriteEvent.SafeWaitHandle, commandTimeout, __PktBuffer.Data,(uint)(15+Ptk.CBW.Length),ref AuxDWord);
+					DWORD Result = USB.USBWrite(this.__HOut, __WriteEvent.SafeWaitHandle, commandTimeout, __PktBuffer.Data,(uint)(15+Packet.CBW.Length),ref AuxDWord);
 
-					if (Ris != 0)
+					if (Result != 0)
 					{
-						ThrowMSCBOTException(Ris, "Error writing to USB");
+						ThrowMSCBOTException(Result, "Error writing to USB");
 					}
 					
 					if (TransferIn)
 					{
 						__ReadEvent.Reset();
-						Ris = USB.USBRead(this.__HIn, __ReadEvent.SafeWaitHandle, dataTimeout, pData, TransferSize,ref TransferredBytes);
+						Result = USB.USBRead(this.__HIn, __ReadEvent.SafeWaitHandle, dataTimeout, pData, TransferSize,ref TransferredBytes);
 
-						if (Ris == ERROR_OPERATION_ABORTED || Ris == ERROR_TIMEOUT)
+						if (Result == ERROR_OPERATION_ABORTED || Result == ERROR_TIMEOUT)
 						{
 							Console.WriteLine("Operation aborted or Error timeout during USBRead");
 							MassStorageReset(channel, param);
-							if (Ris == ERROR_OPERATION_ABORTED)
+							if (Result == ERROR_OPERATION_ABORTED)
 								return BotCommandResult.bcAborted;
 							else
 								return BotCommandResult.bcTimeout;
 						}
 						
-						if (Ris != 0)
+						if (Result != 0)
 						{
 							ResetInPipe();
-							Console.WriteLine("Resetting In Pipe. {0}",Ris);
+							Console.WriteLine("Resetting In Pipe. {0}",Result);
 						}
 					}
 					else
@@ -455,22 +455,22 @@ namespace ATADevices
 						__WriteEvent.Reset();
 						if (TransferSize > 0)
 						{
-							Ris = USB.USBWrite(this.__HOut, __WriteEvent.SafeWaitHandle, dataTimeout, pData, TransferSize, ref TransferredBytes);
+							Result = USB.USBWrite(this.__HOut, __WriteEvent.SafeWaitHandle, dataTimeout, pData, TransferSize, ref TransferredBytes);
 
-							if (Ris == ERROR_OPERATION_ABORTED || Ris == ERROR_TIMEOUT)
+							if (Result == ERROR_OPERATION_ABORTED || Result == ERROR_TIMEOUT)
 							{
 								Console.WriteLine("Operation aborted or Error timeout during USBWrite");
 								MassStorageReset(channel, param);
-								if (Ris == ERROR_OPERATION_ABORTED)
+								if (Result == ERROR_OPERATION_ABORTED)
 									return BotCommandResult.bcAborted;
 								else
 									return BotCommandResult.bcTimeout;
 							}
 							
-							if (Ris != 0)
+							if (Result != 0)
 							{
 								ResetOutPipe();
-								Console.WriteLine("Resetting Out Pipe. {0}",Ris);
+								Console.WriteLine("Resetting Out Pipe. {0}",Result);
 							}
 						}
 					}
@@ -481,7 +481,7 @@ namespace ATADevices
 						BOT_RESPONSE Rsp;
 						Rsp = (BOT_RESPONSE)Marshal.PtrToStructure(IntPtr.Add(pData, (int)TransferredBytes - 13),typeof(BOT_RESPONSE));
 						
-						if (Rsp.Signature == 0x53425355 && Rsp.Tag==Ptk.Tag)
+						if (Rsp.Signature == 0x53425355 && Rsp.Tag==Packet.Tag)
 						{
 							TransferredBytes-=13;
 							
@@ -496,35 +496,35 @@ namespace ATADevices
 								return BotCommandResult.bcError;
 							else
 								return BotCommandResult.bcOk;
-						}// if (Rsp.Signature == 0x53425355 && Rsp.Tag=Ptk.Tag)
+						}// if (Rsp.Signature == 0x53425355 && Rsp.Tag=Packet.Tag)
 					}// if (TransferIn && TransferedBytes >= 13 && TransferedBytes != TransferSize)						
 
 					bool pipeSynch = false;
 
 					// Wait for Acknoweldge
 					__ReadEvent.Reset();
-					Ris = USB.USBRead(this.__HIn, this.__ReadEvent.SafeWaitHandle, dataTimeout, __CSWBuffer.Data, (uint)__CSWBuffer.Size, ref AuxDWord);
+					Result = USB.USBRead(this.__HIn, this.__ReadEvent.SafeWaitHandle, dataTimeout, __CSWBuffer.Data, (uint)__CSWBuffer.Size, ref AuxDWord);
 
-					if (Ris == ERROR_OPERATION_ABORTED || Ris == ERROR_TIMEOUT)
+					if (Result == ERROR_OPERATION_ABORTED || Result == ERROR_TIMEOUT)
 					{
 						Console.WriteLine("Operation aborted or Error timeout during USBRead");
 						MassStorageReset(channel, param);
-						if (Ris == ERROR_OPERATION_ABORTED)
+						if (Result == ERROR_OPERATION_ABORTED)
 							return BotCommandResult.bcAborted;
 						else
 							return BotCommandResult.bcTimeout;
 					}
 
 					
-					if (Ris != 0)
+					if (Result != 0)
 					{
 						pipeSynch = true;
 						ResetInPipe();
-						Ris=USB.USBRead(this.__HIn, this.__ReadEvent.SafeWaitHandle, dataTimeout, __CSWBuffer.Data, (uint)__CSWBuffer.Size, ref AuxDWord);
-						if (Ris!=0)
+						Result=USB.USBRead(this.__HIn, this.__ReadEvent.SafeWaitHandle, dataTimeout, __CSWBuffer.Data, (uint)__CSWBuffer.Size, ref AuxDWord);
+						if (Result!=0)
 						{
-							Console.WriteLine("MessStorage Reset. Error Code: {0}",Ris);
-							ThrowMSCBOTException(Ris, "Error reading CSW");
+							Console.WriteLine("MessStorage Reset. Error Code: {0}",Result);
+							ThrowMSCBOTException(Result, "Error reading CSW");
 						}
 					}
 
@@ -535,9 +535,9 @@ namespace ATADevices
 						Console.WriteLine("Wrong Signature. MessStorage Reset.");
 						ThrowMSCBOTException(0, "Wrong packet signature");
 					}
-					if (Rsp2.Tag != Ptk.Tag )
+					if (Rsp2.Tag != Packet.Tag )
 					{
-						ThrowMSCBOTException(0, "Packet tags mismatch. Expected: " + Ptk.Tag + "Received: " + Ptk.ToString());
+						ThrowMSCBOTException(0, "Packet tags mismatch. Expected: " + Packet.Tag + "Received: " + Packet.ToString());
 					}
 
 					if (Rsp2.CSWStatus == 2)

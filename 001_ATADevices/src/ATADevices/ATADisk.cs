@@ -38,7 +38,7 @@ namespace ATADevices
 
         public ReadWriteResult ReadSectors(long startSector, int sectorsCount, Segment buffer, int timeout, IOMode ioMode = IOMode.DMA, bool runRecoveryIfTimeout = true)
         {
-            uint num;
+            uint transferred;
             if ((ulong)sectorsCount * this.SectorSize > buffer.Size)
             {
                 throw new Exception("Buffer too small to receive requested sectors");
@@ -47,14 +47,13 @@ namespace ATADevices
             if (this is DSEthernetDisk)
             {
                 DSEthernetDisk disk = (DSEthernetDisk) this;
-                uint num2;
-                SCSIResult result = disk.ReadSectorsTimeout(timeout, this.Location, (ulong)startSector, (ushort)sectorsCount, buffer, this.SectorSize, ioMode, runRecoveryIfTimeout, out num2);
+                SCSIResult result = disk.ReadSectorsTimeout(timeout, this.Location, (ulong)startSector, (ushort)sectorsCount, buffer, this.SectorSize, ioMode, runRecoveryIfTimeout, out transferred);
                 return ATADevicesHelper.ConvertToReadWriteResult(result);
             }
             if (scsiInterface != null)
             {
-                SCSIResult result2 = scsiInterface.ReadSectorsTimeout(this, timeout, (byte) this.Location, this.Location, (ulong) startSector, (ushort) sectorsCount, 0, buffer, this.SectorSize, ioMode, out num);
-                return ATADevicesHelper.ConvertToReadWriteResult(result2);
+                SCSIResult result = scsiInterface.ReadSectorsTimeout(this, timeout, (byte) this.Location, this.Location, (ulong) startSector, (ushort) sectorsCount, 0, buffer, this.SectorSize, ioMode, out transferred);
+                return ATADevicesHelper.ConvertToReadWriteResult(result);
             }
             if (ATASpecification.ReadSectors(this, (ulong)startSector, (uint)sectorsCount, buffer, (uint)timeout, IOMode.PIO) == ATAResult.ataOk)
             {
@@ -107,12 +106,12 @@ namespace ATADevices
 
         private ReadWriteResult WriteSectorsInternal(ISCSI scsiInterface, ulong start_sector, uint sectors_count, Segment buffer, IOMode mode)
         {
-            uint num;
-            if (scsiInterface.WriteSectors(this, (byte) this.Location, this.Location, start_sector, (ushort) sectors_count, 0, buffer, this.SectorSize, mode, out num) != SCSIResult.scsiOk)
+            uint transferred;
+            if (scsiInterface.WriteSectors(this, (byte) this.Location, this.Location, start_sector, (ushort) sectors_count, 0, buffer, this.SectorSize, mode, out transferred) != SCSIResult.scsiOk)
             {
                 return ReadWriteResult.Error;
             }
-            if (num != ((sectors_count * this.SectorSize)))
+            if (transferred != ((sectors_count * this.SectorSize)))
             {
                 return ReadWriteResult.Error;
             }

@@ -3,8 +3,8 @@ namespace ATADevices
     /// <summary>
     /// SET FEATURES subcommands.
     /// </summary>
-    public enum LbaRegs5
+    public enum SetFeaturesSubcommand
     {
-        Features = 0x03
+        SetTransferMode = 0x03
     }
 }

@@ -634,7 +634,7 @@ namespace ATADevices
             if(lunData.UdmaTransferMode != (byte)UsbTransferMode.UTM_NO_TRANSFER)
                 if (!DMAModeInSync(deviceInfo.IdSector.UltraDMA >> 8, lunData.UdmaTransferMode))
                 {
-                    if (ATASpecification.SetFeature(this, location,(int)LbaRegs5.Features, lunData.UdmaTransferMode) != ATAResult.ataOk)
+                    if (ATASpecification.SetFeature(this, location,(int)SetFeaturesSubcommand.SetTransferMode, lunData.UdmaTransferMode) != ATAResult.ataOk)
                     {
                         lunData.UdmaTransferMode = (byte) UsbTransferMode.UTM_NO_TRANSFER;
                     }
@@ -647,7 +647,7 @@ namespace ATADevices
 
             if ((lunData.MaxPIO & 2) != 0)
             {
-                if (ATASpecification.SetFeature(this, location, (int)LbaRegs5.Features, (byte)TransferMode.tmPIO4) != ATAResult.ataOk)
+                if (ATASpecification.SetFeature(this, location, (int)SetFeaturesSubcommand.SetTransferMode, (byte)TransferMode.tmPIO4) != ATAResult.ataOk)
                 {
                     lunData.MaxPIO = (byte)MaxPIOCapability.PIO_NONE;
                 }
@@ -657,7 +657,7 @@ namespace ATADevices
             else
                 if ((lunData.MaxPIO & 1) != 0)
                 {
-                    if (ATASpecification.SetFeature(this, location, (int)LbaRegs5.Features, (byte)TransferMode.tmPIO3) != ATAResult.ataOk)
+                    if (ATASpecification.SetFeature(this, location, (int)SetFeaturesSubcommand.SetTransferMode, (byte)TransferMode.tmPIO3) != ATAResult.ataOk)
                     {
                         lunData.MaxPIO = (byte)MaxPIOCapability.PIO_NONE;
                     }

@@ -33,7 +33,7 @@ namespace ATADevices
 		  )
 		{
 			uint Tmp = 0;
-			Segment sSeg = new Segment((int)ATAConvertation.sATAData512Size);
+			Segment sSeg = new Segment(ATAConvertation.sATAData512Size);
 			sSeg.FillZero();
 			ATARegisters R = new ATARegisters();
 			R[IDERegister.ir1] = (byte)ATAFeatures.atafDeviceConfigurationIdentify;
@@ -62,7 +62,7 @@ namespace ATADevices
 		  ATADeviceLocation Location, DeviceConfigurationIdentifySector config)
 		{
 			uint Tmp = 0;
-			Segment sSeg = new Segment((int)ATAConvertation.sATADataSectorSize);
+			Segment sSeg = new Segment(ATAConvertation.sATADataSectorSize);
 			System.Runtime.InteropServices.Marshal.StructureToPtr(config, sSeg.Data, false);
 			DeviceConfigurationIdentifySector.CalculateChecksum(sSeg);
 			ATARegisters Regs = new ATARegisters();
@@ -266,7 +266,7 @@ namespace ATADevices
 			else
 				R[IDERegister.ir6] = (byte)(0xb0);
 
-			Segment sSeg = new Segment((int)ATAConvertation.sATADataSectorSize);
+			Segment sSeg = new Segment(ATAConvertation.sATADataSectorSize);
 			sSeg.FillZero();
 
 			if (IsMasterPassword == true)
@@ -314,7 +314,7 @@ namespace ATADevices
 			else
 				R[IDERegister.ir6] = (byte)(0xb0);
 
-			Segment sSeg = new Segment((int)ATAConvertation.sATADataSectorSize);
+			Segment sSeg = new Segment(ATAConvertation.sATADataSectorSize);
 			sSeg.FillZero();
 
 			if (IsMasterPassword == true)
@@ -350,7 +350,7 @@ namespace ATADevices
 			ATAResult Result = Channel.WaitRDY(Location, 0);
 			if (Result != ATAResult.ataOk)
 				return Result;
-			Segment sSeg = new Segment((int)ATAConvertation.sATADataSectorSize);
+			Segment sSeg = new Segment(ATAConvertation.sATADataSectorSize);
 			sSeg.FillZero();
 			ATARegisters R = new ATARegisters();
 			R[IDERegister.ir7] = (byte)ATACommands.atacSecurityErasePrepare;
@@ -393,7 +393,7 @@ namespace ATADevices
 			else
 				R[IDERegister.ir6] = (byte)(0xb0);
 
-			Segment sSeg = new Segment((int)ATAConvertation.sATADataSectorSize);
+			Segment sSeg = new Segment(ATAConvertation.sATADataSectorSize);
 			sSeg.FillZero();
 			if (IsMasterPassword == true)
 			{
@@ -439,7 +439,7 @@ namespace ATADevices
 			else
 				R[IDERegister.ir6] = (byte)(0xb0);
 
-			Segment sSeg = new Segment((int)ATAConvertation.sATADataSectorSize);
+			Segment sSeg = new Segment(ATAConvertation.sATADataSectorSize);
 			sSeg.FillZero();
 
 			LockMode = 0x00;
@@ -1201,7 +1201,7 @@ namespace ATADevices
 		public static ATAResult SpinDown(ATAChannel channel, ATADeviceLocation location, uint timeout)
 		{
 			uint tmp = 0;
-			Segment sSeg = new Segment((int)ATAConvertation.sATAData512Size);
+			Segment sSeg = new Segment(ATAConvertation.sATAData512Size);
 			sSeg.FillZero();
 			var regs = new ATARegisters();
 			regs[IDERegister.ir2] = 0;
