@@ -937,12 +937,9 @@ namespace Communication
 
 			for (int i = 0; i < innerArrayLength; i++)
 			{
-				object tmp1 = __Formatter.TakeEnum(byteData);
-				result1.Add(tmp1);
-				long tmp2 = __Formatter.TakeLongBytes(byteData);
-				result2.Add(tmp2);
-				int tmp3 = __Formatter.TakeIntegerBytes(byteData);
-				result3.Add(tmp3);
+				result1.Add(__Formatter.TakeEnum(byteData));
+				result2.Add(__Formatter.TakeLongBytes(byteData));
+				result3.Add(__Formatter.TakeIntegerBytes(byteData));
 			}
 
 			//Create quick command

@@ -15,7 +15,7 @@ namespace Communication.Tcp
         private const string COSSACK_UNIT_GROUP_ADDRESS = "224.2.0.5";
         private const int COSSACK_UNIT_GROUP_PORT = 18300;
         private const int COSSACK_UNIT_RESPONSE_PORT = 18301;
-        private const int STANDARD_PORT = 4774;
+        private const int STANDARD_PORT = CommunicationConstants.COSSACK_SEND_RECEIVE_PORT;
 
 		private readonly MulticastListener __MulticastListener;
         private readonly Dictionary<FoundEthernetUnit, OneUnitTcpPacketGateway> __UnitToGatewayMap;

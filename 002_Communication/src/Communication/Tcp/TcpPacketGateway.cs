@@ -74,23 +74,23 @@ namespace Communication.Tcp
       __CreateNotificationConnection = true;
       if (gpioPort == 0)
       {
-        gpioPort = 3333;
+        gpioPort = CommunicationConstants.DEFAULT_GPIO_PORT;
       }
       if (sendReceivePort == 0)
       {
-        sendReceivePort = 4444;
+        sendReceivePort = CommunicationConstants.DEFAULT_SEND_RECEIVE_PORT;
       }
       if (notifyPort == 0)
       {
-        notifyPort = 5555;
+        notifyPort = CommunicationConstants.DEFAULT_NOTIFY_PORT;
       }
 
       __ServerHost = host;
       __GPIOPort = gpioPort;
       __SendRecievePort = sendReceivePort;
-      __LargePort = 4445;
+      __LargePort = CommunicationConstants.DEFAULT_LARGE_PORT;
       __NotifyPort = notifyPort;
-      __InformationPort = 6666;
+      __InformationPort = CommunicationConstants.DEFAULT_INFORMATION_PORT;
 
       __SocketToDataBufferMap = new System.Collections.Generic.Dictionary<Socket, byte[]>();
 

@@ -122,7 +122,7 @@ namespace Communication.Tcp
       __SendReceiveSocket.ReceiveTimeout = RECEIVE_TIMEOUT;
       if (__ConnectionMonitoring == null)
       {
-        StartConnectionMonitoring(this, __ServerHost, 5775, MONITOR_TIMEOUT);
+        StartConnectionMonitoring(this, __ServerHost, CommunicationConstants.COSSACK_NOTIFY_PORT, MONITOR_TIMEOUT);
       }
 
     }
