@@ -369,18 +369,18 @@ namespace NetFSTools
                     FSFileItem item = (FSFileItem)NTFSFileName2FSItem(fna);
                     __TmpUniqueFileItem.Item = item;
 
-                    FSFileItem finded;
+                    FSFileItem found;
 
-                    if (__UnknownSizedFiles.TryGetValue(__TmpUniqueFileItem, out finded))
+                    if (__UnknownSizedFiles.TryGetValue(__TmpUniqueFileItem, out found))
                     {
-                        if (finded.SizeValue != fna.FileSize)
+                        if (found.SizeValue != fna.FileSize)
                         {
-                            if (finded.SizeValue == NetFSConstants.UNKNOWN_SIZE)
-                                finded.SizeValue = fna.FileSize;
-                            else if (fna.ModifyTime >= finded.ModifyDate || fna.CreateTime >= finded.CreateDate)
+                            if (found.SizeValue == NetFSConstants.UNKNOWN_SIZE)
+                                found.SizeValue = fna.FileSize;
+                            else if (fna.ModifyTime >= found.ModifyDate || fna.CreateTime >= found.CreateDate)
                             {
 
-                                finded.SizeValue = fna.FileSize;
+                                found.SizeValue = fna.FileSize;
                             }
                         }
                     }

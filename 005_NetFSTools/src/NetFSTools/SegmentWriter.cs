@@ -117,12 +117,12 @@ namespace NetFSTools
 
 		private bool CheckSparceSupported(string OutFile)
 		{
-			uint ts1 = 0, ts2 = 0, ts3 = 0;
+			uint volumeSerial = 0, maxComponentLength = 0, fileSystemFlags = 0;
 			string strInputStr = Path.GetPathRoot(OutFile);
-			if (!WinHelpers.GetVolumeInformation(strInputStr, null, 0, out ts1, out ts2, out ts3, null, 0))
+			if (!WinHelpers.GetVolumeInformation(strInputStr, null, 0, out volumeSerial, out maxComponentLength, out fileSystemFlags, null, 0))
 				return false;
 
-			return (ts3 & WinHelpers.FILE_SUPPORTS_SPARSE_FILES) == WinHelpers.FILE_SUPPORTS_SPARSE_FILES;
+			return (fileSystemFlags & WinHelpers.FILE_SUPPORTS_SPARSE_FILES) == WinHelpers.FILE_SUPPORTS_SPARSE_FILES;
 		}
 
 		private void DoNotifyFillZero(bool isFillZero, int progressInPercents, long requiredSize)

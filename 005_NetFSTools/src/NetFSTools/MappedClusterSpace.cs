@@ -39,8 +39,8 @@ namespace NetFSTools
 
         public virtual void ReadClusters(ulong StartCluster, uint ClusterCount, Segment Destination)
         {
-            uint tcs = this.ClusterSize;
-            if (Destination.Size < tcs * ClusterCount)
+            uint clusterSize = this.ClusterSize;
+            if (Destination.Size < clusterSize * ClusterCount)
                 throw new SpaceException("Invalid destination buffer size");
 
             ulong currentCluster = StartCluster;
@@ -60,7 +60,7 @@ namespace NetFSTools
                 if (offsetInExtent + extentClusterCount > currentExtent.Length)
                     extentClusterCount = currentExtent.Length - offsetInExtent;
 
-                uint extentDestinationBufSize = (uint) (extentClusterCount*tcs);
+                uint extentDestinationBufSize = (uint) (extentClusterCount*clusterSize);
 
                 if (currentExtent.Tag == SPARSE_EXTENT_TAG)
                 {

@@ -149,7 +149,7 @@ namespace NetFSTools
                         // we add file start information to file\directory information lists.
                         if (s_registered.GetValidator(__ScannerContext) is IFileInformationProvider)
                         {
-                            IFileInformationProvider fip = (IFileInformationProvider)s_registered.GetValidator(__ScannerContext);
+                            IFileInformationProvider infoProvider = (IFileInformationProvider)s_registered.GetValidator(__ScannerContext);
 
                             bool is_dir = false;
                             bool is_symlink = false;
@@ -159,7 +159,7 @@ namespace NetFSTools
                             uint content_length = __Granularity;
                             int validator_index = -1;
 
-                            if (fip.GetFileBaseInformation(Buffer, gran, __ScannerContext, ref is_dir, ref is_symlink, ref file_name,
+                            if (infoProvider.GetFileBaseInformation(Buffer, gran, __ScannerContext, ref is_dir, ref is_symlink, ref file_name,
                                 ref file_size, ref content_sector, ref content_length, ref validator_index))
                             {
                                 if (file_name != null && !is_symlink && content_sector != 0 && file_size != 0 && validator_index >= 0)

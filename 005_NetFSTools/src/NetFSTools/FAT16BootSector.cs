@@ -20,10 +20,10 @@ namespace NetFSTools
 
         public static bool IsValid(Segment bootSector)
         {
-            FAT16BootSectorValidator vld = new FAT16BootSectorValidator();
+            FAT16BootSectorValidator validator = new FAT16BootSectorValidator();
             uint dummy = 0;
 
-            if (vld.Validate(bootSector, null, ref dummy) ==
+            if (validator.Validate(bootSector, null, ref dummy) ==
                 EStructureValidationStatus.Invalid)
                 return false;
 

@@ -34,8 +34,8 @@ namespace NetFSTools
 			if (!NTFSFileEntry.is_valid_mft_magic(F)) return EStructureValidationStatus.Invalid;
 			if (F == 0 || F == NTFS_RECORD_TYPES.magic_INDX) return EStructureValidationStatus.Invalid;
 
-			UInt16 ous = (UInt16)System.Runtime.InteropServices.Marshal.ReadInt16(Data.Data, 0x14);
-			if ((ous & 7) != 0) return EStructureValidationStatus.Invalid;
+			UInt16 usaOffset = (UInt16)System.Runtime.InteropServices.Marshal.ReadInt16(Data.Data, 0x14);
+			if ((usaOffset & 7) != 0) return EStructureValidationStatus.Invalid;
 
 			UInt32 s = (UInt32)System.Runtime.InteropServices.Marshal.ReadInt32(Data.Data, 0x18);
 			if ((s & 7) != 0) return EStructureValidationStatus.Invalid;
@@ -81,8 +81,8 @@ namespace NetFSTools
 										FSStructureValidator V = VS[i];
 										if (V is BaseFileSignatureValidator)
 										{
-											BaseFileSignatureValidator V2 = (BaseFileSignatureValidator)V;
-											if (V2.CheckFileNameExtension(FileName))
+											BaseFileSignatureValidator signatureValidator = (BaseFileSignatureValidator)V;
+											if (signatureValidator.CheckFileNameExtension(FileName))
 											{
 												PreferredValidatorIndex = i;
 												break;
