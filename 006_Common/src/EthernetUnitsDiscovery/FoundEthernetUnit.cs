@@ -16,9 +16,9 @@ namespace Common.EthernetUnitsDiscovery
             if (!(obj is FoundEthernetUnit))
                 return false;
 
-            FoundEthernetUnit giv = (FoundEthernetUnit)obj;
+            FoundEthernetUnit other = (FoundEthernetUnit)obj;
 
-            return this.__IpAddress == giv.__IpAddress;
+            return this.__IpAddress == other.__IpAddress;
         }
 
         public override int GetHashCode()
