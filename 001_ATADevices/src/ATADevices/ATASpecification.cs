@@ -38,13 +38,13 @@ namespace ATADevices
 			ATARegisters R = new ATARegisters();
 			R[IDERegister.ir1] = (byte)ATAFeatures.atafDeviceConfigurationIdentify;
 			if (Location == ATADeviceLocation.dlMaster)
-				R[IDERegister.ir6] = (byte)(0xa0);
+				R[IDERegister.ir6] = 0xa0;
 			else
-				R[IDERegister.ir6] = (byte)(0xb0);
+				R[IDERegister.ir6] = 0xb0;
 			R[IDERegister.ir7] = (byte)ATACommands.atacDeviceConfigurationOverlay;
 			ATAResult Result = Channel.ProcessATACommand(
-				R, sSeg, DataDirection.ddIn, 40000, 
-				(uint)ATAConvertation.sATAData512Size, ref Tmp);
+				R, sSeg, DataDirection.ddIn, DEFAULT_TIMEOUT, 
+				ATAConvertation.sATAData512Size, ref Tmp);
 			if (Result != ATAResult.ataOk)
 			{
 				identify = new DeviceConfigurationIdentifySector();
@@ -69,14 +69,14 @@ namespace ATADevices
 			Regs[IDERegister.ir1] = (byte)ATAFeatures.atafDeviceConfigurationSet;
 
 			if (Location == ATADeviceLocation.dlMaster)
-				Regs[IDERegister.ir6] = (byte)(0xa0);
+				Regs[IDERegister.ir6] = 0xa0;
 			else
-				Regs[IDERegister.ir6] = (byte)(0xb0);
+				Regs[IDERegister.ir6] = 0xb0;
 			Regs[IDERegister.ir7] = (byte)ATACommands.atacDeviceConfigurationOverlay;
 
 			ATAResult Result = Channel.ProcessATACommand(Regs, sSeg, 
-				DataDirection.ddOut, 40000, 
-				(uint)ATAConvertation.sATADataSectorSize, ref Tmp);
+				DataDirection.ddOut, DEFAULT_TIMEOUT, 
+				ATAConvertation.sATADataSectorSize, ref Tmp);
 			if (Result != ATAResult.ataOk)
 			{
 				int v = (Channel.ReadB(IDERegister.ir3) << 16) +
@@ -101,9 +101,9 @@ namespace ATADevices
 			R[IDERegister.ir4] = 0;
 			R[IDERegister.ir5] = 0;
 			if (Location == ATADeviceLocation.dlMaster)
-				R[IDERegister.ir6] = (byte)(0xa0);
+				R[IDERegister.ir6] = 0xa0;
 			else
-				R[IDERegister.ir6] = (byte)(0xb0);
+				R[IDERegister.ir6] = 0xb0;
 			R[IDERegister.ir7] = (byte)ATACommands.atacDeviceConfigurationOverlay;
 			return Channel.ProcessATACommand(R, sSeg, DataDirection.ddNone, DEFAULT_TIMEOUT, 0, ref Tmp);
 		}
@@ -120,9 +120,9 @@ namespace ATADevices
 			sSeg.FillZero();
 			ATARegisters R = new ATARegisters();
 			if (Disk.Location == ATADeviceLocation.dlMaster)
-				R[IDERegister.ir6] = (byte)(0xe0);
+				R[IDERegister.ir6] = 0xe0;
 			else
-				R[IDERegister.ir6] = (byte)(0xf0);
+				R[IDERegister.ir6] = 0xf0;
 			R[IDERegister.ir7] = (byte)ATACommands.atacReadNativeMaxAddress; 
 			ATAResult Result = Disk.Channel.ProcessATACommand(R, sSeg, DataDirection.ddNone, DEFAULT_TIMEOUT, 0, ref Tmp);
 			if (Result == ATAResult.ataOk)
@@ -207,10 +207,10 @@ namespace ATADevices
 			sSeg.FillZero();
 			ATARegisters R = new ATARegisters();
 			if (Disk.Location == ATADeviceLocation.dlMaster)
-				R[IDERegister.ir6] = (byte)(0xe0);
+				R[IDERegister.ir6] = 0xe0;
 			else
-				R[IDERegister.ir6] = (byte)(0xf0);
-			R[IDERegister.ir7] = (byte)0x27;
+				R[IDERegister.ir6] = 0xf0;
+			R[IDERegister.ir7] = 0x27;
 			ATAResult Result = Disk.Channel.ProcessATACommand(R, sSeg, DataDirection.ddNone, DEFAULT_TIMEOUT, 0, ref Tmp);
 			if (Result == ATAResult.ataOk)
 			{
@@ -262,9 +262,9 @@ namespace ATADevices
 			ATARegisters R = new ATARegisters();
 			R[IDERegister.ir7] = (byte)ATACommands.atacSecurityUnlock;
 			if (Location == ATADeviceLocation.dlMaster)
-				R[IDERegister.ir6] = (byte)(0xa0);
+				R[IDERegister.ir6] = 0xa0;
 			else
-				R[IDERegister.ir6] = (byte)(0xb0);
+				R[IDERegister.ir6] = 0xb0;
 
 			Segment sSeg = new Segment(ATAConvertation.sATADataSectorSize);
 			sSeg.FillZero();
@@ -280,7 +280,7 @@ namespace ATADevices
 			lock (lockObject)
 			{
 				Result = Channel.ProcessATACommand(
-				  R, sSeg, DataDirection.ddOut, DEFAULT_TIMEOUT, (uint)sSeg.Size, ref Tmp);
+				  R, sSeg, DataDirection.ddOut, DEFAULT_TIMEOUT, sSeg.Size, ref Tmp);
 				if (Result == ATAResult.ataOk)
 				{
 					ATAStatus s = Channel.ReadStatus(Location);
@@ -310,9 +310,9 @@ namespace ATADevices
 			ATARegisters R = new ATARegisters();
 			R[IDERegister.ir7] = (byte)ATACommands.atacSecurityDisablePassword;
 			if (Location == ATADeviceLocation.dlMaster)
-				R[IDERegister.ir6] = (byte)(0xa0);
+				R[IDERegister.ir6] = 0xa0;
 			else
-				R[IDERegister.ir6] = (byte)(0xb0);
+				R[IDERegister.ir6] = 0xb0;
 
 			Segment sSeg = new Segment(ATAConvertation.sATADataSectorSize);
 			sSeg.FillZero();
@@ -328,7 +328,7 @@ namespace ATADevices
 			lock (lockObject)
 			{
 				Result = Channel.ProcessATACommand(
-				  R, sSeg, DataDirection.ddOut, DEFAULT_TIMEOUT, (uint)sSeg.Size, ref Tmp);
+				  R, sSeg, DataDirection.ddOut, DEFAULT_TIMEOUT, sSeg.Size, ref Tmp);
 				if (Result == ATAResult.ataOk)
 				{
 					ATAStatus s = Channel.ReadStatus(Location);
@@ -355,9 +355,9 @@ namespace ATADevices
 			ATARegisters R = new ATARegisters();
 			R[IDERegister.ir7] = (byte)ATACommands.atacSecurityErasePrepare;
 			if (Location == ATADeviceLocation.dlMaster)
-				R[IDERegister.ir6] = (byte)(0xa0);
+				R[IDERegister.ir6] = 0xa0;
 			else
-				R[IDERegister.ir6] = (byte)(0xb0);
+				R[IDERegister.ir6] = 0xb0;
 			lock (lockObject)
 			{
 				Result = Channel.ProcessATACommand(R, sSeg, DataDirection.ddNone, DEFAULT_TIMEOUT, 0, ref Tmp);
@@ -389,9 +389,9 @@ namespace ATADevices
 			ATARegisters R = new ATARegisters();
 			R[IDERegister.ir7] = (byte)ATACommands.atacSecurityEraseUnit;
 			if (Location == ATADeviceLocation.dlMaster)
-				R[IDERegister.ir6] = (byte)(0xa0);
+				R[IDERegister.ir6] = 0xa0;
 			else
-				R[IDERegister.ir6] = (byte)(0xb0);
+				R[IDERegister.ir6] = 0xb0;
 
 			Segment sSeg = new Segment(ATAConvertation.sATADataSectorSize);
 			sSeg.FillZero();
@@ -405,7 +405,7 @@ namespace ATADevices
 			}
 
 			Result = Channel.ProcessATACommand(
-			  R, sSeg, DataDirection.ddOut, 3 * 24 * 60 * 60 * 1000, (uint)sSeg.Size, ref Tmp);
+			  R, sSeg, DataDirection.ddOut, 3 * 24 * 60 * 60 * 1000, sSeg.Size, ref Tmp);
 			return Result;
 		}
 		public enum SecurityLevel : int
@@ -435,9 +435,9 @@ namespace ATADevices
 			ATARegisters R = new ATARegisters();
 			R[IDERegister.ir7] = (byte)ATACommands.atacSecurityLock;
 			if (Location == ATADeviceLocation.dlMaster)
-				R[IDERegister.ir6] = (byte)(0xa0);
+				R[IDERegister.ir6] = 0xa0;
 			else
-				R[IDERegister.ir6] = (byte)(0xb0);
+				R[IDERegister.ir6] = 0xb0;
 
 			Segment sSeg = new Segment(ATAConvertation.sATADataSectorSize);
 			sSeg.FillZero();
@@ -460,7 +460,7 @@ namespace ATADevices
 			lock (lockObject)
 			{
 				Result = Channel.ProcessATACommand(
-				  R, sSeg, DataDirection.ddOut, DEFAULT_TIMEOUT, (uint)sSeg.Size, ref Tmp);
+				  R, sSeg, DataDirection.ddOut, DEFAULT_TIMEOUT, sSeg.Size, ref Tmp);
 				if (Result == ATAResult.ataOk)
 				{
 					ATAStatus s = Channel.ReadStatus(Location);
@@ -486,9 +486,9 @@ namespace ATADevices
 			R[IDERegister.ir4] = 0x4f;
 			R[IDERegister.ir5] = 0xc2;
 			if (Disk.Location == ATADeviceLocation.dlMaster)
-				R[IDERegister.ir6] = (byte)0xe0;
+				R[IDERegister.ir6] = 0xe0;
 			else
-				R[IDERegister.ir6] = (byte)0xf0;
+				R[IDERegister.ir6] = 0xf0;
 			R[IDERegister.ir7] = (byte)ATACommands.atacSmart;
 			ATAResult Result = Disk.Channel.ProcessATACommand(R, sSeg, DataDirection.ddNone, DEFAULT_TIMEOUT, 0, ref Tmp);
 			if (Result == ATAResult.ataOk)
@@ -561,14 +561,14 @@ namespace ATADevices
 				else
 				{
 					if (SectorsCount <= 256)
-						return ReadVerifyLBA28(disk.Channel, disk.Location, LBA, (ushort)SectorsCount, TimeOut);
+						return ReadVerifyLBA28(disk.Channel, disk.Location, LBA, SectorsCount, TimeOut);
 					else
 					{
 						ATAResult Result;
 						for (int i = 0; i < (SectorsCount + 255) / 256; i++)
 						{
 							if ((SectorsCount - i * 256) > 256)
-								Result = ReadVerifyLBA28(disk.Channel, disk.Location, LBA + (ulong)(i * 256), (ushort)256, TimeOut);
+								Result = ReadVerifyLBA28(disk.Channel, disk.Location, LBA + (ulong)(i * 256), 256, TimeOut);
 							else
 								Result = ReadVerifyLBA28(disk.Channel, disk.Location, LBA + (ulong)(i * 256), (ushort)(SectorsCount - i * 256), TimeOut);
 							if (Result != ATAResult.ataOk)
@@ -739,7 +739,7 @@ namespace ATADevices
 			for (uint loopCounter = 0; loopCounter < sectors_count / 256; loopCounter++)
 			{
 				result = transfer(start_sector + loopCounter * 256, 256,
-									new Segment(buffer, (uint)(loopCounter * 256 * disk.SectorSize)));
+									new Segment(buffer, loopCounter * 256 * disk.SectorSize));
 				if (result != ATAResult.ataOk)
 					break;
 			}
@@ -761,7 +761,7 @@ namespace ATADevices
 				return ATAResult.ataERR;
 
 			if (sectors_count * disk.SectorSize > buffer.Size)
-				sectors_count = (uint)(buffer.Size / disk.SectorSize);
+				sectors_count = buffer.Size / disk.SectorSize;
 			PutLBA28TORegs((uint)start_sector, (byte)disk.Location, ref Regs);
 			if (sectors_count < 256)
 				Regs[IDERegister.ir2] = (byte)sectors_count;
@@ -769,7 +769,7 @@ namespace ATADevices
 				Regs[IDERegister.ir2] = 0;
 			Regs[IDERegister.ir7] = (byte)ATACommands.atacReadLBA28;
 			ATAResult result = disk.Channel.ProcessATACommand(Regs, buffer, DataDirection.ddIn, timeout,
-			  (uint)(sectors_count * disk.SectorSize), ref Tmp);
+			  sectors_count * disk.SectorSize, ref Tmp);
 			if (Tmp != sectors_count * disk.SectorSize)
 				result = ATAResult.ataERR;
 			return result;
@@ -814,7 +814,7 @@ namespace ATADevices
 		{
 			for (int i = 0; i < sectorCount; i++)
 			{
-				ATAResult result = (ATASpecification.ReadLong(disk, (ulong)(sector + (ulong)i),
+				ATAResult result = (ATASpecification.ReadLong(disk, sector + (ulong)i,
 				  new Segment(buffer, (uint)(i * disk.SectorSize), disk.SectorSize), timeout));
 				if (result != ATAResult.ataOk)
 					return result;
@@ -850,7 +850,7 @@ namespace ATADevices
 			regs[IDERegister.ir7] = 0x3f;
 
 			ATAResult result = disk.Channel.ProcessATACommand(regs, commandSector, DataDirection.ddOut, timeout,
-			  (uint)ATAConvertation.sATADataSectorSize, ref Tmp);
+			  ATAConvertation.sATADataSectorSize, ref Tmp);
 			if (result != ATAResult.ataOk)
 			{
 				int status = disk.Channel.ReadB(IDERegister.ir1);
@@ -874,7 +874,7 @@ namespace ATADevices
 			regs[IDERegister.ir2] = 0;
 			regs[IDERegister.ir4] = 0;
 			disk.Channel.ProcessATACommand(regs, null, DataDirection.ddNone, timeout, 
-				(uint)ATAConvertation.sATADataSectorSize, ref Tmp);
+				ATAConvertation.sATADataSectorSize, ref Tmp);
 
 			regs = new ATARegisters();
 			regs[IDERegister.ir2] = 2; //page number 2
@@ -919,7 +919,7 @@ namespace ATADevices
 			regs[IDERegister.ir7] = (byte)ATACommands.atacReadLogGPL;
 
 			ATAResult result = disk.Channel.ProcessATACommand(regs, sector, DataDirection.ddIn, timeout,
-			  (uint)ATAConvertation.sATADataSectorSize, ref Tmp);
+			  ATAConvertation.sATADataSectorSize, ref Tmp);
 			if (result != ATAResult.ataOk)
 				return null;
 
@@ -942,7 +942,7 @@ namespace ATADevices
 
 			uint tmp = 0;
 			ATAResult result = disk.Channel.ProcessATACommand(regs, commandSector, DataDirection.ddOut, timeout,
-			  (uint)ATAConvertation.sATADataSectorSize, ref tmp);
+			  ATAConvertation.sATADataSectorSize, ref tmp);
 			if (result != ATAResult.ataOk)
 			{
 				int status = disk.Channel.ReadB(IDERegister.ir1);
@@ -1092,7 +1092,7 @@ namespace ATADevices
 			if (SectorCount > 65536)
 				return ATAResult.ataERR;
 			if (SectorCount * disk.SectorSize > Buffer.Size)
-				SectorCount = (uint)(Buffer.Size / disk.SectorSize);
+				SectorCount = Buffer.Size / disk.SectorSize;
 			lock (lockObject)
 			{
 				Regs[IDERegister.ir2] = (byte)(SectorCount >> 8);
@@ -1157,7 +1157,7 @@ namespace ATADevices
 				Regs[IDERegister.ir2] = 0;
 			Regs[IDERegister.ir7] = (byte)ATACommands.atacWriteLBA28;
 			ATAResult Result = disk.Channel.ProcessATACommand(Regs, sector, DataDirection.ddOut, 
-				timeout, (uint)(sectors_count * disk.SectorSize), ref Tmp);
+				timeout, sectors_count * disk.SectorSize, ref Tmp);
 			return Result;
 		}
 
@@ -1186,7 +1186,7 @@ namespace ATADevices
 				Regs[IDERegister.ir6] = (byte)(((byte)disk.Location << 4) | 0xe0);
 				Regs[IDERegister.ir7] = (byte)ATACommands.atacWriteLBA48;
 				ATAResult Result = disk.Channel.ProcessATACommand(Regs, sector, DataDirection.ddOut,
-					timeout, (uint)(sectors_count * disk.SectorSize), ref Tmp);
+					timeout, sectors_count * disk.SectorSize, ref Tmp);
 				return Result;
 			}
 		}

@@ -39,7 +39,7 @@ namespace ATADevices
         internal static extern void AffCancelAbortCurrentOperation();
 
         public DRMateChannel(DRMateController DMController, int BrigeIndex, PortCommutation Port)
-            : base((ATAController)DMController)
+            : base(DMController)
         {
             if ((BrigeIndex >= DMController.DriveMate.Briges.Count) ||
                 (BrigeIndex < 0))
@@ -133,7 +133,7 @@ namespace ATADevices
                 throw new Exception("Cannot write word to register > 0");
 
             Segment Seg1 = new Segment(2);
-            Marshal.WriteByte(Seg1.Data, 0, (Byte) (value & (UInt16) (0xFF)));
+            Marshal.WriteByte(Seg1.Data, 0, (Byte) (value & 0xFF));
             Marshal.WriteByte(Seg1.Data, 1, (Byte) ((value >> 8) & 0xFF));
 
             // Send commnad..
@@ -160,7 +160,7 @@ namespace ATADevices
                 UInt32 TBytes = 0;
                 MSCBOTDevice.BotCommand(this,
                                         Command, 
-                                        (byte)0,
+                                        (byte)CBWFLAGS.OUT,
                                         0,
                                         2,
                                         WriteCommandTimeout,
@@ -198,9 +198,9 @@ namespace ATADevices
                 UInt32 TBytes = 0;
                 MSCBOTDevice.BotCommand(this, 
                                         Command, 
-                                        (byte)0, 
+                                        (byte)CBWFLAGS.OUT, 
                                         0,
-	                                    (UInt32)data.Size,
+	                                    data.Size,
                                         WriteCommandTimeout,
                                         40000,
                                         data,
@@ -239,9 +239,9 @@ namespace ATADevices
                 UInt32 TBytes = 0;
                 MSCBOTDevice.BotCommand(this,
                                         WriteCommand,
-                                        (byte)0,
+                                        (byte)CBWFLAGS.OUT,
                                         0,
-                                        (UInt32)sector.Size,
+                                        sector.Size,
                                         WriteCommandTimeout,
                                         40000,
                                         sector,
@@ -278,7 +278,7 @@ namespace ATADevices
             UInt32 WrittenSectors = 0;
             try
             {
-                MSCBOTDevice.BotCommand(this, WriteCommand, ATACB_IdentifyPacketDevice, (byte)0, (uint)firmware.Size, WriteCommandTimeout, 20000, firmware, ref WrittenSectors); 
+                MSCBOTDevice.BotCommand(this, WriteCommand, ATACB_IdentifyPacketDevice, 0, firmware.Size, WriteCommandTimeout, 20000, firmware, ref WrittenSectors); 
             }
             catch (Exception E)
             {
@@ -314,7 +314,7 @@ namespace ATADevices
             UInt32 WrittenSectors = 0;
             try
             {
-                MSCBOTDevice.BotCommand(this, WriteCommand, (byte)0, (byte)0, len, 20000, 20000, firmware, ref WrittenSectors); 
+                MSCBOTDevice.BotCommand(this, WriteCommand, (byte)CBWFLAGS.OUT, 0, len, 20000, 20000, firmware, ref WrittenSectors); 
             }
             catch (Exception E)
             {
@@ -353,8 +353,8 @@ namespace ATADevices
             {
                 MSCBOTDevice.BotCommand(this,
                                         CMD,
-                                        (byte)128,
-                                        (byte)0,
+                                        (byte)CBWFLAGS.IN,
+                                        0,
                                         (uint)Length,
                                         WriteCommandTimeout,
                                         20000,
@@ -390,7 +390,7 @@ namespace ATADevices
             UInt32 WrittenSectors = 0;
             try
             {
-                MSCBOTDevice.BotCommand(this, WriteCommand, (byte)128, (byte)0, (uint)4, WriteCommandTimeout, 20000, pins, ref WrittenSectors);
+                MSCBOTDevice.BotCommand(this, WriteCommand, (byte)CBWFLAGS.IN, 0, 4, WriteCommandTimeout, 20000, pins, ref WrittenSectors);
             }
             catch (Exception E)
             {
@@ -423,7 +423,7 @@ namespace ATADevices
             UInt32 WrittenSectors = 0;
             try
             {
-                MSCBOTDevice.BotCommand(this, WriteCommand, (byte)0, (byte)0, (uint)4, WriteCommandTimeout, 20000, pins, ref WrittenSectors);
+                MSCBOTDevice.BotCommand(this, WriteCommand, (byte)CBWFLAGS.OUT, 0, 4, WriteCommandTimeout, 20000, pins, ref WrittenSectors);
             }
             catch (Exception E)
             {
@@ -467,9 +467,9 @@ namespace ATADevices
                 UInt32 TBytes = 0;
                 MSCBOTDevice.BotCommand(this,
                                         Command, 
-                                        (byte)128,
+                                        (byte)CBWFLAGS.IN,
                                         0,
-                                        (UInt32)512,
+                                        512,
                                         WriteCommandTimeout,
                                         2000,
                                         Sector,
@@ -513,9 +513,9 @@ namespace ATADevices
                 TBytes = 0;
                 MSCBOTDevice.BotCommand(this,
                                         Command, 
-                                        (byte)128, 
+                                        (byte)CBWFLAGS.IN, 
                                         (byte)location,
-                                        (uint) 2,
+                                        2,
                                         WriteCommandTimeout,
                                         2000,
                                         Seg2,
@@ -583,9 +583,9 @@ namespace ATADevices
                 UInt32 TB = 0;
                 BotCommandResult RC = MSCBOTDevice.BotCommand(this,
                                                               Command, 
-                                                              (byte)128, 
+                                                              (byte)CBWFLAGS.IN, 
                                                               (byte)location,
-                                                              (uint) 512, 
+                                                              512, 
                                                               WriteCommandTimeout,
                                                               (uint)timeout,
                                                               IdSec,
@@ -717,7 +717,7 @@ namespace ATADevices
 
 
             Segment Tmp = new Segment(512);
-            MSCBOTDevice.BotCommand(this, CMD, 128, LUN, 8, WriteCommandTimeout, 2000, Tmp, ref TB);
+            MSCBOTDevice.BotCommand(this, CMD, (byte)CBWFLAGS.IN, LUN, 8, WriteCommandTimeout, 2000, Tmp, ref TB);
             if (Reg != IDERegister.irAlt)
                 return Marshal.ReadByte(Tmp.Data, (int)Reg);
             else
@@ -753,7 +753,7 @@ namespace ATADevices
 
 
             Segment Tmp = new Segment(512);
-            MSCBOTDevice.BotCommand(this, CMD, 128, 0, 8, WriteCommandTimeout, 2000, Tmp, ref TB);
+            MSCBOTDevice.BotCommand(this, CMD, (byte)CBWFLAGS.IN, 0, 8, WriteCommandTimeout, 2000, Tmp, ref TB);
             if (Reg != IDERegister.irAlt)
                 return Marshal.ReadByte(Tmp.Data, (int)Reg);
             else
@@ -800,7 +800,7 @@ namespace ATADevices
             }
 
             Segment Tmp = new Segment(512);
-            MSCBOTDevice.BotCommand(this, CMD, 0, 0, 0, WriteCommandTimeout, 2000, Tmp, ref TB);
+            MSCBOTDevice.BotCommand(this, CMD, (byte)CBWFLAGS.OUT, 0, 0, WriteCommandTimeout, 2000, Tmp, ref TB);
 
         }
 
@@ -829,7 +829,7 @@ namespace ATADevices
 
 
             Segment Tmp = new Segment(512);
-            MSCBOTDevice.BotCommand(this, CMD, 128, LUN, 8, WriteCommandTimeout, Timeout, Tmp, ref TB);
+            MSCBOTDevice.BotCommand(this, CMD, (byte)CBWFLAGS.IN, LUN, 8, WriteCommandTimeout, Timeout, Tmp, ref TB);
             RegAlt = Marshal.ReadByte(Tmp.Data, 0);
             Reg1 = Marshal.ReadByte(Tmp.Data, 1);
             Reg6 = Marshal.ReadByte(Tmp.Data, 6);
@@ -860,7 +860,7 @@ namespace ATADevices
 
             Timers.QueryPerformanceCounter(out __LastATAStatusRetrieved);
             Segment Tmp = new Segment(512);  
-            var botResult = MSCBOTDevice.BotCommand(this, CMD, 128, 0, 8, WriteCommandTimeout, Timeout, Tmp, ref TB, location); 
+            var botResult = MSCBOTDevice.BotCommand(this, CMD, (byte)CBWFLAGS.IN, 0, 8, WriteCommandTimeout, Timeout, Tmp, ref TB, location); 
             if (botResult == BotCommandResult.bcOk)
             {
                 __RegRealStatus = Marshal.ReadByte(Tmp.Data, 0);
@@ -910,7 +910,7 @@ namespace ATADevices
             {
                 var botCommandResult = MSCBOTDevice.BotCommand(this,
                                                                CMD,
-                                                               (byte)128,
+                                                               (byte)CBWFLAGS.IN,
                                                                (byte)location,
                                                                8,
                                                                WriteCommandTimeout,
@@ -993,20 +993,20 @@ namespace ATADevices
                 BotCommandResult RC;
                 if (Direction == DataDirection.ddIn)
                 {
-                    RC = MSCBOTDevice.BotCommand(this, CMD, 128, 0,
+                    RC = MSCBOTDevice.BotCommand(this, CMD, (byte)CBWFLAGS.IN, 0,
                                                     TransferSize, WriteCommandTimeout,  RDYTimeout,
                                                     Data, ref TB, location);
                 }
                 else
                 if (Direction == DataDirection.ddOut)
                 {
-                    RC = MSCBOTDevice.BotCommand(this, CMD, 0, 0,
+                    RC = MSCBOTDevice.BotCommand(this, CMD, (byte)CBWFLAGS.OUT, 0,
                                                     TransferSize, WriteCommandTimeout,  RDYTimeout,
                                                     Data, ref TB, location);
                 }
                 else
                 {
-                    RC = MSCBOTDevice.BotCommand(this, CMD, 0, 0,
+                    RC = MSCBOTDevice.BotCommand(this, CMD, (byte)CBWFLAGS.OUT, 0,
                                                 TransferSize, WriteCommandTimeout, RDYTimeout,
                                                 null, ref TB, location);
                 }

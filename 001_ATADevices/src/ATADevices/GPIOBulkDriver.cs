@@ -105,7 +105,7 @@ namespace ATADevices
 		{
 			if (replyBuffer == null)
 				throw new ArgumentNullException("replyBuffer");
-			uint res = USB.USBReadDirect(__HIn, __ReadEvent.SafeWaitHandle, __ReadTimeout, replyBuffer.Data, (uint)replyBuffer.Size, ref Bytes);
+			uint res = USB.USBReadDirect(__HIn, __ReadEvent.SafeWaitHandle, __ReadTimeout, replyBuffer.Data, replyBuffer.Size, ref Bytes);
 			return res;
 		}
 
@@ -113,7 +113,7 @@ namespace ATADevices
 		{
 			if (commandBuffer == null)
 				throw new ArgumentNullException("commandBuffer");
-			uint res = USB.USBWrite(__HOut, __WriteEvent.SafeWaitHandle, __WriteTimeout, commandBuffer.Data, (uint)commandBuffer.Size, ref Bytes);
+			uint res = USB.USBWrite(__HOut, __WriteEvent.SafeWaitHandle, __WriteTimeout, commandBuffer.Data, commandBuffer.Size, ref Bytes);
 			return res;
 		}
 

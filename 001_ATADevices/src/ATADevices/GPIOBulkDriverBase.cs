@@ -515,7 +515,7 @@ namespace ATADevices
 
 		public DriveMateGPIOStatus ReadFirmware(Segment firmware, int offset, int bytesCount)
 		{
-			if (bytesCount != (long)firmware.Size) throw new Exception("Firmware segment size is not equal to bytesCount");
+			if (bytesCount != firmware.Size) throw new Exception("Firmware segment size is not equal to bytesCount");
 
 			DriveMateGPIOReply reply;
 			lock (__MeasureLock)

@@ -194,17 +194,17 @@ namespace ATADevices
         {
             Reset();
             if (location == ATADeviceLocation.dlMaster)
-                WriteB(IDERegister.ir6, (byte)((0xA0)));
+                WriteB(IDERegister.ir6, (0xA0));
             else
-                WriteB(IDERegister.ir6, (byte)((0xB0)));
+                WriteB(IDERegister.ir6, (0xB0));
         }
 
         public override void InitChannel(ATADeviceLocation location)
         {
             if (location == ATADeviceLocation.dlMaster)
-                WriteB(IDERegister.ir6, (byte)((0xA0)));
+                WriteB(IDERegister.ir6, (0xA0));
             else
-                WriteB(IDERegister.ir6, (byte)((0xB0)));
+                WriteB(IDERegister.ir6, (0xB0));
 
             WriteB(IDERegister.irAlt, 0x02);    // interrupts disabled
         }
@@ -220,7 +220,7 @@ namespace ATADevices
                 Marshal.WriteByte(Sector.Data, i*2, (byte)(w & 0xff));
                 Marshal.WriteByte(Sector.Data, i*2 + 1, (byte)((w >> 8) & 0xff));
             }
-            return (uint)Sector.Size;
+            return Sector.Size;
         }
 
         public override uint WriteSectorDirect(Segment sector)
@@ -233,7 +233,7 @@ namespace ATADevices
                 WriteW(IDERegister.ir0, w);
             }
 
-            return (uint)sector.Size;
+            return sector.Size;
         }
 
         #endregion

@@ -159,7 +159,7 @@ namespace ATADevices
 			byte b2=0, b3=0;
 			IntPtr passport = Marshal.AllocHGlobal(512);
 			byte Number = 0;
-			if (Location == ATADeviceLocation.dlSlave) Number = (byte)(1 << 4);
+			if (Location == ATADeviceLocation.dlSlave) Number = 1 << 4;
 
 			try
 			{

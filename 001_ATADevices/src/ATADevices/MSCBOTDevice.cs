@@ -180,10 +180,10 @@ namespace ATADevices
 			DWORD BytesTransferred;
 			if ( !USB.USBControlWrite(
 				__HOut, 
-				(byte)(USBCONTROL_RECIPIENT.DEVICE | USBCONTROL_TYPE.VENDOR | USBCONTROL_DIRECTION.OUT), 
+				USBCONTROL_RECIPIENT.DEVICE | USBCONTROL_TYPE.VENDOR | USBCONTROL_DIRECTION.OUT, 
 				VRQ_RESCAN, 
 				0, 
-				(ushort)this.__InterfaceNumber, 
+				__InterfaceNumber, 
 				0, 
 				IntPtr.Zero,
 				out BytesTransferred) )
@@ -210,7 +210,7 @@ namespace ATADevices
 		{
 			DWORD BytesTransferred;
 			// Perform class-defined reset
-			if (!USB.USBControlWrite( __HOut, (byte)(USBCONTROL_RECIPIENT.INTERFACE | USBCONTROL_TYPE.CLASS | USBCONTROL_DIRECTION.OUT), 0xFF, 0, (ushort)this.__InterfaceNumber, 0, IntPtr.Zero, out BytesTransferred) )
+			if (!USB.USBControlWrite( __HOut, USBCONTROL_RECIPIENT.INTERFACE | USBCONTROL_TYPE.CLASS | USBCONTROL_DIRECTION.OUT, 0xFF, 0, __InterfaceNumber, 0, IntPtr.Zero, out BytesTransferred) )
 				throw new MSCBOTDeviceException("MassStorageReset error: " + Marshal.GetLastWin32Error());
 
 			// Reset pipes
@@ -245,11 +245,11 @@ namespace ATADevices
 				BytesTransferred=0;
 				int Offset=BlockNr*MAX_READRAM_BLOCK;
 				if (Offset+MAX_READRAM_BLOCK > Size)
-					BytesToRW=(int)(Size-Offset);
+					BytesToRW= Size - Offset;
 				
 				Segment tmpBuff=new Segment(Firmware,(uint)(BlockNr*MAX_READRAM_BLOCK));
 				
-				if ( !USB.USBControlRead(__HIn,(byte)(USBCONTROL_RECIPIENT.DEVICE|USBCONTROL_TYPE.VENDOR|USBCONTROL_DIRECTION.IN),VRQ_XMEM,(ushort)(Offset+Addr),0,(ushort)BytesToRW,tmpBuff.Data,out BytesTransferred) )
+				if ( !USB.USBControlRead(__HIn, USBCONTROL_RECIPIENT.DEVICE | USBCONTROL_TYPE.VENDOR | USBCONTROL_DIRECTION.IN, VRQ_XMEM,(ushort)(Offset+Addr),0,(ushort)BytesToRW,tmpBuff.Data,out BytesTransferred) )
 					throw new MSCBOTDeviceException("MassStorageReset error: " + Marshal.GetLastWin32Error());
 				
 				TransferredBytes+=BytesTransferred;
@@ -272,11 +272,11 @@ namespace ATADevices
 				BytesTransferred=0;
 				int Offset=BlockNr*MAX_READRAM_BLOCK;
 				if (Offset+MAX_READRAM_BLOCK > Size)
-					BytesToRW=(int)(Size-Offset);
+					BytesToRW= Size - Offset;
 				
 				Segment tmpBuff=new Segment(Firmware,(uint)(BlockNr*MAX_READRAM_BLOCK));
 				
-				if ( !USB.USBControlWrite(__HIn,(byte)(USBCONTROL_RECIPIENT.DEVICE|USBCONTROL_TYPE.VENDOR|USBCONTROL_DIRECTION.OUT),VRQ_XMEM,(ushort)(Offset+Addr),0,(ushort)BytesToRW,tmpBuff.Data, out BytesTransferred) )
+				if ( !USB.USBControlWrite(__HIn, USBCONTROL_RECIPIENT.DEVICE | USBCONTROL_TYPE.VENDOR | USBCONTROL_DIRECTION.OUT, VRQ_XMEM,(ushort)(Offset+Addr),0,(ushort)BytesToRW,tmpBuff.Data, out BytesTransferred) )
 					throw new MSCBOTDeviceException("MassStorageReset error: " + Marshal.GetLastWin32Error());
 				
 				TransferredBytes+=BytesTransferred;
@@ -291,9 +291,9 @@ namespace ATADevices
 			Segment RstOn=new Segment(1);
 			
 			if (resetOn)
-				Marshal.WriteByte(RstOn.Data,(byte)0x01);
+				Marshal.WriteByte(RstOn.Data, 0x01);
 			else
-				Marshal.WriteByte(RstOn.Data,(byte)0x00);
+				Marshal.WriteByte(RstOn.Data, 0x00);
 
 			uint Dummy;
 			
@@ -309,10 +309,10 @@ namespace ATADevices
 				DWORD BytesTransferred;
 				if ( !USB.USBControlRead(
 						__HOut, 
-						(byte)(USBCONTROL_RECIPIENT.INTERFACE | USBCONTROL_TYPE.CLASS | USBCONTROL_DIRECTION.IN), 
+						USBCONTROL_RECIPIENT.INTERFACE | USBCONTROL_TYPE.CLASS | USBCONTROL_DIRECTION.IN, 
 						0xFE, 
 						0, 
-						(ushort)this.__InterfaceNumber, 
+						__InterfaceNumber, 
 						1, 
 						__TmpControlBuffer.Data, 
 						out BytesTransferred) )
@@ -324,7 +324,7 @@ namespace ATADevices
 		internal ushort GetEndpointStatus(IntPtr H, byte Endpoint)
 		{
 			ushort Ret=0;
-			if (USB.USBGetEndpointStatus(H,(byte)Endpoint, ref Ret))
+			if (USB.USBGetEndpointStatus(H, Endpoint, ref Ret))
 				return Ret;
 			else
 				throw new MSCBOTDeviceException("Device GET_ENDPOINT_STATUS error: " + Marshal.GetLastWin32Error());
@@ -397,7 +397,7 @@ namespace ATADevices
 			BOT_PACKET Packet;
 			DWORD AuxDWord = 0;
 			Packet.CBWLen = (byte)CBW.Length;
-			Packet.DataLen = (uint)TransferSize;
+			Packet.DataLen = TransferSize;
 			Packet.Signature = BOT_Signature;
 			Packet.Lun = lun;
 			Packet.Flags = Flags;
@@ -413,7 +413,7 @@ namespace ATADevices
 				try
 				{
 					// send BOTCommand
-					Packet.Tag = (uint)__PacketCounter;
+					Packet.Tag = __PacketCounter;
 					__PacketCounter ++;
 					
 					// marshal data onto pktBuffer
@@ -503,7 +503,7 @@ namespace ATADevices
 
 					// Wait for Acknoweldge
 					__ReadEvent.Reset();
-					Result = USB.USBRead(this.__HIn, this.__ReadEvent.SafeWaitHandle, dataTimeout, __CSWBuffer.Data, (uint)__CSWBuffer.Size, ref AuxDWord);
+					Result = USB.USBRead(this.__HIn, this.__ReadEvent.SafeWaitHandle, dataTimeout, __CSWBuffer.Data, __CSWBuffer.Size, ref AuxDWord);
 
 					if (Result == ERROR_OPERATION_ABORTED || Result == ERROR_TIMEOUT)
 					{
@@ -520,7 +520,7 @@ namespace ATADevices
 					{
 						pipeSynch = true;
 						ResetInPipe();
-						Result=USB.USBRead(this.__HIn, this.__ReadEvent.SafeWaitHandle, dataTimeout, __CSWBuffer.Data, (uint)__CSWBuffer.Size, ref AuxDWord);
+						Result=USB.USBRead(this.__HIn, this.__ReadEvent.SafeWaitHandle, dataTimeout, __CSWBuffer.Data, __CSWBuffer.Size, ref AuxDWord);
 						if (Result!=0)
 						{
 							Console.WriteLine("MessStorage Reset. Error Code: {0}",Result);
@@ -609,7 +609,7 @@ namespace ATADevices
 			Segment DevDescBff=new Segment(Marshal.SizeOf(DevDesc));
 			
 			DWORD BytesTransferred;
-			if (USB.USBControlRead(__HIn,(byte)(USBCONTROL_RECIPIENT.DEVICE | USBCONTROL_TYPE.STANDARD | USBCONTROL_DIRECTION.IN), (byte)USBCONTROL_REQUEST.GET_DESCRIPTOR, (ushort)(((byte)USBCONTROL_DESCRIPTOR.DEVICE << 8) + 0), 0, (ushort)DevDescBff.Size, DevDescBff.Data, out BytesTransferred))
+			if (USB.USBControlRead(__HIn, USBCONTROL_RECIPIENT.DEVICE | USBCONTROL_TYPE.STANDARD | USBCONTROL_DIRECTION.IN, (byte)USBCONTROL_REQUEST.GET_DESCRIPTOR, ((byte)USBCONTROL_DESCRIPTOR.DEVICE << 8) + 0, 0, (ushort)DevDescBff.Size, DevDescBff.Data, out BytesTransferred))
 			{
 				DevDesc = (USB_DEVICE_DESCRIPTOR)Marshal.PtrToStructure(DevDescBff.Data,typeof(USB_DEVICE_DESCRIPTOR));
 				__Revision = DevDesc.bcdDevice;

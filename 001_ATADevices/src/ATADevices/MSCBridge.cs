@@ -26,7 +26,7 @@ namespace ATADevices
 			Segment s = new Segment(12);
 			Marshal.StructureToPtr(data, s.Data, false);
 
-			if (!USB.USBControlWrite(HOut, (byte)(USBCONTROL_RECIPIENT.DEVICE | USBCONTROL_TYPE.VENDOR | USBCONTROL_DIRECTION.OUT), VRQ_LUNINFO, (ushort)deviceCount, (ushort)lun, 12, s.Data, out bytes))
+			if (!USB.USBControlWrite(HOut, USBCONTROL_RECIPIENT.DEVICE | USBCONTROL_TYPE.VENDOR | USBCONTROL_DIRECTION.OUT, VRQ_LUNINFO, deviceCount, lun, 12, s.Data, out bytes))
 				throw new MSCBOTDeviceException("UpdateLunInfo error: " + Marshal.GetLastWin32Error());
 			
 			if (bytes != s.Size)
@@ -36,7 +36,7 @@ namespace ATADevices
 		public int GetLunInfo(Segment s)
 		{
 			uint bytes;
-			if (!USB.USBControlRead(HOut, (byte)(USBCONTROL_RECIPIENT.DEVICE | USBCONTROL_TYPE.VENDOR | USBCONTROL_DIRECTION.IN), VRQ_LUNINFO, 0, 0, 64, s.Data, out bytes))
+			if (!USB.USBControlRead(HOut, USBCONTROL_RECIPIENT.DEVICE | USBCONTROL_TYPE.VENDOR | USBCONTROL_DIRECTION.IN, VRQ_LUNINFO, 0, 0, 64, s.Data, out bytes))
 				throw new MSCBOTDeviceException("UpdateLunInfo error: " + Marshal.GetLastWin32Error());
 
 			return (int)bytes;
@@ -62,7 +62,7 @@ namespace ATADevices
 		{
 			uint bytes;
 			// check bridge state
-			if (!USB.USBControlRead(HIn, (byte)(USBCONTROL_RECIPIENT.DEVICE | USBCONTROL_TYPE.VENDOR | USBCONTROL_DIRECTION.IN), VRQ_RSTCOMPL, (ushort)0, (ushort)0, (ushort)1, resetCheckSegment.Data, out bytes))
+			if (!USB.USBControlRead(HIn, USBCONTROL_RECIPIENT.DEVICE | USBCONTROL_TYPE.VENDOR | USBCONTROL_DIRECTION.IN, VRQ_RSTCOMPL, 0, 0, 1, resetCheckSegment.Data, out bytes))
 				throw new MSCBOTDeviceException("IsResetCompl eted check error: " + Marshal.GetLastWin32Error());
 
 			if (bytes != 1)

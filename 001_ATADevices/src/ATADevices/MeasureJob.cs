@@ -66,7 +66,7 @@ namespace ATADevices
 			{
 				try
 				{
-					ret = __Driver.ReadMeasure((uint)data.Size, data, __Driver.ReadTimeout, ref BytesReceived);
+					ret = __Driver.ReadMeasure(data.Size, data, __Driver.ReadTimeout, ref BytesReceived);
 					if (BytesReceived == 0)
 					{
 						

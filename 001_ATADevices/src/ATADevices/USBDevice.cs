@@ -81,14 +81,14 @@ namespace ATADevices
 
       Segment buf = new Segment(1024);
       UInt32 bytes_ret = 0;
-      if (!USBGetConfigDescriptor(__HDevice, buf.Data, (uint)buf.Size, ref bytes_ret))
+      if (!USBGetConfigDescriptor(__HDevice, buf.Data, buf.Size, ref bytes_ret))
         throw new USBDeviceException("Cannot obtain configuration descriptor", Marshal.GetLastWin32Error());
 
       USB_CONFIGURATION_DESCRIPTOR cd = (USB_CONFIGURATION_DESCRIPTOR)Marshal.PtrToStructure(buf.Data, typeof(USB_CONFIGURATION_DESCRIPTOR));
 
       __DeviceInformation = new USBDeviceInformation(cd);
       int buf_size = (int)buf.Size;
-      int total = Math.Min((int)cd.wTotalLength, Math.Min((int)Math.Min(bytes_ret, (uint)buf_size), buf_size));
+      int total = Math.Min(cd.wTotalLength, Math.Min((int)Math.Min(bytes_ret, (uint)buf_size), buf_size));
       int iface_size = Marshal.SizeOf(typeof(USB_INTERFACE_DESCRIPTOR));
       int ep_size = Marshal.SizeOf(typeof(USB_ENDPOINT_DESCRIPTOR));
       int offset = cd.bLength;

@@ -151,11 +151,11 @@ namespace ATADevices.Ethernet
             }
             var commandPacket = CreateCommandPacket("SI", false, LUN, location, pageCode, allocationLength, control);
             var response = Router.Send(commandPacket);
-            if (((object[])response.Parameters).Length == 0)
+            if (response.Parameters.Length == 0)
             {
                 throw new CommunicationException("Inquiry: wrong response");
             }
-            var rawResult = (byte[])((object[])response.Parameters)[0];
+            var rawResult = (byte[])response.Parameters[0];
             var result = (SCSI_BaseInquiryResult)Helper.BytesToStructure(rawResult, typeof(SCSI_BaseInquiryResult));
             return result;
         }
@@ -169,12 +169,12 @@ namespace ATADevices.Ethernet
             }
             var commandPacket = CreateCommandPacket("SRC", false, LUN, location, control, LBA);
             var response = Router.Send(commandPacket);
-            if (((object[])response.Parameters).Length == 0)
+            if (response.Parameters.Length == 0)
             {
                 throw new CommunicationException("ReadCapacity: wrong response");
             }
-            blockSize = JavaTypeConverter.ToUInt(((object[])response.Parameters)[0]);
-            blockCount = JavaTypeConverter.ToUInt(((object[])response.Parameters)[1]);
+            blockSize = JavaTypeConverter.ToUInt(response.Parameters[0]);
+            blockCount = JavaTypeConverter.ToUInt(response.Parameters[1]);
         }
 
         public SCSIResult WriteSectors(ATADisk disk, byte LUN, ATADeviceLocation location, ulong LBA
@@ -201,13 +201,13 @@ namespace ATADevices.Ethernet
             byte[] commandBytes = serializer.TransformToBytes(commandPacket);
             byte[] responcePacketBytes = Router.SendQuickCommand(commandBytes);
             CommandPacket packet = serializer.TransformBytesToScsiWriteCommand(responcePacketBytes);
-            if (((object[])packet.Parameters).Length != 2)
+            if (packet.Parameters.Length != 2)
             {
                 throw new CommunicationException("WriteSectors: wrong response");
             }
-            var result = (SCSIResult)((object[])packet.Parameters)[0];
+            var result = (SCSIResult)packet.Parameters[0];
             RememberLastOperationResult(result);
-            bytesWritten = JavaTypeConverter.ToUInt(((object[])packet.Parameters)[1]);
+            bytesWritten = JavaTypeConverter.ToUInt(packet.Parameters[1]);
             return result;
         }
 
@@ -281,16 +281,16 @@ namespace ATADevices.Ethernet
             }
 
             var packet = serializer.TransformBytesToScsiReadCommand(responcePacketBytes);
-            if (((object[])packet.Parameters).Length != 6)
+            if (packet.Parameters.Length != 6)
             {
                 throw new CommunicationException("ReadSectorsTimeout: wrong response");
             }
-            var result = ATADevicesConstants.SCSI_RESULTS[(byte)((object[])packet.Parameters)[0]];
+            var result = ATADevicesConstants.SCSI_RESULTS[(byte)packet.Parameters[0]];
             RememberLastOperationResult(result);
-            bytesCount = JavaTypeConverter.ToUInt(((object[])packet.Parameters)[1]);
-            __LastReadingTime = (int)(long)((object[])packet.Parameters)[2];
-            __LastReadingStatus = new ATAStatus((byte)((object[])packet.Parameters)[3], (byte)((object[])packet.Parameters)[4]);
-            var data = (byte[])((object[])packet.Parameters)[5];
+            bytesCount = JavaTypeConverter.ToUInt(packet.Parameters[1]);
+            __LastReadingTime = (int)(long)packet.Parameters[2];
+            __LastReadingStatus = new ATAStatus((byte)packet.Parameters[3], (byte)packet.Parameters[4]);
+            var data = (byte[])packet.Parameters[5];
             Helper.CopyBytesToSegment(data, buffer, -1);
 
             if (result == SCSIResult.scsiLinuxDeviceDisabled)
@@ -311,13 +311,13 @@ namespace ATADevices.Ethernet
             byte[] commandBytes = serializer.TransformToBytes(commandPacket);
             byte[] responcePacketBytes = Router.SendQuickCommand(commandBytes);
             CommandPacket packet = serializer.TransformBytesToVerifyCommand(responcePacketBytes);
-            if (((object[])packet.Parameters).Length != 2)
+            if (packet.Parameters.Length != 2)
             {
                 throw new CommunicationException("VerifySectors: wrong response");
             }
-            var ataResult = (ATAResult )((object[])packet.Parameters)[0];
+            var ataResult = (ATAResult )packet.Parameters[0];
             var result = ATADevicesHelper.ConvertToSCSIResult(ataResult);
-            __LastVerificationTime = (int)((object[])packet.Parameters)[1];
+            __LastVerificationTime = (int)packet.Parameters[1];
             return result;
         }
 
@@ -331,11 +331,11 @@ namespace ATADevices.Ethernet
         {
             var commandPacket = CreateCommandPacket("IIO");
             var response = Router.Send(commandPacket);
-            if (((object[])response.Parameters).Length != 1)
+            if (response.Parameters.Length != 1)
             {
                 throw new CommunicationException("IsRegisteredInOS: wrong response");
             }
-            var result = (bool)((object[])response.Parameters)[0];
+            var result = (bool)response.Parameters[0];
             return result;
         }
 
@@ -374,11 +374,11 @@ namespace ATADevices.Ethernet
         {
             var commandPacket = CreateCommandPacket("SSDTD");
             CommandPacket packet = Router.Send(commandPacket);
-            if (((object[])packet.Parameters).Length != 1)
+            if (packet.Parameters.Length != 1)
             {
                 throw new CommunicationException("StopDiskToDiskCopyMode: wrong response");
             }
-            var result = (byte[])((object[])packet.Parameters)[0];
+            var result = (byte[])packet.Parameters[0];
             __DiskToDiskCopyModeEnabled = false;
             return result;
         }
@@ -387,7 +387,7 @@ namespace ATADevices.Ethernet
         {
             var commandPacket = CreateCommandPacket("CDTDCM", false, mode);
             var packet = Router.Send(commandPacket);
-            if (((object[])packet.Parameters).Length != 0)
+            if (packet.Parameters.Length != 0)
             {
                 throw new CommunicationException("ChangeDiskToDiskCopyMode: wrong response");
             }
@@ -400,7 +400,7 @@ namespace ATADevices.Ethernet
                 throw new ArgumentNullException("unreadablePattern");
             var commandPacket = CreateCommandPacket("CDTDCUP", false, unreadablePattern);
             var packet = Router.Send(commandPacket);
-            if (((object[])packet.Parameters).Length != 0)
+            if (packet.Parameters.Length != 0)
             {
                 throw new CommunicationException("ChangeDiskToDiskCopyUnreadablePattern: wrong response");
             }
@@ -410,11 +410,11 @@ namespace ATADevices.Ethernet
         {
             var commandPacket = CreateCommandPacket("SGCCS");
             var packet = Router.Send(commandPacket);
-            if (((object[])packet.Parameters).Length != 1)
+            if (packet.Parameters.Length != 1)
             {
                 throw new CommunicationException("GetChecksumCalculationState: wrong response");
             }
-            var result = (byte[])((object[])packet.Parameters)[0];
+            var result = (byte[])packet.Parameters[0];
             return result;
         }
 
@@ -447,15 +447,15 @@ namespace ATADevices.Ethernet
             }
 
             var packet = __FlushDiskToDiskCopyStateSerializer.TransformToFlushDiskToDiskCopyModeStateCommand(responcePacketBytes);
-            if (((object[])packet.Parameters).Length != 5)
+            if (packet.Parameters.Length != 5)
             {
                 throw new CommunicationException("FlushDiskToDiskCopyModeState: wrong response");
             }
-            var writingFinished = (bool)((object[])packet.Parameters)[0];
-            var results = (object[])((object[])packet.Parameters)[1];
-            var bytesWritten = (uint[])((object[])packet.Parameters)[2];
-            var writingLbas = (long[])((object[])packet.Parameters)[3];
-            var finishDateTimes = (uint[])((object[])packet.Parameters)[4];
+            var writingFinished = (bool)packet.Parameters[0];
+            var results = (object[])packet.Parameters[1];
+            var bytesWritten = (uint[])packet.Parameters[2];
+            var writingLbas = (long[])packet.Parameters[3];
+            var finishDateTimes = (uint[])packet.Parameters[4];
             var list = new List<SCSIWritingResult>(results.Length);
             for (var i = 0; i < results.Length; ++i)
             {
@@ -494,15 +494,15 @@ namespace ATADevices.Ethernet
             var responsePacketBytes = Router.SendQuickCommand(commandBytes);
 
             var packet = serializer.TransformBytesToEraseWithPatternCommand(responsePacketBytes);
-            if (((object[])packet.Parameters).Length != 2)
+            if (packet.Parameters.Length != 2)
             {
                 throw new CommunicationException("WriteSectors: wrong response");
             }
-            var resultValue    = (byte) ((object[])packet.Parameters)[0];
+            var resultValue    = (byte)packet.Parameters[0];
             var resultValues   = Enum.GetValues(typeof (SCSIResult));
             var result         = (SCSIResult) resultValues.GetValue(resultValue);
             RememberLastOperationResult(result);
-            var bytesWritten   = JavaTypeConverter.ToUInt(((object[])packet.Parameters)[1]);
+            var bytesWritten   = JavaTypeConverter.ToUInt(packet.Parameters[1]);
             if (result != SCSIResult.scsiOk || bytesWritten != count * base.SectorSize)
             {
                 throw new DiskException(string.Format("Sector {0:N0} write error", sector));
@@ -536,12 +536,12 @@ namespace ATADevices.Ethernet
             byte[] commandBytes = serializer.TransformToBytes(commandPacket);
             byte[] responcePacketBytes = Router.SendQuickCommand(commandBytes);
             CommandPacket packet = serializer.TransformBytesToProcessATACommand(responcePacketBytes, false);
-            if (((object[])packet.Parameters).Length != 2)
+            if (packet.Parameters.Length != 2)
             {
                 throw new CommunicationException("MediaScanRead: wrong response");
             }
-            var ataResult = (ATAResult)((object[])packet.Parameters)[0];
-            __LastVerificationTime = (int)((object[])packet.Parameters)[1];
+            var ataResult = (ATAResult)packet.Parameters[0];
+            __LastVerificationTime = (int)packet.Parameters[1];
             return ataResult;
         }
 
@@ -556,13 +556,13 @@ namespace ATADevices.Ethernet
             byte[] commandBytes = serializer.TransformToBytes(commandPacket);
             byte[] responcePacketBytes = Router.SendQuickCommand(commandBytes);
             CommandPacket packet = serializer.TransformBytesToMediaScanFlushResultsCommand(responcePacketBytes);
-            if (((object[])packet.Parameters).Length != 3)
+            if (packet.Parameters.Length != 3)
             {
                 throw new CommunicationException("MediaScanFlushResults: wrong response");
             }
-            var results = (object[])((object[])packet.Parameters)[0];
-            var LBAs = (long[])((object[])packet.Parameters)[1];
-            var times = (int[])((object[])packet.Parameters)[2];
+            var results = (object[])packet.Parameters[0];
+            var LBAs = (long[])packet.Parameters[1];
+            var times = (int[])packet.Parameters[2];
             var list = new List<ATAResultWithData>();
             for (var i = 0; i < results.Length; ++i)
             {
@@ -626,11 +626,11 @@ namespace ATADevices.Ethernet
             byte[] commandBytes = serializer.TransformToBytes(commandPacket);
             byte[] responcePacketBytes = Router.SendQuickCommand(commandBytes);
             CommandPacket packet = serializer.TransformToCompareBlockWithPatternCommand(responcePacketBytes);
-            if (((object[])packet.Parameters).Length != 1)
+            if (packet.Parameters.Length != 1)
             {
                 throw new CommunicationException("CompareBlockWithPattern: wrong response");
             }
-            var result = (long)((object[])packet.Parameters)[0];
+            var result = (long)packet.Parameters[0];
             return result;
         }
 
@@ -672,13 +672,13 @@ namespace ATADevices.Ethernet
             byte[] commandBytes = serializer.TransformToBytes(commandPacket);
             byte[] responcePacketBytes = Router.SendQuickCommand(commandBytes);
             CommandPacket packet = serializer.TransformBytesToMediaScanFlushResultsCommand(responcePacketBytes);
-            if (((object[])packet.Parameters).Length != 3)
+            if (packet.Parameters.Length != 3)
             {
                 throw new CommunicationException("FlushServerErasingResults: wrong response");
             }
-            var results = (object[])((object[])packet.Parameters)[0];
-            var LBAs = (long[])((object[])packet.Parameters)[1];
-            var finishDateTimes = (int[])((object[])packet.Parameters)[2];
+            var results = (object[])packet.Parameters[0];
+            var LBAs = (long[])packet.Parameters[1];
+            var finishDateTimes = (int[])packet.Parameters[2];
             var list = new List<SCSIWritingResult>();
             for (var i = 0; i < results.Length; ++i)
             {
@@ -717,11 +717,11 @@ namespace ATADevices.Ethernet
             var commandBytes    = serializer.TransformToBytes(commandPacket);
             var responseBytes   = Router.SendQuickCommand(commandBytes);
             var packet          = serializer.TransformToFlushSignatureFinderResultsCommand(responseBytes);
-            if (((object[])packet.Parameters).Length != 1)
+            if (packet.Parameters.Length != 1)
             {
                 throw new CommunicationException("FlushSignatureFinderResults: wrong response");
             }
-            var result = (Dictionary<long, int>)((object[])packet.Parameters)[0];
+            var result = (Dictionary<long, int>)packet.Parameters[0];
             return result;
         }
 

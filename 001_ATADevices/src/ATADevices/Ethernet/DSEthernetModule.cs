@@ -906,7 +906,7 @@ namespace ATADevices.Ethernet
 
         public void TurnOffIRQ()
         {
-            WriteB(IDERegister.irAlt, (byte)0x02);
+            WriteB(IDERegister.irAlt, 0x02);
         }
 
         public void EmulateStatusBusy()

@@ -63,7 +63,7 @@ namespace ATADevices.GPIO
 			}
 
 			CommandPacket packet = ser.TransformToGPIOBulkReadCommand(unparsedResult);
-			object[] parameters = (object[])packet.Parameters;
+			object[] parameters = packet.Parameters;
 
 			if (parameters.Length != 3) throw new CommunicationException("ReadFromGPIO: wrong response");
 
@@ -97,7 +97,7 @@ namespace ATADevices.GPIO
 			}
 
 			CommandPacket packet = ser.TransformToGPIOBulkWriteCommand(unparsedResult);
-			object[] parameters = (object[])packet.Parameters;
+			object[] parameters = packet.Parameters;
 
 			if (parameters.Length != 2) throw new CommunicationException("WriteToGPIO: wrong response");
 
