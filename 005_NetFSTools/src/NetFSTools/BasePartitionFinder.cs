@@ -70,7 +70,7 @@ namespace NetFSTools
 		{
 			try
 			{
-				LinearSpace.ReadData(BootSector.MFTlcn * BootSector.ClusterSize + PartitionStartSector * SectorSize, (uint)__TmpMFTBuffer.Size, __TmpMFTBuffer);
+				LinearSpace.ReadData(BootSector.MFTlcn * BootSector.ClusterSize + PartitionStartSector * SectorSize, __TmpMFTBuffer.Size, __TmpMFTBuffer);
 
 				NTFSFileEntry MFTEntry = new NTFSFileEntry(__TmpMFTBuffer, SectorSize, false, NetFSConstants.NTFS_MFT_REF_UNKNOWN);
 				foreach (NTFSFileNameAttr FileNameAttr in MFTEntry.EnumFileNames())

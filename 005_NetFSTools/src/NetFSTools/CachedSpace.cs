@@ -47,7 +47,7 @@ namespace NetFSTools
             __LineSize = Target.ClusterSize * __ClustersPerLine;
             __Lines = new CacheItem[__MaxCacheLines];
 
-            for (int i = 0; i < (long)__MaxCacheLines; i++)
+            for (int i = 0; i < __MaxCacheLines; i++)
             {
                 __Lines[i] = new CacheItem(__LineSize);
             }
@@ -81,13 +81,13 @@ namespace NetFSTools
 
             while (ClusterCount > 0)
             {
-                ulong Id = (ulong)StartCluster >> __LineBits;
+                ulong Id = StartCluster >> __LineBits;
 
                 int cacheIndex = -1;
 
-                for (int i = 0; i < (long)__MaxCacheLines; i++)
+                for (int i = 0; i < __MaxCacheLines; i++)
                 {
-                    if ((ulong)__Lines[i].ClusterLineId == Id && (long)__Lines[i].AccessCounter != 0)
+                    if (__Lines[i].ClusterLineId == Id && (long)__Lines[i].AccessCounter != 0)
                     {
                         cacheIndex = i;
                         break;
@@ -103,7 +103,7 @@ namespace NetFSTools
                         uint lineCluster = (uint)StartCluster & __LineMask;
                         uint currentCluster = ClusterCount;
 
-                        if ((ulong)currentCluster + (ulong)lineCluster > (ulong)__ClustersPerLine)
+                        if (currentCluster + (ulong)lineCluster > __ClustersPerLine)
                         {
                             currentCluster = __ClustersPerLine - lineCluster;
                         }
@@ -126,7 +126,7 @@ namespace NetFSTools
                         cacheIndex = 0;
                         DateTime oldestAccessTime = __Lines[cacheIndex].LastAccessTime;
 
-                        for (int i = 0; i < (long)__MaxCacheLines; i++)
+                        for (int i = 0; i < __MaxCacheLines; i++)
                         {
                             if (__Lines[i].LastAccessTime < oldestAccessTime)
                             {

@@ -13,7 +13,7 @@ namespace NetFSTools
             __Timeout = timeout;
             if (__Timeout > 0)
             {
-                Timer timer = new Timer((double)timeout);
+                Timer timer = new Timer(timeout);
                 timer.Elapsed += new ElapsedEventHandler(TimerForAbort_Elapsed);
                 timer.AutoReset = false;
                 timer.Start();

@@ -233,7 +233,7 @@ namespace NetFSTools
 				ulong pos = 0, left = space.Size;
 				while (left > 0)
 				{
-					uint TransferSize = (uint)s.Size;
+					uint TransferSize = s.Size;
 					if (TransferSize > left)
 						TransferSize = (uint)left;
 					space.ReadData(pos, TransferSize, s);

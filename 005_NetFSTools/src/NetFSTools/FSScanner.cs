@@ -89,7 +89,7 @@ namespace NetFSTools
         private void __ProcessBlock(Segment Buffer, ulong pos)
         {
             uint gran = 0;
-            uint size = (uint)Buffer.Size;
+            uint size = Buffer.Size;
             FSStructureValidator validator;
             EStructureValidationStatus status;
 
@@ -288,8 +288,8 @@ namespace NetFSTools
                 block_size -= tail;
 
             __ScannedSpace = __ScannerContext.Space;
-            __Granularity = (uint)__ScannerContext.SectorSize;
-            __SpaceReader = new ThreadedSpaceReader(__ScannedSpace, (uint)block_size, 3);
+            __Granularity = __ScannerContext.SectorSize;
+            __SpaceReader = new ThreadedSpaceReader(__ScannedSpace, block_size, 3);
             __SpaceReader.OnReaderProgress += new ThreadedSpaceReader.OnReaderProgressProc(__SpaceReader_OnReaderProgress);
             __SpaceReader.OnReaderException += new ThreadedSpaceReader.OnReaderExceptionProc(__SpaceReader_OnReaderException);
 

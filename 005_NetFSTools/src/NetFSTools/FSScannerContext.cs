@@ -417,7 +417,7 @@ namespace NetFSTools
             if (ScannedCount == 0)
                 return (0);
 
-            return ((byte)((((int)r * 0xFF) / ScannedCount)));
+            return ((byte)(((r * 0xFF) / ScannedCount)));
         }
 
         /// <summary>

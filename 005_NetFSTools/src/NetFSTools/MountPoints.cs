@@ -33,7 +33,7 @@ namespace NetFSTools
         {
             get
             {
-                return (UInt32)MountPointCount(this.mountPointsObj);
+                return MountPointCount(this.mountPointsObj);
             }
         }
 

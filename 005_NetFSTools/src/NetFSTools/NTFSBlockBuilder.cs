@@ -237,7 +237,7 @@ namespace NetFSTools
                         {
                             item.Name += ":" + nr.Name;
                         }
-                        item.Attributes = (FileAttributes)0;
+                        item.Attributes = 0;
                         item.FSDependedTag = sector;
                         item.IsDeleted = fe.IsDeleted;
                         item.FSDependedParentTag = NetFSConstants.NTFS_MFT_REF_UNKNOWN;
@@ -272,7 +272,7 @@ namespace NetFSTools
                         {
                             item.Name += ":" + r.Name;
                         }
-                        item.Attributes = (FileAttributes)0;
+                        item.Attributes = 0;
                         item.FSDependedTag = sector;
                         item.IsDeleted = fe.IsDeleted;
                         item.FSDependedParentTag = NetFSConstants.NTFS_MFT_REF_UNKNOWN;
@@ -455,7 +455,7 @@ namespace NetFSTools
                             UInt64 clusterIndex = structure.Sector;
                             clusterIndex *= clusterSize;
 
-                            Params.Context.Space.ReadData(clusterIndex, (uint)mftEntrySegment.Size, mftEntrySegment);
+                            Params.Context.Space.ReadData(clusterIndex, mftEntrySegment.Size, mftEntrySegment);
 
                             entry = new NTFSFileEntry(mftEntrySegment, clusterSize, true, NetFSConstants.NTFS_MFT_REF_UNKNOWN);
 
@@ -576,7 +576,7 @@ namespace NetFSTools
                     UInt64 clusterIndex = sector;
                     clusterIndex *= clusterSize;
 
-                    Params.Context.Space.ReadData(clusterIndex, (uint)mftEntrySegment.Size, mftEntrySegment);
+                    Params.Context.Space.ReadData(clusterIndex, mftEntrySegment.Size, mftEntrySegment);
 
                     NTFSFileEntry entry = new NTFSFileEntry(mftEntrySegment, clusterSize, true, NetFSConstants.NTFS_MFT_REF_UNKNOWN);
 

@@ -151,7 +151,7 @@ namespace NetFSTools
 
             var big = (NTFSBigDataStreamDescriptor)Descriptor;
             IClusterSpace clusters = big.IsCompressed
-                ? (IClusterSpace)new NTFSCompressedSpace(Space, big.ExtentList, big.CompressionUnit)
+                ? new NTFSCompressedSpace(Space, big.ExtentList, big.CompressionUnit)
                 : new MappedClusterSpace(Space, big.ExtentList);
             return new ClusterLinearizer(clusters, big.Size);
         }

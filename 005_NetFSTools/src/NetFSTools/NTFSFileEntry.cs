@@ -45,7 +45,7 @@ namespace NetFSTools
                 if (length == 0 || length > used - offset)
                     throw new NTFSException("Invalid attribute length in MFT record " + __MFTRef);
                 bool resident = Marshal.ReadByte(__Segment.Data, (int)offset + 8) == 0;
-                __Attributes.Add(resident ? (NTFSTransport)new NTFSResidentTransport(__Segment, offset) : new NTFSNonResidentTransport(__Segment, offset));
+                __Attributes.Add(resident ? new NTFSResidentTransport(__Segment, offset) : new NTFSNonResidentTransport(__Segment, offset));
                 offset += length;
             }
         }

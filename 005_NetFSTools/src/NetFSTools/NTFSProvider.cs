@@ -21,8 +21,8 @@ namespace NetFSTools
         {
             uint MFTRec = (uint)Item.FSDependedTag;
             uint ClusterSize = Blk.DiskSpace.ClusterSize;
-            uint clusters = (uint)NetFSConstants.NTFS_DEFAULT_MFT_ENTRY_SIZE / ClusterSize;
-            uint len = (uint)NetFSConstants.NTFS_DEFAULT_MFT_ENTRY_SIZE;
+            uint clusters = NetFSConstants.NTFS_DEFAULT_MFT_ENTRY_SIZE / ClusterSize;
+            uint len = NetFSConstants.NTFS_DEFAULT_MFT_ENTRY_SIZE;
             if (clusters == 0)
             {
                 len = ClusterSize;

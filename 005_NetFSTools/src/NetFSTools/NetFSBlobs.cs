@@ -78,7 +78,7 @@ namespace NetFSTools
       __Segment = ASegment;
       __Offset = AOffset;
 
-      uint l = (uint)ASegment.Size;
+      uint l = ASegment.Size;
       ATTR_TYPES type = this.Type;
 
       if (!is_valid_attr_type(type))
@@ -350,7 +350,7 @@ namespace NetFSTools
     {
       get
       {
-        FileAttributes result = (FileAttributes)0;
+        FileAttributes result = 0;
         FILE_ATTR_FLAGS attrs = this.FileAttrFlags;
 
         if ((attrs & NetFSTools.FILE_ATTR_FLAGS.FILE_ATTR_HIDDEN) == NetFSTools.FILE_ATTR_FLAGS.FILE_ATTR_HIDDEN)
@@ -932,7 +932,7 @@ namespace NetFSTools
           result.AddMapping(VCN, ulong.MaxValue - 1, DLen);
         }
 
-        VCN = VCN + (ulong)DLen;
+        VCN = VCN + DLen;
       }
 
       return result;

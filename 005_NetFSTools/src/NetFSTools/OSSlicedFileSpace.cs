@@ -94,7 +94,7 @@ namespace NetFSTools
             __FileSliceSize = SliceSize;
             __Size = (ulong)FullSize;
             __DefaultClusterSize = ClusterSize;
-            __ClusterCount = (ulong)(__Size / ClusterSize);
+            __ClusterCount = __Size / ClusterSize;
             __Slices = new SliceSpace[(FullSize / SliceSize) + 1];
             __Linear = new ClusterLinearizer(this);
             __FileName = FileName;

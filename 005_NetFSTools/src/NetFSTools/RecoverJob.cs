@@ -194,7 +194,7 @@ namespace NetFSTools
 							EnterPausableSection();
 							try
 							{
-								UInt32 BufSize = (UInt32)RecoverBuffer.Size;
+								UInt32 BufSize = RecoverBuffer.Size;
 								if (BufSize > RestCount) BufSize = (UInt32)RestCount;
 								S.ReadData(Offset, BufSize, RecoverBuffer);
 								if (!__WriteFile(H, RecoverBuffer.Data, BufSize)) throw new IOException("Write error: " + Marshal.GetLastWin32Error());

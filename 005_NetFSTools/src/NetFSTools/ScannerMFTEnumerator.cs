@@ -26,7 +26,7 @@ namespace NetFSTools
                 {
                     ulong addr = struc.Sector;
                     addr *= __SectorSize;
-                    __Context.Space.ReadData(addr, (uint) Data.Size, Data);
+                    __Context.Space.ReadData(addr, Data.Size, Data);
 
                     NTFSFileEntry FE = null;
                     try

@@ -195,7 +195,7 @@ namespace NetFSTools
 						}
 
 						WinHelpers.WinSetFilePointerEx(streamFile, length, out newPos, WinHelpers.FILE_BEGIN);
-						long c = (value - length) / (long)zeroSeg.Size;
+						long c = (value - length) / zeroSeg.Size;
 						int lastPercent = 0;
 						for (long i = 0; i < c; i++)
 						{
@@ -206,9 +206,9 @@ namespace NetFSTools
 							if (currPercent != lastPercent)
 								DoNotifyFillZero(true, currPercent, value);
 							lastPercent = currPercent;
-							Write(zeroSeg, (uint)zeroSeg.Size);
+							Write(zeroSeg, zeroSeg.Size);
 						}
-						Write(zeroSeg, (uint)((value - length) % (long)zeroSeg.Size));
+						Write(zeroSeg, (uint)((value - length) % zeroSeg.Size));
 					}
 					finally
 					{

@@ -16,7 +16,7 @@ namespace NetFSTools.Ext
 			__FileSystem = fileSystem;
 
 			// BlockGroupDescriptorTableSize = Ceil(32 * (s_blocks_count / s_blocks_per_group) / BLOCK_SIZE)
-			__BlockGroupDescriptorTableSize = (UInt64)Math.Round(Math.Ceiling((32*((double)__FileSystem.Superblock.CommonFields.s_blocks_count / (double)__FileSystem.Superblock.CommonFields.s_blocks_per_group))/ __FileSystem.Superblock.BlockSize), MidpointRounding.AwayFromZero);
+			__BlockGroupDescriptorTableSize = (UInt64)Math.Round(Math.Ceiling((32*(__FileSystem.Superblock.CommonFields.s_blocks_count / (double)__FileSystem.Superblock.CommonFields.s_blocks_per_group))/ __FileSystem.Superblock.BlockSize), MidpointRounding.AwayFromZero);
 			__CurrentBlockGroup = -1;
 		}
 

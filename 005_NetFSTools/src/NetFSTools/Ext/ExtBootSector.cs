@@ -71,8 +71,8 @@ namespace NetFSTools.Ext
 
 		public static bool IsExtBootSector(ExtSuperblockFields superblock)
 		{
-			var blockGroupCount = (double)superblock.s_blocks_count / (double)superblock.s_blocks_per_group;
-			var blockSize = (UInt32)(SuperblockFieldsConstants.EXT2_MIN_BLOCK_SIZE << (int)superblock.s_log_block_size);
+			var blockGroupCount = superblock.s_blocks_count / (double)superblock.s_blocks_per_group;
+			var blockSize = SuperblockFieldsConstants.EXT2_MIN_BLOCK_SIZE << (int)superblock.s_log_block_size;
 
 			if (superblock.s_blocks_count > superblock.s_blocks_per_group * blockGroupCount)
 			{
@@ -115,7 +115,7 @@ namespace NetFSTools.Ext
 				throw new System.Exception("Boot sector of the Ext partition is not valid.");
 			}
 
-			__NumberOfSectors = (long)((UInt64)extSB.CommonFields.s_blocks_count * (UInt32)(SuperblockFieldsConstants.EXT2_MIN_BLOCK_SIZE << (int)extSB.CommonFields.s_log_block_size)) / 512;
+			__NumberOfSectors = (long)((UInt64)extSB.CommonFields.s_blocks_count * (SuperblockFieldsConstants.EXT2_MIN_BLOCK_SIZE << (int)extSB.CommonFields.s_log_block_size)) / 512;
 
 
 

@@ -56,7 +56,7 @@ namespace NetFSTools.Ext
 
             int relOffset = (int)offset;
 
-            if (relOffset == (long)fileSystem.Superblock.BlockSize)
+            if (relOffset == fileSystem.Superblock.BlockSize)
             {
                 __UsedOffset = 0;
 

@@ -87,7 +87,7 @@ namespace NetFSTools.FAT
 			foreach (UInt32 c in chain.Chain)
 			{
 				if (abortHelper.IsAborted) return new ExtentList();
-				mapping.AddMapping(extentNumber++, (UInt64)(c - rootDirectoryCluster), 1);
+				mapping.AddMapping(extentNumber++, c - rootDirectoryCluster, 1);
 			}
 
 			return mapping;

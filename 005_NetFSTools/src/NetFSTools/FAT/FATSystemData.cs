@@ -54,7 +54,7 @@ namespace NetFSTools.FAT
 				}
 			}
 
-			__BytesPerCluster = ((uint)__FatCommon.bpb.sectors_per_cluster) * ((uint)__FatCommon.bpb.bytes_per_sector);
+			__BytesPerCluster = __FatCommon.bpb.sectors_per_cluster * ((uint)__FatCommon.bpb.bytes_per_sector);
 			__StartDataSector = (ulong)(__FATType == FATType.FAT32 ? __FatCommon.bpb.reserved_sectors + (__FatCommon.bpb.fats * (long)__SectorsPerFAT) : __FatCommon.bpb.reserved_sectors + (__FatCommon.bpb.fats * (long)__SectorsPerFAT) + ((__FatCommon.bpb.root_entries * 32) / __FatCommon.bpb.bytes_per_sector));
 		}
 

@@ -57,7 +57,7 @@ namespace NetFSTools.HFS
         public static ExtentList Get(short VolumeBitmapFirstBlock)
         {
             var result = new ExtentList();
-            result.AddMapping(0, (ulong)(ushort)VolumeBitmapFirstBlock, HFS_MAX_BITMAP_SECTORS);
+            result.AddMapping(0, (ushort)VolumeBitmapFirstBlock, HFS_MAX_BITMAP_SECTORS);
             return result;
         }
     }

@@ -165,7 +165,7 @@ namespace NetFSTools.HFS
 
         private HFSCatalogRecord Parse(object key, Segment node, int offset)
         {
-            short recordType = IsPlus ? CustomMarshaler.ReadInt16(node.Data, offset) : (short)System.Runtime.InteropServices.Marshal.ReadByte(node.Data, offset);
+            short recordType = IsPlus ? CustomMarshaler.ReadInt16(node.Data, offset) : System.Runtime.InteropServices.Marshal.ReadByte(node.Data, offset);
             if (recordType == FOLDER_RECORD)
                 return HFSCatalogRecord.ParseFolder(CustomMarshaler.PtrToStructure(node.Data, IsPlus ? typeof(HFSPlusCatalogFolder) : typeof(HFSCatalogFolder), ref offset), key);
             if (recordType == FILE_RECORD)

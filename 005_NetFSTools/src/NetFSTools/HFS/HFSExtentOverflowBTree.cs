@@ -90,8 +90,8 @@ namespace NetFSTools.HFS
         }
         private IEnumerable<KeyValuePair<UInt32, ExtentObject>> GetAdditionalDataStream<ExtentKey, ExtentObject>(UInt32 startNode, UInt32 fileID)
         {
-            UInt32 currentNode = (UInt32)startNode;
-            Segment nodeData = ReadNode((UInt32)currentNode);
+            UInt32 currentNode = startNode;
+            Segment nodeData = ReadNode(currentNode);
             BTNodeDescriptor nodeDesc = ReadNodeDescriptor(nodeData);
             List<UInt16> recordsOffsets = ReadOffsetsToRecords(nodeData);
 

@@ -29,7 +29,7 @@ namespace NetFSTools.exFAT
 					Segment entryData = null;
 					if (offset + entrySize > buffer.Size)
 					{
-						UInt32 first = (UInt32)(buffer.Size - offset);
+						UInt32 first = buffer.Size - offset;
 						
 						entryData = new Segment(entrySize);
 						entryData.FillFrom(buffer, offset, 0, first);

@@ -115,11 +115,11 @@ namespace NetFSTools.exFAT
                     Segment directoryEntrySetCrossCluster = null;
                     if (offset + setSize > directoryCluster.Size)
                     {
-                        uint bytesRemainingInDirectoryCluster = (uint)(directoryCluster.Size - offset);
+                        uint bytesRemainingInDirectoryCluster = directoryCluster.Size - offset;
                         directoryEntrySetCrossCluster = new Segment(setSize);
                         directoryEntrySetCrossCluster.FillFrom(directoryCluster, offset, 0, bytesRemainingInDirectoryCluster);
                         __DirectorySpace.ReadClusters(++clusterNumber, 1, directoryCluster);
-                        uint completeWithBytesFromNextCluster = (uint)(setSize - bytesRemainingInDirectoryCluster);
+                        uint completeWithBytesFromNextCluster = setSize - bytesRemainingInDirectoryCluster;
                         directoryEntrySetCrossCluster.FillFrom(directoryCluster, 0, bytesRemainingInDirectoryCluster, completeWithBytesFromNextCluster);
                         offset = completeWithBytesFromNextCluster;
                     }

@@ -109,7 +109,7 @@ namespace NetFSTools.HFS.DataStructures
 
                 if ((additionalDataStream.MappingLength * blockSize) < size) //add extents from extents overflow tree
                 {
-                    additionalDataStream.Extend(extentsOverflow.GetAdditionalDataStream((UInt32)id));
+                    additionalDataStream.Extend(extentsOverflow.GetAdditionalDataStream(id));
                 } //if
 
                 return new HFSCatalogRecord(descriptor, accessTime, createTime, modifyTime, name, id, additionalDataStream, size, isLink);
@@ -128,7 +128,7 @@ namespace NetFSTools.HFS.DataStructures
 
                 if ((additionalDataStream.MappingLength * blockSize) < size) //add extents from extents overflow tree
                 {
-                    additionalDataStream.Extend(extentsOverflow.GetAdditionalDataStream((UInt32)id));
+                    additionalDataStream.Extend(extentsOverflow.GetAdditionalDataStream(id));
                 } //if
 
                 return new HFSCatalogRecord(descriptor, accessTime, createTime, modifyTime, name, id, additionalDataStream, size, isLink);
