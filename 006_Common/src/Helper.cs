@@ -418,9 +418,9 @@ namespace Common
         /// <returns>true if success, false otherwise</returns>
         public static bool PreventSleepMode()
         {
-            if ((SetThreadExecutionState(EXECUTION_STATE.ES_AWAYMODE_REQUIRED | EXECUTION_STATE.ES_CONTINUOUS | EXECUTION_STATE.ES_SYSTEM_REQUIRED) == (EXECUTION_STATE)0))
+            if ((SetThreadExecutionState(EXECUTION_STATE.ES_AWAYMODE_REQUIRED | EXECUTION_STATE.ES_CONTINUOUS | EXECUTION_STATE.ES_SYSTEM_REQUIRED) == 0))
             {
-                return (SetThreadExecutionState(EXECUTION_STATE.ES_CONTINUOUS | EXECUTION_STATE.ES_SYSTEM_REQUIRED) != (EXECUTION_STATE)0);
+                return (SetThreadExecutionState(EXECUTION_STATE.ES_CONTINUOUS | EXECUTION_STATE.ES_SYSTEM_REQUIRED) != 0);
             }
 
             return true;
@@ -432,7 +432,7 @@ namespace Common
         /// <returns>true if success, false otherwise</returns>
         public static bool PreventMonitorOff()
         {
-            return (SetThreadExecutionState(EXECUTION_STATE.ES_CONTINUOUS | EXECUTION_STATE.ES_DISPLAY_REQUIRED) != (EXECUTION_STATE)0);
+            return (SetThreadExecutionState(EXECUTION_STATE.ES_CONTINUOUS | EXECUTION_STATE.ES_DISPLAY_REQUIRED) != 0);
         }
 
         /// <summary>
@@ -443,9 +443,9 @@ namespace Common
         public static bool PreventSleepAndMonitor()
         {
             if ((SetThreadExecutionState(EXECUTION_STATE.ES_AWAYMODE_REQUIRED | EXECUTION_STATE.ES_CONTINUOUS | 
-                EXECUTION_STATE.ES_DISPLAY_REQUIRED | EXECUTION_STATE.ES_SYSTEM_REQUIRED) == (EXECUTION_STATE)0))
+                EXECUTION_STATE.ES_DISPLAY_REQUIRED | EXECUTION_STATE.ES_SYSTEM_REQUIRED) == 0))
             {
-                return (SetThreadExecutionState(EXECUTION_STATE.ES_CONTINUOUS | EXECUTION_STATE.ES_DISPLAY_REQUIRED | EXECUTION_STATE.ES_SYSTEM_REQUIRED) != (EXECUTION_STATE)0);
+                return (SetThreadExecutionState(EXECUTION_STATE.ES_CONTINUOUS | EXECUTION_STATE.ES_DISPLAY_REQUIRED | EXECUTION_STATE.ES_SYSTEM_REQUIRED) != 0);
             }
 
             return true;
@@ -457,7 +457,7 @@ namespace Common
         /// <returns>true if success, false otherwise</returns>
         public static bool DenyPowerPreventions()
         {
-            return (SetThreadExecutionState(EXECUTION_STATE.ES_CONTINUOUS) != (EXECUTION_STATE)0);
+            return (SetThreadExecutionState(EXECUTION_STATE.ES_CONTINUOUS) != 0);
         }
 
         [Flags]

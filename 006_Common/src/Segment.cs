@@ -23,7 +23,7 @@ namespace Common
                 throw new ArgumentOutOfRangeException("Size");
 
             __Size = (uint)Size;
-            __Data = Marshal.AllocHGlobal(Size == 0 ? (IntPtr)1 : (IntPtr)Size);
+            __Data = Marshal.AllocHGlobal(Size == 0 ? 1 : (IntPtr)Size);
             __OwnsMemory = true;
             FillZero();
         }
