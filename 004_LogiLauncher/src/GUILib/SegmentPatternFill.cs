@@ -49,7 +49,7 @@ namespace GUILib
 			{
 				seqPos++;
 				if (i % sectorSize == 0) seqPos = 0;
-                System.Runtime.InteropServices.Marshal.WriteByte(segment.Data, i, patternBytes[(int)(seqPos % patternBytes.Count)]); // один байт
+                System.Runtime.InteropServices.Marshal.WriteByte(segment.Data, i, patternBytes[seqPos % patternBytes.Count]); // один байт
 			}
 
 			return true; ;

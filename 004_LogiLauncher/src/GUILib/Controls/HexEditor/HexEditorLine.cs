@@ -260,7 +260,7 @@ namespace GUILib.Controls.HexEditor
 				{
 					retVal += " ";
 				}
-				retVal += string.Format("{0:X2}", Marshal.ReadByte(__Data.Data, (int)i));
+				retVal += string.Format("{0:X2}", Marshal.ReadByte(__Data.Data, i));
 			}
 			if (string.IsNullOrEmpty(__HexString))
 			{
@@ -274,7 +274,7 @@ namespace GUILib.Controls.HexEditor
 			string retVal = "";
 			for (int i = 0; i < (int)__Data.Size; i++)
 			{
-				retVal += ByteToChar(Marshal.ReadByte(__Data.Data, (int)i));
+				retVal += ByteToChar(Marshal.ReadByte(__Data.Data, i));
 			}
 			return retVal;
 		}
@@ -283,7 +283,7 @@ namespace GUILib.Controls.HexEditor
 		{
 			string retVal = "    ";
 			retVal += string.Format("Sector #{0}", this.__LineOffset / 512);
-			for (int totalCharCount = (int)GetCharElementsCount(), i = retVal.Length; i < totalCharCount; i++)
+			for (int totalCharCount = GetCharElementsCount(), i = retVal.Length; i < totalCharCount; i++)
 			{
 				retVal += " ";
 			}
