@@ -310,7 +310,7 @@ namespace FwUpdate
                 else
                 {
                     gdDeviceFound.Visibility = Visibility.Visible;
-                    tbFwVersion.Text = MiscUtils.FwVersionToString((int)__CurrentFwStamp.Version);
+                    tbFwVersion.Text = MiscUtils.FwVersionToString(__CurrentFwStamp.Version);
                 }
             }
         }
