@@ -118,7 +118,7 @@ namespace NetFSTools
 		}
 
 		/// <summary>
-		/// Like FindBuName(), but processes only directories.
+		/// Like FindByName(), but processes only directories.
 		/// </summary>
 		/// <param name="Directory"></param>
 		/// <param name="FileSystem"></param>
