@@ -666,24 +666,24 @@ namespace ATADevices
                 }
         }
 
-        bool DMAModeInSync(int dmaModeInIdSector, byte usbTarnsferMode)
+        bool DMAModeInSync(int dmaModeInIdSector, byte usbTransferMode)
         {
-            if (usbTarnsferMode == (byte)UsbTransferMode.UTM_DMA_MODE_0 && dmaModeInIdSector == 1)
+            if (usbTransferMode == (byte)UsbTransferMode.UTM_DMA_MODE_0 && dmaModeInIdSector == 1)
                 return true;
 
-            if (usbTarnsferMode == (byte)UsbTransferMode.UTM_DMA_MODE_1 && dmaModeInIdSector == 2)
+            if (usbTransferMode == (byte)UsbTransferMode.UTM_DMA_MODE_1 && dmaModeInIdSector == 2)
                 return true;
 
-            if (usbTarnsferMode == (byte)UsbTransferMode.UTM_DMA_MODE_2 && dmaModeInIdSector == 4)
+            if (usbTransferMode == (byte)UsbTransferMode.UTM_DMA_MODE_2 && dmaModeInIdSector == 4)
                 return true;
 
-            if (usbTarnsferMode == (byte)UsbTransferMode.UTM_UDMA_MODE_0 && dmaModeInIdSector == 8)
+            if (usbTransferMode == (byte)UsbTransferMode.UTM_UDMA_MODE_0 && dmaModeInIdSector == 8)
                 return true;
 
-            if (usbTarnsferMode == (byte)UsbTransferMode.UTM_UDMA_MODE_1 && dmaModeInIdSector == 16)
+            if (usbTransferMode == (byte)UsbTransferMode.UTM_UDMA_MODE_1 && dmaModeInIdSector == 16)
                 return true;
 
-            if (usbTarnsferMode == (byte)UsbTransferMode.UTM_UDMA_MODE_2 && dmaModeInIdSector == 32)
+            if (usbTransferMode == (byte)UsbTransferMode.UTM_UDMA_MODE_2 && dmaModeInIdSector == 32)
                 return true;
 
             return false;
