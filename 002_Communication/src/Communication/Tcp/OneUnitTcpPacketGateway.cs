@@ -118,7 +118,7 @@ namespace Communication.Tcp
 
     internal override void ConnectToServer()
     {
-      ConnectSocket(ref __SendReceiveSocket, __SendRecievePort);
+      ConnectSocket(ref __SendReceiveSocket, __SendReceivePort);
       __SendReceiveSocket.ReceiveTimeout = RECEIVE_TIMEOUT;
       if (__ConnectionMonitoring == null)
       {

@@ -21,7 +21,7 @@ namespace Communication.Tcp
     #region Readonly
     protected readonly string __ServerHost;
     private readonly ushort __GPIOPort;
-    protected readonly ushort __SendRecievePort;
+    protected readonly ushort __SendReceivePort;
     protected readonly ushort __LargePort;
     private readonly ushort __NotifyPort;
     private readonly ushort __InformationPort;
@@ -42,7 +42,7 @@ namespace Communication.Tcp
     
     #endregion
 
-    protected bool __IsSendRecieveSocketConnected;
+    protected bool __IsSendReceiveSocketConnected;
     protected Socket __SendReceiveSocket;
     protected Socket __LargeSocket;
     private Socket __NotifySocket;
@@ -87,7 +87,7 @@ namespace Communication.Tcp
 
       __ServerHost = host;
       __GPIOPort = gpioPort;
-      __SendRecievePort = sendReceivePort;
+      __SendReceivePort = sendReceivePort;
       __LargePort = CommunicationConstants.DEFAULT_LARGE_PORT;
       __NotifyPort = notifyPort;
       __InformationPort = CommunicationConstants.DEFAULT_INFORMATION_PORT;
@@ -118,7 +118,7 @@ namespace Communication.Tcp
       get
       {
         bool result = __SendReceiveSocket != null && __SendReceiveSocket.Connected && __GPIOSocket != null &&
-                      __GPIOSocket.Connected && __IsSendRecieveSocketConnected;
+                      __GPIOSocket.Connected && __IsSendReceiveSocketConnected;
         return result;
       }
     }
@@ -368,7 +368,7 @@ namespace Communication.Tcp
         {
           if (socket == __SendReceiveSocket)
           {
-            __IsSendRecieveSocketConnected = false;
+            __IsSendReceiveSocketConnected = false;
           }
           socket.Close();
           socket = null;
@@ -661,9 +661,9 @@ namespace Communication.Tcp
     {
       ConnectSocket(ref __GPIOSocket, __GPIOPort);
       __GPIOSocket.ReceiveTimeout = GPIO_RECEIVE_TIMEOUT;
-      ConnectSocket(ref __SendReceiveSocket, __SendRecievePort);
+      ConnectSocket(ref __SendReceiveSocket, __SendReceivePort);
       __SendReceiveSocket.ReceiveTimeout = RECEIVE_TIMEOUT;
-      __IsSendRecieveSocketConnected = true;
+      __IsSendReceiveSocketConnected = true;
       if (__CreateNotificationConnection)
       {
         ConnectSocket(ref __NotifySocket, __NotifyPort);
