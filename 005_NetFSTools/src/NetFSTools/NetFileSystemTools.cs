@@ -490,7 +490,7 @@ namespace NetFSTools
             public byte type;
             public byte flags;
             public byte unknown1;
-            public byte nameLenght;
+            public byte nameLength;
             public ushort nameHash;
             public ushort unknown2;
             public ulong realSize;

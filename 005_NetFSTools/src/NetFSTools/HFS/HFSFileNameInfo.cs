@@ -10,7 +10,7 @@ namespace NetFSTools.HFS
         private DateTime __CreateTime;
         private DateTime __ModifyTime;
         private String __FileName;
-        private bool __IsDirecory;
+        private bool __IsDirectory;
         private uint __ID;
         private ExtentList __DataStream;
         private UInt64 __FileSize;
@@ -30,7 +30,7 @@ namespace NetFSTools.HFS
             this.__ModifyTime = new DateTime(1904, 1, 1).AddSeconds(record.ModifyTime);
             this.__FileName = record.Name;
             this.__Descriptor = record.Descriptor;
-            this.__IsDirecory = record.IsDirectory;
+            this.__IsDirectory = record.IsDirectory;
             this.__ID = record.ID;
             this.__DataStream = record.DataStream;
             this.__FileSize = record.Size;
@@ -108,7 +108,7 @@ namespace NetFSTools.HFS
 
         public bool IsDirectory
         {
-            get { return __IsDirecory; }
+            get { return __IsDirectory; }
         }
 
         public DateTime ModifyTime

@@ -33,13 +33,13 @@ namespace NetFSTools.exFAT
 				throw new ArgumentException("The file entry is not followed by a stream extension");
 
 			var name = new StringBuilder();
-			for (int offset = 2 * RECORD_SIZE; offset + RECORD_SIZE <= __EntrySet.Length && name.Length < __StreamEntry.nameLenght; offset += RECORD_SIZE)
+			for (int offset = 2 * RECORD_SIZE; offset + RECORD_SIZE <= __EntrySet.Length && name.Length < __StreamEntry.nameLength; offset += RECORD_SIZE)
 			{
 				if (__EntrySet[offset] != exFATConstants.ENTRY_FILE_NAME)
 					break;
 				name.Append(Encoding.Unicode.GetString(__EntrySet, offset + 2, 2 * NAME_CHARS_PER_RECORD));
 			}
-			__FileName = name.ToString(0, Math.Min(name.Length, __StreamEntry.nameLenght));
+			__FileName = name.ToString(0, Math.Min(name.Length, __StreamEntry.nameLength));
 		}
 
 		/// <summary>
