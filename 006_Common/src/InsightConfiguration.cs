@@ -287,8 +287,8 @@ namespace Common
                                 case ACTIVATION_TELEPHONE: this.__ActivationTelephone = node.InnerText; break;
                                 // комментарий не запоминаем
                                 case ACTIVATION_COMMENT: break;
-                                case ACTIVATION_DATE_OF_PURCHASE: __ActivationDateOfPurchase = string.IsNullOrEmpty(node.InnerText) ? null : DateTime.ParseExact(node.InnerText, DATE_FORMAT, CultureInfo.InvariantCulture); break;
-                                case USAGE_REPORTS_ASK_NODE_NAME: __sendUsageReportsWndLastShown = string.IsNullOrEmpty(node.InnerText) ? null : DateTime.ParseExact(node.InnerText, DATE_FORMAT, CultureInfo.InvariantCulture); break;
+                                case ACTIVATION_DATE_OF_PURCHASE: __ActivationDateOfPurchase = string.IsNullOrEmpty(node.InnerText) ? null : (DateTime?)DateTime.ParseExact(node.InnerText, DATE_FORMAT, CultureInfo.InvariantCulture); break;
+                                case USAGE_REPORTS_ASK_NODE_NAME: __sendUsageReportsWndLastShown = string.IsNullOrEmpty(node.InnerText) ? null : (DateTime?)DateTime.ParseExact(node.InnerText, DATE_FORMAT, CultureInfo.InvariantCulture); break;
                                 case DISK_SPINUP_TIMEOUT_NODE_NAME: uint temp_diskSpinupTimeout; if (uint.TryParse(node.InnerText, out temp_diskSpinupTimeout)) __diskSpinupTimeout = temp_diskSpinupTimeout; break;
                                 case IMAGING_EMAIL_NOTIFICATION_NODE_NAME:
 
